@@ -1,0 +1,35 @@
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Microsoft.Maui;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Graphics;
+using ZXing.Net.Maui.Controls;
+
+namespace SyneVan;
+
+/// <summary>Edit crew.</summary>
+public partial class EditCrewPage : ContentPage
+{
+    private sealed class CrewItemTemplate
+    {
+        /// <summary>Loads Data Template.</summary>
+        internal object LoadDataTemplate() {
+            // Each call creates a new checkbox and label, so every crew row gets its own controls.
+            var isSelectedCB = new CheckBox { VerticalOptions = LayoutOptions.Center };
+            // These string paths resolve against each row's binding context, so crew items need
+            // IsSelected and Name properties.
+            isSelectedCB.SetBinding(CheckBox.IsCheckedProperty, "IsSelected");
+            var nameLabel = new Label { VerticalOptions = LayoutOptions.Center };
+            nameLabel.SetBinding(Label.TextProperty, "Name");
+            return new HorizontalStackLayout {
+                WidthRequest = 150,
+                Spacing = 6,
+                Children = {
+                    isSelectedCB,
+                    nameLabel
+                }
+            };
+        }
+    }
+}

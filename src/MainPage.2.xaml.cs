@@ -1,0 +1,15 @@
+using SyneVan.Models;
+using SyneVan.Services;
+
+namespace SyneVan;
+
+public partial class MainPage : ContentPage
+{
+    /// <summary>
+    /// The constructor only loads the XAML layout.
+    /// </summary>
+    public MainPage()
+    {
+        InitializeComponent();
+    }
+}

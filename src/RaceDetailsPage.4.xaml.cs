@@ -1,0 +1,7 @@
+using Microsoft.Maui.Controls;
+
+namespace SyneVan;
+
+public partial class RaceDetailsPage : ContentPage
+{
+}
