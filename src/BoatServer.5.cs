@@ -2,9 +2,6 @@ using System.Linq;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using SyneVan.Views;
-using SyneVan.Views.Settings;
-using SyneVan.Data;
 
 namespace SyneVan;
 

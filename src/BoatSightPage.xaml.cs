@@ -1,7 +1,6 @@
 using System;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
-using SyneVan.Services;
 
 namespace SyneVan;
 

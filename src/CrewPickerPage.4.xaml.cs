@@ -1,7 +1,5 @@
 using System.ComponentModel;
 using Microsoft.Maui;
-using SyneVan.Models;
-using SyneVan.Services;
 
 namespace SyneVan;
 

@@ -1,5 +1,3 @@
-using SyneVan.Controls;
-using SyneVan.Services;
 using Microsoft.Maui.Controls;
 
 namespace SyneVan

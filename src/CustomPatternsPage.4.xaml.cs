@@ -1,4 +1,3 @@
-using SyneVan.Services.Export;
 
 namespace SyneVan;
 
@@ -8,7 +7,6 @@ namespace SyneVan;
 /// </summary>
 public partial class CustomPatternsPage : ContentPage
 {
-    public CustomPatternsPage() => InitializeComponent();
 
     /// <summary>
     /// Looks in the page's own resources first, then the application's, so a page-level key

@@ -3,11 +3,6 @@ namespace SyneVan;
 [XamlCompilation(XamlCompilationOptions.Compile)]
 public partial class EditCrewPage : ContentPage
 {
-    public EditCrewPage()
-    {
-        InitializeComponent();
-    }
-
     private View CreateCrewGroupView()
     {
         var header = new Label { Margin = new Thickness(4, 8, 0, 0) };
@@ -34,32 +29,4 @@ public partial class EditCrewPage : ContentPage
         };
     }
 
-    private async void OnHeaderTapped(object sender, TappedEventArgs e)
-    {
-        if (sender is not BindableObject element) return;
-        // Taps on anything not bound to a CrewRow are ignored.
-        if (element.BindingContext is not Models.CrewRow row) return;
-
-        var vm = element.BindingContext != null
-            ? (Models.CrewRow)element.BindingContext
-            : (Models.CrewRow)BindingContext;
-
-        await Navigation.PushAsync(new CrewItemPage(vm.Letter, vm.CrewName));
-    }
-
-    private async void OnAddCrewTapped(object sender, TappedEventArgs e)
-    {
-        // No arguments opens the page for a new entry.
-        await Navigation.PushAsync(new CrewItemPage());
-    }
-
-    private async void OnUsClcHeaderTapped(object sender, TappedEventArgs e)
-    {
-        await Navigation.PushAsync(new CrewItemPage("U", "US/USCG Sailing Master"));
-    }
-
-    private async void OnPhotoContestHeaderTapped(object sender, TappedEventArgs e)
-    {
-        await Navigation.PushAsync(new CrewItemPage("P", "Photo Contest Professional Judge"));
-    }
 }

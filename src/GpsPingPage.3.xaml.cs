@@ -13,19 +13,6 @@ namespace SyneVan;
 /// </summary>
 public partial class GpsPingPage : ContentPage
 {
-    /// <summary>
-    /// Timer period for re-polling ping status; each tick refreshes every leg card, so shortening
-    /// it multiplies requests and redraws.
-    /// </summary>
-    private static readonly TimeSpan PollInterval = TimeSpan.FromSeconds(15);
-    /// <summary>
-    /// A position fix that takes longer than this is abandoned.
-    /// </summary>
-    private static readonly TimeSpan FixTimeout = TimeSpan.FromSeconds(10);
-    /// <summary>
-    /// A fix older than this counts as stale.
-    /// </summary>
-    private static readonly TimeSpan FixFreshness = TimeSpan.FromSeconds(5);
 
     // One leg across the page's leg cards. Expandable.
     private class LegRow

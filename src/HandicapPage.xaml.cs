@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Linq;
 using Microsoft.Maui.Devices;
-using SyneVan.WatchSync;
 
 namespace SyneVan;
 

@@ -1,22 +1,12 @@
 using Microsoft.Maui.Graphics;
-using SyneVan.HelperClasses;
 using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Media;
-using static SyneVan.HelperClasses.Enums;
 using Timer = System.Timers.Timer;
 #if IOS
 using Foundation;
 using UIKit;
 using CoreBluetooth;
 #endif
-using static SyneVan.HelperClasses.RActions;
-using static SyneVan.HelperClasses.RCalcs;
-using static SyneVan.HelperClasses.RDb;
-using static SyneVan.HelperClasses.RInternet;
-using static SyneVan.HelperClasses.RMath;
-using static SyneVan.HelperClasses.RSurv;
-using static SyneVan.HelperClasses.RStr;
-using static SyneVan.HelperClasses.RTools;
 using Plugin.LocalNotification;
 using CommunityToolkit.Maui.Alerts;
 

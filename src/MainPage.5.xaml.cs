@@ -1,6 +1,5 @@
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Layouts;
-using WatchManager.Shared;
 
 namespace SyneVan;
 
@@ -470,21 +469,6 @@ public partial class MainPage : ContentPage
     // ─────────────────────────────────────────────────────────────
     // Conditions — planets at night, what shows lights
     // ─────────────────────────────────────────────────────────────
-
-    // Rows for the eye-spy card's planet and light lists.
-    public sealed record EyePlanetRow
-    {
-        public string Name { get; init; } = "";
-        public string When { get; init; } = "";
-        public string LookHint { get; init; } = "";
-    }
-
-    public sealed record EyeLightRow
-    {
-        public string Name { get; init; } = "";
-        public NavLightClass Light { get; init; }
-        public string Distance { get; init; } = "";
-    }
 
     private void RenderEyeSpy(WatchSnapshot snap, DateTime now, WatchSystemConfig config)
     {

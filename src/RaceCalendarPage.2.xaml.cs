@@ -6,7 +6,6 @@ using Colors = Microsoft.Maui.Graphics.Colors;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
 using Microsoft.Maui.Platform;
-using Microsoft.UI.Xaml.Media;
 using Plugin.LocalNotification;
 
 namespace SyneVan;

@@ -67,17 +67,4 @@ public partial class RaceCalendarPage : ContentPage
 
         return frame;
     }
-
-    /// <summary>
-    /// Page resources are searched before application resources, so a page-level key shadows an
-    /// app-wide one. A key found in neither gives null.
-    /// </summary>
-    object? FindStaticResource(string key)
-    {
-        if (Resources.TryGetValue(key, out var value))
-            return value;
-        if (Application.Current != null && Application.Current.Resources.TryGetValue(key, out value))
-            return value;
-        return null;
-    }
 }

@@ -1,7 +1,5 @@
 namespace SyneVan;
 
-public enum HandicapType { PY, IRC, ECHO }
-
 /// <summary>
 /// A boat in the race list with its handicap rating; the rating defaults to 1.0 whatever the
 /// handicap type.

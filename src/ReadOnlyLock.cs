@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using SyneVan.ViewModels;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 

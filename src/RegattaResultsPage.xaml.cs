@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using SyneVan.ViewModels;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using static SyneVan.FileManager;

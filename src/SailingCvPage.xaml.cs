@@ -35,7 +35,6 @@ public partial class SailingCvPage : ContentPage
 	const string VariousRaceName = "Various";
 	const int MinPodiumFleet = 5;
 
-	readonly Dictionary<Picker, string> lastPicked = new();
 	// The card shown for each manual race, so the edit form can sit beneath it.
 	readonly Dictionary<Guid, View> manualRaceRowViews = new();
 

@@ -1,8 +1,4 @@
 using CommunityToolkit.Maui.Views;
-using SyneVan.Helpers;
-using SyneVan.Math;
-using SyneVan.Services;
-using SyneVan.Views;
 using Microsoft.Maui.Storage;
 
 

@@ -1,5 +1,3 @@
-using SyneVan.Models;
-using SyneVan.Services;
 
 namespace SyneVan;
 

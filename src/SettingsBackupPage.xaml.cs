@@ -1,4 +1,3 @@
-using SyneVan.Core;
 using Microsoft.Maui.Storage;
 using System.Text.Json;
 using System.Collections.Generic;

@@ -3,11 +3,8 @@ using System;
 
 namespace SyneVan
 {
-    [global::Microsoft.Maui.Controls.Xaml.XamlFilePathAttribute("SettingsFaqPage.xaml")]
     public partial class SettingsFaqPage : ContentPage
     {
-        [System.CodeDom.Compiler.GeneratedCode("Microsoft.Maui.Controls.SourceGen", "1.0.0.0")]
-        private global::Microsoft.Maui.Controls.Frame GarminFaqCard;
 
         public SettingsFaqPage()
         {

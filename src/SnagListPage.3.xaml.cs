@@ -1,7 +1,5 @@
 using System.ComponentModel;
 using Microsoft.Maui.Layouts;
-using SyneVan.Services;
-using SyneVan.Shell;
 using Microsoft.Maui.Controls.Shapes;
 
 namespace SyneVan;

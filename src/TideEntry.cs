@@ -18,9 +18,3 @@ public class TideEntry
 
     public Guid Id { get; set; } = Guid.NewGuid();
 }
-
-public enum TideKind
-{
-    High,
-    Low
-}

@@ -1,7 +1,5 @@
 namespace SyneVan;
 
-/// <summary>Built-in or user-defined reminder kinds a watch can be configured for.</summary>
-public enum WatchEventKind { Duty, Medication, Sunscreen, Hydration, Meal, Tides, Sun, Moon, Planet, Custom }
 
 /// <summary>One concrete upcoming event the watch renders as a card.</summary>
 public class WatchEvent

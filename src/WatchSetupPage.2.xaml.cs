@@ -7,9 +7,6 @@ namespace SyneVan;
 
 public partial class WatchSetupPage : ContentPage
 {
-    // Switch-over row controls tracked alongside ChangeoverList so the save path can read
-    // each row's DatePicker + TimePicker without walking the visual tree.
-    private record ChangeoverRowControls(DatePicker Date, TimePicker Time);
 
     // ── Second-system / changeover handlers (Switches per System-Change pattern) ──
     private async void OnAddChangeoverClicked(object sender, EventArgs e)

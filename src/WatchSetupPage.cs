@@ -1,4 +1,3 @@
-using SyneVan.Widgets;
 using Microsoft.Maui.Controls.Shapes;
 using System.Web;
 using View = Microsoft.Maui.Controls.View;
