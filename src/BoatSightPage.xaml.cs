@@ -308,7 +308,7 @@ public partial class BoatSightPage : ContentPage
             coupling.Close();
 
             var sail = spinnaker ? spinnakerPath : mainsailPath;
-            var sailInk_ = spinnaker ? sailInk : spinnakerInk;
+            var sailInk_ = spinnaker ? spinnakerInk : sailInk;
 
             // Over the camera the outline is drawn only once the figure is
             // large enough for it to read.

@@ -235,7 +235,7 @@ public partial class MainPage : ContentPage
 		try
 		{
 			await Navigation.PushAsync(new BoatSightPage(standing, delta, RaceSpeed.Knots,
-				weAreIn: nearestWeAreIn, fleetByRating: nearestFleetByRating, currentIndex: rivalIndex));
+				versusUs: nearestWeAreIn, fleetOrder: nearestFleetByRating, fleetIndex: rivalIndex));
 		}
 		catch (Exception ex)
 		{
@@ -260,7 +260,7 @@ public partial class MainPage : ContentPage
 		try
 		{
 			await Navigation.PushAsync(new BoatSightPage(row.Standing, row.DeltaSpan, row.SogKnots,
-				weAreIn: true, fleetByRating: chosenRivalFleet, currentIndex: chosenIndex));
+				versusUs: true, fleetOrder: chosenRivalFleet, fleetIndex: chosenIndex));
 		}
 		catch (Exception ex)
 		{
