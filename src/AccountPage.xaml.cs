@@ -97,7 +97,7 @@ public partial class AccountPage : ContentPage
         {
             // The boats list is null when the account couldn't be read; that null drives both the
             // hidden line and the unknown answer about bringing boats back.
-            var (boats, state, _) = await WalletService.ReadAsync();
+            var (boats, _) = await WalletService.ReadAsync();
 
             // An empty string keeps the line hidden until there is something
             // to show on it.

@@ -24,6 +24,15 @@ public sealed class ActionButton : ContentView
             propertyChanged: (b, _, _) => { ((ActionButton)b).ApplyText(); ((ActionButton)b).ApplyMetrics(); });
 
     /// <summary>
+    /// A glyph drawn in place of the kind's own (MenuIcon.None keeps the kind's). The kind still
+    /// gives the colours. A button given its own glyph shows only the words set in Text, as the
+    /// kind's fallback word would not describe the glyph.
+    /// </summary>
+    public static readonly BindableProperty IconProperty =
+        BindableProperty.Create(nameof(Icon), typeof(MenuIcon), typeof(ActionButton), MenuIcon.None,
+            propertyChanged: (b, _, _) => ((ActionButton)b).ApplyKind());
+
+    /// <summary>
     /// Changing Kind reapplies the style, icon, tint and fallback label text together.
     /// </summary>
     public ActionKind Kind { get => (ActionKind)GetValue(KindProperty); set => SetValue(KindProperty, value); }
@@ -33,6 +42,7 @@ public sealed class ActionButton : ContentView
     /// A square icon with no label, for rows short on horizontal space.
     /// </summary>
     public bool IconOnly { get => (bool)GetValue(IconOnlyProperty); set => SetValue(IconOnlyProperty, value); }
+    public MenuIcon Icon { get => (MenuIcon)GetValue(IconProperty); set => SetValue(IconProperty, value); }
 
     public event EventHandler? Clicked;
 
@@ -96,7 +106,7 @@ public sealed class ActionButton : ContentView
         if (Application.Current?.Resources.TryGetValue(styleKey, out var style) == true &&
             style is Style actionStyle)
             _button.Style = actionStyle;
-        _icon.Icon = icon;
+        _icon.Icon = Icon != MenuIcon.None ? Icon : icon;
         _icon.Tint = textToken;
         _label.SetDynamicResource(Label.TextColorProperty, textToken);
         ApplyText();
@@ -116,7 +126,7 @@ public sealed class ActionButton : ContentView
             : Text;
         _button.Text = text;
         _label.Text = text;
-        _label.IsVisible = !IconOnly;
+        _label.IsVisible = !IconOnly && (Icon == MenuIcon.None || !string.IsNullOrEmpty(Text));
     }
 
     public const double IconOnlySide = 40;

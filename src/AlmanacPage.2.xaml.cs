@@ -8,6 +8,9 @@ public partial class AlmanacPage : ContentPage
 {
     private sealed partial class dd
     {
+        // The page whose handlers and resources the row uses; set when the template is made.
+        internal AlmanacPage root;
+
         /// <summary>
         /// Builds one almanac row: a card whose view layout and edit layout both stay in the tree
         /// and swap through IsViewMode and IsEditing, so a new row is never built when an entry

@@ -30,10 +30,11 @@ public partial class AlmanacPage : ContentPage
     public AlmanacPage()
     {
         InitializeComponent();
+        AlmanacList.ItemTemplate = new DataTemplate(new dd { root = this }.LoadDataTemplate);
         FloatingAdd.Attach(this, AddNoteButton, AddNoteCard);
-        IconDecor.Decorate(ManageTypesButton, MenuIcon.Cog, "BrandOffWhite", size: 14);
-        IconDecor.Decorate(SearchToggleButton, MenuIcon.Search, "BrandOffWhite", size: 18);
-        IconDecor.Decorate(FilterToggleButton, MenuIcon.Filter, "BrandOffWhite", size: 18);
+        IconDecor.Decorate(ManageTypesButton, MenuIcon.Cog, "BrandOffWhite", iconSize: 14);
+        IconDecor.Decorate(SearchToggleButton, MenuIcon.Search, "BrandOffWhite", iconSize: 18);
+        IconDecor.Decorate(FilterToggleButton, MenuIcon.Filter, "BrandOffWhite", iconSize: 18);
 
         // Opens the add form with its date on the race's start day (today when no race date
         // is set) and the time at noon.

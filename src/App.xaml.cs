@@ -66,7 +66,7 @@ public partial class App : Application
         StartOnlineSync(syncNow: false);
 
         // Tide refresh on launch, fire-and-forget.
-        _ = Task.Run(() => TideRefresh.AutoIfDueAsync(force: true));
+        _ = Task.Run(() => TideRefresh.AutoIfDueAsync(appOpened: true));
 
         return w;
     }
@@ -99,7 +99,7 @@ public partial class App : Application
             if (syncNow)
             {
                 _ = Task.Run(() => CloudSync.SyncIfDueAsync());
-                _ = Task.Run(() => TideRefresh.AutoIfDueAsync(force: true));
+                _ = Task.Run(() => TideRefresh.AutoIfDueAsync(appOpened: true));
             }
         }
         catch (Exception ex) { CrashLog.Record("Online sync (timer)", ex); }

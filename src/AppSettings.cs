@@ -826,7 +826,7 @@ public static class AppSettings
     {
         // The stored int is cast without a range check; the key is absent only until the first
         // write.
-        get => (ThemeMode)Preferences.Get(ThemeModeKey, (int)ThemeMode.System);
+        get => (ThemeMode)Preferences.Get(ThemeModeKey, (int)ThemeMode.Auto);
         set => Preferences.Set(ThemeModeKey, (int)value);
     }
 

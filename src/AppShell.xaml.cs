@@ -83,7 +83,7 @@ public partial class AppShell : Shell
         // The Race tab is shown first so the pushed page sits on its stack and back returns to
         // Race.
         await Shell.Current.GoToAsync("//race");
-        await Shell.Current.Navigation.PushAsync(new WatchSetupPage(crew, fromSetup: false, editing: false));
+        await Shell.Current.Navigation.PushAsync(new WatchSetupPage(crew, openAtReminders: false, openAtSpecialists: false));
     }
 
     // Opens one page from the My crew hub
@@ -96,7 +96,7 @@ public partial class AppShell : Shell
         await Shell.Current.GoToAsync("//crew");
         if (which == "preparation")
         {
-            await Shell.Current.Navigation.PushAsync(new RaceJobsPage(standalone: true));
+            await Shell.Current.Navigation.PushAsync(new RaceJobsPage(personal: true));
             return;
         }
         var mine = AppSettings.MyCrewId is { } myId

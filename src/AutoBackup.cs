@@ -65,19 +65,27 @@ public static class AutoBackup
 			var keyHeld = boatId is { } id && BoatInvite.HeldSecretFor(id).Length > 0;
 			// The run is recorded only after the export is built. An exception there skips both
 			// preference writes.
-			BoatStateExport.BuildJson(false);
+			var json = BoatStateExport.BuildJson(false);
 			// Example: boat name "Blue Moon" gives "synevan-autobackup-blue-moon.json", plus a
 			// suffix when another saved boat clashes.
 			var fileName = $"synevan-autobackup-{name}{NameClash(name, boatId)}.json";
+			// Written beside the app's own files, through a temporary file so a failed write never
+			// leaves half a backup in place of the last good one.
+			Directory.CreateDirectory(FileManager.BasePath);
+			var path = Path.Combine(FileManager.BasePath, fileName);
+			await File.WriteAllTextAsync(path + ".tmp", json);
+			File.Move(path + ".tmp", path, overwrite: true);
 			Preferences.Set(LastRunKeyFor(boatId), DateTime.UtcNow);
+			NoteOutcome("saved " + fileName);
 			// The carried-secret flag is set only when the secret was held at write time, so a
 			// later-held secret makes the backup due again.
 			if (keyHeld)
 				Preferences.Set(KeyBackedUpKeyFor(boatId!.Value), true);
 		}
-		catch
+		catch (Exception ex)
 		{
 			// A failed write records no run, so the next due check tries again.
+			try { NoteOutcome("couldn't be saved (" + ex.Message + ")"); } catch { }
 		}
 		finally
 		{

@@ -43,7 +43,7 @@ internal static class BoatCvService
         try
         {
             // through cloud mail when it can send, else over the WiFi
-            if (CloudMail.CanSend && (await CloudMail.SendAsync(fromAuto: false)).Ok) return;
+            if (CloudMail.CanSend && (await CloudMail.SendAsync(force: true)).Ok) return;
             await TrySwapAsync();
         }
         catch (Exception ex) { CrashLog.Record("Crew CVs (sending)", ex); }
@@ -63,11 +63,11 @@ internal static class BoatCvService
             string own = member != null ? CrewCvs.OwnToSend(boatId, member) : null;
             // Only an admin sends the CVs it holds; any other member sends an empty set, so the
             // reply is its only way to learn the others.
-            var held = Capabilities.SyncsAsAdmin ? CrewCvs.Held() : new();
+            var held = Capabilities.SyncsAsAdmin ? CrewCvs.Held() : new List<CloudCopy.CvItem>();
             var body = System.Text.Encoding.UTF8.GetBytes(CrewCvRules.WifiRequest(own, held));
             // the host's size limit
             if (body.Length > LanSeal.MaxRequestBytesFor("cvs"))
-                body = System.Text.Encoding.UTF8.GetBytes(CrewCvRules.WifiRequest(own, new())); // own CV alone
+                body = System.Text.Encoding.UTF8.GetBytes(CrewCvRules.WifiRequest(own, new List<CloudCopy.CvItem>())); // own CV alone
 
             // sealed, so the CVs aren't carried in clear on the WiFi
             var r = await LanSealClient.PostAsync(

@@ -184,7 +184,7 @@ static class BoatMergeService
         var warnings = new List<string>();
 
         var change = BoatInvite.TakeSecretFromBoat(boatId, Str(reply["secret"]));
-        if (change != BoatInvite.SecretChange.Unchanged)
+        if (change != BoatInvite.SecretChange.None)
         {
             // Not awaited: the backup runs in the background while the push goes ahead.
             AutoBackup.WriteAsync();   // this phone now holds the boat's copy

@@ -299,7 +299,7 @@ public static partial class BoatServer
         ctx.Response.OutputStream.Close();
     }
 
-    private static string BuildStateJson() => BoatStateExport.BuildJson(forceOwnerView: true);
+    private static string BuildStateJson() => BoatStateExport.BuildJson(stripPersonal: true);
 
     private static bool IsPost(HttpExchange ctx) =>
         ctx.Request.HttpMethod.Equals("POST", StringComparison.OrdinalIgnoreCase);

@@ -386,7 +386,7 @@ public static partial class BoatServer
             body.Append("<tr>")
                 .Append("<td class=\"num\">").Append(s.Rank).Append("</td>")
                 .Append("<td>").Append(nameLink).Append("</td>")
-                .Append("<td>").Append(s.Type == HandicapType.Irc
+                .Append("<td>").Append(s.Type == HandicapType.IRC
                     ? "IRC " + s.Rating.ToString("0.000")
                     : s.Rating.ToString("0.#")).Append("</td>")
                 .Append("<td>").Append(HtmlEncode(s.HasStarted

@@ -387,7 +387,7 @@ namespace SyneVan
                 .Append("border:1px solid #1F4B6B;border-radius:8px;padding:10px;font-size:13px;\" />")
                 .Append("</div>");
             body.Append("<div class=\"card muted\">Haven't got the app yet? It's the same one the rest of the crew are using. On Android, <a href=\"")
-                .Append(HtmlEncode("https://play.google.com/store/apps/details?id=YOUR_PACKAGE_ID"))
+                .Append(HtmlEncode("https://play.google.com/store/apps/details?id=com.synevan.app"))
                 .Append("\">get SyneVan from Google Play</a>. On iPhone, it's coming soon. Then come back to this page and copy the code.</div>");
             body.Append("</div>");
 

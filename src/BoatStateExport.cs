@@ -368,7 +368,7 @@ public static class BoatStateExport
                        && dto.Config.RaceId == WatchSystemConfig.LoadFromPreferences().RaceId;
         // Saved after the RaceId comparison, because the comparison has to see the local race id
         // from before this save.
-        WatchSystemConfig.SaveToPreferences(dto.Config, absentForcesDefault: true);
+        WatchSystemConfig.SaveToPreferences(dto.Config, noteChange: true);
 
         // The incoming crew are merged into the local directory.
         ApplyCrewDirectory(dto);

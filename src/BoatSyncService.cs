@@ -156,7 +156,7 @@ public static class BoatSyncService
             // The pulled state brings the data setup but never the code; only the admin merge
             // takes the code.
             var error = BoatStateExport.Apply(
-                dto, applyCode: false, applyDataSetup: true);
+                dto, allowDifferentBoat: false, keepRaceStateIfAhead: true);
             if (error != null)
             {
                 LastError = error;

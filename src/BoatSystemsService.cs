@@ -93,7 +93,7 @@ public static class BoatSystemsService
         if (CloudMail.CanSend)
         {
             // If the online send works, the boat's address is never tried.
-            var online = await CloudMail.SendAsync(manual: true);
+            var online = await CloudMail.SendAsync(force: true);
             if (online.Ok)
             {
                 LastResult = "Left online for the owner's and admins' phones, which take it the next time they are online.";

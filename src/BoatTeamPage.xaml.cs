@@ -167,6 +167,10 @@ public partial class BoatTeamPage : ContentPage
 
     private void OnAdminToggled(object? sender, ToggledEventArgs e)
     {
+        // A bound switch also raises Toggled as its row is built; only a change from the saved flag
+        // is a tap (otherwise Refresh rebuilds the rows, which toggle again, without end).
+        if ((sender as Switch)?.BindingContext is AdminRow bound
+            && _crew.FirstOrDefault(c => c.Id == bound.Id)?.IsBoatAdmin == e.Value) return;
         // The switch is already flipped on screen when this handler runs, so redrawing from saved
         // data is what undoes it.
         if (!Capabilities.CanManageBoatAdmins)

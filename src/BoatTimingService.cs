@@ -57,7 +57,7 @@ public static class BoatTimingService
             if (CloudMail.CanSend)
             {
                 CloudMail.NoteTiming(json);
-                CloudSync.Outcome onlineResult = await CloudMail.SendAsync(includeHelmEvents: true);
+                CloudSync.Outcome onlineResult = await CloudMail.SendAsync(force: true);
                 wentOnline = onlineResult.Ok;
                 if (!onlineResult.Ok) onlineProblem = onlineResult.Message;
             }

@@ -165,11 +165,11 @@ internal static class CloudKeybox
             var change = BoatInvite.TakeSecretFromBoat(boat, text);
             // An invalid key is a failure only if the phone still lacks one; if it already holds
             // one, it goes on.
-            if (change == BoatInvite.SecretChange.Invalid && !BoatInvite.HoldsSecret(boat))
+            if (change == BoatInvite.SecretChange.None && !BoatInvite.HoldsSecret(boat))
                 return new CloudSync.Outcome(false,
                     "The boat's key waiting online couldn't be kept on this phone.");
             // A backup is written only when the stored key actually changed.
-            if (change != BoatInvite.SecretChange.Invalid)
+            if (change != BoatInvite.SecretChange.None)
                 AutoBackup.WriteAsync();
 
             secret = System.Text.Encoding.UTF8.GetBytes(text);

@@ -626,7 +626,7 @@ internal static class CloudSync
                 return admin.Outcome.Ok ? admin.Outcome : Fail(boat, admin.Outcome.Message);
             }
 
-            string json = BoatStateExport.BuildCrewCopyJson();
+            string json = BoatStateExport.BuildCrewCopyJson("");
             string fingerprint = Fingerprint(json);
             // Without a PublishedAt time, a matching hash does not count, so after ClearPublished
             // the copy always goes up again.

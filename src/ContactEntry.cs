@@ -50,4 +50,8 @@ public class ContactEntry
             return string.Join(" · ", parts);
         }
     }
+
+    // The contact pickers' detail label shows only when there is a detail line.
+    [System.Text.Json.Serialization.JsonIgnore]
+    public bool HasDetail => DetailLine.Length > 0;
 }

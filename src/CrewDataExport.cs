@@ -290,7 +290,7 @@ public static class CrewDataExport
             if (!string.IsNullOrWhiteSpace(dto.WorldTidesApiKey)) AppSettings.WorldTidesApiKey = dto.WorldTidesApiKey;
             // The file may carry a region number this build doesn't define. Enum.IsDefined keeps
             // such a value, and None, from overwriting a working region.
-            if (dto.TideRegion is { } r && r != TideRegion.None && Enum.IsDefined(r))
+            if (dto.TideRegion is { } r && r != TideRegion.NotSet && Enum.IsDefined(r))
                 AppSettings.TideRegion = r;
             if (!string.IsNullOrWhiteSpace(dto.TidesStationId)) AppSettings.TidesStationId = dto.TidesStationId;
             // Latitude and longitude are only taken as a pair. A half-filled location in the file

@@ -96,7 +96,7 @@ internal static class CrewIdentity
         AppSettings.MyCrewId = match.Id;
         DropStaleRow(all, stale, fileCrewIds, match.Id);
         // Runs after MyCrewId changes so the personal data lands on the adopted row.
-        PersonStore.RestoreOntoCurrentBoat(pull: false);
+        PersonStore.RestoreOntoCurrentBoat(force: false);
     }
 
     private static void DropStaleIdentity(List<CrewMember> all, CrewMember? stale, HashSet<Guid> fileCrewIds)

@@ -31,7 +31,7 @@ public partial class CrewPickerPage : ContentPage
     {
         // With no candidates the count is skipped and the button says so.
         if (pickRows.Count == 0) { AvailableCrewButton.Text = "No crew to add"; return; }
-        int n = pickRows.Count(r => r.Check.IsChecked);
+        int n = pickRows.Count(r => r.check.IsChecked);
         AvailableCrewButton.Text = n == 0 ? "Pick crew to add…" : $"{n} selected";
     }
 
@@ -62,11 +62,11 @@ public partial class CrewPickerPage : ContentPage
 
     void OnAddSelectedClicked(object? sender, EventArgs e)
     {
-        var chosen = pickRows.Where(r => r.Check.IsChecked).Select(r => r.Member).ToList();
+        var chosen = pickRows.Where(r => r.check.IsChecked).Select(r => r.member).ToList();
         if (chosen.Count == 0) return;
 
         // Unhook the pick rows first; one sort, one save, at the end.
-        foreach (var r in pickRows) r.Check.CheckedChanged -= OnPickCheckChanged;
+        foreach (var r in pickRows) r.check.CheckedChanged -= OnPickCheckChanged;
 
         // Set before the adds so bound In watch and position handlers on the new rows return
         // early; the finally clears it even if sorting throws, or later ticks would be ignored.
@@ -222,9 +222,9 @@ public partial class CrewPickerPage : ContentPage
         sb.AppendLine();
         // Orders by role rank first, then name case-insensitively, so crew sharing a role are
         // listed alphabetically.
-        foreach (var m in raceCrew.OrderBy(c => CrewPickerPage.RoleRank(CrewPickerPage.PositionOf(c)))
+        foreach (var m in raceCrew.OrderBy(c => CrewPickerPage.StartingPositionRank(CrewPickerPage.PositionOrDash(c)))
                      .ThenBy(name, StringComparer.OrdinalIgnoreCase))
-            sb.Append(name(m)).Append(" : ").AppendLine(CrewPickerPage.PositionOf(m));
+            sb.Append(name(m)).Append(" : ").AppendLine(CrewPickerPage.PositionOrDash(m));
         return sb.ToString();
     }
 

@@ -8,6 +8,8 @@ public partial class CrewPickerPage : ContentPage
 {
     private sealed partial class um
     {
+        internal CrewPickerPage root = null!;
+
         /// <summary>
         /// Builds the visual tree for one crew row. Bindings are relative to the row's binding
         /// context and click/change handlers are the page's. The row is made of an avatar, a name
@@ -266,7 +268,7 @@ public partial class CrewPickerPage : ContentPage
                 CornerRadius = 12f,
                 Content      = cardGrid,
             };
-            card.SetDynamicResource(Frame.BorderColorProperty, "BrandStroke");
+            card.SetDynamicResource(Microsoft.Maui.Controls.Frame.BorderColorProperty, "BrandStroke");
             card.SetDynamicResource(VisualElement.BackgroundColorProperty, "BrandSurface");
 
             // The card is wrapped in a padded grid so each row gets 16 of horizontal inset without

@@ -30,6 +30,10 @@ public static class CrewRoles
         ["Crew Captain"]  = "Crew Boss",
     };
 
+    /// <summary>Standard role names, as spelled in <see cref="All"/>.</summary>
+    public const string Helm = "Helm", Bow = "Bow", WatchLeader = "Watch Leader",
+        Skipper = "Skipper", CrewBoss = "Crew Boss";
+
     /// <summary>
     /// Roles a crew member can hold.
     /// </summary>

@@ -12,6 +12,19 @@ namespace SyneVan
         public string Name { get; set; } = "";
     }
 
+    /// <summary>One role box on the add-crew form; raises PropertyChanged so clearing the form unticks it.</summary>
+    public class NewRoleOption : System.ComponentModel.INotifyPropertyChanged
+    {
+        public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
+        public string Name { get; set; } = "";
+        private bool _isSelected;
+        public bool IsSelected
+        {
+            get => _isSelected;
+            set { if (_isSelected != value) { _isSelected = value; PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(nameof(IsSelected))); } }
+        }
+    }
+
     public class CrewViewModel : System.ComponentModel.INotifyPropertyChanged
     {
         public bool CanInvite => Capabilities.CanIssueBoatInvite;

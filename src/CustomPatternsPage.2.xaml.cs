@@ -239,7 +239,6 @@ public partial class CustomPatternsPage : ContentPage
 
         var emptyHint = CaptionLabel("Tap the + button to create one.");
         emptyHint.HorizontalTextAlignment = TextAlignment.Center;
-        var itemTemplate = new PatternItemTemplate { Root = this };
         PatternsList = new CollectionView
         {
             ItemsLayout = new LinearItemsLayout(ItemsLayoutOrientation.Vertical) { ItemSpacing = 10 },
@@ -254,7 +253,7 @@ public partial class CustomPatternsPage : ContentPage
                     emptyHint,
                 },
             },
-            ItemTemplate = new DataTemplate(itemTemplate.LoadDataTemplate),
+            ItemTemplate = BuildPatternTemplate(),
         };
         root.Children.Add(PatternsList);
 

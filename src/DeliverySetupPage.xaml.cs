@@ -133,7 +133,7 @@ public partial class DeliverySetupPage : ContentPage
         // delivery crew from scratch.
         if (systemConfig.ChartColumnOrder.Count > 0)
             systemConfig.ChartColumnOrder = new List<Guid>();
-        WatchSystemConfig.SaveToPreferences(systemConfig, force: true);
+        WatchSystemConfig.SaveToPreferences(systemConfig, noteChange: true);
 
         DateTime end = start.AddHours(hours);
         List<WatchEvent> reminders = WatchQueue.ExpandReminders(systemConfig.Reminders, start, end,

@@ -31,7 +31,7 @@ static class Dialogs
     static bool _backIsSwallowed;
 
     // ------------------------------------------------------------------ replacements
-    public static Task ShowAlert(this Page page, string title, string message, string cancel)
+    public static Task ShowAlert(this Page page, string title, string message, string cancel = "OK")
     {
         title   = DeviceWords.Fix(title);
         // Titles and messages are reworded for the device; ShowPrompt leaves its button labels as

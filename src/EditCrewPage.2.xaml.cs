@@ -57,6 +57,7 @@ public partial class EditCrewPage : ContentPage
 
         // Suggested by your crew
         SuggestedList = new VerticalStackLayout { Spacing = 10 };
+        BindableLayout.SetItemTemplate(SuggestedList, new DataTemplate(LoadSuggestionTemplate));
         SuggestedCard = new VerticalStackLayout
         {
             Spacing = 10,
@@ -91,6 +92,7 @@ public partial class EditCrewPage : ContentPage
             JustifyContent = FlexJustify.Start
         };
         NewRoleCheckboxes.SetBinding(BindableLayout.ItemsSourceProperty, new Binding("newRoleOptions", source: EditCrewPageRoot));
+        BindableLayout.SetItemTemplate(NewRoleCheckboxes, new DataTemplate(new CrewItemTemplate().LoadDataTemplate));
 
         NewExcludeCheck = new CheckBox { IsChecked = false, VerticalOptions = LayoutOptions.Center };
 
@@ -242,6 +244,7 @@ public partial class EditCrewPage : ContentPage
         };
 
         CrewGroupsHost = new VerticalStackLayout { Spacing = 10 };
+        BindableLayout.SetItemTemplate(CrewGroupsHost, new DataTemplate(CreateCrewGroupView));
 
         CrewScroll = new ScrollView
         {

@@ -11,6 +11,8 @@ public partial class EditCrewPage : ContentPage
     {
         internal sealed partial class xd
         {
+            internal EditCrewPage root = null!;
+
             /// <summary>
             /// This builds the card for one crew member, with a read-only header row and an edit
             /// panel. Every FindResource call throws if its key is missing, so one absent style or

@@ -2,6 +2,13 @@ namespace SyneVan;
 
 public partial class EditCrewPage : ContentPage
 {
+	/// <summary>The role-chip template of a crew card's edit panel (EditCrewPage.6), built by CreateRoleItemTemplate.</summary>
+	private sealed class xe
+	{
+		internal EditCrewPage root = null!;
+		internal object LoadDataTemplate() => root.CreateRoleItemTemplate().CreateContent();
+	}
+
 	/// <summary>Row layout for one role in the Edit Crew role list.</summary>
 	private DataTemplate CreateRoleItemTemplate()
 	{

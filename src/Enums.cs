@@ -128,6 +128,9 @@ public enum MenuIcon
     Trimmer,
     Eye,
     EyeOff,
+    Horizon,
+    Medal,
+    FileText,
 }
 
 public enum NavLightKind

@@ -27,6 +27,8 @@ public partial class GpsPingPage : ContentPage
     public GpsPingPage()
     {
         InitializeComponent();
+        // Each leg is a card built in code (CreateLegCard).
+        BindableLayout.SetItemTemplate(LegsList, new DataTemplate(CreateLegCard));
         FloatingAdd.Attach(this, AddLegButton, AddLegCard);
     }
 

@@ -356,6 +356,46 @@ public partial class HandicapPage : ContentPage
         WatchSyncBridge.PushFromDiskAsync();
     }
 
+    /// <summary>
+    /// Redraws the ladder: the boats in this race (every boat when none is ticked), narrowed by
+    /// the class filter and the search, on corrected time at the boat clock's now. The # column is
+    /// the corrected-time position; the sort only changes the order the rows are drawn in.
+    /// </summary>
+    private void RefreshStandings()
+    {
+        var cfg = WatchSystemConfig.LoadFromPreferences();
+        var now = BoatClock.Now(cfg);
+        var raceBoats = competitors.Where(c => c.InThisRace).ToList();
+        var pool = raceBoats.Count > 0 ? raceBoats : competitors;
+        // "Unclassified" stands for the boats with no class.
+        var shown = pool.Where(c => (classFilter.Length == 0
+                                     || (classFilter == Unclassified ? string.IsNullOrWhiteSpace(c.Class) : MatchesClassFilter(c)))
+                                    && MatchesSearch(c))
+                        .ToList();
+
+        var standings = HandicapCalc.Compute(shown, cfg.EffectiveRaceStart, now, cfg.RaceDistanceNm,
+            AppSettings.BoatName, AppSettings.OurBoatRatingType, AppSettings.OurBoatRating, cfg.StartForClass);
+        for (int i = 0; i < standings.Count; i++)
+            standings[i].Rank = i + 1;
+        var weAreIn = standings.Any(s => s.IsSelf);
+
+        NoStandingsLabel.Text = pool.Count == 0
+            ? "No boats in this race — tap Race Entry above to tick some in."
+            : now < cfg.EffectiveRaceStart
+                ? "Standings appear once the race has started."
+                : "No boats match.";
+        BuildStandingsTable(ApplySort(standings), weAreIn);
+
+        var us = standings.FirstOrDefault(s => s.IsSelf);
+        OurBoatLabel.Text = AppSettings.OurBoatRating <= 0 || string.IsNullOrWhiteSpace(AppSettings.BoatName)
+            ? "Our boat isn't on the ladder — set its name and rating in Boat details to see the gaps against us."
+            : us is { HasStarted: true }
+                ? $"{us.Name} (us) is {us.Rank} of {standings.Count(s => s.HasStarted)} on corrected time."
+                : "";
+        OurBoatLabel.IsVisible = OurBoatLabel.Text.Length > 0;
+        RefreshSogLabel();
+    }
+
     private void BuildStandingsTable(List<HandicapCalc.Standing> standings, bool weAreIn)
     {
         StandingsGrid.Children.Clear();
@@ -398,7 +438,7 @@ public partial class HandicapPage : ContentPage
             rowCells.Clear();
             AddCell(s.Rank.ToString(), gridRow, 0, semibold: true, isSelf: s.IsSelf);
             AddCell(s.Name + (s.IsSelf ? " (us)" : ""), gridRow, 1, semibold: true, alignStart: true, isSelf: s.IsSelf, isLink: !s.IsSelf);
-            AddCell(s.Type == RatingType.IRC ? $"IRC {s.Rating:0.000}" : $"{s.Rating:0.#}", gridRow, 2, isSelf: s.IsSelf);
+            AddCell(s.Type == HandicapType.IRC ? $"IRC {s.Rating:0.000}" : $"{s.Rating:0.#}", gridRow, 2, isSelf: s.IsSelf);
             // Before its start, a boat shows its start time in place of a corrected time.
             AddCell(s.HasStarted ? HandicapCalc.FormatTimeSpan(s.Corrected) : TimeFormat.Short(s.Start), gridRow, 3, semibold: true, isSelf: s.IsSelf);
             AddCell(FormatLastColumn(s, weAreIn), gridRow, 4, isSelf: s.IsSelf, subText: DistanceSubText(s, weAreIn, sogKnots));

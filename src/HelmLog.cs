@@ -81,7 +81,7 @@ public static class HelmLog
     }
 
     /// <summary>Time behind the wheel, per person, largest first, including the stretch on deck.</summary>
-    public static List<(Guid crewId, string name, TimeSpan total)> TotalsByCrew(List<HelmStint> log, DateTime now) =>
+    public static List<(Guid CrewId, string Name, TimeSpan Total)> TotalsByCrew(List<HelmStint> log, DateTime now) =>
         log.GroupBy(s => s.CrewId)
             .Select(g => (g.Key, g.First().CrewName, TimeSpan.FromTicks(g.Sum(s => s.Duration(now).Ticks))))
             .OrderByDescending(x => x.Item3).ToList();

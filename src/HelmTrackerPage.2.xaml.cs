@@ -223,7 +223,7 @@ public partial class HelmTrackerPage : ContentPage
             IsVisible = false,
         };
         TotalsList = new VerticalStackLayout { Spacing = 6 };
-        BindableLayout.SetItemTemplate(TotalsList, new DataTemplate(CreateTotalsItem));
+        BindableLayout.SetItemTemplate(TotalsList, new DataTemplate(CreateUserRow));
 
         var totalsCard = new Frame
         {
@@ -257,7 +257,7 @@ public partial class HelmTrackerPage : ContentPage
             IsVisible = false,
         };
         LogList = new VerticalStackLayout { Spacing = 8 };
-        BindableLayout.SetItemTemplate(LogList, new DataTemplate(CreateLogItem));
+        BindableLayout.SetItemTemplate(LogList, BuildStintTemplate());
         FullLogButton = new Button
         {
             Style = StyleResource("SecondaryButton"),

@@ -142,6 +142,26 @@ namespace SyneVan
             Port = port;
         }
 
+        // Binds the port on every IPv4 address, alone: a port another program holds fails here
+        // with its SocketException rather than being shared.
+        public static TinyHttpServer Start(int port)
+        {
+            var listen = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            try
+            {
+                if (OperatingSystem.IsWindows())
+                    listen.ExclusiveAddressUse = true;
+                listen.Bind(new IPEndPoint(IPAddress.Any, port));
+                listen.Listen(MaxOpenConnections);
+                return new TinyHttpServer(listen, port);
+            }
+            catch
+            {
+                listen.Dispose();
+                throw;
+            }
+        }
+
         // Mirrors HttpListener.GetContextAsync, and admits a connection the
         // moment it arrives: the request is not read here.
         public async Task<HttpExchange> GetContextAsync(CancellationToken ct)

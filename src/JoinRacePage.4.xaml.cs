@@ -19,7 +19,7 @@ public partial class JoinRacePage : ContentPage
             HasShadow = false
         };
         // Dynamic resources let the card follow theme changes without rebuilding the row.
-        card.SetDynamicResource(Frame.BorderColorProperty, "BrandStroke");
+        card.SetDynamicResource(Microsoft.Maui.Controls.Frame.BorderColorProperty, "BrandStroke");
         card.SetDynamicResource(VisualElement.BackgroundColorProperty, "BrandSurfaceAlt");
 
         var tap = new TapGestureRecognizer();

@@ -24,7 +24,7 @@ public partial class JoinRacePage
                 Padding = new Thickness(12),
                 HasShadow = false
             };
-            frame.SetDynamicResource(Frame.BorderColorProperty, "BrandStroke");
+            frame.SetDynamicResource(Microsoft.Maui.Controls.Frame.BorderColorProperty, "BrandStroke");
             frame.SetDynamicResource(VisualElement.BackgroundColorProperty, "BrandSurfaceAlt");
 
             var tap = new TapGestureRecognizer();

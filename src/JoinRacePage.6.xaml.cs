@@ -14,7 +14,7 @@ public partial class JoinRacePage : ContentPage
         };
         // Dynamic resources let the card colors follow resource or theme changes without
         // rebuilding the card.
-        card.SetDynamicResource(Frame.BorderColorProperty, "BrandStroke");
+        card.SetDynamicResource(Microsoft.Maui.Controls.Frame.BorderColorProperty, "BrandStroke");
         card.SetDynamicResource(VisualElement.BackgroundColorProperty, "BrandSurfaceAlt");
 
         var tap = new TapGestureRecognizer();

@@ -5,7 +5,7 @@ namespace SyneVan
 {
     public partial class JoinRacePage : ContentPage
     {
-        private sealed partial class ada
+        private sealed partial class EarlierTemplate
         {
             internal object LoadDataTemplate()
             {

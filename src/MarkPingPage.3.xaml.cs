@@ -42,7 +42,7 @@ public partial class MarkPingPage : ContentPage
         public bool ShowNoCompetitorsHint => ShowBoatsList && NoCompetitors;
         // Standings stay visible while the boat list is hidden.
         public bool ShowStandings => ShowContent && HasStandings;
-        public string BoatsToggleLabel => BoatsHidden ? "Show boats" : "Show Results";
+        public string BoatsToggleLabel => BoatsHidden ? "Show boats" : "Hide boats";
         public List<BoatRow> Boats { get; set; } = new();
         public List<StandingRow> Standings { get; set; } = new();
     }

@@ -138,9 +138,9 @@ public partial class MarkPingPage : ContentPage
         var boatsList = new VerticalStackLayout { Spacing = 6 };
         boatsList.SetBinding(BindableLayout.ItemsSourceProperty, "Boats");
         boatsList.SetBinding(VisualElement.IsVisibleProperty, "ShowBoatsList");
-        // Each boat row is built by CreateBoatRow and inherits the boat item as its binding
+        // Each boat row is the page's PingRowTemplate and inherits the boat item as its binding
         // context.
-        BindableLayout.SetItemTemplate(boatsList, new DataTemplate(CreateBoatRow));
+        BindableLayout.SetItemTemplate(boatsList, (DataTemplate)Resources["PingRowTemplate"]);
         content.Children.Add(boatsList);
 
         var standingsHeader = new HorizontalStackLayout { Spacing = 8 };
@@ -168,8 +168,8 @@ public partial class MarkPingPage : ContentPage
         var standingsList = new VerticalStackLayout { Spacing = 4 };
         standingsList.SetBinding(BindableLayout.ItemsSourceProperty, "Standings");
         standingsList.SetBinding(VisualElement.IsVisibleProperty, "ShowStandings");
-        // Each standing row is built by CreateStandingRow.
-        BindableLayout.SetItemTemplate(standingsList, new DataTemplate(CreateStandingRow));
+        // Each standing row is a DeltaRowTemplate row.
+        BindableLayout.SetItemTemplate(standingsList, DeltaRowTemplate());
         content.Children.Add(standingsList);
 
         cardStack.Children.Add(content);

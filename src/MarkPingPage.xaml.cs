@@ -29,6 +29,8 @@ public partial class MarkPingPage : ContentPage
     public MarkPingPage()
     {
         InitializeComponent();
+        // Each round is a card built in code (CreateRoundCard).
+        BindableLayout.SetItemTemplate(RoundsList, new DataTemplate(CreateRoundCard));
         // Route-style create: "Add round" pops a small name field down over the page.
         FloatingAdd.Attach(this, AddRoundButton, AddRoundCard);
     }

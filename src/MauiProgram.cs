@@ -21,6 +21,7 @@ public static class MauiProgram
 		builder.UseMauiCommunityToolkitCamera();
 		builder.UseBarcodeReader();
 
+#if WINDOWS
 		// Keeps the native date picker compact; applied again once the control has loaded.
 		Microsoft.Maui.Handlers.DatePickerHandler.Mapper.AppendToMapping("SyneVanCompactWidth", (handler, view) =>
 		{
@@ -35,6 +36,7 @@ public static class MauiProgram
 			Compact();
 			native.Loaded += (_, _) => Compact();
 		});
+#endif
 		return builder.Build();
 	}
 }

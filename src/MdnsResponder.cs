@@ -61,7 +61,7 @@ namespace SyneVan
                             });
                     }
                     if (resp != null)
-                        try { svc.SendAnswer(resp, e, unicastResponse: true); } catch { /* network change mid-handle */ }
+                        try { svc.SendAnswer(resp, e); } catch { /* network change mid-handle */ }
                 };
                 svc.Start(); // joins 224.0.0.251:5353
                 mdns = svc;

@@ -132,6 +132,9 @@ public sealed partial class MenuIconDrawable : IDrawable
         MenuIcon.Link => "BrandBlue",
         MenuIcon.Rig => "BrandTeal",
         MenuIcon.Trimmer => "BrandForest",
+        MenuIcon.Horizon => "BrandCyan",
+        MenuIcon.Medal => "BrandAmber",
+        MenuIcon.FileText => "BrandSlate",
         _ => "BrandTeal",
     };
 
@@ -586,6 +589,18 @@ public sealed partial class MenuIconDrawable : IDrawable
 
             case MenuIcon.EyeOff:
                 EyeOff(p);
+                break;
+
+            case MenuIcon.Horizon:
+                Horizon(p);
+                break;
+
+            case MenuIcon.Medal:
+                Medal(p);
+                break;
+
+            case MenuIcon.FileText:
+                FileText(p);
                 break;
 
             // These marks are only ever drawn on a brand badge. BadgeColor returns a colour for
@@ -2036,6 +2051,55 @@ public sealed partial class MenuIconDrawable : IDrawable
         }
     }
 
+    private static void Horizon(Pen p)
+    {
+        // A small sail standing on the horizon line, with the sea
+        // drawn as two shorter rules below it.
+        var sail = p.Path();
+        sail.MoveTo(p.At(0.50f, 0.18f));
+        sail.LineTo(p.At(0.50f, 0.50f));
+        sail.LineTo(p.At(0.68f, 0.50f));
+        sail.Close();
+        p.Stroke(sail);
+        p.Line(0.08f, 0.56f, 0.92f, 0.56f);
+        p.Line(0.22f, 0.72f, 0.78f, 0.72f);
+        p.Line(0.36f, 0.86f, 0.64f, 0.86f);
+    }
+
+    private static void Medal(Pen p)
+    {
+        // Reference: medal (https://lucide.dev/icons/medal).
+        // Two ribbon straps meeting above a round medal with a centre dot.
+        p.Line(0.26f, 0.10f, 0.42f, 0.46f);
+        p.Line(0.74f, 0.10f, 0.58f, 0.46f);
+        p.Line(0.26f, 0.10f, 0.40f, 0.10f);
+        p.Line(0.60f, 0.10f, 0.74f, 0.10f);
+        p.Circle(0.5f, 0.66f, 0.22f);
+        p.Dot(0.5f, 0.66f, 0.07f);
+    }
+
+    private static void FileText(Pen p)
+    {
+        // Reference: file-text (https://lucide.dev/icons/file-text).
+        // A sheet with a folded corner and three text lines.
+        var sheet = p.Path();
+        sheet.MoveTo(p.At(0.22f, 0.10f));
+        sheet.LineTo(p.At(0.60f, 0.10f));
+        sheet.LineTo(p.At(0.80f, 0.30f));
+        sheet.LineTo(p.At(0.80f, 0.90f));
+        sheet.LineTo(p.At(0.22f, 0.90f));
+        sheet.Close();
+        p.Stroke(sheet);
+        var fold = p.Path();
+        fold.MoveTo(p.At(0.60f, 0.10f));
+        fold.LineTo(p.At(0.60f, 0.30f));
+        fold.LineTo(p.At(0.80f, 0.30f));
+        p.Stroke(fold);
+        p.Line(0.34f, 0.46f, 0.46f, 0.46f);
+        p.Line(0.34f, 0.60f, 0.68f, 0.60f);
+        p.Line(0.34f, 0.74f, 0.68f, 0.74f);
+    }
+
     private static void Moon(Pen p)
     {
         // Reference: Lucide moon glyph (https://lucide.dev/icons/moon),
@@ -2127,6 +2191,14 @@ public sealed partial class MenuIconDrawable : IDrawable
             _canvas = canvas;
             _origin = origin;
             _size = size;
+        }
+
+        /// <summary>
+        /// Maps a point given in 0..1 units of the glyph box to canvas units.
+        /// </summary>
+        public PointF At(float x, float y)
+        {
+            return new PointF(_origin.X + x * _size, _origin.Y + y * _size);
         }
 
         public PathF Path()

@@ -499,7 +499,7 @@ public partial class MyBoatsPage : ContentPage
     /// </summary>
     async Task GetFromOnlineCopyAsync(string boat)
     {
-        var outcome = await CloudSync.PullAsync(mapSharedRaces: true);
+        var outcome = await CloudSync.PullAsync(force: true);
 
         if (outcome.Ok)
         {

@@ -129,7 +129,7 @@ namespace SyneVan
         // Crew preparation = the user's own RaceJobs rows, which are per-user, not per-boat: the same
         // list shows regardless of which hull is active.
         async void OnPreparationClicked(object sender, EventArgs e) =>
-            await Navigation.PushAsync(new RaceJobsPage(forCrew: true));
+            await Navigation.PushAsync(new RaceJobsPage(personal: true));
 
         // The current boat's name, shown on the boats row: the row sits within a tap of several boats,
         // so it should say plainly which one it opens, and that there are more of them.
@@ -166,7 +166,7 @@ namespace SyneVan
         async void OnIdDocsClicked(object sender, EventArgs e)
         {
             if (!await EnsureProfileAsync()) return;
-            await Navigation.PushAsync(new CrewDetailsPage(me!, readOnly: false));
+            await Navigation.PushAsync(new CrewDetailsPage(me!, isFirstTimeSetup: false));
         }
 
         async void OnRemindersClicked(object sender, EventArgs e)

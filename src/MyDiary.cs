@@ -86,14 +86,14 @@ internal static class MyDiary
                 {
                     // The home boat was handled above from the app's own files; reading it again
                     // here would add its races twice.
-                    if (homeBoat is { } h && pair.boatId == h) continue;
-                    if (BoatSwitcher.CrewIdFor(pair.boatId) is not { } crewId) continue;
-                    if (!LocalStore.TryReadListForBoat(pair.boatId, AvailabilityKind, out var avail)) continue;
-                    if (!LocalStore.TryReadListForBoat(pair.boatId, UpcomingKind, out var up)) continue;
+                    if (homeBoat is { } h && pair.BoatId == h) continue;
+                    if (BoatSwitcher.CrewIdFor(pair.BoatId) is not { } crewId) continue;
+                    if (!LocalStore.TryReadListForBoat(pair.BoatId, AvailabilityKind, out var avail)) continue;
+                    if (!LocalStore.TryReadListForBoat(pair.BoatId, UpcomingKind, out var up)) continue;
 
                     // A missing archive still lets upcoming races show, unlike missing
                     // availability or upcoming lists, which skip the boat.
-                    LocalStore.TryReadListForBoat(pair.boatId, ArchiveKind, out var arch);
+                    LocalStore.TryReadListForBoat(pair.BoatId, ArchiveKind, out var arch);
 
                     // Rows that fail to parse are dropped one by one rather than losing the whole
                     // boat.
@@ -108,7 +108,7 @@ internal static class MyDiary
                                 .Select(Parse<RaceArchiveEntry>)
                                 .OfType<RaceArchiveEntry>()));
 
-                    var boatName = string.IsNullOrWhiteSpace(pair.settings.Name) ? "Boat" : pair.settings.Name.Trim();
+                    var boatName = string.IsNullOrWhiteSpace(pair.Settings.Name) ? "Boat" : pair.Settings.Name.Trim();
                     AddAnswered(items, boatName, crewId, otherAvailability, otherRaces, from);
                 }
             }

@@ -19,7 +19,7 @@ namespace SyneVan;
 /// </summary>
 public static class NoaaTideService
 {
-    private const string Endpoint = "https://api.tidesandcurrents.noaa.gov/api/prod/datagetter";
+    internal static string Endpoint { get; set; } = "https://api.tidesandcurrents.noaa.gov/api/prod/datagetter";
     /// <summary>
     /// One shared client for all calls. On timeout the GetAsync throws TaskCanceledException, which
     /// is handled below.

@@ -31,7 +31,7 @@ public partial class OtherBoatsPage : ContentPage
             // Binding to "." makes the group object itself the item source, so each group must be
             // enumerable and expose Letter.
             boats.SetBinding(BindableLayout.ItemsSourceProperty, ".");
-            BindableLayout.SetItemTemplate(boats, CreateBoatRowTemplate());
+            BindableLayout.SetItemTemplate(boats, CreateCompetitorTemplate());
             section.Children.Add(boats);
 
             return section;

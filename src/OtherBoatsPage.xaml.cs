@@ -24,6 +24,8 @@ public partial class OtherBoatsPage : ContentPage
     public OtherBoatsPage()
     {
         InitializeComponent();
+        // One letter section per group, each listing its boats' cards.
+        BindableLayout.SetItemTemplate(BoatGroupsHost, CreateLetterSectionTemplate());
         FloatingAdd.Attach(this, AddBoatButton, AddBoatCard);
         // Each group's weight is its boat count plus one. A letter with 3 boats counts as 4 views.
         boatList = new ProgressiveList<BoatGroup>(BoatGroupsHost,
@@ -46,7 +48,7 @@ public partial class OtherBoatsPage : ContentPage
         if (!CrewReadOnly.IsReadOnly && !await AdminGate.GuardAsync(this)) return;
         competitors = FileManager.LoadCompetitors();
         classBands = FileManager.LoadClassBands();
-        // Defaulting to index 0 makes new boats start as Time unless the user changes it.
+        // Defaulting to index 0 makes new boats start as IRC unless the user changes it.
         if (NewTypePicker.SelectedIndex < 0)
         {
             NewTypePicker.SelectedIndex = 0;
@@ -354,8 +356,8 @@ public partial class OtherBoatsPage : ContentPage
             await Dialogs.ShowAlert(this, "Bad rating", "Enter a positive number.", "OK");
             return;
         }
-        // Picker index 1 is Level. Any other index, including an unset one, saves as Time.
-        HandicapType type = NewTypePicker.SelectedIndex == 1 ? HandicapType.Level : HandicapType.Time;
+        // Picker index 1 is PHRF. Any other index, including an unset one, saves as IRC.
+        HandicapType type = NewTypePicker.SelectedIndex == 1 ? HandicapType.PHRF : HandicapType.IRC;
         competitors.Add(new Competitor
         {
             Name = name,
@@ -447,7 +449,7 @@ public partial class OtherBoatsPage : ContentPage
         // "New…" is a picker action, not a class, so it is stored as blank.
         competitor.Class = vm.EditClass is { } ec && ec != "New…" ? ec.Trim() : "";
         competitor.SailNumber = (vm.EditSailNumber ?? "").Trim();
-        competitor.Type = vm.EditTypeIndex == 1 ? HandicapType.Level : HandicapType.Time;
+        competitor.Type = vm.EditTypeIndex == 1 ? HandicapType.PHRF : HandicapType.IRC;
         competitor.Rating = rating;
         competitor.MastHeightM = ParseMastHeight(vm.EditMastHeight);
         FileManager.SaveCompetitors(competitors);

@@ -225,9 +225,8 @@ public sealed class PatternPreviewPage : ContentPage
                 ? "Example crew · green on · amber standby · red off · shaded night"
                 : "Example crew · green on watch · red off · shaded night",
             "",
-            weatherLine: "",
-            darkMode: false,
-            exportMode: true);
+            rolesNote: "",
+            showRoles: false);
     }
 
     /// <summary>

@@ -143,7 +143,7 @@ internal static class PersonalBackupService
             held.Cancel();
             // force skips the MinGap and hash checks, because the app is stopping and a change
             // inside the gap would otherwise wait for the next launch.
-            _ = Task.Run(() => AccountService.SavePersonalAsync(force: true));
+            _ = Task.Run(() => AccountService.SavePersonalAsync(soon: true));
         }
         catch (Exception ex) { CrashLog.Record("Account (sending on leaving)", ex); }
     }

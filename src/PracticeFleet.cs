@@ -44,7 +44,7 @@ internal static class PracticeFleet
     {
         // A rating of zero or below, or NaN, switches the fleet to IRC around the fallback,
         // whatever our type is.
-        var type = ourRating > 0 ? ourType : HandicapType.Irc;
+        var type = ourRating > 0 ? ourType : HandicapType.IRC;
         double our = ourRating > 0 ? ourRating : FallbackIrc;
         var fleet = new List<Competitor>(Boats.Length);
         for (int i = 0; i < Boats.Length; i++)
@@ -52,12 +52,12 @@ internal static class PracticeFleet
             var (mark, tcf, phrfOffset) = Boats[i];
             // PHRF example: our 120 gives Red 165 and Purple 75; our 30 would give Purple -15,
             // clamped to 1.
-            double rating = type != HandicapType.Irc
+            double rating = type != HandicapType.IRC
                 ? Math.Max(1, Math.Round(our + phrfOffset))   // never 0 or below
                 : Math.Round(our * tcf, 3);
             // PHRF boats always get an empty class; so do IRC boats that no band matches.
             string band = "";
-            if (type == HandicapType.Irc)
+            if (type == HandicapType.IRC)
             {
                 // The first matching band wins, so band order decides overlaps.
                 var m = bands.FirstOrDefault(b => b.Matches(rating));
@@ -79,5 +79,5 @@ internal static class PracticeFleet
     // The rating the fleet is built around, as text.
     internal static string Describe(double ourRating, HandicapType ourType)
         => !(ourRating > 0) ? $"IRC {FallbackIrc:0.000}"
-         : ourType != HandicapType.Irc ? $"PHRF {ourRating:0} s/nm" : $"IRC {ourRating:0.000}";
+         : ourType != HandicapType.IRC ? $"PHRF {ourRating:0} s/nm" : $"IRC {ourRating:0.000}";
 }

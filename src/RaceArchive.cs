@@ -49,7 +49,7 @@ public class RaceArchiveEntry
     public List<SystemChangeover> SystemChangeovers { get; set; } = new();
 
     // the recorded result and source links:
-    public RaceResultStatus ResultStatus { get; set; } = RaceResultStatus.None;
+    public RaceResultStatus ResultStatus { get; set; } = RaceResultStatus.NotSet;
     public int ResultOverallPosition { get; set; }
     public int ResultOverallFleet { get; set; }
     public int ResultClassPosition { get; set; }

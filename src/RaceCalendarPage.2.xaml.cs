@@ -41,20 +41,6 @@ public partial class RaceCalendarPage : ContentPage
         RefreshPast();
     }
 
-    async void OnOpenLinkTapped(object? sender, EventArgs e)
-    {
-        // Walk up to the tapped row so we know which past race's link this is.
-        var row = FindRow(sender);
-        var url = row?.OpenLinkUrl;
-        if (string.IsNullOrWhiteSpace(url)) return;
-        try
-        {
-            if (!url.StartsWith("http", StringComparison.OrdinalIgnoreCase)) url = "https://" + url;
-            await Launcher.OpenAsync(url);
-        }
-        catch { }
-    }
-
     /// <summary>
     /// Climbs the Parent chain from the tapped element until a BindingContext is a PastRaceRow;
     /// returns null when none is found before the root.
@@ -74,7 +60,7 @@ public partial class RaceCalendarPage : ContentPage
 
     internal static string BuildResultSummary(RaceArchiveEntry r)
     {
-        if (r.ResultStatus == RaceResultStatus.None) return "";
+        if (r.ResultStatus == RaceResultStatus.NotSet) return "";
         if (r.ResultStatus != RaceResultStatus.Finished)
             return "Result: " + StatusLabel(r.ResultStatus);
 
@@ -119,8 +105,8 @@ public partial class RaceCalendarPage : ContentPage
     {
         if (log == null || log.Count == 0) return "";
         var parts = HelmLog.TotalsByCrew(log, endedAt)
-            .Where(t => t.Time > TimeSpan.Zero)
-            .Select(t => t.Name + " " + FormatElapsed((int)Math.Round(t.Time.TotalMinutes))).ToList();
+            .Where(t => t.Total > TimeSpan.Zero)
+            .Select(t => t.Name + " " + FormatElapsed((int)Math.Round(t.Total.TotalMinutes))).ToList();
         return parts.Count == 0 ? "" : "Helm: " + string.Join(" · ", parts);
     }
 

@@ -57,7 +57,7 @@ public partial class RaceCalendarPage : ContentPage
             Padding = new Thickness(12.0),
             HasShadow = false
         };
-        frame.SetDynamicResource(Frame.BorderColorProperty, "BrandStroke");
+        frame.SetDynamicResource(Microsoft.Maui.Controls.Frame.BorderColorProperty, "BrandStroke");
         frame.SetDynamicResource(VisualElement.BackgroundColorProperty, "BrandSurfaceAlt");
 
         var tapGesture = new TapGestureRecognizer();

@@ -14,7 +14,7 @@ public partial class RaceCalendarPage : ContentPage
         };
         // Dynamic resources let the stroke and surface follow theme changes while the card is
         // shown; static lookups are read once when the card is built.
-        card.SetDynamicResource(Frame.BorderColorProperty, "BrandStroke");
+        card.SetDynamicResource(Microsoft.Maui.Controls.Frame.BorderColorProperty, "BrandStroke");
         card.SetDynamicResource(VisualElement.BackgroundColorProperty, "BrandSurface");
         card.CornerRadius = 12f;
 
@@ -102,7 +102,7 @@ public partial class RaceCalendarPage : ContentPage
             label.FontSize = (double)FindStaticResource("FontSizeLabel")!;
             label.SetBinding(VisualElement.IsVisibleProperty, visiblePath);
             var tap = new TapGestureRecognizer();
-            tap.Tapped += OnOpenLinkTapped;
+            tap.Tapped += HandleLinkTapped;
             // The link kind travels as the command parameter so one shared tap handler can tell
             // "Results" from "News".
             tap.CommandParameter = linkKind;

@@ -116,7 +116,7 @@ public partial class RaceCalendarPage : ContentPage
             Padding = new Thickness(12),
             HasShadow = false
         };
-        card.SetDynamicResource(Frame.BorderColorProperty, "BrandStroke");
+        card.SetDynamicResource(Microsoft.Maui.Controls.Frame.BorderColorProperty, "BrandStroke");
         card.SetDynamicResource(VisualElement.BackgroundColorProperty, "BrandSurface");
         card.CornerRadius = 12;
 

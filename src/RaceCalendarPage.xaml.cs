@@ -10,6 +10,10 @@ public partial class RaceCalendarPage : ContentPage
     public RaceCalendarPage()
     {
         InitializeComponent();
+        // The three lists' item views are built in code.
+        BindableLayout.SetItemTemplate(UpcomingList, CreateUpcomingRaceTemplate());
+        BindableLayout.SetItemTemplate(OtherBoatsList, new DataTemplate(LoadDataTemplate));
+        PastList.ItemTemplate = CreatePastRaceTemplate();
 
         FloatingAdd.Attach(this, AddUpcomingButton, null);
     }

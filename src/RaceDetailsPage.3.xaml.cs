@@ -136,7 +136,7 @@ public partial class RaceDetailsPage : ContentPage
         else
         {
             var regionCenter = WatchSystemConfig.RegionCenter(cfg.TideRegion);
-            if (regionCenter.Lat != 0 || regionCenter.Lon != 0) bias = regionCenter;
+            if (regionCenter.Latitude != 0 || regionCenter.Longitude != 0) bias = regionCenter;
         }
 
         (double Lat, double Lon)? coords = await PlaceGeocoder.ResolveAsync(port, bias);

@@ -27,6 +27,11 @@ public partial class RaceDetailsPage : ContentPage
     private List<ClassStart> _classStarts = new();
     private List<ClassBandSet> _ratingSets = new();
 
+    // Shell's DataTemplate makes the page with no arguments: the race in hand, nothing promoted.
+    public RaceDetailsPage() : this(null)
+    {
+    }
+
     public RaceDetailsPage(UpcomingRace promoteFrom = null)
     {
         InitializeComponent();
@@ -304,6 +309,20 @@ public partial class RaceDetailsPage : ContentPage
         SortClassesByRatingDesc(classes, bands);
         for (int i = 0; i < _classStarts.Count; i++)
             ClassStartsList.Children.Add(BuildClassStartRow(i, classes));
+    }
+
+    // Highest-rated band first (by its lower rating bound, since an open top reads as 0); names no
+    // band knows keep their order after the known ones. Sorted in place, stably.
+    private static void SortClassesByRatingDesc(List<string> classes, List<ClassBand> bands)
+    {
+        double? RatingOf(string name) => bands
+            .FirstOrDefault(b => string.Equals((b.Name ?? "").Trim(), name, StringComparison.OrdinalIgnoreCase))?.MinRating;
+        var sorted = classes
+            .OrderBy(c => RatingOf(c).HasValue ? 0 : 1)
+            .ThenByDescending(c => RatingOf(c) ?? 0)
+            .ToList();
+        classes.Clear();
+        classes.AddRange(sorted);
     }
 
     private bool ClassTakenByAnotherRow(string className, int exceptIndex)

@@ -5,6 +5,17 @@ namespace SyneVan;
 
 public partial class RaceEntryPage : ContentPage
 {
+    // The views InitializeComponent builds and the page's code reaches for.
+    private Frame ImportCard;
+    private Label ImportChevron, ImportMappedHint, FindChevron, NoSearchMatchHint, PlanningBanner, IntroLabel, NoBoatsHint;
+    private VerticalStackLayout ImportBody, FindBody, BoatRowsHost;
+    private Button ImportMappedButton;
+    private Entry BoatSearchEntry;
+    private Picker ClassFilterPicker;
+    private FlexLayout LetterIndexBar;
+    private Switch EnteredOnlySwitch;
+    private ScrollView BoatScroll;
+
     /// <summary>
     /// Builds the whole page in code; the attributes promise the compiler these fields are non-null
     /// once this returns, so every listed field must be assigned here.
@@ -368,4 +379,56 @@ public partial class RaceEntryPage : ContentPage
     /// </summary>
     private T FindStaticResource<T>(string key) =>
         Resources.TryGetValue(key, out var value) ? (T)value : (T)Application.Current!.Resources[key];
+
+    /// <summary>
+    /// One boat in the competitor list, in the header's three columns (*, 72, 112): the name with
+    /// its sail number and class under it when it has them, "In race", and "Home page rival".
+    /// The boxes bind both ways, so the page's cap check can untick a rival by clearing IsMain.
+    /// </summary>
+    private sealed class BoatRowTemplate
+    {
+        internal RaceEntryPage root;
+
+        internal object LoadDataTemplate()
+        {
+            var grid = new Grid
+            {
+                ColumnDefinitions = new ColumnDefinitionCollection(
+                    new ColumnDefinition(GridLength.Star),
+                    new ColumnDefinition(new GridLength(72)),
+                    new ColumnDefinition(new GridLength(112))),
+                ColumnSpacing = 8,
+                Padding = new Thickness(0, 4),
+            };
+
+            var name = new Label { LineBreakMode = LineBreakMode.TailTruncation, VerticalOptions = LayoutOptions.Center };
+            name.SetBinding(Label.TextProperty, "Name");
+            var detail = new Label { IsVisible = false, FontSize = AppFonts.Size("FontSizeMicro") };
+            detail.SetDynamicResource(Label.TextColorProperty, "BrandMuted");
+            // Sail number and class are both optional; the line shows whichever the boat has.
+            detail.BindingContextChanged += (_, _) =>
+            {
+                if (detail.BindingContext is not BoatRow row) return;
+                var text = string.Join(" · ", new[] { row.SailNumber, row.Class }.Where(t => !string.IsNullOrWhiteSpace(t)));
+                detail.Text = text;
+                detail.IsVisible = text.Length > 0;
+            };
+            var nameStack = new VerticalStackLayout { Spacing = 0, VerticalOptions = LayoutOptions.Center, Children = { name, detail } };
+            grid.Add(nameStack, 0, 0);
+
+            var inRace = new CheckBox { HorizontalOptions = LayoutOptions.Center, VerticalOptions = LayoutOptions.Center };
+            inRace.SetBinding(CheckBox.IsCheckedProperty, "InThisRace", BindingMode.TwoWay);
+            inRace.SetBinding(VisualElement.IsEnabledProperty, "CanEdit");
+            inRace.CheckedChanged += root.OnInThisRaceChanged;
+            grid.Add(inRace, 1, 0);
+
+            var rival = new CheckBox { HorizontalOptions = LayoutOptions.Center, VerticalOptions = LayoutOptions.Center };
+            rival.SetBinding(CheckBox.IsCheckedProperty, "IsMain", BindingMode.TwoWay);
+            rival.SetBinding(VisualElement.IsEnabledProperty, "CanEdit");
+            rival.CheckedChanged += root.OnIsMainChanged;
+            grid.Add(rival, 2, 0);
+
+            return grid;
+        }
+    }
 }

@@ -32,7 +32,7 @@ public partial class RaceJobsPage
         if (editingJobId is System.Guid e2 && removedIds.Contains(e2)) DropEditCard();
         if (movingJobId is System.Guid m && removedIds.Contains(m)) movingJobId = null;
         SaveJobs();
-        Rebuild(keepCrewCheck: false);
+        Rebuild(whole: false);
     }
 
     async void OnStartAgainClicked(object sender, System.EventArgs e)
@@ -59,7 +59,7 @@ public partial class RaceJobsPage
         if (editingJobId is System.Guid editing && jobs.All(j => j.Id != editing)) DropEditCard();
         movingJobId = null;
         SaveJobs();
-        Rebuild(keepCrewCheck: false);
+        Rebuild(whole: false);
     }
 
     static string NotYoursRefusal(RaceJob job) =>

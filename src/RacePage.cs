@@ -277,6 +277,108 @@ namespace SyneVan
             return b;
         }
 
+        // Everything the hub shows is decided here, from the race as stored: the hero line, the
+        // status card and its actions, the chips and AP block under it, which tiles show, the
+        // set-up ticks, and the order of the three phases.
+        //
+        // The card's primary action follows the race: Set up (to the calendar) with no race;
+        // nothing before the gun; End race while it runs; after it, Set up for the next race, or
+        // for a regatta Start next race — which a regatta also offers while a race runs, with the
+        // End race chip beside it, since its races come back to back. The secondary closes the
+        // race ("No more races" for a regatta, whose chip stands in for it while the chips show).
+        private void Refresh()
+        {
+            var config = WatchSystemConfig.LoadFromPreferences();
+            var raceCrewCount = FileManager.LoadRaceCrew().Count;
+            var hasSchedule = FileManager.LoadSchedule().Count > 0;
+            var hasCurrentRace = config.HasCurrentRace(raceCrewCount, hasSchedule);
+            var hasUpcoming = FileManager.LoadUpcomingRaces().Count > 0;
+            var now = BoatClock.Now(config);
+            var canEdit = !CrewReadOnly.IsReadOnly;
+            var regatta = CourseTypes.IsRegatta(config.CourseType);
+            var raceNumber = Math.Max(1, config.RegattaRaceNumber);
+
+            var raceIsSetUp = hasCurrentRace && config.HasRaceStart;
+            var ended = config.RaceEndedAt.HasValue;
+            var started = raceIsSetUp && (now >= config.EffectiveRaceStart || ended);
+            // A delivery schedule is never a race under way.
+            var raceRunning = started && !ended && !config.IsDeliverySchedule;
+            var preStart = raceIsSetUp && !started;
+            var name = string.IsNullOrWhiteSpace(config.RaceName) ? "Race" : config.RaceName;
+
+            Hero.Set(hasCurrentRace ? name : "Race", HeroSubtitle(hasCurrentRace, hasUpcoming, raceCrewCount));
+
+            // ---- status card ----
+            string title, detail, primaryText = "";
+            _primaryAction = PrimaryAction.StartNew;
+            var primaryVisible = false;
+            if (!hasCurrentRace)
+            {
+                title = "No race set up";
+                detail = hasUpcoming
+                    ? "Races are planned in the calendar — set the next one up from there."
+                    : "Set a race up to plan the crew, the watches and the fleet.";
+                primaryText = "Set up";
+                primaryVisible = true;
+            }
+            else if (!raceIsSetUp)
+            {
+                title = name;
+                detail = "No start time yet — add it in Race details.";
+            }
+            else if (preStart)
+            {
+                title = name;
+                detail = (regatta ? $"Race {raceNumber} starts " : "Starts ") + TimeFormat.WithDate(config.EffectiveRaceStart);
+            }
+            else if (raceRunning)
+            {
+                title = name;
+                detail = (regatta ? $"Race {raceNumber} under way since " : "Under way since ") + TimeFormat.WithDay(config.EffectiveRaceStart);
+                _primaryAction = regatta ? PrimaryAction.StartNextRegattaRace : PrimaryAction.EndRace;
+                primaryText = regatta ? "Start next race" : "End race";
+                primaryVisible = canEdit;
+            }
+            else
+            {
+                title = name;
+                detail = ended
+                    ? (regatta ? $"Race {raceNumber} finished " : "Finished ") + TimeFormat.WithDay(config.RaceEndedAt.Value)
+                    : "Delivery watches under way.";
+                _primaryAction = regatta ? PrimaryAction.StartNextRegattaRace : PrimaryAction.StartNew;
+                primaryText = regatta ? "Start next race" : "Set up next race";
+                primaryVisible = regatta ? canEdit : true;
+            }
+            _status.Set(title, detail);
+            _status.SetPrimary(primaryText, primaryVisible, primaryText.Length <= 10);
+            _status.SetLive(raceRunning);
+
+            // ---- AP block and chips (all inside the card's Extras) ----
+            RefreshPostponeBlock(config, canEdit, raceIsSetUp, preStart, now);
+            _endRaceChip.IsVisible = regatta && raceRunning;
+            _noMoreRacesChip.IsVisible = regatta && hasCurrentRace;
+            _regattaResultsChip.IsVisible = regatta && started;
+            _apRow.IsVisible = _postponeCollapsedButton.IsVisible || _endRaceChip.IsVisible
+                               || _noMoreRacesChip.IsVisible || _regattaResultsChip.IsVisible;
+            var chipCloses = _noMoreRacesChip.IsVisible && _status.Extras.IsVisible;
+            _status.SetSecondary(regatta ? "No more races" : "Close race", canEdit && hasCurrentRace && !chipCloses);
+
+            // ---- tiles ----
+            // Courses without watch-keeping have no rotation to set up or chart.
+            var watchKeeping = CourseTypes.RequiresWatchKeeping(config.CourseType);
+            _system.IsVisible = watchKeeping;
+            _schedule.IsVisible = watchKeeping;
+            _chart.IsVisible = watchKeeping && !config.IsDeliverySchedule;
+            _delivery.IsVisible = CourseTypes.OffersDelivery(config.CourseType);
+            _deliveryChart.IsVisible = config.IsDeliverySchedule;
+            // Photos go to the crew's WhatsApp group, so they need its link.
+            _photos.IsVisible = !string.IsNullOrWhiteSpace(config.WhatsAppGroupLink);
+
+            MarkSetupProgress(config, raceCrewCount, hasCurrentRace, hasSchedule);
+            // Last: it relays the sections out from the tiles' visibility set above.
+            ArrangeHubForPhase(started, raceRunning);
+        }
+
         private static string HeroSubtitle(bool hasCurrentRace, bool hasUpcomingRaces, int crewCount)
         {
             if (!hasCurrentRace)
@@ -381,7 +483,7 @@ namespace SyneVan
                 r.ApMinutes = minutes == 0 ? 0 : Math.Max(0, r.ApMinutes + minutes);
             }
             // Always write, even when AP is now 0, so a reset is saved too.
-            WatchSystemConfig.SaveToPreferences(config, markActive: true);
+            WatchSystemConfig.SaveToPreferences(config, noteChange: true);
             // Stay expanded so the next AP can stack without a re-open.
             _apExpanded = true;
             Refresh();

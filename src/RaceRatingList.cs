@@ -76,7 +76,7 @@ internal static class RaceRatingList
         var started = !string.IsNullOrWhiteSpace(cfg.RaceName);
 
         cfg.RatingListId = set.Id;
-        WatchSystemConfig.SaveToPreferences(cfg, restartWebService: true);
+        WatchSystemConfig.SaveToPreferences(cfg, noteChange: true);
 
         // Compares against the resolved Id, not the saved one, so a null or stale saved Id that
         // falls back to the same first list counts as no change and reapplies nothing.

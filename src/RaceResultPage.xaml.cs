@@ -171,7 +171,7 @@ public partial class RaceResultPage : ContentPage
     /// to index 0 and so shows as Finished. SelectedStatus reverses this, which assumes the enum
     /// orders Finished, Retired, DNF, DNS, DSQ from 1 like the picker items.
     /// </summary>
-    private static int StatusToIndex(RaceResultStatus s) => s == RaceResultStatus.None ? 0 : (int)s - 1;
+    private static int StatusToIndex(RaceResultStatus s) => s == RaceResultStatus.NotSet ? 0 : (int)s - 1;
 
     private RaceResultStatus SelectedStatus() => (RaceResultStatus)(StatusPicker.SelectedIndex + 1);
 
@@ -385,7 +385,7 @@ public partial class RaceResultPage : ContentPage
                 sb.Append("Races: ").AppendLine(config.ResultRaceCount.ToString());
             }
         }
-        else if (config.ResultStatus != RaceResultStatus.None)
+        else if (config.ResultStatus != RaceResultStatus.NotSet)
         {
             sb.AppendLine(StatusText(config.ResultStatus));
         }

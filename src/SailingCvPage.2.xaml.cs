@@ -116,6 +116,8 @@ public partial class SailingCvPage : ContentPage
 	/// <summary>
 	/// "New…" always sits last, and HandlePickAsync relies on that when it inserts a typed value.
 	/// </summary>
+	private const string NewOption = "New…";
+
 	private static List<string> WithNewOption(List<string> values) =>
 		new(values) { NewOption };
 

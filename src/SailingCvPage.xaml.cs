@@ -363,7 +363,7 @@ public partial class SailingCvPage : ContentPage
 			CornerRadius = 10,
 			Content = header
 		};
-		frame.SetDynamicResource(Frame.BorderColorProperty, "BrandStroke");
+		frame.SetDynamicResource(Microsoft.Maui.Controls.Frame.BorderColorProperty, "BrandStroke");
 		frame.SetDynamicResource(VisualElement.BackgroundColorProperty, "BrandSurface");
 		return frame;
 	}

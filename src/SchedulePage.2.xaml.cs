@@ -56,8 +56,8 @@ public partial class SchedulePage : ContentPage
             Margin = new Thickness(0, 8, 0, 16),
             EmptyView = BuildEmptyView(),
         };
-        ScheduleCollection.GroupHeaderTemplate = new DataTemplate(CreateGroupHeaderView);
-        ScheduleCollection.ItemTemplate = new DataTemplate(CreateShiftItemView);
+        ScheduleCollection.GroupHeaderTemplate = CreateDayHeaderTemplate();
+        ScheduleCollection.ItemTemplate = CreateShiftTemplate();
         Grid.SetRow(ScheduleCollection, 1);
         root.Children.Add(ScheduleCollection);
 

@@ -26,6 +26,8 @@ public partial class SeasickLogPage : ContentPage
     public SeasickLogPage()
     {
         InitializeComponent();
+        BindableLayout.SetItemTemplate(UnavailableList, CreateBringBackItemTemplate());
+        BindableLayout.SetItemTemplate(LogList, CreateSpellRowTemplate());
     }
 
     protected override void OnAppearing()

@@ -157,7 +157,7 @@ public partial class SettingsDevicePage : ContentPage
 
             switch (result.Outcome)
             {
-                case SharingPermissionOutcome.Success:
+                case SharingPermissionOutcome.Granted:
                     // Look at the network again, rather than taking it on trust that the change stuck.
                     _networkNoteFor = null;
                     CheckNetworkKindInBackground();

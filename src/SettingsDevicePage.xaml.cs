@@ -201,7 +201,7 @@ public partial class SettingsDevicePage : ContentPage
 		string full = CrashLog.LastFull;
 		// With nothing logged there is nothing to show, so the tap does nothing.
 		if (full.Length == 0) return;
-        ErrorPage.TryShow(full);
+        ErrorPage.TryShow(full, live: false);
     }
 
 	private async void OnCopyCrashClicked(object? sender, EventArgs e)
@@ -254,9 +254,11 @@ public partial class SettingsDevicePage : ContentPage
         {
             await Navigation.PushAsync(new QrScanPage(text =>
             {
-                // This callback runs from QrScanPage with the scanned text, which is saved as is,
-                // without any checks on this page.
-                AppSettings.BoatServerUrl = text;
+                // This callback runs from QrScanPage with the scanned text. A link (the host's
+                // own, or an invite's /join#… link) is cut back to the host's address.
+                AppSettings.BoatServerUrl = Uri.TryCreate((text ?? "").Trim(), UriKind.Absolute, out var scanned)
+                    && (scanned.Scheme == Uri.UriSchemeHttp || scanned.Scheme == Uri.UriSchemeHttps)
+                    ? scanned.GetLeftPart(UriPartial.Authority) : text;
                 RefreshDeviceUi();
             }));
         }

@@ -191,7 +191,7 @@ public partial class SettingsDisplayPage : ContentPage
         int current = config.BoatUtcOffsetMinutes ?? (int)BoatClock.DeviceOffset().TotalMinutes;
         config.BoatUtcOffsetMinutes = current + minutes;
         // Saved as a race-details save, the same path that locks the offset.
-        WatchSystemConfig.SaveToPreferences(config, raceDetailsSave: true);
+        WatchSystemConfig.SaveToPreferences(config, noteChange: true);
         RefreshBoatTimeCard();
     }
 
@@ -202,7 +202,7 @@ public partial class SettingsDisplayPage : ContentPage
         // Overwrites whatever offset was stored with the phone's current one, then saves through
         // the same race-details path as the nudges.
         BoatClock.PinToDevice(config);
-        WatchSystemConfig.SaveToPreferences(config, raceDetailsSave: true);
+        WatchSystemConfig.SaveToPreferences(config, noteChange: true);
         RefreshBoatTimeCard();
     }
 

@@ -1,3 +1,5 @@
+using Microsoft.Maui.Controls.Shapes;
+
 namespace SyneVan;
 
 // Race : class rating bands. These map a boat's raw TCC rating (e.g. 1.505) to a class, so the

@@ -49,7 +49,7 @@ public partial class SettingsWatchPage : ContentPage
         // clamped to 0–23, so entering 25 saves 23 and entering -3 saves 0.
         config.NightStartHour = Math.Clamp(ParseInt(NightStartEntry.Text, config.NightStartHour), 0, 23);
         config.NightEndHour = Math.Clamp(ParseInt(NightEndEntry.Text, config.NightEndHour), 0, 23);
-        WatchSystemConfig.SaveToPreferences(config, withWidget: true);
+        WatchSystemConfig.SaveToPreferences(config, noteChange: true);
     }
 
     private static int ParseInt(string? text, int fallback) =>
@@ -193,7 +193,7 @@ public partial class SettingsWatchPage : ContentPage
         if (chosenSet.Count == 0)
             chosenSet.Add("Watch Leader");
         config.SpecialistRoles = chosenSet;
-        WatchSystemConfig.SaveToPreferences(config, withWidget: true);
+        WatchSystemConfig.SaveToPreferences(config, noteChange: true);
         BuildSpecialistRoleToggles();
     }
 
@@ -212,7 +212,7 @@ public partial class SettingsWatchPage : ContentPage
         if (index < 0 || targetIndex < 0 || targetIndex >= chosenSet.Count) return;
         (chosenSet[index], chosenSet[targetIndex]) = (chosenSet[targetIndex], chosenSet[index]);
         config.SpecialistRoles = chosenSet;
-        WatchSystemConfig.SaveToPreferences(config, withWidget: true);
+        WatchSystemConfig.SaveToPreferences(config, noteChange: true);
         BuildSpecialistRoleToggles();
     }
 
@@ -254,7 +254,7 @@ public partial class SettingsWatchPage : ContentPage
         // order. The Contains check stops a duplicate entry when the name is already in the list.
         if (!config.SpecialistRoles.Contains(name))
             config.SpecialistRoles.Add(name);
-        WatchSystemConfig.SaveToPreferences(config, withWidget: true);
+        WatchSystemConfig.SaveToPreferences(config, noteChange: true);
         NewRoleEntry.Text = "";
         SetAddRoleOpen(false);
         BuildSpecialistRoleToggles();
@@ -291,7 +291,7 @@ public partial class SettingsWatchPage : ContentPage
         // back to "Watch Leader".
         if (!config.SpecialistRoles.Any())
             config.SpecialistRoles.Add("Watch Leader");
-        WatchSystemConfig.SaveToPreferences(config, withWidget: true);
+        WatchSystemConfig.SaveToPreferences(config, noteChange: true);
         BuildSpecialistRoleToggles();
     }
 }

@@ -14,6 +14,7 @@ public partial class SnagListPage : ContentPage
     public SnagListPage()
     {
         InitializeComponent();
+        ((RowModeTemplateSelector)Resources["SnagTemplateSelector"]).EditTemplate = CreateSnagEditTemplate();
         snagList = new ProgressiveList<SnagRow>(SnagsList, null);
         FloatingAdd.Attach(this, AddSnagButton, AddSnagCard);
         NewPriorityPicker.SelectedIndex = 1;

@@ -184,7 +184,7 @@ public static class TideRefresh
         if (lastSource.StartsWith("WorldTides", StringComparison.Ordinal) && hasKey) return Source.WorldTides;
 
         // Nothing to refresh from.
-        if (config.TideRegion == TideRegion.None) return Source.None;
+        if (config.TideRegion == TideRegion.NotSet) return Source.None;
 
         // In that region without a station, a key still allows WorldTides below.
         if (config.TideRegion == TideRegion.UsCanadaCaribbean && hasStation)

@@ -23,7 +23,7 @@ public partial class TidesPage : ContentPage
         /// </summary>
         public bool CanEdit => Entry.Source == null;
 
-        public string KindLabel => Entry.Kind == TideInfo.Kind.High ? "HIGH" : "LOW";
+        public string KindLabel => Entry.Kind == TideKind.High ? "HIGH" : "LOW";
 
         public string WhenLabel => Entry.Time.ToString("ddd d MMM · " + TimeFormat.HMm);
 

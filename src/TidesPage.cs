@@ -14,7 +14,7 @@ namespace SyneVan
             };
             // These bindings name no source, so each path must exist on the card's BindingContext.
             frame.SetBinding(VisualElement.BackgroundColorProperty, new Binding("CardColor"));
-            frame.SetBinding(Frame.BorderColorProperty, new Binding("EdgeColor"));
+            frame.SetBinding(Microsoft.Maui.Controls.Frame.BorderColorProperty, new Binding("EdgeColor"));
 
             // The middle Star column takes the remaining width. When the delete button is hidden,
             // its Auto column shrinks to nothing.

@@ -12,6 +12,7 @@ public partial class TidesPage : ContentPage
     public TidesPage()
     {
         InitializeComponent();
+        TidesList.ItemTemplate = new DataTemplate(CreateTideCard);
         FloatingAdd.Attach(this, AddEntryButton, AddEntryCard);
         NewDatePicker.Date = DateTime.Today;
         NewTimePicker.Time = DateTime.Now.TimeOfDay;
@@ -340,7 +341,7 @@ public partial class TidesPage : ContentPage
             return;
         }
 
-        var result = await TideRefresh.WorldTidesAsync(force: true);
+        var result = await TideRefresh.WorldTidesAsync(placeJustChanged: true);
         // Refreshed again after the fetch, because the reload replaces the stored tides.
         Refresh();
         await Dialogs.ShowAlert(this, "Location changed", result.Message, "OK");

@@ -26,6 +26,11 @@ public partial class UpcomingRaceEditPage : ContentPage
     private List<ClassBandSet> _ratingSets = new();
     private readonly DirtyGuard dirty = new();
 
+    // Shell's DataTemplate makes the page with no arguments: a new race.
+    public UpcomingRaceEditPage() : this(null)
+    {
+    }
+
     public UpcomingRaceEditPage(UpcomingRace? toEdit = null)
     {
         InitializeComponent();

@@ -202,7 +202,7 @@ internal static class WalletService
     /// <summary>Each boat this phone knows about, including the one boats.json is pointing at right now.</summary>
     static List<(Guid Id, BoatStore.Settings Settings)> Boats()
     {
-        var boats = new List<(Guid, BoatStore.Settings)>();
+        var boats = new List<(Guid Id, BoatStore.Settings Settings)>();
         if (BoatStore.TryListBoats(out var known)) boats.AddRange(known);
         // The open boat is added when boats.json does not list it yet, so its keys are still sent.
         if (AppSettings.BoatId is { } now && boats.All(b => b.Id != now))

@@ -23,8 +23,8 @@ public static class WatchRebalance
         // gives false.
         var after = WatchScheduler.RebalanceSchedule(before, crew, now, wc, "Watch Leader",
             config.RaceSpecialistIds,
-            rollCrew: system?.RequiresRolling == true && system?.PairCrew == true,
-            seasickLog: FileManager.LoadSeasickLog());
+            pairCrew: system?.RequiresRolling == true && system?.PairCrew == true,
+            seasick: FileManager.LoadSeasickLog());
         // The save comes before PushFromDiskAsync so the push reads the rebalanced schedule.
         FileManager.SaveSchedule(after);
 

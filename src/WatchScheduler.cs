@@ -155,7 +155,7 @@ public static class WatchScheduler
             // Watches starting in the night window run shorter, so the
             // schedule never holds a full watch through the most fatiguing
             // stretch.
-            if (nightMode is NightWatchMode.ShortenOvernight or NightWatchMode.SpreadOvernight
+            if (nightMode is NightWatchMode.ShortenOnAddToOff or NightWatchMode.ShortenBoth
                 && IsNightHour(cursor, nightStartHour, nightEndHour)
                 && thisShift.TotalHours > 1)
             {
@@ -389,7 +389,7 @@ public static class WatchScheduler
 
         if (system.NightMode == NightWatchMode.ShortenOnAddToOff)
             TrimRollingNightStretches(schedule, nightStartHour, nightEndHour, nightShortenHours);
-        else if (system.NightMode is NightWatchMode.SpreadOvernight or NightWatchMode.DogWatches)
+        else if (system.NightMode is NightWatchMode.ShortenBoth or NightWatchMode.DogWatches)
             CompressRollingNightStretches(schedule, nightStartHour, nightEndHour, nightShortenHours,
                 onHours, offHours, arrivalByCrew, cycle);
 

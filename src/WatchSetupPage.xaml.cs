@@ -436,7 +436,7 @@ public partial class WatchSetupPage : ContentPage
 
         SystemPairLabel.IsVisible = def.PairCrew;
         SystemShortenNightLabel.Text = "✓ " + def.NightModeSummary;
-        SystemShortenNightLabel.IsVisible = def.NightMode != NightMode.None;
+        SystemShortenNightLabel.IsVisible = def.NightMode != NightWatchMode.None;
         SystemFlagsStack.IsVisible = SystemPairLabel.IsVisible
                                     || SystemShortenNightLabel.IsVisible;
     }
@@ -456,16 +456,16 @@ public partial class WatchSetupPage : ContentPage
         {
             // In the side-by-side layout the facts go in columns 0, 2 and 4, leaving 1 and 3 for
             // the dividers. When stacked, each fact spans all five columns.
-            PlaceFact(HoursFact, 0, 0, 1);
-            PlaceFact(RestFact, 0, 2, 1);
-            PlaceFact(ShiftsFact, 0, 4, 1);
+            SetCell(HoursFact, 0, 0, 1);
+            SetCell(RestFact, 0, 2, 1);
+            SetCell(ShiftsFact, 0, 4, 1);
             SystemFactsGrid.RowSpacing = 0;
         }
         else
         {
-            PlaceFact(HoursFact, 0, 0, 5);
-            PlaceFact(RestFact, 1, 0, 5);
-            PlaceFact(ShiftsFact, 2, 0, 5);
+            SetCell(HoursFact, 0, 0, 5);
+            SetCell(RestFact, 1, 0, 5);
+            SetCell(ShiftsFact, 2, 0, 5);
             SystemFactsGrid.RowSpacing = 10;
         }
 
@@ -478,7 +478,7 @@ public partial class WatchSetupPage : ContentPage
         // Saving before the picker opens means its choice is made against the current form, and
         // OnAppearing reloads everything on return.
         SaveForm();
-        var picker = new WatchSystemPickerPage(initialTabIndex: -1);
+        var picker = new WatchSystemPickerPage(changeoverIndex: -1);
         await Navigation.PushAsync(picker);
     }
 

@@ -57,6 +57,199 @@ public static class WatchSyncBuilder
     private static string Id(Guid g) => WatchPairingId.Format(g);
 
     /// <summary>
+    /// The payload for the watch: the shifts still to come (at most <see cref="MaxShifts"/>),
+    /// the crew they name, handovers plus the given events, the tides either side of now, the
+    /// race, the handicap figures against the rivals in this race, and the mark and GPS pings
+    /// the watch is working on. Times go out as UTC unix seconds.
+    /// </summary>
+    public static WatchSyncPayload Build(List<WatchShift> schedule, WatchSystemConfig config,
+        IEnumerable<CrewMember> crew, Guid? myCrewId, List<WatchEvent>? events = null,
+        List<Competitor>? competitors = null, string boatName = "",
+        HandicapType ourBoatRatingType = default, double ourBoatRating = 0)
+    {
+        var now = BoatClock.Now(config);
+        // The offset the wall clocks above are read in: the boat's while it is in use, else this phone's.
+        int offsetMin = (int)((!AppSettings.FollowDeviceTimeZone && BoatClock.Offset(config) is { } o)
+            ? o : BoatClock.DeviceOffset()).TotalMinutes;
+        long Utc(DateTime t) => ToUtcEpoch(t, offsetMin);
+        // Ping times are kept in this phone's own zone (as BoatServer reads them back).
+        long DeviceUtc(DateTime t) => new DateTimeOffset(DateTime.SpecifyKind(t, DateTimeKind.Local)).ToUnixTimeSeconds();
+
+        var people = crew.GroupBy(c => c.Id).Select(g => g.First()).ToDictionary(c => c.Id);
+        foreach (var c in schedule.SelectMany(s => s.AssignedCrew.Concat(s.StandbyCrew)))
+            people.TryAdd(c.Id, c);
+        var names = CrewNames.Disambiguate(people.Values);
+        string NameOf(Guid id) => names.TryGetValue(id, out var n) ? n : "";
+
+        var payload = new WatchSyncPayload
+        {
+            BoatUtcOffsetMin = AppSettings.FollowDeviceTimeZone ? null : config.BoatUtcOffsetMinutes,
+            NightStartHour = config.NightStartHour,
+            NightEndHour = config.NightEndHour,
+            Me = myCrewId is Guid me ? Id(me) : "",
+            LeadMin = config.HandoverLeadMinutes,
+            IsRegatta = CourseTypes.IsRegatta(config.CourseType),
+            NoRotation = !config.IsDeliverySchedule && !CourseTypes.RequiresWatchKeeping(config.CourseType),
+            BoatId = AppSettings.BoatId is Guid boat ? Id(boat) : "",
+            BoatName = boatName ?? "",
+            RaceName = config.RaceName ?? "",
+            RaceNumber = config.RegattaRaceNumber,
+            RaceOver = config.RaceEndedAt.HasValue,
+            RotationEnd = schedule.Count > 0 ? Utc(schedule.Max(s => s.EndTime)) : 0,
+            RaceStart = config.HasRaceStart ? Utc(config.EffectiveRaceStart) : 0,
+            ApMin = config.StartPostponementMinutes,
+            Admin = IsRaceAdmin(config, myCrewId),
+        };
+
+        var next = FileManager.LoadUpcomingRaces()
+            .Where(r => r.Date != default && r.Date.Date + r.StartTime > now)
+            .OrderBy(r => r.Date.Date + r.StartTime)
+            .FirstOrDefault();
+        if (next != null)
+        {
+            payload.NextRaceName = string.IsNullOrWhiteSpace(next.Name) ? "Next race" : next.Name;
+            payload.NextRaceStart = Utc(next.Date.Date + next.StartTime);
+        }
+
+        // The shift running now and those after it.
+        var shifts = schedule.Where(s => s.EndTime > now).OrderBy(s => s.StartTime).Take(MaxShifts).ToList();
+        var named = new HashSet<Guid>();
+        foreach (var s in shifts)
+        {
+            var on = OnIds(s);
+            var standby = StandbyIds(s);
+            named.UnionWith(on);
+            named.UnionWith(standby);
+            payload.Shifts.Add(new WatchSyncPayload.ShiftDto
+            {
+                Start = Utc(s.StartTime),
+                On = (int)(s.EndTime - s.StartTime).TotalSeconds,
+                StandbySec = standby.Count > 0 ? (int)(s.EndTime - s.StartTime).TotalSeconds : 0,
+                Crew = on.Select(Id).ToList(),
+                Standby = standby.Select(Id).ToList(),
+            });
+            // The handover into this shift, naming who comes on.
+            if (s.StartTime > now)
+                payload.Events.Add(new WatchSyncPayload.EventDto
+                {
+                    Kind = KindName(WatchEventKind.Handover),
+                    At = Utc(s.StartTime),
+                    Name = WatchQueue.TitleFor(WatchEventKind.Handover),
+                    Crew = string.Join(", ", on.Select(NameOf).Where(n => n.Length > 0)),
+                });
+        }
+        if (myCrewId is Guid mine) named.Add(mine);
+        payload.Crew = named.Where(people.ContainsKey)
+            .Select(id => new WatchSyncPayload.CrewRef { Id = Id(id), Name = NameOf(id) })
+            .ToList();
+
+        foreach (var e in events ?? new List<WatchEvent>())
+            payload.Events.Add(new WatchSyncPayload.EventDto
+            {
+                Kind = KindName(e.Kind),
+                At = Utc(e.At),
+                Name = e.Title,
+                Crew = e.CrewId is Guid who ? NameOf(who) : null,
+            });
+        payload.Events = payload.Events.OrderBy(e => e.At).ToList();
+
+        // The tides either side of now, and where the range stands between neaps and springs.
+        var tides = FileManager.LoadTides().OrderBy(t => t.Time).ToList();
+        var last = tides.LastOrDefault(t => t.Time <= now);
+        var nextTide = tides.FirstOrDefault(t => t.Time > now);
+        if (last != null && nextTide != null)
+        {
+            var phase = MoonCalc.PhaseAt(DateTime.Now);
+            payload.Tide = new WatchSyncPayload.TideDto
+            {
+                LastAt = Utc(last.Time),
+                LastHigh = last.Kind == TideKind.High,
+                LastM = last.HeightM,
+                NextAt = Utc(nextTide.Time),
+                NextHigh = nextTide.Kind == TideKind.High,
+                NextM = nextTide.HeightM,
+                Range = MoonCalc.TideRangePosition(phase.Fraction),
+                Building = MoonCalc.TideRangeBuilding(phase.Fraction),
+                UseFeet = AppSettings.UseFeet,
+            };
+        }
+
+        // The boats in this race, or the whole list when none is marked, as the handicap page takes them.
+        var all = competitors ?? new List<Competitor>();
+        var racing = all.Where(c => c.InThisRace).ToList();
+        if (racing.Count == 0) racing = all;
+        racing = racing.Where(c => !string.Equals(c.Name, boatName, StringComparison.OrdinalIgnoreCase)).ToList();
+        if (racing.Count > 0)
+            payload.Handicap = new WatchSyncPayload.HandicapDto
+            {
+                RaceStart = Utc(config.StartForClass(AppSettings.BoatClass)),
+                DistanceNm = config.RaceDistanceNm,
+                SogKt = LocationService.SpeedKnots ?? 0,
+                FinishKt = AppSettings.FinishSpeedKnots,
+                UseFinish = RaceSpeed.UsingFinishSpeed,
+                UseFeet = AppSettings.UseFeet,
+                HeelDeg = AppSettings.SightHeelDegrees,
+                Us = new WatchSyncPayload.BoatDto
+                {
+                    MastM = AppSettings.MastHeightM, Name = boatName ?? "",
+                    Type = ourBoatRatingType.ToString(), Rating = ourBoatRating,
+                },
+                Rivals = racing.Select(c => new WatchSyncPayload.BoatDto
+                {
+                    MastM = c.MastHeightM, Name = c.Name, Type = c.Type.ToString(), Rating = c.Rating,
+                }).ToList(),
+            };
+
+        string BoatNamed(Guid id) => all.FirstOrDefault(c => c.Id == id)?.Name ?? "";
+
+        // The mark-ping round the watch works on; it gets a session id the first time it goes out.
+        var rounds = FileManager.LoadMarkPings();
+        if (MarkPingRounds.RoundForWatch(rounds) is { } round)
+        {
+            if (MarkPingRounds.EnsureWatchSessionId(round)) FileManager.SaveMarkPings(rounds);
+            payload.MarkPing = new WatchSyncPayload.MarkPingDto
+            {
+                Session = round.WatchSessionId ?? 0,
+                Name = round.Name,
+                OurAt = round.OurTime is { } ours ? DeviceUtc(ours) : 0,
+                Boats = round.Entries.Select(e => new WatchSyncPayload.MarkPingBoatDto
+                {
+                    At = DeviceUtc(e.PingedAt), Name = BoatNamed(e.CompetitorId),
+                }).ToList(),
+            };
+        }
+
+        // The GPS-ping leg the watch works on, marked as given to it the first time it goes out.
+        var legs = FileManager.LoadGpsPingLegs();
+        if (GpsPingLegs.LegForWatch(legs) is { } leg)
+        {
+            if (GpsPingLegs.EnsureSyncedToWatch(leg)) FileManager.SaveGpsPingLegs(legs);
+            payload.GpsPing = new WatchSyncPayload.GpsPingDto
+            {
+                Boats = leg.Passes.Select(p => new WatchSyncPayload.GpsPingBoatDto
+                {
+                    PingAt = DeviceUtc(p.PingedAt),
+                    PingLat = p.PingLat,
+                    PingLon = p.PingLon,
+                    Resolved = p.IsResolved,
+                    BackAt = p.ClosestAt is { } back ? DeviceUtc(back) : 0,
+                    CloseM = p.ClosestDistanceM ?? 0,
+                    Name = BoatNamed(p.CompetitorId),
+                }).ToList(),
+            };
+        }
+
+        return payload;
+    }
+
+    // A freshly built shift holds crew objects only; a loaded one holds the ids as well.
+    private static List<Guid> OnIds(WatchShift s) =>
+        s.AssignedCrew.Select(c => c.Id).Concat(s.AssignedCrewIds ?? new List<Guid>()).Distinct().ToList();
+
+    private static List<Guid> StandbyIds(WatchShift s) =>
+        s.StandbyCrew.Select(c => c.Id).Concat(s.StandbyCrewIds ?? new List<Guid>()).Distinct().ToList();
+
+    /// <summary>
     /// Shift times are local wall clocks on the boat, but the payload
     /// carries UTC — so the watch shows duty in the zone the boat is in
     /// without needing the TimeZoneInfo database.

@@ -232,7 +232,7 @@ public partial class WatchSystemPickerPage : ContentPage
     async void OnCopyClicked(object? sender, EventArgs e)
     {
         if ((sender as Button)?.BindingContext is not WatchSystemRow row) return;
-        await Navigation.PushAsync(new EditPatternPage(row.Definition, copyMode: true));
+        await Navigation.PushAsync(new EditPatternPage(row.Definition, asCopy: true));
     }
 
     async void OnPreviewClicked(object? sender, EventArgs e)

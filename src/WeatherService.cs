@@ -20,6 +20,8 @@ public static class WeatherService
 		Timeout = TimeSpan.FromSeconds(15),
 	};
 
+	internal static string Endpoint { get; set; } = "https://api.open-meteo.com/v1/forecast";
+
 	// Why it returned null, for the settings page.
 	public static string? LastError { get; private set; }
 
@@ -38,7 +40,7 @@ public static class WeatherService
 		// Two days of hourly values; wind_speed_unit=kn gives the wind in knots directly.
 		// The default model is left off the request.
 		var url =
-			$"https://api.open-meteo.com/v1/forecast" +
+			Endpoint +
 			$"?latitude={latDeg.ToString("0.####", CultureInfo.InvariantCulture)}" +
 			$"&longitude={lonDeg.ToString("0.####", CultureInfo.InvariantCulture)}" +
 			$"&hourly=temperature_2m,wind_speed_10m,wind_direction_10m,wind_gusts_10m,precipitation,pressure_msl,weather_code" +

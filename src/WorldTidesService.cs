@@ -19,7 +19,7 @@ namespace SyneVan;
 /// </summary>
 public static class WorldTidesService
 {
-    private const string Endpoint = "https://www.worldtides.info/api/v3";
+    internal static string Endpoint { get; set; } = "https://www.worldtides.info/api/v3";
     // Heights every 30 minutes.
     private const int HeightStepSeconds = 1800;
 
@@ -128,7 +128,7 @@ public static class WorldTidesService
         }
         catch (TaskCanceledException) { return new FetchResult { Error = "Request timed out." }; }
         catch (HttpRequestException ex) { return new FetchResult { Error = $"Network error: {ex.Message}" }; }
-        catch (JsonException) { return new FetchResult { Error = "Couldn't parse WorldTides response." }; }
+        catch (Exception e) when (e is JsonException or InvalidOperationException or FormatException) { return new FetchResult { Error = "Couldn't parse WorldTides response." }; }
     }
 
     private static double? Number(JsonElement el, string name) =>

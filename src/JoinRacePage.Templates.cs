@@ -1,0 +1,33 @@
+namespace SyneVan;
+
+// The row templates the code-built page hands its four lists: each is a root page plus a
+// LoadDataTemplate over the card bodies in JoinRacePage.4-.7.
+public partial class JoinRacePage
+{
+    // A saved club, with its Remove button (.4).
+    private sealed class FavouriteTemplate
+    {
+        internal JoinRacePage root;
+        internal object LoadDataTemplate() => root.CreateFavouriteClubTemplate().CreateContent();
+    }
+
+    // A club found by the search (.5).
+    private sealed class ClubTemplate
+    {
+        internal JoinRacePage root;
+        internal object LoadDataTemplate() => root.CreateClubItemTemplate().CreateContent();
+    }
+
+    // A race still to come at the chosen club (.6).
+    private sealed class RaceTemplate
+    {
+        internal JoinRacePage root;
+        internal object LoadDataTemplate() => root.LoadRaceTemplate();
+    }
+
+    // An earlier race at the chosen club, on the dimmer card (.7).
+    private sealed partial class EarlierTemplate
+    {
+        internal JoinRacePage root;
+    }
+}
