@@ -363,6 +363,10 @@ public partial class HandicapPage : ContentPage
     /// </summary>
     private void RefreshStandings()
     {
+        // The Reverse box's IsChecked in the XAML raises this while the page is still loading,
+        // before the labels and grid below exist.
+        if (OurBoatLabel == null)
+            return;
         var cfg = WatchSystemConfig.LoadFromPreferences();
         var now = BoatClock.Now(cfg);
         var raceBoats = competitors.Where(c => c.InThisRace).ToList();

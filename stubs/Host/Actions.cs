@@ -21,6 +21,18 @@ public sealed partial class AppHost
         if (target.Length == 0) throw new CommandError("name or text needed");
         var page = Screen.Current(window) ?? throw new CommandError("no page is showing");
         var all = Screen.Read(window, page);
+        // "ROW > TEXT": TEXT within the list row that shows ROW.
+        if (target.IndexOf(" > ", StringComparison.Ordinal) is var cut and > 0)
+        {
+            var row = Match(all.Where(s => s.Item is not null).ToList(), target[..cut].Trim());
+            all = all.Where(s => s.Item is not null && ReferenceEquals(s.Item, row.Item)).ToList();
+            target = target[(cut + 3)..].Trim();
+        }
+        return Match(all, target);
+    }
+
+    static Seen Match(List<Seen> all, string target)
+    {
         return all.FirstOrDefault(s => s.Name == target)
             ?? all.FirstOrDefault(s => string.Equals(s.Name, target, StringComparison.OrdinalIgnoreCase))
             ?? all.FirstOrDefault(s => string.Equals(Screen.TextOf(s.Element), target, StringComparison.OrdinalIgnoreCase))

@@ -73,7 +73,7 @@ public sealed partial class AppHost : IDisposable
     /// <summary>Starts the app and returns what it printed up to its first page.</summary>
     public string Start()
     {
-        ui = new UiThread(() => { });
+        ui = new UiThread();
         if (!options.CrashOnUnhandled) ui.Unhandled = ex => { LastUnhandled = ex; Print("[unhandled] " + ex); };
         DispatcherProvider.SetCurrent(new UiThread.Provider());
         ui.Start();
@@ -131,7 +131,7 @@ public sealed partial class AppHost : IDisposable
         try
         {
             if (verb.Equals("wait", StringComparison.OrdinalIgnoreCase) && dialogs.Count == 0)
-                Thread.Sleep(TimeSpan.FromSeconds(double.Parse(rest, CultureInfo.InvariantCulture)));   // the UI thread runs on meanwhile
+                Thread.Sleep(TimeSpan.FromSeconds(Number(rest)));   // the UI thread runs on meanwhile
             else Run(() => Command(line.Trim()));
         }
         catch (CommandError ex) { Print("[error] " + ex.Message); }
@@ -156,7 +156,8 @@ public sealed partial class AppHost : IDisposable
         for (var i = 0; i < 5; i++)
         {
             ui.WaitQuiet(options.QuietMs, 10000);
-            if (!Run(() => { var before = Screen.Current(window); Screen.Realise(window); return Screen.Current(window) != before || before?.Handler is null; }))
+            // again while a page newly shows or newly gets its handler (its alerts and Appearing run then)
+            if (!Run(() => { var before = Screen.Current(window); var had = before?.Handler is not null; Screen.Realise(window); return Screen.Current(window) != before || !had; }))
                 break;
         }
         Run(() => { if (dialogs.Count == 0) Print(Screen.Print(window).TrimEnd('\n')); });
@@ -212,10 +213,14 @@ public sealed partial class AppHost : IDisposable
                         if (i < 0) throw new CommandError($"{name} has no item {choice}: {string.Join(" | ", items)}");
                         p.SelectedIndex = i;
                         break;
-                    case DatePicker d: d.Date = DateTime.Parse(choice, CultureInfo.InvariantCulture); break;
-                    case TimePicker t: t.Time = TimeSpan.Parse(choice, CultureInfo.InvariantCulture); break;
-                    case Slider s: s.Value = double.Parse(choice, CultureInfo.InvariantCulture); break;
-                    case Stepper s: s.Value = double.Parse(choice, CultureInfo.InvariantCulture); break;
+                    case DatePicker d:
+                        d.Date = DateTime.TryParse(choice, CultureInfo.InvariantCulture, out var day) ? day : throw new CommandError("a date: YYYY-MM-DD");
+                        break;
+                    case TimePicker t:
+                        t.Time = TimeSpan.TryParse(choice, CultureInfo.InvariantCulture, out var time) ? time : throw new CommandError("a time: HH:MM");
+                        break;
+                    case Slider s: s.Value = Number(choice); break;
+                    case Stepper s: s.Value = Number(choice); break;
                     default: throw new CommandError($"{name} is not a picker");
                 }
                 break;
@@ -250,7 +255,7 @@ public sealed partial class AppHost : IDisposable
                 break;
             case "gps":
             {
-                var n = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(s => double.Parse(s, CultureInfo.InvariantCulture)).ToArray();
+                var n = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(Number).ToArray();
                 if (n.Length < 2) throw new CommandError("gps LAT LON [SOG COG]");
                 device.SetFix(new Location(n[0], n[1], DateTimeOffset.Now)
                 {
@@ -275,7 +280,7 @@ public sealed partial class AppHost : IDisposable
                     Print($"  {r.Schedule?.NotifyTime:ddd dd MMM HH:mm}  #{r.NotificationId}  {r.Title} — {r.Description}  ({r.Android.ChannelId})");
                 break;
             case "help":
-                Print("show | tap TEXT-or-NAME | type NAME TEXT | enter NAME | pick NAME ITEM | check NAME on|off | go ROUTE | menu [TITLE] | back | wait SECONDS | gps LAT LON [SOG COG] | file PATH | scan TEXT | alerts | "
+                Print("show | tap TEXT-or-NAME (ROW > TEXT within a list row) | type NAME TEXT | enter NAME | pick NAME ITEM | check NAME on|off | go ROUTE | menu [TITLE] | back | wait SECONDS | gps LAT LON [SOG COG] | file PATH | scan TEXT | alerts | "
                     + string.Join(" | ", Commands.Keys) + (Commands.Count > 0 ? " | " : "") + "quit");
                 break;
             default:
@@ -287,6 +292,9 @@ public sealed partial class AppHost : IDisposable
     /// <summary>Navigation the Host starts: a failure is printed, as a platform would log it.</summary>
     void Report(Task task) => task.ContinueWith(t => Print("[error] " + t.Exception!.GetBaseException().Message),
         CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, TaskScheduler.Default);
+
+    static double Number(string s) =>
+        double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var n) ? n : throw new CommandError($"not a number: {s}");
 
     static (string Head, string Tail) Split(string s)
     {

@@ -15,17 +15,13 @@ sealed class UiThread : SynchronizationContext, IDispatcher
     /// <summary>Called with an exception that escaped something the UI thread ran.</summary>
     public Action<Exception>? Unhandled;
 
-    public UiThread(Action start)
+    public UiThread()
     {
         thread = new Thread(() =>
         {
             SetSynchronizationContext(this);
             Provider.Loops[Thread.CurrentThread] = this;
-            try
-            {
-                Run(start);
-                foreach (var work in queue.GetConsumingEnumerable()) Run(work);
-            }
+            try { foreach (var work in queue.GetConsumingEnumerable()) Run(work); }
             finally { Provider.Loops.TryRemove(Thread.CurrentThread, out _); }
         }) { Name = "UI", IsBackground = true };
     }
