@@ -12,7 +12,9 @@ public sealed class Device : IDisposable
     public Device(string? dataDir = null)
     {
         if (dataDir != null) DataDir = dataDir;
-        Host = new AppHost(new HostOptions { DataDir = DataDir });
+        ForgetLastDevicesStore();
+        // No web service answers unless a test starts stubs/Services: nothing leaves this machine.
+        Host = new AppHost(new HostOptions { DataDir = DataDir, ServicesUrl = "http://127.0.0.1:9" });
         Screen = Host.Start();
     }
 
@@ -27,4 +29,17 @@ public sealed class Device : IDisposable
     }
 
     public void Dispose() => Host.Dispose();
+
+    /// <summary>A device is a process of its own; in this one, the store's open connection to the
+    /// previous device's database is closed first (files kept), as a new process would start.</summary>
+    static void ForgetLastDevicesStore()
+    {
+        var store = typeof(FileManager).Assembly.GetType("SyneVan.LocalStore")!;
+        const System.Reflection.BindingFlags statics = System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic;
+        (store.GetField("_conn", statics)!.GetValue(null) as IDisposable)?.Dispose();
+        store.GetField("_conn", statics)!.SetValue(null, null);
+        store.GetField("_dataReady", statics)!.SetValue(null, false);
+        store.GetField("_failed", statics)!.SetValue(null, false);
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+    }
 }
