@@ -9,12 +9,12 @@ public sealed class Device : IDisposable
     public readonly AppHost Host;
     public string Screen { get; private set; }
 
-    public Device(string? dataDir = null)
+    public Device(string? dataDir = null, string? services = null)
     {
         if (dataDir != null) DataDir = dataDir;
         ForgetLastDevicesStore();
         // No web service answers unless a test starts stubs/Services: nothing leaves this machine.
-        Host = new AppHost(new HostOptions { DataDir = DataDir, ServicesUrl = "http://127.0.0.1:9" });
+        Host = new AppHost(new HostOptions { DataDir = DataDir, ServicesUrl = services ?? "http://127.0.0.1:9" });
         Screen = Host.Start();
     }
 
@@ -26,6 +26,23 @@ public sealed class Device : IDisposable
     {
         for (var i = 0; i < seconds * 2 && !Screen.Contains(text); i++) Send("wait 0.5");
         return Screen;
+    }
+
+    /// <summary>A new user's first start: the welcome takes <paramref name="name"/> and, with no
+    /// account service answering, carries on without an account to Home.</summary>
+    public Device Welcome(string name = "Anna")
+    {
+        WaitFor("WelcomeNameEntry");
+        Send("type WelcomeNameEntry " + name);
+        Send("tap WelcomeContinueButton");
+        Send("type WelcomeMakeEmailEntry " + name.ToLowerInvariant() + "@example.org");
+        Send("type WelcomeMakePasswordEntry sail-away-2026");
+        Send("type WelcomeMakeConfirmEntry sail-away-2026");
+        Send("tap WelcomeMakeButton");
+        WaitFor("Carry on without an account");
+        Send("tap Carry on without an account");
+        WaitFor("(MainPage)  //home");
+        return this;
     }
 
     public void Dispose() => Host.Dispose();

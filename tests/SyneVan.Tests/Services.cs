@@ -1,0 +1,42 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+
+namespace SyneVan.Tests;
+
+/// <summary>stubs/Services started on a free loopback port, for tests whose job calls a web service:
+/// <c>new Device(services: server.Url)</c>.</summary>
+public sealed class Services : IDisposable
+{
+    public readonly string Url;
+    readonly Process process;
+
+    public Services()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        Url = $"http://127.0.0.1:{port}";
+        var dll = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/Services/bin",
+            new DirectoryInfo(AppContext.BaseDirectory).Parent!.Parent!.Name, "net10.0", "SyneVan.Services.dll"));
+        process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --port {port}") { RedirectStandardOutput = true, RedirectStandardError = true })!;
+        process.OutputDataReceived += (_, _) => { };
+        process.ErrorDataReceived += (_, _) => { };
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        using var http = new HttpClient();
+        for (var i = 0; i < 100; i++)
+        {
+            try { http.GetAsync(Url + "/v1/clubs?search=zz").Wait(); return; }
+            catch { Thread.Sleep(100); }
+        }
+        throw new InvalidOperationException("stubs/Services did not start");
+    }
+
+    public void Dispose()
+    {
+        try { process.Kill(true); } catch { }
+        process.Dispose();
+    }
+}
