@@ -279,8 +279,8 @@ static class Screen
         var sb = new StringBuilder();
         if (page is null) return "(no page)\n";
         var where = window.Page is Shell shell ? "  " + shell.CurrentState?.Location : "";
-        sb.Append("== ").Append(page.GetType().Name).Append(string.IsNullOrEmpty(page.Title) ? "" : $" \"{page.Title}\"")
-          .Append(where).Append(" ==\n");
+        sb.Append("== ").Append(string.IsNullOrEmpty(page.Title) ? page.GetType().Name : page.Title)
+          .Append(" (").Append(page.GetType().Name).Append(')').Append(where).Append(" ==\n");
         foreach (var s in Read(window, page))
             sb.Append(s.Item is null ? "" : "  ").Append(s.Line).Append('\n');
         return sb.ToString();
