@@ -357,7 +357,8 @@ namespace SyneVan
             RefreshPostponeBlock(config, canEdit, raceIsSetUp, preStart, now);
             _endRaceChip.IsVisible = regatta && raceRunning;
             _noMoreRacesChip.IsVisible = regatta && hasCurrentRace;
-            _regattaResultsChip.IsVisible = regatta && started;
+            // Results once there are any: a race under way or sailed, or earlier races of the day.
+            _regattaResultsChip.IsVisible = regatta && (started || config.RegattaRaceNumber > 1);
             _apRow.IsVisible = _postponeCollapsedButton.IsVisible || _endRaceChip.IsVisible
                                || _noMoreRacesChip.IsVisible || _regattaResultsChip.IsVisible;
             var chipCloses = _noMoreRacesChip.IsVisible && _status.Extras.IsVisible;
