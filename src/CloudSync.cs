@@ -767,7 +767,7 @@ internal static class CloudSync
         foreach (var name in new[] { "Registered", "PublishedAt", "Hash", "Error", "Attempt",
             "JoinId", "JoinKey", "AppliedAt", "CrewEtag", "PulledAt", "PullError",
             "Offers", "Withdrawn", "MailHash", "MailSentAt", "MailSeen", "MailSuggest", "MailRemove", "MailSuggestMark",
-            "AdminRev", "AdminHash", "CvsEtag", "CvsOnlineFp", "CvEverSent", "CvOwnFp", "CvOwnAt" })
+            "AdminRev", "AdminHash", "CvsEtag", "CvsOnlineFp", "CvEverSent", "CvOwnFp", "CvOwnAt", "MailTiming", "OkAt" })
             Preferences.Remove(Key(name, boatId));
     }
 

@@ -216,6 +216,7 @@ public partial class CrewPickerPage : ContentPage
             // value.
             inWatchCheckBox.SetBinding(CheckBox.IsCheckedProperty, new Binding("Member.InWatch"));
             inWatchCheckBox.CheckedChanged += root.OnInWatchChanged;
+            SemanticProperties.SetDescription(inWatchCheckBox, "In watch");
             inWatchCheckBox.SetBinding(VisualElement.IsEnabledProperty, new Binding("CanEdit"));
 
             var inWatchLabel = new Label

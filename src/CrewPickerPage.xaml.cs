@@ -397,6 +397,7 @@ public partial class CrewPickerPage : ContentPage
                 MinimumWidthRequest = 0,
             };
             check.CheckedChanged += OnPickCheckChanged;
+            SemanticProperties.SetDescription(check, member.DisplayName);
 
             var name = new Label
             {

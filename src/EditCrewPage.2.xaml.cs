@@ -15,6 +15,7 @@ public partial class EditCrewPage : ContentPage
     private VerticalStackLayout SuggestedCard = null!;
     private VerticalStackLayout SuggestedList = null!;
     private Button AddCrewButton = null!;
+    private Button AddCrewMemberButton = null!;
     private Frame AddCrewCard = null!;
     private Button ChooseContactButton = null!;
     private Label ChosenContactLabel = null!;
@@ -96,7 +97,7 @@ public partial class EditCrewPage : ContentPage
 
         NewExcludeCheck = new CheckBox { IsChecked = false, VerticalOptions = LayoutOptions.Center };
 
-        var addCrewMemberButton = new Button { Text = "Add Crew Member", MinimumWidthRequest = (double)StaticResource("ActionButtonWidth") };
+        var addCrewMemberButton = AddCrewMemberButton = new Button { Text = "Add Crew Member", MinimumWidthRequest = (double)StaticResource("ActionButtonWidth") };
         Grid.SetColumn(addCrewMemberButton, 0);
         addCrewMemberButton.Clicked += OnAddCrewClicked;
 

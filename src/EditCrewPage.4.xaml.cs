@@ -20,6 +20,7 @@ public partial class EditCrewPage : ContentPage
             // These string paths resolve against each row's binding context, so crew items need
             // IsSelected and Name properties.
             isSelectedCB.SetBinding(CheckBox.IsCheckedProperty, "IsSelected");
+            isSelectedCB.SetBinding(SemanticProperties.DescriptionProperty, "Name");
             var nameLabel = new Label { VerticalOptions = LayoutOptions.Center };
             nameLabel.SetBinding(Label.TextProperty, "Name");
             return new HorizontalStackLayout {

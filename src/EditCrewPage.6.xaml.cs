@@ -197,6 +197,7 @@ public partial class EditCrewPage : ContentPage
                 // box reads the opposite way to its label.
                 InJWCheck.SetBinding(CheckBox.IsCheckedProperty, new Binding("Member.InWatch", converter: (IValueConverter)FindResource("InvertBool")));
                 InJWCheck.CheckedChanged += root.OnInWatchChanged;
+                SemanticProperties.SetDescription(InJWCheck, "Exclude from watch systems");
                 InJWCheck.SetValue(View.VerticalOptionsProperty, LayoutOptions.Center);
                 JWRow.Children.Add(InJWCheck);
                 var JWLabel = new Label();

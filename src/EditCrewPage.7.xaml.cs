@@ -19,6 +19,7 @@ public partial class EditCrewPage : ContentPage
 				VerticalOptions = LayoutOptions.Center,
 			};
 			checkBox.SetBinding(CheckBox.IsCheckedProperty, "IsSelected");
+			checkBox.SetBinding(SemanticProperties.DescriptionProperty, "Name");
 			// Runs for each created row, and also fires when the binding sets IsChecked, not only
 			// on taps.
 			checkBox.CheckedChanged += OnRoleCheckboxChanged;

@@ -91,6 +91,7 @@ public partial class MyRolesPage : ContentPage
             };
             // Any toggle counts as a change, even one undone by a second toggle.
             cb.CheckedChanged += (_, _) => dirty.MarkDirty();
+            SemanticProperties.SetDescription(cb, role);
             var label = new Label
             {
                 Text = role,

@@ -28,7 +28,20 @@ public sealed partial class AppHost
             all = all.Where(s => s.Item is not null && ReferenceEquals(s.Item, row.Item)).ToList();
             target = target[(cut + 3)..].Trim();
         }
+        // An in-app dialog (Dialogs' overlay) covers the page: its buttons are matched first.
+        var onTop = all.Where(s => InDialog(s.Element)).ToList();
+        if (onTop.Count > 0)
+            try { return Match(onTop, target); } catch (CommandError) { }
         return Match(all, target);
+    }
+
+    static readonly Color DialogBackdrop = Color.FromArgb("#B3000000");
+
+    static bool InDialog(Element e)
+    {
+        for (var p = e; p is not null; p = p.Parent)
+            if (p is Grid { BackgroundColor: { } c } g && c.Equals(DialogBackdrop) && g.GestureRecognizers.Count > 0) return true;
+        return false;
     }
 
     static Seen Match(List<Seen> all, string target)
