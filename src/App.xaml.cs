@@ -67,6 +67,8 @@ public partial class App : Application
 
         // Tide refresh on launch, fire-and-forget.
         _ = Task.Run(() => TideRefresh.AutoIfDueAsync(appOpened: true));
+        _ = Task.Run(() => AutoBackup.RunIfDueAsync());
+        _ = Task.Run(() => AccountService.RunIfDueAsync());
 
         return w;
     }
@@ -100,6 +102,8 @@ public partial class App : Application
             {
                 _ = Task.Run(() => CloudSync.SyncIfDueAsync());
                 _ = Task.Run(() => TideRefresh.AutoIfDueAsync(appOpened: true));
+                _ = Task.Run(() => AutoBackup.RunIfDueAsync());
+                _ = Task.Run(() => AccountService.RunIfDueAsync());
             }
         }
         catch (Exception ex) { CrashLog.Record("Online sync (timer)", ex); }
