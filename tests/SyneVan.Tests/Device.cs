@@ -58,5 +58,6 @@ public sealed class Device : IDisposable
         store.GetField("_dataReady", statics)!.SetValue(null, false);
         store.GetField("_failed", statics)!.SetValue(null, false);
         Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        typeof(FileManager).Assembly.GetType("SyneVan.BoatStore")!.GetField("_cache", statics)!.SetValue(null, null);
     }
 }

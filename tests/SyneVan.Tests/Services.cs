@@ -18,8 +18,13 @@ public sealed class Services : IDisposable
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
         Url = $"http://127.0.0.1:{port}";
-        var dll = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/Services/bin",
-            new DirectoryInfo(AppContext.BaseDirectory).Parent!.Parent!.Name, "net10.0", "SyneVan.Services.dll"));
+        // Beside the tests' own build: bin/Services/<config>/ under an artifacts folder, else stubs/Services/bin/<Config>/net10.0/.
+        var here = new DirectoryInfo(AppContext.BaseDirectory);
+        var dll = new[]
+        {
+            Path.Combine(here.Parent!.Parent!.FullName, "Services", here.Name, "SyneVan.Services.dll"),
+            Path.Combine(here.FullName, "../../../../../stubs/Services/bin", here.Parent!.Name, "net10.0", "SyneVan.Services.dll"),
+        }.Select(Path.GetFullPath).First(File.Exists);
         process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --port {port}") { RedirectStandardOutput = true, RedirectStandardError = true })!;
         process.OutputDataReceived += (_, _) => { };
         process.ErrorDataReceived += (_, _) => { };

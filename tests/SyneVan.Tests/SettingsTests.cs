@@ -34,7 +34,8 @@ public class SettingsTests
         Assert.Contains("#HomeIconImage \"home_icon_night.png\"", phone.Send("tap ThemeNightButton"));
 
         phone.Send("check Use24HourSwitch off");
-        Assert.Contains("#BoatTimeStatusLabel \"Locked to UTC−01:00.\"", phone.Send("tap Boat time  −1h"));
+        var nudged = phone.Send("tap Boat time  −1h");
+        Assert.True(nudged.Contains("#BoatTimeStatusLabel \"Locked to UTC−01:00.\""), nudged);
         phone.Send("check FeetSwitch on");
         phone.Send("check FahrenheitSwitch on");
         Assert.True(AppSettings.UseFahrenheit);
@@ -70,16 +71,19 @@ public class SettingsTests
     public void FaqShowsItsQuestionsInTheDevicesWordsAndHidesTheGarminCardWithoutAWatch()
     {
         using var phone = new Device().Welcome("Anna");
-        var faq = phone.Send("menu FAQ");
+        phone.Send("menu Settings");
+        var faq = phone.Send("tap Watch and alarm questions");
         Assert.Contains("Label \"Can I set alarms on my phone instead of a watch?\"", faq);
         Assert.Contains("Label \"Can I use a different account on this computer?\"", faq);   // the helm's laptop
         Assert.Contains("Label \"THE GARMIN WATCH\"", faq);
+        phone.Send("back");
 
         phone.Send("menu Crew");
         phone.Send("tap Your data, and this device's watch pairing");
         phone.Send("pick WatchTypePicker No watch");
         phone.Send("back");
-        faq = phone.Send("menu FAQ");
+        phone.Send("menu Settings");
+        faq = phone.Send("tap Watch and alarm questions");
         Assert.DoesNotContain("THE GARMIN WATCH", faq);
         Assert.Contains("Label \"Does SyneVan need a signal?\"", faq);
     }
@@ -114,8 +118,9 @@ public class SettingsTests
         Assert.Equal(id, Microsoft.Maui.ApplicationModel.DataTransfer.Clipboard.Default.GetTextAsync().Result);
         phone.Send("tap OK");
 
-        var synced = phone.Send("tap Sync and test connection");
-        Assert.Contains("[watch] received", synced);
+        phone.Send("tap Sync and test connection");
+        var synced = phone.WaitFor("Sent to the watch");
+        Assert.Contains("[watch] received", phone.Host.Output);
         Assert.Matches("#WatchSyncStatusLabel \"Sent to the watch [^\"]+ — \\d+ shifts.\"", synced);
 
         phone.Send("check NotificationsSwitch off");

@@ -36,14 +36,13 @@ public class ShellTests
             Assert.True(seen.Contains(page), $"menu {entry} did not open {page}:\n{seen}");
             // A race page with no race yet says so, and OK takes the user to the race calendar.
             if (seen.Contains("Label \"No race yet\"")) log += phone.Send("tap OK");
-            log += phone.Send("menu Home");
         }
         Assert.DoesNotContain("[unhandled]", log);
         Assert.DoesNotContain("[error]", log);
 
         // The menu's Crew pages are the signed-in crew member's own.
         Assert.Contains("Anna", phone.Send("menu Personal"));
-        phone.Send("menu Home");
+        Assert.Contains("(MainPage)  //home", phone.Send("menu Home"));
 
         // The title bar's tabs switch areas, and Back returns through the areas visited.
         Assert.Contains("(RacePage)  //race", phone.Send("tap RaceIconBox"));
@@ -52,5 +51,57 @@ public class ShellTests
         Assert.Contains("(MyDetailsPage)  //crew", phone.Send("back"));
         Assert.Contains("(RacePage)  //race", phone.Send("back"));
         Assert.Contains("(MainPage)  //home", phone.Send("back"));
+    }
+
+    [Fact]
+    public void QuittingSendsThePendingBackupAndTheNextStartOffersAnUnhandledErrorInTheContactForm()
+    {
+        using var server = new Services();
+        string dataDir, token;
+        using (var phone = new Device(services: server.Url))
+        {
+            dataDir = phone.DataDir;
+            phone.WaitFor("WelcomeNameEntry");
+            phone.Send("type WelcomeNameEntry Anna");
+            phone.Send("tap WelcomeContinueButton");
+            phone.Send("type WelcomeMakeEmailEntry anna@example.org");
+            phone.Send("type WelcomeMakePasswordEntry sail-away-2026");
+            phone.Send("type WelcomeMakeConfirmEntry sail-away-2026");
+            phone.Send("tap WelcomeMakeButton");
+            phone.WaitFor("(MainPage)  //home");
+            token = Microsoft.Maui.Storage.Preferences.Default.Get("AccountToken", "");
+            Assert.NotEmpty(token);
+            // A change to her own data waits 20 s before it goes to her account; quitting sends it now.
+            phone.Send("menu Getting started");
+            phone.Send("tap Hide the Getting started button");
+            phone.Send("quit");
+        }
+        using var http = new HttpClient();
+        http.DefaultRequestHeaders.Authorization = new("Bearer", token);
+        var backup = "";
+        for (var i = 0; i < 50 && !backup.Contains("\"GettingStartedHidden\":true"); i++, Thread.Sleep(200))
+            backup = http.GetStringAsync(server.Url + "/v1/account/backup").Result;
+        Assert.Contains("\"GettingStartedHidden\":true", backup);
+
+        // Work the app set going and never looked at again fails: CrashLog keeps what it was.
+        using var again = new Device(dataDir, services: server.Url);
+        again.WaitFor("(MainPage)  //home");
+        FailUnwatched();
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
+        var about = again.Send("menu About");
+        Assert.Contains("CheckBox #IncludeErrorCheck on", about);
+        var mail = again.Send("tap Send email");
+        Assert.Contains("[e-mail] to support@crewwatch.example", mail);
+        Assert.Contains("Last error:", mail);
+        Assert.Contains("Unobserved task", mail);
+        Assert.Contains("The tide table went missing", mail);
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    static void FailUnwatched()
+    {
+        var task = Task.Run(() => throw new InvalidOperationException("The tide table went missing"));
+        ((IAsyncResult)task).AsyncWaitHandle.WaitOne();
     }
 }
