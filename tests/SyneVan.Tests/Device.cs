@@ -1,3 +1,4 @@
+using System.Reflection;
 using SyneVan.Host;
 
 namespace SyneVan.Tests;
@@ -47,17 +48,20 @@ public sealed class Device : IDisposable
 
     public void Dispose() => Host.Dispose();
 
-    /// <summary>A device is a process of its own; in this one, the store's open connection to the
-    /// previous device's database is closed first (files kept), as a new process would start.</summary>
+    /// <summary>A device is a process of its own. In this one, the app's static state from the previous
+    /// device is dropped first, as a new process starts: the store's connection is closed (files kept),
+    /// every static field goes back to its default and each static constructor runs again.</summary>
     static void ForgetLastDevicesStore()
     {
-        var store = typeof(FileManager).Assembly.GetType("SyneVan.LocalStore")!;
-        const System.Reflection.BindingFlags statics = System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic;
-        (store.GetField("_conn", statics)!.GetValue(null) as IDisposable)?.Dispose();
-        store.GetField("_conn", statics)!.SetValue(null, null);
-        store.GetField("_dataReady", statics)!.SetValue(null, false);
-        store.GetField("_failed", statics)!.SetValue(null, false);
+        const BindingFlags statics = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+        var app = typeof(FileManager).Assembly;
+        (app.GetType("SyneVan.LocalStore")!.GetField("_conn", statics)!.GetValue(null) as IDisposable)?.Dispose();
         Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        typeof(FileManager).Assembly.GetType("SyneVan.BoatStore")!.GetField("_cache", statics)!.SetValue(null, null);
+        foreach (var type in app.GetTypes().Where(t => !t.ContainsGenericParameters))
+        {
+            foreach (var field in type.GetFields(statics).Where(f => !f.IsLiteral && !f.IsInitOnly))
+                field.SetValue(null, field.FieldType.IsValueType ? Activator.CreateInstance(field.FieldType) : null);
+            type.TypeInitializer?.Invoke(null, null);
+        }
     }
 }
