@@ -25,7 +25,6 @@ public partial class TidesPage : ContentPage
         base.OnAppearing();
         // Follow the 12h/24h setting each time the page is shown.
         NewTimePicker.Format = TimeFormat.PickerFormat;
-        Console.WriteLine("DBG appearing lat="+WatchSystemConfig.LoadFromPreferences().LatitudeDeg);
         Refresh();
         // Removed before adding, so coming back to the page never leaves two handlers attached.
         TideRefresh.Changed -= OnTidesChanged;

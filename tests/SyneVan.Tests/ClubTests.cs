@@ -4,11 +4,52 @@ using System.Net.Sockets;
 
 namespace SyneVan.Tests;
 
+/// <summary>stubs/Services on a free loopback port serving a copy of its clubs.json (<c>--clubs</c>), which a
+/// test may change as a club would change its entry list.</summary>
+sealed class ClubServer : IDisposable
+{
+    public readonly string Url, ClubsFile;
+    readonly Process process;
+
+    public ClubServer()
+    {
+        var dll = new[] { "../../Services/debug", "../../../../../stubs/Services/bin/Debug/net10.0" }
+            .Select(d => Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, d, "SyneVan.Services.dll"))).First(File.Exists);
+        ClubsFile = Path.Combine(Path.GetTempPath(), "synevan-clubs-" + Guid.NewGuid().ToString("N") + ".json");
+        File.Copy(Path.Combine(Path.GetDirectoryName(dll)!, "clubs.json"), ClubsFile);
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        Url = $"http://127.0.0.1:{port}";
+        process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --port {port} --clubs \"{ClubsFile}\"") { RedirectStandardOutput = true, RedirectStandardError = true })!;
+        process.OutputDataReceived += (_, _) => { };
+        process.ErrorDataReceived += (_, _) => { };
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        using var http = new HttpClient();
+        for (var i = 0; i < 100; i++)
+        {
+            try { http.GetAsync(Url + "/v1/clubs?search=zz").Wait(); return; }
+            catch { Thread.Sleep(100); }
+        }
+        throw new InvalidOperationException("stubs/Services did not start");
+    }
+
+    public void Dispose()
+    {
+        try { process.Kill(true); } catch { }
+        process.Dispose();
+        File.Delete(ClubsFile);
+    }
+}
+
 public class ClubTests
 {
     /// <summary>A new user with an account on stubs/Services, at Home.</summary>
     static Device Start(string services)
     {
+        TimingTests.ForgetLastDevicesStatics();
         var phone = new Device(services: services);
         phone.WaitFor("WelcomeNameEntry");
         phone.Send("type WelcomeNameEntry Anna");
@@ -38,7 +79,7 @@ public class ClubTests
     [Fact]
     public void JoinAClubRaceStoresTheRaceItsRatingListAndItsBoats()
     {
-        using var server = new Services();
+        using var server = new ClubServer();
         using var phone = Start(server.Url);
         AppSettings.BoatName = "Morwenna";   // on the club's entry list, in IRC 2
         phone.Send("menu Race calendar");
@@ -59,7 +100,7 @@ public class ClubTests
         Assert.Contains("IRC 1 1.050 and over · IRC 2 0.980–1.050", phone.Screen);
         phone.Send("tap JoinButton");
         phone.WaitFor("Race added");
-        phone.Send("OK");
+        phone.Send("tap OK");
 
         var race = Assert.Single(FileManager.LoadUpcomingRaces());
         Assert.Equal("Plymouth to Fowey Passage Race", race.Name);
@@ -67,9 +108,213 @@ public class ClubTests
         Assert.Contains(FileManager.LoadClassBandSets(), s => s.Name == "IRC bands");
         Assert.Contains(FileManager.LoadCompetitors(), c => c.Name == "Blue Jacket" && c.Rating == 1.082);
         Assert.Contains("rwyc-plymouth", AppSettings.FavouriteClubsJson);
-        phone.Send("back");
-        phone.Send("back");
-        phone.Send("tap JoinClubRaceButton");
+        phone.WaitFor("(JoinRacePage)");
+        phone.Send("tap Choose another club");
         Assert.Contains("YOUR CLUBS", phone.Screen);
+    }
+
+    [Fact]
+    public void ClubEntryRefreshWhileHomeShowsTakesTheClubsChangedEntryList()
+    {
+        using var server = new ClubServer();
+        using var phone = Start(server.Url);
+        JoinFoweyRace(phone);
+        phone.Send("tap JoinButton");
+        phone.WaitFor("Race added");
+        phone.Send("tap OK");
+        // The club swaps a withdrawn boat for a late entry.
+        File.WriteAllText(server.ClubsFile, File.ReadAllText(server.ClubsFile)
+            .Replace("{ \"name\": \"Dunlin\", \"sailNumber\": \"GBR 6603\"", "{ \"name\": \"Kittiwake\", \"sailNumber\": \"GBR 7070\""));
+        phone.Send("go //home");
+        // What CloudSync's due-check starts (ClubEntrySync is internal): one look, without the 5-minute gap.
+        var sync = typeof(FileManager).Assembly.GetType("SyneVan.ClubEntrySync")!;
+        ((Task)sync.GetMethod("RunAsync", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!.Invoke(null, [true])!).Wait();
+
+        var race = Assert.Single(FileManager.LoadUpcomingRaces());
+        var boats = FileManager.LoadCompetitors();
+        var fleet = boats.Where(c => race.SelectedFleetIds.Contains(c.Id)).Select(c => c.Name).ToList();
+        Assert.Contains("Kittiwake", fleet);
+        Assert.DoesNotContain("Dunlin", fleet);
+        Assert.Equal(5, fleet.Count);
+    }
+
+    [Fact]
+    public void BoatDirectoryAddsEditsDeletesFiltersAndTakesThePracticeFleet()
+    {
+        using var phone = TimingTests.Fresh();
+        phone.Send("menu Boat Directory");
+        phone.Send("tap AddBoatButton");
+        phone.Send("type NewNameEntry kestrel");
+        phone.Send("type NewSailNumberEntry GBR 123");
+        phone.Send("type NewRatingEntry 1.015");
+        phone.Send("tap SaveNewBoatButton");
+        Assert.Contains("Label \"Kestrel\"", phone.Screen);
+        Assert.Contains("GBR 123 · IRC 1.015", phone.Screen);
+
+        phone.Send("tap Kestrel");
+        phone.Send("type \"Rating (TCC or s/nm)\" 1.025");
+        phone.Send("tap Save");
+        Assert.Contains("GBR 123 · IRC 1.025", phone.Screen);
+        Assert.Equal(1.025, FileManager.LoadCompetitors().Single().Rating);
+
+        phone.Send("tap PracticeFleetButton");
+        phone.WaitFor("Practice fleet added");
+        phone.Send("tap OK");
+        Assert.Equal(7, FileManager.LoadCompetitors().Count);
+        Assert.Contains("Remove the practice fleet", phone.Screen);
+        phone.Send("type SearchEntry green");
+        Assert.Contains("SyneVan Green", phone.Screen);
+        Assert.DoesNotContain("Kestrel", phone.Screen);
+        phone.Send("type SearchEntry");
+        phone.Send("pick ClassFilterPicker Unclassified");
+        Assert.Contains("Kestrel", phone.Screen);
+        Assert.DoesNotContain("SyneVan", phone.Screen.Replace("SyneVan Red, Blue", ""));
+        phone.Send("pick ClassFilterPicker All classes");
+
+        phone.Send("tap PracticeFleetButton");
+        phone.WaitFor("Remove");
+        phone.Send("tap Remove");
+        Assert.Equal("Kestrel", FileManager.LoadCompetitors().Single().Name);
+
+        phone.Send("tap Kestrel");
+        phone.Send("tap Delete");
+        phone.Send("tap Delete");
+        Assert.Empty(FileManager.LoadCompetitors());
+        Assert.Contains("No other boats yet", phone.Screen);
+    }
+
+    [Fact]
+    public void ClassRatingListsAreMadeEditedUsedAndAppliedToTheRacesBoats()
+    {
+        using var phone = TimingTests.Fresh();
+        TimingTests.SaveRace();
+        FileManager.SaveCompetitors(new List<Competitor> { new() { Name = "Tern", Rating = 1.03, Class = "Cruisers", InThisRace = true } });
+        phone.Send("menu Race settings");
+        phone.Send("tap + New list");
+        phone.Send("type \"e.g. RORC IRC\" Club IRC");
+        phone.Send("tap Create");
+        Assert.Contains("\"Club IRC\" is ready.", phone.Screen);
+        // The new list opens with the default bands; the first band is renamed and saved on leaving the field.
+        phone.Send("type \"IRC One\" Big boats");
+        var list = FileManager.LoadClassBandSets().Single(s => s.Name == "Club IRC");
+        Assert.Equal("Big boats", list.Bands[0].Name);
+        phone.Send("tap Use for this race");
+        Assert.Equal(list.Id, WatchSystemConfig.LoadFromPreferences().RatingListId);
+        phone.Send("tap Apply to this race's boats");
+        phone.WaitFor("Classes applied");
+        Assert.Contains("Updated 1 of 1 boats in this race.", phone.Screen);
+        Assert.Equal("IRC Three", FileManager.LoadCompetitors().Single().Class);
+    }
+
+    [Fact]
+    public void APlannedRaceIsAddedThenEditedFromTheCalendar()
+    {
+        using var phone = TimingTests.Fresh();
+        phone.Send("menu Race calendar");
+        phone.Send("tap AddUpcomingButton");
+        phone.Send("type RaceNameEntry Autumn Cup");
+        phone.Send("pick CoursePicker Day race");
+        phone.Send("tap Save");
+        phone.WaitFor("(RaceCalendarPage)");
+        Assert.Contains("Day race (out and back same day)", phone.Screen);
+        phone.Send("tap Edit");
+        phone.Send("type RaceNameEntry Autumn Cup 2");
+        phone.Send("type DistanceEntry 14");
+        phone.Send("tap Save");
+        phone.WaitFor("(RaceCalendarPage)");
+        Assert.Contains("Autumn Cup 2", phone.Screen);
+        var race = Assert.Single(FileManager.LoadUpcomingRaces());
+        Assert.Equal(("Autumn Cup 2", 14.0), (race.Name, race.RaceDistanceNm));
+    }
+
+    const string EntryCsv = "Boat Name,Sail No,Class,Type,TCC,Skipper\n"
+        + "Blue Jacket,GBR 4521,IRC 1,IRC,1.082,Jo\n"
+        + "Morwenna,GBR 8810,IRC 2,IRC,1.012,Al\n"
+        + ",GBR 1,IRC 3,IRC,0.9,Nobody\n";
+
+    /// <summary>Race entry ▸ Import with column mapping: pick the file, check the preview, apply.</summary>
+    static void Import(Device phone, string file)
+    {
+        phone.Send("menu Race entry");
+        phone.Send("tap ImportChevron");
+        phone.Send("tap ImportMappedButton");
+        phone.Send("file " + file);
+        phone.Send("tap Pick CSV or Excel…");
+        phone.WaitFor("MAP COLUMNS");
+        Assert.Contains("2 added · 0 updated · 1 skipped", phone.Screen);
+        Assert.Contains("Row 3: No matching sail number and no name to add as new", phone.Screen);
+        phone.Send("tap ApplyButton");
+        phone.Send("tap Import");
+        phone.WaitFor("Import complete");
+        phone.Send("tap OK");
+    }
+
+    [Fact]
+    public void ImportBoatsFromCsvReplacesTheEntryList()
+    {
+        using var phone = TimingTests.Fresh();
+        var old = new Competitor { Name = "Old Timer", SailNumber = "GBR 9", Rating = 1.0, InThisRace = true };
+        var kept = new Competitor { Name = "Morwenna", SailNumber = "GBR 8810", Rating = 1.0, InThisRace = false };
+        FileManager.SaveCompetitors(new List<Competitor> { old, kept });
+        var csv = Path.Combine(phone.DataDir, "entries.csv");
+        File.WriteAllText(csv, EntryCsv);
+        phone.Send("menu Race entry");
+        phone.Send("tap ImportChevron");
+        phone.Send("tap ImportMappedButton");
+        phone.Send("file " + csv);
+        phone.Send("tap Pick CSV or Excel…");
+        phone.WaitFor("MAP COLUMNS");
+        Assert.Contains("1 added · 1 updated · 1 skipped", phone.Screen);
+        phone.Send("tap ApplyButton");
+        phone.Send("tap Import");
+        phone.WaitFor("Import complete");
+
+        var boats = FileManager.LoadCompetitors();
+        Assert.Equal(new[] { "Blue Jacket", "Morwenna" }, boats.Where(b => b.InThisRace).Select(b => b.Name).OrderBy(n => n));
+        Assert.Equal(1.012, boats.Single(b => b.Name == "Morwenna").Rating);
+        Assert.False(boats.Single(b => b.Name == "Old Timer").InThisRace);
+    }
+
+    [Fact]
+    public void ImportBoatsFromXlsx()
+    {
+        using var phone = TimingTests.Fresh();
+        var xlsx = Path.Combine(phone.DataDir, "entries.xlsx");
+        WriteXlsx(xlsx, EntryCsv.TrimEnd('\n').Split('\n').Select(l => l.Split(',')).ToArray());
+        Import(phone, xlsx);
+        var boats = FileManager.LoadCompetitors();
+        Assert.Equal(2, boats.Count(b => b.InThisRace));
+        Assert.Equal("IRC 1", boats.Single(b => b.Name == "Blue Jacket").Class);
+    }
+
+    /// <summary>A one-sheet workbook: text in shared strings, numbers as numbers.</summary>
+    static void WriteXlsx(string path, string[][] rows)
+    {
+        const string ns = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
+        var strings = new List<string>();
+        var sheet = new System.Text.StringBuilder($"<worksheet xmlns=\"{ns}\"><sheetData>");
+        for (var r = 0; r < rows.Length; r++)
+        {
+            sheet.Append($"<row r=\"{r + 1}\">");
+            for (var c = 0; c < rows[r].Length; c++)
+            {
+                var cell = rows[r][c];
+                if (cell.Length == 0) continue;
+                var at = $"{(char)('A' + c)}{r + 1}";
+                if (double.TryParse(cell, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out _))
+                    sheet.Append($"<c r=\"{at}\"><v>{cell}</v></c>");
+                else
+                {
+                    strings.Add(cell);
+                    sheet.Append($"<c r=\"{at}\" t=\"s\"><v>{strings.Count - 1}</v></c>");
+                }
+            }
+            sheet.Append("</row>");
+        }
+        sheet.Append("</sheetData></worksheet>");
+        using var zip = System.IO.Compression.ZipFile.Open(path, System.IO.Compression.ZipArchiveMode.Create);
+        void Put(string name, string text) { using var w = new StreamWriter(zip.CreateEntry(name).Open()); w.Write(text); }
+        Put("xl/worksheets/sheet1.xml", sheet.ToString());
+        Put("xl/sharedStrings.xml", $"<sst xmlns=\"{ns}\">" + string.Concat(strings.Select(t => $"<si><t>{System.Security.SecurityElement.Escape(t)}</t></si>")) + "</sst>");
     }
 }

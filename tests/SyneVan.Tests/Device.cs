@@ -29,8 +29,8 @@ public sealed class Device : IDisposable
         return Screen;
     }
 
-    /// <summary>A new user's first start: the welcome takes <paramref name="name"/> and, with no
-    /// account service answering, carries on without an account to Home.</summary>
+    /// <summary>A new user's first start: the welcome takes <paramref name="name"/>, makes an account
+    /// (or, with no account service answering, carries on without one) and opens Home.</summary>
     public Device Welcome(string name = "Anna")
     {
         WaitFor("WelcomeNameEntry");
@@ -40,28 +40,36 @@ public sealed class Device : IDisposable
         Send("type WelcomeMakePasswordEntry sail-away-2026");
         Send("type WelcomeMakeConfirmEntry sail-away-2026");
         Send("tap WelcomeMakeButton");
-        WaitFor("Carry on without an account");
-        Send("tap Carry on without an account");
+        // With the account service answering, Home opens; with none, the welcome offers to carry on.
+        for (var i = 0; i < 20 && !Screen.Contains("(MainPage)  //home") && !Screen.Contains("Carry on without an account"); i++) Send("wait 0.5");
+        if (Screen.Contains("Carry on without an account")) Send("tap Carry on without an account");
         WaitFor("(MainPage)  //home");
         return this;
     }
 
     public void Dispose() => Host.Dispose();
 
-    /// <summary>A device is a process of its own. In this one, the app's static state from the previous
-    /// device is dropped first, as a new process starts: the store's connection is closed (files kept),
-    /// every static field goes back to its default and each static constructor runs again.</summary>
+    /// <summary>A device is a process of its own. In this one, the app's state kept in statics from the
+    /// previous device is dropped first, as a new process starts: the store's connection is closed
+    /// (files kept), the boat row cache and the location listener are forgotten.</summary>
     static void ForgetLastDevicesStore()
     {
-        const BindingFlags statics = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+        const BindingFlags statics = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
         var app = typeof(FileManager).Assembly;
-        (app.GetType("SyneVan.LocalStore")!.GetField("_conn", statics)!.GetValue(null) as IDisposable)?.Dispose();
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        foreach (var type in app.GetTypes().Where(t => !t.ContainsGenericParameters))
+        void Reset(string type, params string[] fields)
         {
-            foreach (var field in type.GetFields(statics).Where(f => !f.IsLiteral && !f.IsInitOnly))
-                field.SetValue(null, field.FieldType.IsValueType ? Activator.CreateInstance(field.FieldType) : null);
-            type.TypeInitializer?.Invoke(null, null);
+            foreach (var name in fields)
+            {
+                var f = app.GetType(type)!.GetField(name, statics)!;
+                if (f.GetValue(null) is Microsoft.Data.Sqlite.SqliteConnection open) open.Dispose();
+                f.SetValue(null, f.FieldType.IsValueType ? Activator.CreateInstance(f.FieldType) : null);
+            }
         }
+        Reset("SyneVan.LocalStore", "_conn", "_dataReady", "_failed");
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        Reset("SyneVan.BoatStore", "_cache");
+        Reset("SyneVan.LocationService", "_listening", "_wired", "_speedRefFix", "LocationChanged", "<Current>k__BackingField",
+            "<LastError>k__BackingField", "<SpeedKnots>k__BackingField", "<SpeedAt>k__BackingField", "<PermissionDenied>k__BackingField");
+    }
     }
 }

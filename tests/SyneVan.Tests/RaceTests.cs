@@ -16,6 +16,7 @@ public class RaceTests
         config.RaceDate = gun.Date;
         config.StartTime = gun.TimeOfDay;
         config.DurationHours = 8;
+        config.WatchStartTime = gun.TimeOfDay;
         config.CourseType = course;
         config.ClassStarts = new() { new ClassStart { Class = "IRC 1", StartTime = gun.TimeOfDay } };
         WatchSystemConfig.SaveToPreferences(config);
@@ -26,14 +27,266 @@ public class RaceTests
         });
     }
 
+    // Job 1: the race hub ends a running race (with the finish timing offered) and closes it:
+    // archived to the calendar's past, schedule and race crew cleared.
     [Fact]
-    public void Diag()
+    public void Hub_EndsAndClosesTheRace()
     {
         using var phone = new Device().Welcome("Anna");
-        var log = new System.Text.StringBuilder();
-        void Do(string c) { log.AppendLine("##### " + c); log.AppendLine(string.Join("\n", phone.Send(c).Split('\n').Where(l => !l.Contains("IconBox") && !l.Contains("IconImage")))); }
         SaveRace(Minute(DateTime.Now).AddMinutes(-30));
-        foreach (var c in File.ReadAllLines("/tmp/rj/diag.txt")) Do(c);
-        File.WriteAllText("/tmp/rj/diag.out", log.ToString());
+        phone.Send("go //race");
+        Assert.Contains("Under way since", phone.Screen);
+        phone.Send("tap End race");
+        Assert.Contains("End race and time the boats finishing", phone.Screen);
+        phone.Send("tap End race");
+        Assert.Contains("Race ended", phone.WaitFor("Race ended"));
+        phone.Send("tap OK");
+        Assert.Contains("Finished", phone.Screen);
+        phone.Send("tap Close race");
+        phone.Send("tap Close race");
+        Assert.Contains("No race set up", phone.WaitFor("Race closed"));
+        Assert.Empty(FileManager.LoadSchedule());
+        Assert.Empty(FileManager.LoadRaceCrew());
+        phone.Send("tap OK");
+        phone.Send("tap Set up");
+        Assert.Contains("(RaceCalendarPage)", phone.Screen);
+        Assert.Contains("Round the Island", phone.Screen[phone.Screen.IndexOf("PAST")..]);
+    }
+
+    // A regatta: the next race starts from the sheet's "In 5 minutes", the Results chip lists the
+    // sailed race, and "No more races" closes the day.
+    [Fact]
+    public void Hub_RegattaNextRaceResultsAndNoMoreRaces()
+    {
+        using var phone = new Device().Welcome("Anna");
+        SaveRace(Minute(DateTime.Now).AddMinutes(-30), CourseTypes.Regatta, "Cowes Week");
+        phone.Send("go //race");
+        Assert.Contains("Race 1 under way", phone.Screen);
+        phone.Send("tap Start next race");
+        phone.Send("tap In 5 minutes");
+        Assert.Contains("The gun is in 5 minutes", phone.WaitFor("Race 2 started"));
+        Assert.Equal(2, WatchSystemConfig.LoadFromPreferences().RegattaRaceNumber);
+        phone.Send("tap OK");
+        Assert.Contains("Race 2 starts", phone.Screen);
+        phone.Send("tap Results");
+        Assert.Contains("Cowes Week — Race 1", phone.Screen);
+        phone.Send("back");
+        phone.Send("tap No more races");
+        phone.Send("tap No more races");
+        Assert.Contains("No race set up", phone.WaitFor("Regatta closed"));
+        Assert.Contains(FileManager.LoadRaceArchive(), r => r.Name == "Cowes Week — Race 1");
+    }
+
+    // AP +1 and +15 stack onto the start and every class's own AP; Reset clears them all.
+    [Fact]
+    public void Hub_PostponementStacksAndResets()
+    {
+        using var phone = new Device().Welcome("Anna");
+        var gun = Minute(DateTime.Now).AddHours(2);
+        SaveRace(gun);
+        phone.Send("go //race");
+        phone.Send("tap AP?");
+        phone.Send("tap AP +1");
+        phone.Send("tap AP +15");
+        Assert.Contains($"AP flying — start postponed 16 min to {gun.AddMinutes(16):HH:mm}", phone.Screen);
+        var config = WatchSystemConfig.LoadFromPreferences();
+        Assert.Equal(16, config.StartPostponementMinutes);
+        Assert.Equal(16, config.ClassStarts.Single().ApMinutes);
+        phone.Send("tap Reset");
+        config = WatchSystemConfig.LoadFromPreferences();
+        Assert.Equal(0, config.StartPostponementMinutes);
+        Assert.Equal(0, config.ClassStarts.Single().ApMinutes);
+    }
+
+    // Every tile of the hub opens its page.
+    [Fact]
+    public void Hub_TilesOpenTheirPages()
+    {
+        using var phone = new Device().Welcome("Anna");
+        SaveRace(Minute(DateTime.Now).AddMinutes(-30));
+        foreach (var (tile, page) in new[] { ("Race details", "RaceDetailsPage"), ("Race crew", "CrewPickerPage"),
+            ("Watch system", "WatchSetupPage"), ("Race entry", "RaceEntryPage"), ("Pre-race jobs", "RaceJobsPage"),
+            ("Almanac", "AlmanacPage"), ("Watch chart", "WatchChartPage"), ("Handicap", "HandicapPage"),
+            ("Helm", "HelmTrackerPage"), ("Schedule", "SchedulePage"), ("Tides", "TidesPage"),
+            ("Race result", "RaceResultPage"), ("Delivery", "DeliverySetupPage"), ("Snagging list", "SnagListPage") })
+        {
+            phone.Send("go //race");
+            phone.Send("tap " + tile);
+            Assert.Contains($"({page})", phone.Screen);
+        }
+    }
+
+    // Job 2: Race details saves the edits, and a start moved later moves the watch schedule with it.
+    [Fact]
+    public void Details_SaveMovesTheScheduleWithTheStart()
+    {
+        using var phone = new Device().Welcome("Anna");
+        var gun = Minute(DateTime.Now).AddDays(1);
+        SaveRace(gun);
+        phone.Send("go //race");
+        phone.Send("tap Race details");
+        phone.Send("type RaceNameEntry fastnet race");
+        phone.Send("pick CoursePicker Offshore Round");
+        phone.Send($"pick StartTimePicker {gun.AddMinutes(90):HH:mm}");
+        phone.Send("type DistanceEntry 695");
+        phone.Send("type RaceEntryUrlEntry https://example.org/si.pdf");
+        phone.Send("tap Save");
+        Assert.Contains("Race details updated.", phone.WaitFor("Saved"));
+        phone.Send("tap OK");
+        Assert.Contains("Fastnet Race", phone.Screen);
+        var config = WatchSystemConfig.LoadFromPreferences();
+        Assert.Equal(CourseTypes.RoundTheMarks, config.CourseType);
+        Assert.Equal(695, config.RaceDistanceNm);
+        Assert.Equal("https://example.org/si.pdf", config.RaceEntryUrl);
+        Assert.Equal(gun.AddMinutes(90), FileManager.LoadSchedule().Min(w => w.StartTime));
+    }
+
+    // Job 3 and 4: a race added to the calendar gets availability answers and a picked crew,
+    // then Start makes it the current race with that crew.
+    [Fact]
+    public void Calendar_AddPlanAvailabilityAndStart()
+    {
+        using var phone = new Device().Welcome("Anna");
+        FileManager.SaveAllKnownCrew(FileManager.LoadAllKnownCrew().Concat(new[] { new CrewMember { Name = "Ben" }, new CrewMember { Name = "Cat" } }));
+        phone.Send("go //racecalendar");
+        phone.Send("tap + Add a race");
+        phone.Send("type RaceNameEntry Autumn Series");
+        phone.Send("tap Save");
+        Assert.Contains("Autumn Series", phone.Screen[phone.Screen.IndexOf("UPCOMING")..]);
+        phone.Send("tap Availability");
+        phone.Send("tap —");
+        phone.Send("tap —");
+        Assert.Contains("2 available · 0 maybe · 0 out · 1 no reply", phone.Screen);
+        phone.Send("tap Pick all available");
+        Assert.Contains("2 picked", phone.Screen);
+        phone.Send("tap Save");
+        phone.Send("tap OK");
+        var race = FileManager.LoadUpcomingRaces().Single();
+        Assert.Equal(2, race.SelectedCrewIds.Count);
+        Assert.Equal(2, FileManager.LoadAvailability().Count(a => a.RaceId == race.Id));
+        phone.Send("go //racecalendar");
+        phone.Send("tap Start");
+        phone.Send("tap Start race");
+        phone.Send("tap Start new");
+        Assert.Contains("Race details saved. Set up the watch system and crew next.", phone.WaitFor("New race started"));
+        phone.Send("tap OK");
+        Assert.Contains("(RacePage)", phone.Screen);
+        Assert.Contains("Autumn Series", phone.Screen);
+        Assert.Equal(2, FileManager.LoadRaceCrew().Count);
+        Assert.Empty(FileManager.LoadUpcomingRaces());
+    }
+
+    // Job 5: an organiser's CSV through the file picker fills the entry list, classed and ticked in;
+    // search and the entered-only switch narrow it.
+    [Fact]
+    public void Entry_ImportsACsvAndSearches()
+    {
+        using var phone = new Device().Welcome("Anna");
+        var csv = Path.Combine(phone.DataDir, "entry.csv");
+        File.WriteAllText(csv, "Boat,Sail No,Class,TCC\nJolie Brise,GBR 1,IRC 1,1.050\nSlowcoach,GBR 2,IRC 2,0.950\nArrow,GBR 3,IRC 1,1.010\n");
+        phone.Send("go //raceentry");
+        phone.Send("tap IMPORT RACE ENTRY");
+        phone.Send("file " + csv);
+        phone.Send("tap Quick import");
+        Assert.Contains("3 added. Entry list replaced — 3 boats now in this race.", phone.WaitFor("Imported"));
+        phone.Send("tap OK");
+        Assert.Contains("GBR 2 · IRC 2", phone.Screen);
+        var fleet = FileManager.LoadCompetitors();
+        Assert.Equal(3, fleet.Count(c => c.InThisRace));
+        Assert.Equal(1.05, fleet.Single(c => c.Name == "Jolie Brise").Rating);
+        phone.Send("tap FIND A BOAT");
+        phone.Send("type BoatSearchEntry slow");
+        Assert.Contains("Slowcoach", phone.Screen);
+        Assert.DoesNotContain("Jolie Brise", phone.Screen);
+    }
+
+    // A list with no header row asks which column holds the boat names.
+    [Fact]
+    public void Entry_AsksForTheNameColumnWhenNoneIsFound()
+    {
+        using var phone = new Device().Welcome("Anna");
+        var csv = Path.Combine(phone.DataDir, "entry.csv");
+        File.WriteAllText(csv, "101,Moonshine\n202,Kestrel\n");
+        phone.Send("go //raceentry");
+        phone.Send("tap IMPORT RACE ENTRY");
+        phone.Send("file " + csv);
+        phone.Send("tap Quick import");
+        Assert.Contains("Col 2: Moonshine / Kestrel", phone.WaitFor("Which column has the boat names?"));
+        phone.Send("tap Col 2: Moonshine / Kestrel");
+        phone.WaitFor("Imported");
+        phone.Send("tap OK");
+        Assert.Contains("Kestrel", phone.Screen);
+        Assert.Equal(new[] { "Kestrel", "Moonshine" }, FileManager.LoadCompetitors().Select(c => c.Name).OrderBy(n => n));
+    }
+
+    // Job 6: the shared pre-race jobs: add a job, load a template (it then offers Unload), share as
+    // text, edit a job, and clear all (the boat's admin).
+    [Fact]
+    public void Jobs_AddLoadTemplateAndShare()
+    {
+        using var phone = new Device().Welcome("Anna");
+        SaveRace(Minute(DateTime.Now).AddHours(3));
+        phone.Send("go //race");
+        phone.Send("tap Pre-race jobs");
+        phone.Send("tap + Add a job");
+        phone.Send("type NewJobEntry Check the reef lines");
+        phone.Send("tap Add job");
+        phone.Send("tap Show templates");
+        phone.Send("tap Load");
+        Assert.Contains("Unload", phone.Screen);
+        phone.Send("tap Hide templates");
+        Assert.Contains("13 to do · 0 done", phone.Screen);
+        Assert.Contains(FileManager.LoadRaceJobs(), j => j.Text == "Check the reef lines");
+        phone.Send("tap Share full list");
+        Assert.Contains("[share] Pre-race jobs", phone.Screen);
+        Assert.Contains("Check weather and tides", phone.Screen);
+        phone.Send("tap Edit");
+        phone.Send("type EditJobEntry Check the reef lines and jackstays");
+        phone.Send("tap Save");
+        Assert.Contains(FileManager.LoadRaceJobs(), j => j.Text == "Check the reef lines and jackstays");
+        phone.Send("tap Clear all");
+        Assert.Contains("Remove all 13 jobs from this checklist?", phone.Screen);
+        phone.Send("tap Clear all");
+        Assert.Empty(FileManager.LoadRaceJobs());
+    }
+
+    // The personal Preparation list starts from the bundled PreparationTemplates.json.
+    [Fact]
+    public void Jobs_PreparationListOffersTheBundledTemplates()
+    {
+        using var phone = new Device().Welcome("Anna");
+        phone.Send("menu Preparation");
+        phone.Send("tap Show templates");
+        Assert.Contains("Kit bag · 9", phone.Screen);
+        phone.Send("tap Load");
+        phone.Send("tap Hide templates");
+        Assert.Contains("Foul-weather jacket and trousers", phone.Screen);
+        Assert.Equal(9, FileManager.LoadPreparation().Count);
+    }
+
+    // Job 7: the race result is saved, and the shared text carries the corrected time from the
+    // boat's IRC rating (elapsed × TCC).
+    [Fact]
+    public void Result_SavesAndSharesTheCorrectedTime()
+    {
+        using var phone = new Device().Welcome("Anna");
+        AppSettings.OurBoatRatingType = HandicapType.IRC;
+        AppSettings.OurBoatRating = 1.1;
+        SaveRace(Minute(DateTime.Now).AddHours(-3));
+        phone.Send("go //race");
+        phone.Send("tap Race result");
+        phone.Send("type ElapsedHoursEntry 2");
+        phone.Send("type ElapsedMinutesEntry 0");
+        phone.Send("type OverallPosEntry 3");
+        phone.Send("type OverallFleetEntry 40");
+        phone.Send("tap Save");
+        Assert.Contains("Race result saved.", phone.WaitFor("Saved"));
+        phone.Send("tap OK");
+        var config = WatchSystemConfig.LoadFromPreferences();
+        Assert.Equal(3, config.ResultOverallPosition);
+        Assert.Equal(120, config.ResultElapsedMinutes);
+        phone.Send("tap Share result");
+        Assert.Contains("[share]", phone.Screen);
+        Assert.Contains("Corrected: 2h 12m", phone.Screen);
     }
 }
