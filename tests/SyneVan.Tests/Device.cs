@@ -71,5 +71,4 @@ public sealed class Device : IDisposable
         Reset("SyneVan.LocationService", "_listening", "_wired", "_speedRefFix", "LocationChanged", "<Current>k__BackingField",
             "<LastError>k__BackingField", "<SpeedKnots>k__BackingField", "<SpeedAt>k__BackingField", "<PermissionDenied>k__BackingField");
     }
-    }
 }
