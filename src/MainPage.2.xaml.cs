@@ -71,6 +71,8 @@ public partial class MainPage : ContentPage
         UpdateLocationStatus();
         RefreshLiveView();
         _ = MaybeRefreshWeatherAsync();
+        // The alerts re-arm each time Home opens, so the phone's list stays current on a long passage.
+        _ = WatchNotifications.RearmFromDiskAsync();
 
         // Location tracking runs while Home is on screen.
         await LocationService.StartAsync();
