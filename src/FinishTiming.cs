@@ -49,7 +49,7 @@ namespace SyneVan
 
             // Only a phone-made round qualifies. If a watch filled a round named "finish", a
             // separate one is still created here.
-            var round = rounds.FirstOrDefault(r => string.Equals(r.Name, RoundName, StringComparison.OrdinalIgnoreCase) && !r.FromWatch);
+            var round = rounds.FirstOrDefault(r => string.Equals(r.Name?.Trim(), RoundName, StringComparison.OrdinalIgnoreCase) && !r.FromWatch);
 
             if (round == null)
                 rounds.Add(round = new MarkPingRound { Name = RoundName });

@@ -614,6 +614,7 @@ public partial class HandicapPage : ContentPage
         var competitorId = s.Id;
         // The Id is copied so the handler acts on this boat alone. The box is passed in so it can
         // be reverted.
+        SemanticProperties.SetDescription(box, "Home rival: " + s.Name);
         box.CheckedChanged += async (_, e) => await OnRivalCheckedChanged(competitorId, e.Value, box);
 
         var cell = new Border

@@ -306,7 +306,7 @@ public partial class MainPage : ContentPage
 		string? choice = await Dialogs.ShowSheet(this, "Location is off", "Cancel", null, "Retry", "Open settings");
 		if (choice == "Retry")
 		{
-			LocationService.StartAsync();
+			await LocationService.StartAsync();
 			// The status is refreshed straight after the retry request.
 			UpdateLocationStatus();
 		}

@@ -49,7 +49,6 @@ public class ClubTests
     /// <summary>A new user with an account on stubs/Services, at Home.</summary>
     static Device Start(string services)
     {
-        TimingTests.ForgetLastDevicesStatics();
         var phone = new Device(services: services);
         phone.WaitFor("WelcomeNameEntry");
         phone.Send("type WelcomeNameEntry Anna");

@@ -28,7 +28,7 @@ public class RaceTests
     }
 
     // Job 1: the race hub ends a running race (with the finish timing offered) and closes it:
-    // archived to the calendar's past, schedule and race crew cleared.
+    // archived to the calendar's past (where it can be deleted), schedule and race crew cleared.
     [Fact]
     public void Hub_EndsAndClosesTheRace()
     {
@@ -51,6 +51,11 @@ public class RaceTests
         phone.Send("tap Set up");
         Assert.Contains("(RaceCalendarPage)", phone.Screen);
         Assert.Contains("Round the Island", phone.Screen[phone.Screen.IndexOf("PAST")..]);
+        phone.Send("tap Round the Island > Delete");
+        Assert.Contains("Remove Round the Island from the calendar?", phone.Screen);
+        phone.Send("tap Delete");
+        Assert.Contains("No past races yet", phone.Screen);
+        Assert.Empty(FileManager.LoadRaceArchive());
     }
 
     // A regatta: the next race starts from the sheet's "In 5 minutes", the Results chip lists the

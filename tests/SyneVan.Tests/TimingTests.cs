@@ -4,24 +4,8 @@ public class TimingTests
 {
     static DateTime Minute(DateTime t) => new(t.Year, t.Month, t.Day, t.Hour, t.Minute, 0);
 
-    /// <summary>A new device at Home. What an earlier device in this process left in statics (the boat's
-    /// settings row, the location listener wired to that device's GPS) is dropped first, as a new
-    /// process would start without it.</summary>
-    internal static Device Fresh(string? services = null)
-    {
-        ForgetLastDevicesStatics();
-        return new Device(services: services).Welcome("Anna");
-    }
-
-    internal static void ForgetLastDevicesStatics()
-    {
-        const System.Reflection.BindingFlags statics = System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic;
-        var app = typeof(FileManager).Assembly;
-        app.GetType("SyneVan.BoatStore")!.GetField("_cache", statics)!.SetValue(null, null);
-        var location = app.GetType("SyneVan.LocationService")!;
-        location.GetField("_listening", statics)!.SetValue(null, false);
-        location.GetField("_wired", statics)!.SetValue(null, false);
-    }
+    /// <summary>A new user's device at Home.</summary>
+    internal static Device Fresh(string? services = null) => new Device(services: services).Welcome("Anna");
 
     /// <summary>A race that started <paramref name="minutesAgo"/> minutes ago over 20 nm, and our boat
     /// (Zephyr, IRC 1.000), as Race details and Boat details (other areas' pages) store them.</summary>
@@ -128,7 +112,6 @@ public class TimingTests
         phone.Send("tap End race");
         phone.Send("tap End race and time the boats finishing");
         phone.WaitFor("(MarkPingPage)");
-        File.WriteAllText("/tmp/ct/finish.txt", phone.Screen);
         Assert.Contains("Label \"Finish\"", phone.Screen);
         phone.Send("tap SyneVan Purple");
         phone.Send("tap Zephyr (us)");

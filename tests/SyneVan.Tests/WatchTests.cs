@@ -5,7 +5,6 @@ namespace SyneVan.Tests;
 
 public class WatchTests
 {
-
     static readonly string[] Names = ["Ben", "Cara", "Dan", "Eve", "Finn", "Gil", "Hal"];
     /// <summary>The race's gun: the last hour but one, so the first shift is on now and the rest are to come.</summary>
     static readonly DateTime Gun = DateTime.Today.AddHours(DateTime.Now.Hour - 1);
