@@ -190,6 +190,7 @@ public partial class CrewPickerPage : ContentPage
             // The handler is attached after the binding is set, so it does not see a selection
             // made before it existed.
             positionPicker.SelectedIndexChanged += root.OnPositionChanged;
+            SemanticProperties.SetDescription(positionPicker, "Starting position");
             // Disabling the picker for non-editors blocks changes while still showing the current
             // position.
             positionPicker.SetBinding(VisualElement.IsEnabledProperty, new Binding("CanEdit"));

@@ -78,7 +78,7 @@ namespace SyneVan
                 var titleLabel = new Label { Text = WatchQueue.TitleFor(rule.Kind, rule.CustomLabel), VerticalOptions = LayoutOptions.Center };
                 var toggle = new Switch { IsToggled = rule.Enabled, VerticalOptions = LayoutOptions.Center };
                 var entry = new Entry { Text = rule.IntervalHours.ToString(), Keyboard = Keyboard.Numeric, HorizontalTextAlignment = TextAlignment.Center, VerticalOptions = LayoutOptions.Center, WidthRequest = 56 };
-                SemanticProperties.SetDescription(toggle, titleLabel.Text);
+                SemanticProperties.SetDescription(toggle, titleLabel.Text + " reminder");
                 SemanticProperties.SetDescription(entry, titleLabel.Text + " hours");
                 var hrsLabel = new Label { Text = "hrs", VerticalOptions = LayoutOptions.Center };
                 HubStatusCard.ApplyStyle(hrsLabel, "Caption");

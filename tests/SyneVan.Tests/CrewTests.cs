@@ -147,10 +147,9 @@ public class CrewTests
         phone.Send("tap Reminders");
         phone.Send("check Medication reminder on");
         phone.Send("type \"Medication hours\" 8");
-        var pushes = phone.Host.Output.Split("[watch] received").Length;
         phone.Send("tap Save");
-        phone.Send("wait 1");
-        Assert.True(phone.Host.Output.Split("[watch] received").Length > pushes);
+        // the watch gets the schedule again, now with the two medication reminders beside the 6 handovers
+        Assert.Contains("6 shifts, 2 crew, 8 events", phone.WaitFor("[watch] received", 8));
         var alerts = phone.Send("alerts");
         Assert.Contains("Anna: Medication — Time for meds (every 8h)", alerts);
         Assert.Contains("handover — You're on watch in 12 min", alerts);
