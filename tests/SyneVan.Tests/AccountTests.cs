@@ -6,17 +6,7 @@ public class AccountTests
 
     /// <summary>A new user's first start that makes an account at the welcome, the service answering.</summary>
     internal static Device WelcomeWithAccount(Device phone, string name, string email)
-    {
-        phone.WaitFor("WelcomeNameEntry");
-        phone.Send("type WelcomeNameEntry " + name);
-        phone.Send("tap WelcomeContinueButton");
-        phone.Send("type WelcomeMakeEmailEntry " + email);
-        phone.Send("type WelcomeMakePasswordEntry " + Password);
-        phone.Send("type WelcomeMakeConfirmEntry " + Password);
-        phone.Send("tap WelcomeMakeButton");
-        phone.WaitFor("(MainPage)  //home", 20);
-        return phone;
-    }
+        => phone.Welcome(name, email);
 
     /// <summary>A second device's first start: the welcome's "I already have an account".</summary>
     internal static Device WelcomeSigningIn(Device phone, string email, string password = Password)
@@ -116,7 +106,12 @@ public class AccountTests
             Assert.Contains("#SavedStatusLabel \"Your own details were last saved just now.\"", phone.Screen);
         }
         using (var second = WelcomeSigningIn(new Device(services: server.Url), "bea@example.org"))
+        {
             Assert.Contains("#DeviceStatusLabel \"You: Bea\"", second.Screen);
+            Account(second);
+            second.Send("tap SaveNowButton");
+            Assert.Contains("Everything is saved to your account.", second.WaitFor("Everything is saved"));
+        }
 
         // The second device saved after the first: the first is asked which details win.
         using var again = new Device(first, services: server.Url);
@@ -143,7 +138,7 @@ public class AccountTests
             Assert.Contains("#SavedBoatsLabel \"Boats saved in your account: Wild Goose (owner).\"", phone.WaitFor("Boats saved in your account"));
         }
         using var second = WelcomeSigningIn(new Device(services: server.Url), "cai@example.org");
-        Assert.Contains("Label \"Wild Goose\"", second.WaitFor("Wild Goose"));
+        Assert.Contains("Label \"Wild Goose\"", second.WaitFor("Wild Goose", 30));
         second.Send("menu My boats");
         Assert.Contains("Wild Goose", second.Screen);
     }

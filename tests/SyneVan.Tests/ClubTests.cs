@@ -1,65 +1,9 @@
-using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
-
 namespace SyneVan.Tests;
-
-/// <summary>stubs/Services on a free loopback port serving a copy of its clubs.json (<c>--clubs</c>), which a
-/// test may change as a club would change its entry list.</summary>
-sealed class ClubServer : IDisposable
-{
-    public readonly string Url, ClubsFile;
-    readonly Process process;
-
-    public ClubServer()
-    {
-        var dll = new[] { "../../Services/debug", "../../../../../stubs/Services/bin/Debug/net10.0" }
-            .Select(d => Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, d, "SyneVan.Services.dll"))).First(File.Exists);
-        ClubsFile = Path.Combine(Path.GetTempPath(), "synevan-clubs-" + Guid.NewGuid().ToString("N") + ".json");
-        File.Copy(Path.Combine(Path.GetDirectoryName(dll)!, "clubs.json"), ClubsFile);
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        Url = $"http://127.0.0.1:{port}";
-        process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --port {port} --clubs \"{ClubsFile}\"") { RedirectStandardOutput = true, RedirectStandardError = true })!;
-        process.OutputDataReceived += (_, _) => { };
-        process.ErrorDataReceived += (_, _) => { };
-        process.BeginOutputReadLine();
-        process.BeginErrorReadLine();
-        using var http = new HttpClient();
-        for (var i = 0; i < 100; i++)
-        {
-            try { http.GetAsync(Url + "/v1/clubs?search=zz").Wait(); return; }
-            catch { Thread.Sleep(100); }
-        }
-        throw new InvalidOperationException("stubs/Services did not start");
-    }
-
-    public void Dispose()
-    {
-        try { process.Kill(true); } catch { }
-        process.Dispose();
-        File.Delete(ClubsFile);
-    }
-}
 
 public class ClubTests
 {
     /// <summary>A new user with an account on stubs/Services, at Home.</summary>
-    static Device Start(string services)
-    {
-        var phone = new Device(services: services);
-        phone.WaitFor("WelcomeNameEntry");
-        phone.Send("type WelcomeNameEntry Anna");
-        phone.Send("tap WelcomeContinueButton");
-        phone.Send("type WelcomeMakeEmailEntry anna@example.org");
-        phone.Send("type WelcomeMakePasswordEntry sail-away-2026");
-        phone.Send("type WelcomeMakeConfirmEntry sail-away-2026");
-        phone.Send("tap WelcomeMakeButton");
-        phone.WaitFor("(MainPage)  //home");
-        return phone;
-    }
+    static Device Start(string services) => new Device(services: services).Welcome("Anna");
 
     /// <summary>From the calendar: find the club, open it, preview its passage race and join it in class IRC 2.</summary>
     static void JoinFoweyRace(Device phone)
@@ -78,7 +22,7 @@ public class ClubTests
     [Fact]
     public void JoinAClubRaceStoresTheRaceItsRatingListAndItsBoats()
     {
-        using var server = new ClubServer();
+        using var server = new Services(ownClubs: true);
         using var phone = Start(server.Url);
         AppSettings.BoatName = "Morwenna";   // on the club's entry list, in IRC 2
         phone.Send("menu Race calendar");
@@ -115,14 +59,14 @@ public class ClubTests
     [Fact]
     public void ClubEntryRefreshWhileHomeShowsTakesTheClubsChangedEntryList()
     {
-        using var server = new ClubServer();
+        using var server = new Services(ownClubs: true);
         using var phone = Start(server.Url);
         JoinFoweyRace(phone);
         phone.Send("tap JoinButton");
         phone.WaitFor("Race added");
         phone.Send("tap OK");
         // The club swaps a withdrawn boat for a late entry.
-        File.WriteAllText(server.ClubsFile, File.ReadAllText(server.ClubsFile)
+        File.WriteAllText(server.ClubsFile!, File.ReadAllText(server.ClubsFile!)
             .Replace("{ \"name\": \"Dunlin\", \"sailNumber\": \"GBR 6603\"", "{ \"name\": \"Kittiwake\", \"sailNumber\": \"GBR 7070\""));
         phone.Send("go //home");
         // What CloudSync's due-check starts (ClubEntrySync is internal): one look, without the 5-minute gap.

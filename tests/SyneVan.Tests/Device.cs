@@ -31,12 +31,12 @@ public sealed class Device : IDisposable
 
     /// <summary>A new user's first start: the welcome takes <paramref name="name"/>, makes an account
     /// (or, with no account service answering, carries on without one) and opens Home.</summary>
-    public Device Welcome(string name = "Anna")
+    public Device Welcome(string name = "Anna", string? email = null)
     {
         WaitFor("WelcomeNameEntry");
         Send("type WelcomeNameEntry " + name);
         Send("tap WelcomeContinueButton");
-        Send("type WelcomeMakeEmailEntry " + name.ToLowerInvariant() + "@example.org");
+        Send("type WelcomeMakeEmailEntry " + (email ?? name.ToLowerInvariant() + "@example.org"));
         Send("type WelcomeMakePasswordEntry sail-away-2026");
         Send("type WelcomeMakeConfirmEntry sail-away-2026");
         Send("tap WelcomeMakeButton");

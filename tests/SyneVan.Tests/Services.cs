@@ -5,13 +5,15 @@ using System.Net.Sockets;
 namespace SyneVan.Tests;
 
 /// <summary>stubs/Services started on a free loopback port, for tests whose job calls a web service:
-/// <c>new Device(services: server.Url)</c>.</summary>
+/// <c>new Device(services: server.Url)</c>. With <c>ownClubs</c> it serves a copy of its clubs.json
+/// (<see cref="ClubsFile"/>), which a test may change as a club would change its entry list.</summary>
 public sealed class Services : IDisposable
 {
     public readonly string Url;
+    public readonly string? ClubsFile;
     readonly Process process;
 
-    public Services()
+    public Services(bool ownClubs = false)
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -25,7 +27,12 @@ public sealed class Services : IDisposable
             Path.Combine(here.Parent!.Parent!.FullName, "Services", here.Name, "SyneVan.Services.dll"),
             Path.Combine(here.FullName, "../../../../../stubs/Services/bin", here.Parent!.Name, "net10.0", "SyneVan.Services.dll"),
         }.Select(Path.GetFullPath).First(File.Exists);
-        process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --port {port}") { RedirectStandardOutput = true, RedirectStandardError = true })!;
+        if (ownClubs)
+        {
+            ClubsFile = Path.Combine(Path.GetTempPath(), "synevan-clubs-" + Guid.NewGuid().ToString("N") + ".json");
+            File.Copy(Path.Combine(Path.GetDirectoryName(dll)!, "clubs.json"), ClubsFile);
+        }
+        process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --port {port}" + (ClubsFile is null ? "" : $" --clubs \"{ClubsFile}\"")) { RedirectStandardOutput = true, RedirectStandardError = true })!;
         process.OutputDataReceived += (_, _) => { };
         process.ErrorDataReceived += (_, _) => { };
         process.BeginOutputReadLine();
@@ -43,5 +50,6 @@ public sealed class Services : IDisposable
     {
         try { process.Kill(true); } catch { }
         process.Dispose();
+        if (ClubsFile != null) File.Delete(ClubsFile);
     }
 }

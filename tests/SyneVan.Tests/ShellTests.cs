@@ -61,14 +61,7 @@ public class ShellTests
         using (var phone = new Device(services: server.Url))
         {
             dataDir = phone.DataDir;
-            phone.WaitFor("WelcomeNameEntry");
-            phone.Send("type WelcomeNameEntry Anna");
-            phone.Send("tap WelcomeContinueButton");
-            phone.Send("type WelcomeMakeEmailEntry anna@example.org");
-            phone.Send("type WelcomeMakePasswordEntry sail-away-2026");
-            phone.Send("type WelcomeMakeConfirmEntry sail-away-2026");
-            phone.Send("tap WelcomeMakeButton");
-            phone.WaitFor("(MainPage)  //home");
+            phone.Welcome("Anna");
             token = Microsoft.Maui.Storage.Preferences.Default.Get("AccountToken", "");
             Assert.NotEmpty(token);
             // A change to her own data waits 20 s before it goes to her account; quitting sends it now.

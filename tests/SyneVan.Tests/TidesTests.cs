@@ -7,16 +7,7 @@ public class TidesTests
     /// <summary>A new user's first start with the web services answering: the account is made and Home opens.</summary>
     internal static Device Online(Services server, string name = "Anna")
     {
-        var phone = new Device(services: server.Url);
-        phone.WaitFor("WelcomeNameEntry");
-        phone.Send("type WelcomeNameEntry " + name);
-        phone.Send("tap WelcomeContinueButton");
-        phone.Send("type WelcomeMakeEmailEntry " + name.ToLowerInvariant() + Guid.NewGuid().ToString("N")[..8] + "@example.org");
-        phone.Send("type WelcomeMakePasswordEntry sail-away-2026");
-        phone.Send("type WelcomeMakeConfirmEntry sail-away-2026");
-        phone.Send("tap WelcomeMakeButton");
-        phone.WaitFor("(MainPage)  //home");
-        return phone;
+        return new Device(services: server.Url).Welcome(name, name.ToLowerInvariant() + Guid.NewGuid().ToString("N")[..8] + "@example.org");
     }
 
     /// <summary>Data sources, as the Tides page's "Online tide sources" button opens it: the region and a WorldTides key.</summary>
