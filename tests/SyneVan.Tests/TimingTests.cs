@@ -213,6 +213,8 @@ public class TimingTests
     [Fact]
     public void CorrectedTimeIsTimeOnTimeForIrcAndTimeOnDistanceForPhrf()
     {
+        // The standings read our boat from the boat's settings, which live on the device.
+        using var phone = new Device();
         var hour = TimeSpan.FromHours(1);
         Assert.Equal(TimeSpan.FromMinutes(63), HandicapCalc.ComputeCorrected(HandicapType.IRC, 1.05, hour, 20));
         Assert.Equal(TimeSpan.FromSeconds(3300), HandicapCalc.ComputeCorrected(HandicapType.PHRF, 30, hour, 10));
