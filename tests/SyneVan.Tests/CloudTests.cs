@@ -1,0 +1,129 @@
+using System.Text.RegularExpressions;
+
+namespace SyneVan.Tests;
+
+public class CloudTests
+{
+    static string SharedFile(string screen) => Regex.Match(screen, @"\[share file\] .*? (/\S+\.json)").Groups[1].Value;
+
+    [Fact]
+    public void TheBoatFileIsSharedAndTakenInAsANewBoatOrOverThisOne()
+    {
+        string boatFile, dataDir;
+        using (var first = new Device().Welcome("Dan"))
+        {
+            dataDir = first.DataDir;
+            first.Send("go //boatdetails");
+            first.Send("type BoatNameEntry Sea Pie");
+            first.Send("tap Save");
+            first.Send("tap OK");
+        }
+        // The next launch writes the day's auto-backup of the named boat.
+        using (var owner = new Device(dataDir))
+        {
+            owner.WaitFor("(MainPage)  //home");
+            owner.Send("menu Backup and restore");
+            owner.WaitFor("saved synevan-autobackup-");
+            Assert.Contains("#AutoBackupStatusLabel \"Last auto-backup:", owner.Screen);
+            Assert.Contains("saved synevan-autobackup-", owner.Screen);
+            Assert.NotEmpty(Directory.GetFiles(Path.Combine(owner.DataDir, "AppData"), "synevan-autobackup-*.json"));
+            owner.Send("tap ShareStateButton");
+            boatFile = SharedFile(owner.Screen);
+            Assert.True(File.Exists(boatFile), owner.Screen);
+            File.Copy(boatFile, boatFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".json"));
+        }
+        using var crew = new Device().Welcome("Eve");
+        crew.Send("go //boatdetails");
+        crew.Send("type BoatNameEntry Kestrel");
+        crew.Send("tap Save");
+        crew.Send("tap OK");
+        crew.Send("menu Backup and restore");
+        crew.Send("file " + boatFile);
+        crew.Send("tap ImportStateButton");
+        Assert.Contains("Sea Pie is a different boat", crew.Screen);
+        Assert.Contains("Replace this boat", crew.Screen);
+        crew.Send("tap Add as a new boat");
+        crew.Send("tap Add");
+        crew.WaitFor("Label \"Sea Pie\"");
+        crew.Send("menu My boats");
+        Assert.Contains("Sea Pie", crew.Screen);
+        Assert.Contains("Kestrel", crew.Screen);
+    }
+
+    [Fact]
+    public void DataSourcesRefreshTidesAndWeatherFromTheServicesAndOpenTheirLinks()
+    {
+        using var server = new Services();
+        using var phone = new Device(services: server.Url).Welcome("Gus");
+        phone.Send("menu Data sources");
+        phone.Send("pick TideRegionPicker US, Canada & Caribbean");
+        phone.Send("type StationIdEntry 8518750");
+        phone.Send("tap Refresh from NOAA");
+        Assert.Matches("#NoaaStatusLabel \"Loaded \\d+ tide entries from NOAA.\"", phone.WaitFor("from NOAA."));
+        phone.Send("type WorldTidesKeyEntry test-key-123");
+        phone.Send("tap Refresh from WorldTides");
+        Assert.Matches("#WorldTidesStatusLabel \"Loaded \\d+ tide entries from WorldTides", phone.WaitFor("from WorldTides for"));
+        phone.Send("pick WeatherModelPicker ECMWF IFS — global, 0.25°");
+        phone.Send("tap Refresh weather");
+        Assert.Contains("#WeatherStatusLabel \"Last fetched", phone.WaitFor("Last fetched"));
+        phone.Send("tap View on Windy");
+        Assert.Contains("[opens] https://www.windy.com/?38,-76.2,", phone.Screen);
+        phone.Send("tap Get a free WorldTides key");
+        Assert.Contains("[opens] https://www.worldtides.info/register", phone.Screen);
+    }
+    [Fact]
+    public void AnOwnerPutsTheBoatOnlineAndACrewPhoneJoiningWithTheInviteGetsItsCrew()
+    {
+        using var server = new Services();
+        string code;
+        using (var helm = new Device(services: server.Url).Welcome("Helen"))
+        {
+            helm.Send("go //boatdetails");
+            helm.Send("type BoatNameEntry Sea Pie");
+            helm.Send("tap Save");
+            helm.Send("tap OK");
+            helm.Send("menu Crew Directory");
+            helm.Send("tap AddCrewButton");
+            helm.Send("tap ChooseContactButton");
+            helm.Send("tap NewContactButton");
+            helm.Send("type NewNameEntry Colin");
+            helm.Send("type NewSurnameEntry Crew");
+            helm.Send("tap Add");
+            helm.Send("tap Bow");
+            helm.Send("tap AddCrewMemberButton");
+            // Colin's row comes before Helen's, so the first Edit is his.
+            helm.Send("tap Edit");
+            Assert.Contains("Invite Colin Crew to Sea Pie", helm.Send("tap Invite to this boat"));
+            code = Regex.Match(helm.Send("tap Share the invite"), @"JTB1-[A-Za-z0-9_-]+").Value;
+            // The invite page puts the sealed copy up; its address is the invite's "d".
+            var json = Convert.FromBase64String(code[5..].Replace('-', '+').Replace('_', '/').PadRight((code.Length - 5 + 3) / 4 * 4, '='));
+            var id = System.Text.Json.JsonDocument.Parse(json).RootElement.GetProperty("d").GetString();
+            Assert.Matches("^[0-9a-f]{32}$", id);
+            using var http = new HttpClient();
+            for (var i = 0; i < 40 && !http.GetAsync($"{server.Url}/v1/boats/{id}/crew-copy").Result.IsSuccessStatusCode; i++) helm.Send("wait 0.5");
+            Assert.True(http.GetAsync($"{server.Url}/v1/boats/{id}/crew-copy").Result.IsSuccessStatusCode, "no crew copy online");
+            // The publish ends with the key boxes; the helm closes after it. Its edits' delayed flush
+            // (CloudSync, 8 s + 20 s) would run in this process against the next device's store.
+            helm.Send("wait 2");
+            const System.Reflection.BindingFlags statics = System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic;
+            (typeof(FileManager).Assembly.GetType("SyneVan.CloudSync")!.GetField("_changePending", statics)!.GetValue(null) as CancellationTokenSource)?.Cancel();
+            typeof(FileManager).Assembly.GetType("SyneVan.CloudSync")!.GetField("_dirty", statics)!.SetValue(null, 0);
+            // A dialog an earlier device left open holds the in-app dialogs' gate, in this process.
+            var gate = (SemaphoreSlim)typeof(FileManager).Assembly.GetType("SyneVan.Dialogs")!.GetField("Gate", statics)!.GetValue(null)!;
+            if (gate.CurrentCount == 0) gate.Release();
+        }
+        using var crew = new Device(services: server.Url).Welcome("Colin");
+        crew.Send("menu My boats");
+        crew.Send("tap JoinBoatButton");
+        crew.Send("type InviteCodeEditor " + code);
+        crew.Send("tap Join");
+        Assert.Contains("Join Sea Pie as Colin Crew?", crew.WaitFor("as Colin Crew?"));
+        crew.Send("tap Join");
+        Assert.Contains("Joined Sea Pie", crew.WaitFor("as they were last put online", 20));
+        crew.Send("tap OK");
+        Assert.Contains("Sea Pie", crew.Send("menu My boats"));
+        var known = FileManager.LoadAllKnownCrew().Select(c => c.DisplayName).ToList();
+        Assert.Contains("Helen", known);
+        Assert.Contains("Colin Crew", known);
+    }
+}
