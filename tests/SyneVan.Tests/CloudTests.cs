@@ -102,15 +102,8 @@ public class CloudTests
             using var http = new HttpClient();
             for (var i = 0; i < 40 && !http.GetAsync($"{server.Url}/v1/boats/{id}/crew-copy").Result.IsSuccessStatusCode; i++) helm.Send("wait 0.5");
             Assert.True(http.GetAsync($"{server.Url}/v1/boats/{id}/crew-copy").Result.IsSuccessStatusCode, "no crew copy online");
-            // The publish ends with the key boxes; the helm closes after it. Its edits' delayed flush
-            // (CloudSync, 8 s + 20 s) would run in this process against the next device's store.
+            // The publish ends with the key boxes; the helm closes after it.
             helm.Send("wait 2");
-            const System.Reflection.BindingFlags statics = System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic;
-            (typeof(FileManager).Assembly.GetType("SyneVan.CloudSync")!.GetField("_changePending", statics)!.GetValue(null) as CancellationTokenSource)?.Cancel();
-            typeof(FileManager).Assembly.GetType("SyneVan.CloudSync")!.GetField("_dirty", statics)!.SetValue(null, 0);
-            // A dialog an earlier device left open holds the in-app dialogs' gate, in this process.
-            var gate = (SemaphoreSlim)typeof(FileManager).Assembly.GetType("SyneVan.Dialogs")!.GetField("Gate", statics)!.GetValue(null)!;
-            if (gate.CurrentCount == 0) gate.Release();
         }
         using var crew = new Device(services: server.Url).Welcome("Colin");
         crew.Send("menu My boats");

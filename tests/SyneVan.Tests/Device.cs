@@ -51,7 +51,8 @@ public sealed class Device : IDisposable
 
     /// <summary>A device is a process of its own. In this one, the app's state kept in statics from the
     /// previous device is dropped first, as a new process starts: the store's connection is closed
-    /// (files kept), the boat row cache and the location listener are forgotten.</summary>
+    /// (files kept); the boat row cache, the location listener, the pending online-copy flush and an
+    /// open dialog are forgotten.</summary>
     static void ForgetLastDevicesStore()
     {
         const BindingFlags statics = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
@@ -61,7 +62,11 @@ public sealed class Device : IDisposable
             foreach (var name in fields)
             {
                 var f = app.GetType(type)!.GetField(name, statics)!;
-                if (f.GetValue(null) is Microsoft.Data.Sqlite.SqliteConnection open) open.Dispose();
+                switch (f.GetValue(null))
+                {
+                    case Microsoft.Data.Sqlite.SqliteConnection open: open.Dispose(); break;
+                    case CancellationTokenSource pending: pending.Cancel(); break;
+                }
                 f.SetValue(null, f.FieldType.IsValueType ? Activator.CreateInstance(f.FieldType) : null);
             }
         }
@@ -70,5 +75,10 @@ public sealed class Device : IDisposable
         Reset("SyneVan.BoatStore", "_cache");
         Reset("SyneVan.LocationService", "_listening", "_wired", "_speedRefFix", "LocationChanged", "<Current>k__BackingField",
             "<LastError>k__BackingField", "<SpeedKnots>k__BackingField", "<SpeedAt>k__BackingField", "<PermissionDenied>k__BackingField");
+        // The last device's delayed online-copy flush would run against this device's store.
+        Reset("SyneVan.CloudSync", "_changePending", "_dirty");
+        // A dialog the last device left open holds the in-app dialogs' gate.
+        var gate = (SemaphoreSlim)app.GetType("SyneVan.Dialogs")!.GetField("Gate", statics)!.GetValue(null)!;
+        if (gate.CurrentCount == 0) gate.Release();
     }
 }
