@@ -477,7 +477,7 @@ public static partial class BoatServer
         }
         else
         {
-            // A non-admin gets the owner-view state document, the same one BuildStateJson gives
+            // A non-admin gets the state document with personal fields stripped, the one BuildStateJson gives
             // elsewhere. It gets no secret, no tombstones and no merge document.
             reply["doc"] = JsonNode.Parse(BuildStateJson());
             AppSettings.LastCrewSync = member.DisplayName + " synced (arrived scrambled)";

@@ -279,7 +279,15 @@ public static class CrewDataExport
             // The person and the install are different things — moving to a new phone must keep
             // the person's id. Take it from the backup. No PersonName when the file doesn't
             // carry one — keep this device's rather than inventing one.
-            if (dto.PersonId != Guid.Empty) AppSettings.PersonId = dto.PersonId;
+            if (dto.PersonId != Guid.Empty && dto.PersonId != AppSettings.PersonId)
+            {
+                // This device's own lists are kept under its person id: carry them to the file's
+                // id, or they are left behind under the old one.
+                var (contacts, prep, diary, tides, systems) = (FileManager.LoadContacts(), FileManager.LoadPreparation(), FileManager.LoadDiary(), FileManager.LoadTides(), FileManager.LoadMyCustomSystems());
+                AppSettings.PersonId = dto.PersonId;
+                FileManager.SaveContacts(contacts); FileManager.SavePreparation(prep); FileManager.SaveDiary(diary);
+                FileManager.SaveTides(tides); FileManager.MergeIntoMyCustomSystems(systems);
+            }
             if (!string.IsNullOrWhiteSpace(dto.PersonName)) AppSettings.PersonName = dto.PersonName;
 
             // When the person first used the app — only ever moved earlier.

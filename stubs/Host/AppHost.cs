@@ -85,6 +85,7 @@ public sealed partial class AppHost : IDisposable
     {
         device = new Device(Path.GetFullPath(options.DataDir), options.PackageDir, options.Platform.Equals("android", StringComparison.OrdinalIgnoreCase), Print);
         device.Install(typeof(MauiProgram));
+        if (options.Platform.Equals("android", StringComparison.OrdinalIgnoreCase)) LocalNames.Apply();   // a phone finds NAME.local by mDNS
         if (options.ServicesUrl is { } url) PointServicesAt(url);
         Notifications(start: true);
         Installing?.Invoke(this);

@@ -2,8 +2,10 @@
 // The device behind MAUI Essentials: each Essentials API gets its stand-in through the internal
 // SetDefault/SetCurrent that a platform build fills in. What would leave the app (a browser, a
 // share sheet, an e-mail) is printed; what a person would give it (a GPS fix, a picked file) comes
-// from a typed command. Permissions are answered Granted (the user taps Allow), through Harmony
-// since they have no hook.
+// from a typed command. Permissions are answered Granted (the user taps Allow), and a view's
+// screen capture is a blank PNG of its size, both through Harmony since they have no hook.
+using System.Buffers.Binary;
+using System.IO.Compression;
 using System.Reflection;
 using System.Text.Json;
 using HarmonyLib;
@@ -218,7 +220,8 @@ sealed class Device(string dataDir, string packageDir, bool phone, Action<string
         public Task<FileResult?> CaptureVideoAsync(MediaPickerOptions? options = null) => PickAsync();
     }
 
-    /// <summary>What has no hook: permissions (answered Granted) and reading a picked file.</summary>
+    /// <summary>What has no hook: permissions (answered Granted), reading a picked file and a view's
+    /// screen capture.</summary>
     static class Patches
     {
         static bool applied;
@@ -235,6 +238,7 @@ sealed class Device(string dataDir, string packageDir, bool phone, Action<string
             harmony.Patch(basePermission.GetMethod(nameof(Permissions.BasePlatformPermission.ShouldShowRationale)), new HarmonyMethod(typeof(Patches), nameof(NoRationale)));
             harmony.Patch(typeof(FileBase).GetMethod("PlatformOpenReadAsync", BindingFlags.Instance | BindingFlags.NonPublic), new HarmonyMethod(typeof(Patches), nameof(OpenRead)));
             harmony.Patch(typeof(FileBase).GetMethod("PlatformGetContentType", BindingFlags.Static | BindingFlags.NonPublic), new HarmonyMethod(typeof(Patches), nameof(GetContentType)));
+            harmony.Patch(typeof(Microsoft.Maui.ViewExtensions).GetMethod(nameof(Microsoft.Maui.ViewExtensions.CaptureAsync), [typeof(IView)]), new HarmonyMethod(typeof(Patches), nameof(Capture)));
         }
 
         static bool Granted(ref Task<PermissionStatus> __result) { __result = Task.FromResult(PermissionStatus.Granted); return false; }
@@ -242,11 +246,66 @@ sealed class Device(string dataDir, string packageDir, bool phone, Action<string
         static bool OpenRead(FileBase __instance, ref Task<Stream> __result) { __result = Task.FromResult<Stream>(File.OpenRead(__instance.FullPath)); return false; }
         static bool GetContentType(string extension, ref string __result) { __result = ContentType(extension); return false; }
 
+        /// <summary>The platform's screen capture behind IView.CaptureAsync (null on plain net10.0, and
+        /// MAUI's ViewCapture hook needs a platform view): a view's size, laid out or asked for.</summary>
+        static bool Capture(IView view, ref Task<IScreenshotResult?> __result)
+        {
+            static int Side(double laid, double asked) => (int)Math.Ceiling(laid > 0 ? laid : asked > 0 ? asked : 1);
+            __result = Task.FromResult<IScreenshotResult?>(view is null ? null : new Shot(Side(view.Frame.Width, view.Width), Side(view.Frame.Height, view.Height)));
+            return false;
+        }
+
         public static string ContentType(string extension) => extension.TrimStart('.').ToLowerInvariant() switch
         {
             "json" => "application/json", "csv" => "text/csv", "txt" => "text/plain", "pdf" => "application/pdf",
             "png" => "image/png", "jpg" or "jpeg" => "image/jpeg", "gpx" => "application/gpx+xml",
             _ => "application/octet-stream",
         };
+    }
+
+    /// <summary>A captured view: a blank white PNG (8-bit grey) of its size, whatever format is asked.</summary>
+    sealed class Shot(int width, int height) : IScreenshotResult
+    {
+        public int Width => width;
+        public int Height => height;
+        public Task<Stream> OpenReadAsync(ScreenshotFormat format = ScreenshotFormat.Png, int quality = 100) => Task.FromResult<Stream>(new MemoryStream(Png()));
+        public Task CopyToAsync(Stream destination, ScreenshotFormat format = ScreenshotFormat.Png, int quality = 100) => destination.WriteAsync(Png()).AsTask();
+
+        byte[] Png()
+        {
+            var pixels = new MemoryStream();
+            using (var z = new ZLibStream(pixels, CompressionLevel.Optimal, leaveOpen: true))
+            {
+                var row = new byte[1 + width];              // filter byte 0, then the row's pixels
+                Array.Fill(row, (byte)255, 1, width);
+                for (var y = 0; y < height; y++) z.Write(row);
+            }
+            var png = new MemoryStream();
+            png.Write([137, 80, 78, 71, 13, 10, 26, 10]);
+            void Chunk(string type, byte[] data)
+            {
+                byte[] body = [.. System.Text.Encoding.ASCII.GetBytes(type), .. data];
+                png.Write(Int(data.Length));
+                png.Write(body);
+                png.Write(Int((int)Crc(body)));
+            }
+            Chunk("IHDR", [.. Int(width), .. Int(height), 8, 0, 0, 0, 0]);
+            Chunk("IDAT", pixels.ToArray());
+            Chunk("IEND", []);
+            return png.ToArray();
+        }
+
+        static byte[] Int(int v) { var b = new byte[4]; BinaryPrimitives.WriteInt32BigEndian(b, v); return b; }
+
+        static uint Crc(byte[] data)
+        {
+            var c = ~0u;
+            foreach (var b in data)
+            {
+                c ^= b;
+                for (var k = 0; k < 8; k++) c = (c >> 1) ^ (0xEDB88320u & (0u - (c & 1)));
+            }
+            return ~c;
+        }
     }
 }

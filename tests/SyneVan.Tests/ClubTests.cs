@@ -61,6 +61,10 @@ public class ClubTests
     {
         using var server = new Services(ownClubs: true);
         using var phone = Start(server.Url);
+        // The owner's first invite (here for her own second phone) puts the boat online.
+        phone.Send("menu Crew Directory");
+        phone.Send("tap Edit");
+        phone.Send("tap Invite to this boat");
         JoinFoweyRace(phone);
         phone.Send("tap JoinButton");
         phone.WaitFor("Race added");
@@ -68,14 +72,15 @@ public class ClubTests
         // The club swaps a withdrawn boat for a late entry.
         File.WriteAllText(server.ClubsFile!, File.ReadAllText(server.ClubsFile!)
             .Replace("{ \"name\": \"Dunlin\", \"sailNumber\": \"GBR 6603\"", "{ \"name\": \"Kittiwake\", \"sailNumber\": \"GBR 7070\""));
+        // The join goes up online (20 s after the invite's copy); that sync, with Home showing, looks at the club's entries.
         phone.Send("go //home");
-        // What CloudSync's due-check starts (ClubEntrySync is internal): one look, without the 5-minute gap.
-        var sync = typeof(FileManager).Assembly.GetType("SyneVan.ClubEntrySync")!;
-        ((Task)sync.GetMethod("RunAsync", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!.Invoke(null, [true])!).Wait();
-
-        var race = Assert.Single(FileManager.LoadUpcomingRaces());
-        var boats = FileManager.LoadCompetitors();
-        var fleet = boats.Where(c => race.SelectedFleetIds.Contains(c.Id)).Select(c => c.Name).ToList();
+        List<string> Fleet()
+        {
+            var race = Assert.Single(FileManager.LoadUpcomingRaces());
+            return FileManager.LoadCompetitors().Where(c => race.SelectedFleetIds.Contains(c.Id)).Select(c => c.Name).ToList();
+        }
+        for (var i = 0; i < 80 && !Fleet().Contains("Kittiwake"); i++) phone.Send("wait 0.5");
+        var fleet = Fleet();
         Assert.Contains("Kittiwake", fleet);
         Assert.DoesNotContain("Dunlin", fleet);
         Assert.Equal(5, fleet.Count);
@@ -168,6 +173,34 @@ public class ClubTests
         Assert.Contains("Autumn Cup 2", phone.Screen);
         var race = Assert.Single(FileManager.LoadUpcomingRaces());
         Assert.Equal(("Autumn Cup 2", 14.0), (race.Name, race.RaceDistanceNm));
+    }
+
+    [Fact]
+    public void APastRaceIsEditedFromTheCalendar()
+    {
+        using var phone = TimingTests.Fresh();
+        TimingTests.SaveRace();
+        phone.Send("go //race");
+        phone.Send("tap End race");
+        phone.Send("tap End race");
+        phone.WaitFor("Race ended");
+        phone.Send("tap OK");
+        phone.Send("tap Close race");
+        phone.Send("tap Close race");
+        phone.WaitFor("Race closed");
+        phone.Send("tap OK");
+        phone.Send("menu Race calendar");
+        phone.Send("tap Round the Island > Edit");
+        phone.Send("pick StatusPicker Finished");
+        phone.Send("type OverallPosEntry 3");
+        phone.Send("type OverallFleetEntry 12");
+        phone.Send("type ReviewEditor Light airs, a long beat home");
+        phone.Send("tap Save");
+        phone.WaitFor("(RaceCalendarPage)");
+        Assert.Contains("Result: 3rd overall (of 12)", phone.Screen);
+        Assert.Contains("Light airs, a long beat home", phone.Screen);
+        var race = Assert.Single(FileManager.LoadRaceArchive());
+        Assert.Equal((RaceResultStatus.Finished, 3, 12), (race.ResultStatus, race.ResultOverallPosition, race.ResultOverallFleet));
     }
 
     const string EntryCsv = "Boat Name,Sail No,Class,Type,TCC,Skipper\n"

@@ -360,4 +360,38 @@ public class CrewTests
         Assert.Contains("OwnerLabel \"Bob Smith\"", phone.Send("tap Make owner"));
         Assert.Equal(bob.Id, AppSettings.BoatOwnerCrewId);
     }
+
+    [Fact]
+    public void PersonalDataIsExportedAndImportedOnANewPhoneAsTheSamePerson()
+    {
+        string file; Guid person;
+        using (var old = new Device().Welcome("Anna"))
+        {
+            old.Send("menu Crew");
+            old.Send("tap Personal");
+            old.Send("type PhoneEntry +44 7700 900001");
+            old.Send("type PassportEntry 123456789");
+            old.Send("tap Save");
+            old.Send("menu Backup and restore");
+            file = System.Text.RegularExpressions.Regex.Match(old.Send("tap ExportMyDataButton"), @"\[share file\] SyneVan crew backup (\S+)").Groups[1].Value;
+            person = AppSettings.PersonId;
+        }
+        using var phone = new Device().Welcome("Anna");
+        phone.Send("menu Crew");
+        phone.Send("tap Contacts");
+        phone.Send("tap AddContactButton");
+        phone.Send("type NewNameEntry Bob");
+        phone.Send("tap Add");               // written on the new phone before the import
+        phone.Send("menu Backup and restore");
+        phone.Send("file " + file);
+        Assert.Contains("Label \"Imported\"", phone.Send("tap ImportMyDataButton"));
+        phone.Send("tap OK");
+        Assert.Equal(person, AppSettings.PersonId);   // the same person, not the new phone's
+        phone.Send("go //crew");
+        var details = phone.Send("tap Personal");
+        Assert.Contains("PhoneEntry \"+44 7700 900001\"", details);
+        Assert.Contains("PassportEntry \"123456789\"", details);
+        phone.Send("back");
+        Assert.Contains("Label \"Bob\"", phone.Send("tap Contacts"));
+    }
 }

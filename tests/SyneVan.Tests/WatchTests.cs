@@ -124,6 +124,9 @@ public class WatchTests
         phone.Send("tap ChangeSystemButton");
         phone.Send("tap 3x6");
         Assert.Contains("GraphicsView #chartView", phone.Send("tap Preview as a chart"));
+        var shared = Regex.Match(phone.Send("tap Share image"), @"\[share file\] Dummy watch chart (.+\.png)");
+        var png = File.ReadAllBytes(shared.Groups[1].Value);
+        Assert.Equal(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10, 0, 0, 0, 13, 73, 72, 68, 82 }, png[..16]);   // PNG, then IHDR
         phone.Send("back");
         phone.Send("tap Manage my patterns");
         phone.Send("tap AddPatternButton");
