@@ -131,15 +131,35 @@ public class CloudTests
     }
 
     [Fact]
-    public void AnOwnerPutsTheBoatOnlineAndACrewPhoneJoiningWithTheInviteGetsItsCrew()
+    public void AnOwnerPutsTheBoatOnlineAndACrewPhoneJoiningWithTheInviteGetsItsCrewRaceAndSchedule()
     {
         using var server = new Services();
-        var (_, code) = OwnerInvitesColin(server);
+        var gun = DateTime.Today.AddHours(DateTime.Now.Hour - 1);
+        var (_, code) = OwnerInvitesColin(server, helm =>
+        {
+            // Helen sets up her race and generates its watch schedule before she invites Colin.
+            helm.Send("go //racedetails");
+            helm.Send("type RaceNameEntry Fastnet");
+            helm.Send("pick RaceDatePicker " + gun.ToString("yyyy-MM-dd"));
+            helm.Send("pick StartTimePicker " + gun.ToString("HH:mm"));
+            helm.Send("tap Save");
+            helm.Send("tap OK");
+            FileManager.SaveRaceCrew(FileManager.LoadAllKnownCrew());   // as WatchTests: the race crew page is the crew area's
+            helm.Send("menu Watch Setup");
+            helm.Send("tap ChangeSystemButton");
+            helm.Send("tap 3x6");
+            helm.Send("tap Choose this system");
+            Assert.Contains("8 shifts created.", helm.Send("tap GenerateButton"));
+            helm.Send("tap OK");
+        });
         using var crew = ColinJoins(server, code);
         Assert.Contains("Sea Pie", crew.Send("menu My boats"));
         var known = FileManager.LoadAllKnownCrew().Select(c => c.DisplayName).ToList();
         Assert.Contains("Helen", known);
         Assert.Contains("Colin Crew", known);
+        Assert.Contains("Fastnet", crew.Send("go //home"));
+        Assert.Contains($"Label \"{gun:HH:mm}–", crew.Send("go //schedule"));
+        Assert.Contains("Label \"Helen\"", crew.Screen);
     }
 
     [Fact]
