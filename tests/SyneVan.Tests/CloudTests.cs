@@ -134,22 +134,12 @@ public class CloudTests
     public void AnOwnerPutsTheBoatOnlineAndACrewPhoneJoiningWithTheInviteGetsItsCrewRaceAndSchedule()
     {
         using var server = new Services();
-        var gun = DateTime.Today.AddHours(DateTime.Now.Hour - 1);
         var (_, code) = OwnerInvitesColin(server, helm =>
         {
             // Helen sets up her race and generates its watch schedule before she invites Colin.
-            helm.Send("go //racedetails");
-            helm.Send("type RaceNameEntry Fastnet");
-            helm.Send("pick RaceDatePicker " + gun.ToString("yyyy-MM-dd"));
-            helm.Send("pick StartTimePicker " + gun.ToString("HH:mm"));
-            helm.Send("tap Save");
-            helm.Send("tap OK");
+            WatchTests.NameRace(helm);
             FileManager.SaveRaceCrew(FileManager.LoadAllKnownCrew());   // as WatchTests: the race crew page is the crew area's
-            helm.Send("menu Watch Setup");
-            helm.Send("tap ChangeSystemButton");
-            helm.Send("tap 3x6");
-            helm.Send("tap Choose this system");
-            Assert.Contains("8 shifts created.", helm.Send("tap GenerateButton"));
+            Assert.Contains("8 shifts created.", WatchTests.Generate(helm));
             helm.Send("tap OK");
         });
         using var crew = ColinJoins(server, code);
@@ -158,7 +148,7 @@ public class CloudTests
         Assert.Contains("Helen", known);
         Assert.Contains("Colin Crew", known);
         Assert.Contains("Fastnet", crew.Send("go //home"));
-        Assert.Contains($"Label \"{gun:HH:mm}–", crew.Send("go //schedule"));
+        Assert.Contains($"Label \"{WatchTests.Gun:HH:mm}–", crew.Send("go //schedule"));
         Assert.Contains("Label \"Helen\"", crew.Screen);
     }
 

@@ -2,8 +2,6 @@ namespace SyneVan.Tests;
 
 public class RaceTests
 {
-    static DateTime Minute(DateTime t) => new(t.Year, t.Month, t.Day, t.Hour, t.Minute, 0);
-
     // A race with its crew and watch schedule, as Race details and Watch setup store them.
     static void SaveRace(DateTime gun, string course = "", string name = "Round the Island")
     {
@@ -33,7 +31,7 @@ public class RaceTests
     public void Hub_EndsAndClosesTheRace()
     {
         using var phone = new Device().Welcome("Anna");
-        SaveRace(Minute(DateTime.Now).AddMinutes(-30));
+        SaveRace(HomeTests.Minute(DateTime.Now).AddMinutes(-30));
         phone.Send("go //race");
         Assert.Contains("Under way since", phone.Screen);
         phone.Send("tap End race");
@@ -64,7 +62,7 @@ public class RaceTests
     public void Hub_RegattaNextRaceResultsAndNoMoreRaces()
     {
         using var phone = new Device().Welcome("Anna");
-        SaveRace(Minute(DateTime.Now).AddMinutes(-30), CourseTypes.Regatta, "Cowes Week");
+        SaveRace(HomeTests.Minute(DateTime.Now).AddMinutes(-30), CourseTypes.Regatta, "Cowes Week");
         phone.Send("go //race");
         Assert.Contains("Race 1 under way", phone.Screen);
         phone.Send("tap Start next race");
@@ -87,7 +85,7 @@ public class RaceTests
     public void Hub_PostponementStacksAndResets()
     {
         using var phone = new Device().Welcome("Anna");
-        var gun = Minute(DateTime.Now).AddHours(2);
+        var gun = HomeTests.Minute(DateTime.Now).AddHours(2);
         SaveRace(gun);
         phone.Send("go //race");
         phone.Send("tap AP?");
@@ -108,7 +106,7 @@ public class RaceTests
     public void Hub_TilesOpenTheirPages()
     {
         using var phone = new Device().Welcome("Anna");
-        SaveRace(Minute(DateTime.Now).AddMinutes(-30));
+        SaveRace(HomeTests.Minute(DateTime.Now).AddMinutes(-30));
         foreach (var (tile, page) in new[] { ("Race details", "RaceDetailsPage"), ("Race crew", "CrewPickerPage"),
             ("Watch system", "WatchSetupPage"), ("Race entry", "RaceEntryPage"), ("Pre-race jobs", "RaceJobsPage"),
             ("Almanac", "AlmanacPage"), ("Watch chart", "WatchChartPage"), ("Handicap", "HandicapPage"),
@@ -126,7 +124,7 @@ public class RaceTests
     public void Details_SaveMovesTheScheduleWithTheStart()
     {
         using var phone = new Device().Welcome("Anna");
-        var gun = Minute(DateTime.Now).AddDays(1);
+        var gun = HomeTests.Minute(DateTime.Now).AddDays(1);
         SaveRace(gun);
         phone.Send("go //race");
         phone.Send("tap Race details");
@@ -230,7 +228,7 @@ public class RaceTests
     public void Jobs_AddLoadTemplateAndShare()
     {
         using var phone = new Device().Welcome("Anna");
-        SaveRace(Minute(DateTime.Now).AddHours(3));
+        SaveRace(HomeTests.Minute(DateTime.Now).AddHours(3));
         phone.Send("go //race");
         phone.Send("tap Pre-race jobs");
         phone.Send("tap + Add a job");
@@ -277,7 +275,7 @@ public class RaceTests
         using var phone = new Device().Welcome("Anna");
         AppSettings.OurBoatRatingType = HandicapType.IRC;
         AppSettings.OurBoatRating = 1.1;
-        SaveRace(Minute(DateTime.Now).AddHours(-3));
+        SaveRace(HomeTests.Minute(DateTime.Now).AddHours(-3));
         phone.Send("go //race");
         phone.Send("tap Race result");
         phone.Send("type ElapsedHoursEntry 2");

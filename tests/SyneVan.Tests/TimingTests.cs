@@ -2,8 +2,6 @@ namespace SyneVan.Tests;
 
 public class TimingTests
 {
-    static DateTime Minute(DateTime t) => new(t.Year, t.Month, t.Day, t.Hour, t.Minute, 0);
-
     /// <summary>A new user's device at Home.</summary>
     internal static Device Fresh(string? services = null) => new Device(services: services).Welcome("Anna");
 
@@ -11,7 +9,7 @@ public class TimingTests
     /// (Zephyr, IRC 1.000), as Race details and Boat details (other areas' pages) store them.</summary>
     internal static void SaveRace(int minutesAgo = 60)
     {
-        var gun = Minute(DateTime.Now).AddMinutes(-minutesAgo);
+        var gun = HomeTests.Minute(DateTime.Now).AddMinutes(-minutesAgo);
         var config = WatchSystemConfig.LoadFromPreferences();
         config.RaceName = "Round the Island";
         config.RaceDate = gun.Date;

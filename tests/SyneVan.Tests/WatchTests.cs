@@ -7,7 +7,7 @@ public class WatchTests
 {
     static readonly string[] Names = ["Ben", "Cara", "Dan", "Eve", "Finn", "Gil", "Hal"];
     /// <summary>The race's gun: the last hour but one, so the first shift is on now and the rest are to come.</summary>
-    static readonly DateTime Gun = DateTime.Today.AddHours(DateTime.Now.Hour - 1);
+    internal static readonly DateTime Gun = DateTime.Today.AddHours(DateTime.Now.Hour - 1);
     static string Hours(int from, int to) => $"{Gun.AddHours(from):HH:mm}–{Gun.AddHours(to):HH:mm}";
 
     /// <summary>A new skipper with a race made on Race details and <paramref name="crew"/> race crew
@@ -16,6 +16,14 @@ public class WatchTests
     static Device Race(int crew = 6)
     {
         var phone = new Device().Welcome("Anna");
+        NameRace(phone);
+        AddCrew(crew);
+        return phone;
+    }
+
+    /// <summary>Race details: Fastnet, an offshore passage, from <see cref="Gun"/>.</summary>
+    internal static void NameRace(Device phone)
+    {
         phone.Send("go //racedetails");
         phone.Send("type RaceNameEntry Fastnet");
         phone.Send("pick CoursePicker Offshore Passage");
@@ -23,8 +31,6 @@ public class WatchTests
         phone.Send("pick StartTimePicker " + Gun.ToString("HH:mm"));
         phone.Send("tap Save");
         phone.Send("tap OK");
-        AddCrew(crew);
-        return phone;
     }
 
     static void AddCrew(int crew)
@@ -36,7 +42,7 @@ public class WatchTests
     }
 
     /// <summary>Watch Setup: choose <paramref name="system"/> in the picker, then Generate.</summary>
-    static string Generate(Device phone, string system = "3x6")
+    internal static string Generate(Device phone, string system = "3x6")
     {
         phone.Send("menu Watch Setup");
         phone.Send("tap ChangeSystemButton");
