@@ -130,7 +130,6 @@ public enum MenuIcon
     EyeOff,
     Horizon,
     Medal,
-    FileText,
 }
 
 public enum NavLightKind

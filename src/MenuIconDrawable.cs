@@ -134,7 +134,6 @@ public sealed partial class MenuIconDrawable : IDrawable
         MenuIcon.Trimmer => "BrandForest",
         MenuIcon.Horizon => "BrandCyan",
         MenuIcon.Medal => "BrandAmber",
-        MenuIcon.FileText => "BrandSlate",
         _ => "BrandTeal",
     };
 
@@ -597,10 +596,6 @@ public sealed partial class MenuIconDrawable : IDrawable
 
             case MenuIcon.Medal:
                 Medal(p);
-                break;
-
-            case MenuIcon.FileText:
-                FileText(p);
                 break;
 
             // These marks are only ever drawn on a brand badge. BadgeColor returns a colour for
@@ -2076,28 +2071,6 @@ public sealed partial class MenuIconDrawable : IDrawable
         p.Line(0.60f, 0.10f, 0.74f, 0.10f);
         p.Circle(0.5f, 0.66f, 0.22f);
         p.Dot(0.5f, 0.66f, 0.07f);
-    }
-
-    private static void FileText(Pen p)
-    {
-        // Reference: file-text (https://lucide.dev/icons/file-text).
-        // A sheet with a folded corner and three text lines.
-        var sheet = p.Path();
-        sheet.MoveTo(p.At(0.22f, 0.10f));
-        sheet.LineTo(p.At(0.60f, 0.10f));
-        sheet.LineTo(p.At(0.80f, 0.30f));
-        sheet.LineTo(p.At(0.80f, 0.90f));
-        sheet.LineTo(p.At(0.22f, 0.90f));
-        sheet.Close();
-        p.Stroke(sheet);
-        var fold = p.Path();
-        fold.MoveTo(p.At(0.60f, 0.10f));
-        fold.LineTo(p.At(0.60f, 0.30f));
-        fold.LineTo(p.At(0.80f, 0.30f));
-        p.Stroke(fold);
-        p.Line(0.34f, 0.46f, 0.46f, 0.46f);
-        p.Line(0.34f, 0.60f, 0.68f, 0.60f);
-        p.Line(0.34f, 0.74f, 0.68f, 0.74f);
     }
 
     private static void Moon(Pen p)
