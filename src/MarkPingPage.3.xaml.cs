@@ -48,7 +48,7 @@ public partial class MarkPingPage : ContentPage
     }
 
     // One boat in a round's list, with its Δ to us when one exists.
-    private class BoatRow
+    internal class BoatRow
     {
         /// <summary>
         /// Carries the owning round's Id so a row can be traced back to its tab.
@@ -70,7 +70,7 @@ public partial class MarkPingPage : ContentPage
     }
 
     // One standings line under the boat list.
-    private class StandingRow
+    internal class StandingRow
     {
         public string Text { get; set; } = "";
         public string DeltaText { get; set; } = "";

@@ -182,7 +182,7 @@ public partial class MarkPingPage : ContentPage
     /// True for a round named "Finish" — its times are finishes, and its standings rank
     /// every timed boat by corrected time.
     /// </summary>
-    private static bool IsFinishRound(MarkPingRound round)
+    internal static bool IsFinishRound(MarkPingRound round)
         => string.Equals(round.Name?.Trim(), "Finish", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
@@ -196,7 +196,7 @@ public partial class MarkPingPage : ContentPage
     /// Corrected time for every boat with a time logged after its start, sorted best
     /// (lowest) first — the standings of a Finish round.
     /// </summary>
-    private static List<StandingRow> BuildFinishResults(MarkPingRound round, List<Competitor> fleet,
+    internal static List<StandingRow> BuildFinishResults(MarkPingRound round, List<Competitor> fleet,
         WatchSystemConfig config, HandicapType ourType, double ourRating, DateTime ourStart)
     {
         var results = new List<(string Name, TimeSpan Time)>();
@@ -233,7 +233,7 @@ public partial class MarkPingPage : ContentPage
     /// Ranked only against boats whose gap is actually known; a competitor with no
     /// time logged yet isn't on this list at all.
     /// </summary>
-    private static List<StandingRow> BuildStandings(List<BoatRow> boats)
+    internal static List<StandingRow> BuildStandings(List<BoatRow> boats)
     {
         // Only competitors with a time logged and our time logged carry a Delta, so "known" never
         // includes an untimed boat; ascending order puts the most negative gap, the boat furthest

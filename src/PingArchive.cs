@@ -33,47 +33,26 @@ public static class PingArchive
         var ourType = AppSettings.OurBoatRatingType;
         var ourRating = AppSettings.OurBoatRating;
         var ourStart = config.StartForClass(AppSettings.BoatClass);
-        var us = (string.IsNullOrWhiteSpace(AppSettings.BoatName) ? "Us" : AppSettings.BoatName) + " (us)";
 
         var blocks = new List<ArchivedPingBlock>();
 
-        // Oldest first, the order they were sailed.
+        // Oldest first, the order they were sailed; standings built as Mark ping builds them.
         foreach (var round in FileManager.LoadMarkPings().OrderBy(r => r.CreatedAt))
         {
-            List<string> lines;
-            if (string.Equals(round.Name?.Trim(), "Finish", StringComparison.OrdinalIgnoreCase))
+            var gaps = new List<MarkPingPage.BoatRow>();
+            if (round.OurTime is { } ours)
             {
-                var results = new List<(string Name, TimeSpan Time)>();
                 foreach (var c in fleet)
                 {
                     var entry = MarkPingRounds.EntryFor(round, c.Id);
                     if (entry is null) continue;
-                    var elapsed = entry.PingedAt - config.StartForClass(c.Class);
-                    if (elapsed < TimeSpan.Zero) continue;
-                    results.Add((c.Name, HandicapCalc.ComputeCorrected(c.Type, c.Rating, elapsed, config.RaceDistanceNm)));
+                    gaps.Add(new MarkPingPage.BoatRow { Name = c.Name, Delta = MarkPingCalc.DeltaVsUs(ourType, ourRating, ourStart, ours,
+                        c.Type, c.Rating, config.StartForClass(c.Class), entry.PingedAt) });
                 }
-                if (round.OurTime is { } ours && ours - ourStart >= TimeSpan.Zero)
-                    results.Add((us, HandicapCalc.ComputeCorrected(ourType, ourRating, ours - ourStart, config.RaceDistanceNm)));
-                lines = results.OrderBy(r => r.Time)
-                    .Select((r, i) => $"{i + 1}. {r.Name} {HandicapCalc.FormatTimeSpan(r.Time)}")
-                    .ToList();
             }
-            else
-            {
-                var gaps = new List<(string Name, TimeSpan Gap)>();
-                if (round.OurTime is { } ours)
-                {
-                    foreach (var c in fleet)
-                    {
-                        var entry = MarkPingRounds.EntryFor(round, c.Id);
-                        if (entry is null) continue;
-                        if (MarkPingCalc.DeltaVsUs(ourType, ourRating, ourStart, ours,
-                                c.Type, c.Rating, config.StartForClass(c.Class), entry.PingedAt) is { } gap)
-                            gaps.Add((c.Name, gap));
-                    }
-                }
-                lines = RankAgainstUs(gaps, us);
-            }
+            var lines = Lines(MarkPingPage.IsFinishRound(round)
+                ? MarkPingPage.BuildFinishResults(round, fleet, config, ourType, ourRating, ourStart)
+                : MarkPingPage.BuildStandings(gaps));
             if (lines.Count == 0) continue;
             blocks.Add(new ArchivedPingBlock
             {
@@ -85,17 +64,16 @@ public static class PingArchive
 
         foreach (var leg in FileManager.LoadGpsPingLegs().OrderBy(l => l.CreatedAt))
         {
-            var gaps = new List<(string Name, TimeSpan Gap)>();
+            var gaps = new List<MarkPingPage.BoatRow>();
             foreach (var c in fleet)
             {
                 // A boat is timed once its pass is resolved with a closest-approach time.
                 var pass = GpsPingLegs.PassFor(leg, c.Id);
                 if (pass is not { IsResolved: true, ClosestAt: { } closest }) continue;
-                if (MarkPingCalc.DeltaVsUs(ourType, ourRating, ourStart, closest,
-                        c.Type, c.Rating, config.StartForClass(c.Class), pass.PingedAt) is { } gap)
-                    gaps.Add((c.Name, gap));
+                gaps.Add(new MarkPingPage.BoatRow { Name = c.Name, Delta = MarkPingCalc.DeltaVsUs(ourType, ourRating, ourStart, closest,
+                    c.Type, c.Rating, config.StartForClass(c.Class), pass.PingedAt) });
             }
-            var lines = RankAgainstUs(gaps, us);
+            var lines = Lines(MarkPingPage.BuildStandings(gaps));
             if (lines.Count == 0) continue;
             blocks.Add(new ArchivedPingBlock
             {
@@ -108,27 +86,7 @@ public static class PingArchive
         return blocks;
     }
 
-    // "1. Rival −01:05", "2. Us (us)", "3. Other +00:40": most negative gap (furthest ahead of us)
-    // first, our line before the first boat we beat or tie, and nothing at all when no boat is timed.
-    static List<string> RankAgainstUs(List<(string Name, TimeSpan Gap)> gaps, string us)
-    {
-        var lines = new List<string>();
-        if (gaps.Count == 0) return lines;
-        var ordered = gaps.OrderBy(g => g.Gap).ToList();
-        var ourIndex = ordered.FindIndex(g => g.Gap >= TimeSpan.Zero);
-        if (ourIndex < 0) ourIndex = ordered.Count;
-        var position = 1;
-        for (var i = 0; i <= ordered.Count; i++)
-        {
-            if (i == ourIndex) lines.Add($"{position++}. {us}");
-            if (i < ordered.Count) lines.Add($"{position++}. {ordered[i].Name} {GapText(ordered[i].Gap)}");
-        }
-        return lines;
-    }
-
-    // Signed as the ping pages show it: "+" when we lead them, "−" when they lead us.
-    static string GapText(TimeSpan gap) =>
-        gap == TimeSpan.Zero
-            ? "level"
-            : (gap > TimeSpan.Zero ? "+" : "−") + HandicapCalc.FormatTimeSpan(gap < TimeSpan.Zero ? -gap : gap);
+    // "1. Rival −01:05", "2. Us (us)", "3. Other +00:40": a standings row and its gap or time on one line.
+    static List<string> Lines(List<MarkPingPage.StandingRow> rows) =>
+        rows.Select(r => r.DeltaText.Length > 0 ? $"{r.Text} {r.DeltaText}" : r.Text).ToList();
 }
