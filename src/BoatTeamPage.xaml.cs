@@ -159,8 +159,14 @@ public partial class BoatTeamPage : ContentPage
             "Cancel");
         if (!ok) return;
 
-        // Only the stored owner id changes here. Refresh then redraws the owner card and the lists
-        // from it.
+        // The outgoing owner stays on as an admin, saved and offered the boat's keybox as a switched-on
+        // admin is. Refresh then redraws the owner card and the lists.
+        if (_crew.FirstOrDefault(c => c.Id == AppSettings.BoatOwnerCrewId) is { IsBoatAdmin: false } outgoing)
+        {
+            outgoing.IsBoatAdmin = true;
+            FileManager.SaveAllKnownCrew(_crew);
+            if (AppSettings.BoatId is { } boatId) { CloudKeybox.Offer(boatId, outgoing.Id); CloudSync.PublishSoon(); }
+        }
         AppSettings.BoatOwnerCrewId = member.Id;
         Refresh();
     }

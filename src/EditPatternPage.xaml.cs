@@ -491,6 +491,8 @@ public partial class EditPatternPage : ContentPage
         }
 
         FileManager.SaveCustomSystems(all);
+        // A rename of one's own pattern drops the old name from one's own set too.
+        if (original.IsMine && !string.Equals(def.Code, original.Code, StringComparison.OrdinalIgnoreCase)) FileManager.RemoveMyCustomSystem(original.Code);
         dirty.Clear();
         return Task.FromResult(true);
     }

@@ -329,8 +329,8 @@ internal static class PersonalBackupService
 
         Preferences.Set(KnownAtKey, at);
         Preferences.Remove(ConflictKey);
-        // Don't count the file we just set as a change worth sending back.
-        Preferences.Remove(HashKey);
+        // Don't count the file we just set as a change worth sending back: its hash is kept as sent.
+        if (Build() is { } now) Preferences.Set(HashKey, Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(now))));
         return (true, null);
     }
 

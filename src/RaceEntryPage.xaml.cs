@@ -541,8 +541,9 @@ public partial class RaceEntryPage : ContentPage
                 ? ClassBandApply.ApplyToRace(FileManager.LoadClassBands(), merge, true)
                 : null;
 
-            // The rows are rebuilt from the updated roster and sets so the list shows the new
-            // ticks before the summary appears.
+            // The rows are rebuilt from the updated roster (reloaded, as the classing saved its own
+            // copy) and sets so the list shows the new ticks and classes before the summary appears.
+            competitors = FileManager.LoadCompetitors();
             RefreshBoatRows();
 
             var msg = new System.Text.StringBuilder();

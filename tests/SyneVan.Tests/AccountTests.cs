@@ -124,6 +124,41 @@ public class AccountTests
     }
 
     [Fact]
+    public void DetailsGotBackAreNotSentBackAsNewSoTheOtherDeviceMeetsNoConflict()
+    {
+        using var server = new Services();
+        string first, second;
+        using (var phone = WelcomeWithAccount(new Device(services: server.Url), "Dee", "dee@example.org"))
+        {
+            first = phone.DataDir;
+            Account(phone);
+            phone.Send("tap SaveNowButton");
+            phone.WaitFor("Everything is saved");
+        }
+        using (var other = WelcomeSigningIn(new Device(services: server.Url), "dee@example.org"))
+        {
+            second = other.DataDir;
+            Account(other);
+            other.Send("tap SaveNowButton");
+            other.WaitFor("Everything is saved");
+        }
+        // The first device is asked which details win, and gets the account's back.
+        using (var again = new Device(first, services: server.Url))
+        {
+            Account(again);
+            again.Send("tap SaveNowButton");
+            again.WaitFor("newer backup");
+            again.Send("tap Get the saved details back");
+            again.Send("tap Get them back");
+            Assert.Contains("#ResultLabel \"Your saved details are back on this", again.WaitFor("are back"));
+        }
+        using var back = new Device(second, services: server.Url);
+        Account(back);
+        back.Send("tap SaveNowButton");
+        Assert.Contains("Everything is saved to your account.", back.WaitFor("Everything is saved"));
+    }
+
+    [Fact]
     public void MyBoatsComeBackOnASecondDeviceFromTheAccount()
     {
         using var server = new Services();

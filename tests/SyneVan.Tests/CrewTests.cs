@@ -186,7 +186,7 @@ public class CrewTests
         phone.Send("tap Save");
         phone.Send("tap OK");
         phone.Send("tap AddQualificationButton");
-        phone.Send("tap RYA Yachtmaster Offshore");
+        Assert.Contains("Label \"RYA Yachtmaster Offshore\"", phone.Send("tap RYA Yachtmaster Offshore"));
         phone.Send("tap ShowRaceFormButton");
         phone.Send("pick RaceNamePicker Fastnet");
         phone.Send("type RaceYearEntry 2023");
@@ -194,10 +194,10 @@ public class CrewTests
         phone.Send("type RaceOverallPosEntry 2");
         phone.Send("type RaceOverallFleetEntry 40");
         Assert.Contains("1 podium finish", phone.Send("tap AddRaceButton"));
-        var shared = phone.Send("tap ShareButton");
+        var screen = phone.Send("tap ShareButton");
+        var shared = screen[screen.IndexOf("[share] ")..screen.IndexOf("\n== ")];   // the share, not the page printed after it
         Assert.Contains("Fastnet — 2023 · 695 nm — 2nd overall of 40", shared);
         Assert.Contains("Ten seasons offshore.", shared);
-        Assert.Contains("RYA Yachtmaster Offshore", shared);
     }
 
     [Fact]
@@ -359,6 +359,22 @@ public class CrewTests
         phone.Send("tap Bob Smith");
         Assert.Contains("OwnerLabel \"Bob Smith\"", phone.Send("tap Make owner"));
         Assert.Equal(bob.Id, AppSettings.BoatOwnerCrewId);
+    }
+
+    [Fact]
+    public void TheOwnerWhoHandsTheBoatOnStaysAnAdmin()
+    {
+        using var phone = new Device().Welcome("Anna");
+        AddBob(phone);
+        phone.Send("go //boatsettings");
+        phone.Send("tap Owner & admins");
+        phone.Send("tap TransferButton");
+        phone.Send("tap Bob Smith");
+        var page = phone.Send("tap Make owner");
+        Assert.Contains("Label \"Anna\"\nSwitch on", page);
+        Assert.DoesNotContain("#ReadOnlyLabel", page);
+        Assert.True(Me().IsBoatAdmin);
+        Assert.DoesNotContain("#ReadOnlyBanner", phone.Send("go //racedetails"));
     }
 
     [Fact]

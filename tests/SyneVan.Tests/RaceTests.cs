@@ -203,6 +203,21 @@ public class RaceTests
         Assert.DoesNotContain("Jolie Brise", phone.Screen);
     }
 
+    // A list with ratings and no classes: the imported boats are classed by rating, and their rows say so.
+    [Fact]
+    public void Entry_ImportWithRatingsShowsTheClassesAtOnce()
+    {
+        using var phone = new Device().Welcome("Anna");
+        var csv = Path.Combine(phone.DataDir, "entry.csv");
+        File.WriteAllText(csv, "Boat,Sail No,TCC\nJolie Brise,GBR 1,1.050\n");
+        phone.Send("go //raceentry");
+        phone.Send("tap IMPORT RACE ENTRY");
+        phone.Send("file " + csv);
+        phone.Send("tap Quick import");
+        Assert.Contains("1 auto-classed.", phone.WaitFor("Imported"));
+        Assert.Contains("GBR 1 · IRC Two", phone.Send("tap OK"));
+    }
+
     // A list with no header row asks which column holds the boat names.
     [Fact]
     public void Entry_AsksForTheNameColumnWhenNoneIsFound()

@@ -158,6 +158,27 @@ public class WatchTests
     }
 
     [Fact]
+    public void ARenamedPatternIsListedOnceUnderItsNewName()
+    {
+        using var phone = new Device().Welcome("Anna");
+        phone.Send("go //settings/settingswatch");
+        phone.Send("tap Manage my patterns");
+        phone.Send("tap AddPatternButton");
+        phone.Send("type NewCodeEntry Kestrel 3-9");
+        phone.Send("type NewOnHoursEntry 3");
+        phone.Send("type NewOffHoursEntry 9");
+        phone.Send("tap Save");
+        phone.Send("tap Edit");
+        phone.Send("type CodeEntry Kestrel 3-6");
+        var list = phone.Send("tap Save");
+        Assert.Contains("Label \"Kestrel 3-6\"", list);
+        Assert.DoesNotContain("Kestrel 3-9", list);
+        phone.Send("tap Delete");
+        phone.Send("tap Delete");
+        Assert.Empty(FileManager.LoadAllListedCustomSystems());
+    }
+
+    [Fact]
     public void WatchSettingsKeepNightHoursAndSpecialistRoles()
     {
         using var phone = new Device().Welcome("Anna");
