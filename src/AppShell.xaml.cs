@@ -6,6 +6,9 @@ public partial class AppShell : Shell
     // top-level tabs with the phone's back button instead of closing it.
     private readonly List<string> _topLevelHistory = new();
 
+    // The page the last navigation showed.
+    private Page? _shown;
+
     // Starts at this screen again, for the boat that is selected now —
     // used when the helm switches boats, so nothing left open or
     // half-typed carries over.
@@ -117,6 +120,10 @@ public partial class AppShell : Shell
 
     private void OnShellNavigated(object? sender, ShellNavigatedEventArgs e)
     {
+        // Shell tells only an area's first page that it disappears when another area shows, not a
+        // page pushed within the area, whose OnDisappearing saves what it keeps: it is told here.
+        if (_shown != CurrentPage) _shown?.SendDisappearing();
+        _shown = CurrentPage;
         // Let the cloud sync know a page was left.
         CloudSync.NoteViewLeft();
         var route = TopLevelSegment(e.Current);

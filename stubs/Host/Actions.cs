@@ -1,6 +1,7 @@
 // Part of stubs/Host, which stands in for the platform (device + screen) that runs SyneVan.
 // What a person does on the screen (tap, the flyout menu), the dialogs a platform would show, the
 // notification centre's alerts as they fall due, and quitting.
+using System.Diagnostics.Metrics;
 using System.Reflection;
 using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
@@ -15,25 +16,44 @@ public sealed partial class AppHost
     // ---- finding and tapping -------------------------------------------------------------------
 
     /// <summary>The element on the page named <paramref name="target"/> (x:Name or field name), else
-    /// the first whose text is it, else the first whose text holds it.</summary>
+    /// the first whose text is it, else the first whose text holds it; @N is the page's Nth line.</summary>
     Seen Find(string target)
     {
         if (target.Length == 0) throw new CommandError("name or text needed");
         var page = Screen.Current(window) ?? throw new CommandError("no page is showing");
         var all = Screen.Read(window, page);
+        if (At(all, target) is { } line) return line;
         // "ROW > TEXT": TEXT within the list row that shows ROW.
         if (target.IndexOf(" > ", StringComparison.Ordinal) is var cut and > 0)
         {
-            var row = Match(all.Where(s => s.Item is not null).ToList(), target[..cut].Trim());
+            var row = At(all, target[..cut].Trim()) ?? Match(all.Where(s => s.Item is not null).ToList(), target[..cut].Trim());
             all = all.Where(s => s.Item is not null && ReferenceEquals(s.Item, row.Item)).ToList();
             target = target[(cut + 3)..].Trim();
         }
+        return Reach(all, target);
+    }
+
+    /// <summary>"@N": the Nth line of the page as printed.</summary>
+    static Seen? At(List<Seen> all, string target) =>
+        target.Length < 2 || target[0] != '@' || !int.TryParse(target[1..], out var n) ? null
+        : n >= 1 && n <= all.Count ? all[n - 1] : throw new CommandError($"no line {target}: the page has {all.Count}");
+
+    static Seen Reach(List<Seen> all, string target)
+    {
         // An in-app dialog (Dialogs' overlay) covers the page: its buttons are matched first.
         var onTop = all.Where(s => InDialog(s.Element)).ToList();
         if (onTop.Count > 0)
             try { return Match(onTop, target); } catch (CommandError) { }
         return Match(all, target);
     }
+
+    /// <summary>Whether the line's shown name or its text reaches it (the page prints the others' numbers).</summary>
+    internal static bool Reached(List<Seen> all, Seen s) =>
+        new[] { s.Name is { } n && !n.StartsWith('_') ? n : null, Screen.TextOf(s.Element) }.Any(t =>
+        {
+            if (string.IsNullOrWhiteSpace(t) || t.Contains(" > ")) return false;
+            try { return Reach(all, t.Trim()) == s; } catch (CommandError) { return false; }
+        });
 
     static readonly Color DialogBackdrop = Color.FromArgb("#B3000000");
 
@@ -97,6 +117,39 @@ public sealed partial class AppHost
             }
         }
         Print($"(tapped {s.Line.Trim()}: nothing takes the tap)");
+    }
+
+    /// <summary>A finger drags DX, DY points from the view: the first view under it that pans gets
+    /// Started, Running (half way, then all the way) and Completed, as a platform raises them.</summary>
+    void Drag(Seen s, double dx, double dy)
+    {
+        for (Element? p = s.Element; p is not null and not Page; p = p.Parent)
+            if (p is View v && v.GestureRecognizers.OfType<PanGestureRecognizer>().FirstOrDefault() is IPanGestureController pan)
+            {
+                Lay(v);
+                pan.SendPanStarted(v, 1);
+                pan.SendPan(v, dx / 2, dy / 2, 1);
+                pan.SendPan(v, dx, dy, 1);
+                pan.SendPanCompleted(v, 1);
+                return;
+            }
+        Print($"(dragged {s.Line.Trim()}: nothing takes the drag)");
+    }
+
+    /// <summary>What a finger touches is laid out on the screen: it and what holds it get a size, their
+    /// requested one, else their holder's inside its padding and their margin (the page: the screen's).</summary>
+    static void Lay(VisualElement v)
+    {
+        if (v.Width > 0 && v.Height > 0) return;
+        var screen = DeviceDisplay.MainDisplayInfo;
+        var (w, h) = (screen.Width / screen.Density, screen.Height / screen.Density);
+        if (v.Parent is VisualElement holder)
+        {
+            Lay(holder);
+            var (inside, margin) = ((holder as IPadding)?.Padding ?? default, (v as View)?.Margin ?? default);
+            (w, h) = (holder.Width - inside.HorizontalThickness - margin.HorizontalThickness, holder.Height - inside.VerticalThickness - margin.VerticalThickness);
+        }
+        v.Layout(new Rect(0, 0, v.WidthRequest > 0 ? v.WidthRequest : w, v.HeightRequest > 0 ? v.HeightRequest : h));
     }
 
     /// <summary>`menu`: the Shell's flyout, as a platform lists it; `menu TITLE` taps an entry.</summary>
@@ -212,16 +265,51 @@ public sealed partial class AppHost
         if (window.IsActivated) w.Deactivated();
         w.Stopped();
         w.Destroying();
-        SaveNotifications();
-        Notifications(start: false);
         Quit = true;
+    }
+
+    /// <summary>A device's process outlives Stopped: what the app still does (on the UI thread, a
+    /// worker thread, a web request in flight) is let finish, for at most 15 s, before it ends.</summary>
+    void Finish()
+    {
+        var end = Environment.TickCount64 + 15000;
+        for (var quietSince = Environment.TickCount64; Environment.TickCount64 < end; Thread.Sleep(10))
+            if (!ui.Quiet(options.QuietMs) || Working()) quietSince = Environment.TickCount64;
+            else if (Environment.TickCount64 - quietSince >= 2 * options.QuietMs) break;
+        Run(() => { SaveNotifications(); Notifications(start: false); });
         ui.Finish();
     }
+
+    static int requests;   // web requests in flight (System.Net.Http's own meter)
+    static readonly MeterListener HttpMeter = ListenToHttp();
+
+    static MeterListener ListenToHttp()
+    {
+        var meter = new MeterListener
+        {
+            InstrumentPublished = (i, l) => { if (i is { Meter.Name: "System.Net.Http", Name: "http.client.active_requests" }) l.EnableMeasurementEvents(i); },
+        };
+        meter.SetMeasurementEventCallback<long>((_, change, _, _) => Interlocked.Add(ref requests, (int)change));
+        meter.Start();
+        return meter;
+    }
+
+    /// <summary>Worker threads busy (running or blocked) with what is not the app's.</summary>
+    int busyBeforeApp;
+
+    static int BusyWorkers()
+    {
+        ThreadPool.GetMaxThreads(out var max, out _);
+        ThreadPool.GetAvailableThreads(out var free, out _);
+        return max - free;
+    }
+
+    /// <summary>More worker threads busy than before the app started, work queued for one, or a web request in flight.</summary>
+    bool Working() => BusyWorkers() > busyBeforeApp || ThreadPool.PendingWorkItemCount > 0 || Volatile.Read(ref requests) > 0;
 
     public void Dispose()
     {
         if (ui is null) return;
         if (!Quit) Send("quit");
-        ui.Finish();
     }
 }

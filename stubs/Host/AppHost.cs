@@ -73,6 +73,8 @@ public sealed partial class AppHost : IDisposable
     /// <summary>Starts the app and returns what it printed up to its first page.</summary>
     public string Start()
     {
+        GC.KeepAlive(HttpMeter);   // web requests are counted from the start
+        busyBeforeApp = Enumerable.Range(0, 5).Min(_ => { Thread.Sleep(2); return BusyWorkers(); });   // none passing through
         ui = new UiThread();
         if (!options.CrashOnUnhandled) ui.Unhandled = ex => { LastUnhandled = ex; Print("[unhandled] " + ex); };
         DispatcherProvider.SetCurrent(new UiThread.Provider());
@@ -131,12 +133,13 @@ public sealed partial class AppHost : IDisposable
         var (verb, rest) = Split(line);
         try
         {
-            if (verb.Equals("wait", StringComparison.OrdinalIgnoreCase) && dialogs.Count == 0)
-                Thread.Sleep(TimeSpan.FromSeconds(Number(rest)));   // the UI thread runs on meanwhile
-            else Run(() => Command(line.Trim()));
+            // A dialog stays open while the user waits; the UI thread runs on meanwhile.
+            if (verb.Equals("wait", StringComparison.OrdinalIgnoreCase)) { Thread.Sleep(TimeSpan.FromSeconds(Number(rest))); return Settle(1000); }
+            Run(() => Command(line.Trim()));
         }
         catch (CommandError ex) { Print("[error] " + ex.Message); }
         catch (Exception ex) when (!options.CrashOnUnhandled) { LastUnhandled = ex; Print("[unhandled] " + ex); }
+        if (Quit) Finish();
         return Quit ? Flush() : Settle();
     }
 
@@ -152,13 +155,14 @@ public sealed partial class AppHost : IDisposable
 
     /// <summary>Lets the app finish what the command started, gives the showing page its handler
     /// (which may start more), then prints the open dialog or the page.</summary>
-    string Settle()
+    string Settle(int maxMs = 10000)
     {
         for (var i = 0; i < 5; i++)
         {
-            ui.WaitQuiet(options.QuietMs, 10000);
-            // again while a page newly shows or newly gets its handler (its alerts and Appearing run then)
-            if (!Run(() => { var before = Screen.Current(window); var had = before?.Handler is not null; Screen.Realise(window); return Screen.Current(window) != before || !had; }))
+            ui.WaitQuiet(options.QuietMs, maxMs);
+            // again while a page newly shows or it or a view on it newly gets its handler (its alerts,
+            // Appearing and what waits for a handler run then)
+            if (!Run(() => { var before = Screen.Current(window); return Screen.Realise(window) | Screen.Current(window) != before; }))
                 break;
         }
         Run(() => { if (dialogs.Count == 0) Print(Screen.Print(window).TrimEnd('\n')); });
@@ -241,6 +245,13 @@ public sealed partial class AppHost : IDisposable
                 }
                 break;
             }
+            case "drag":
+            {
+                var words = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                if (words.Length < 3) throw new CommandError("drag NAME DX DY");
+                Drag(Find(string.Join(' ', words[..^2])), Number(words[^2]), Number(words[^1]));
+                break;
+            }
             case "go":
                 if (window.Page is not Shell shell) throw new CommandError("no Shell is showing");
                 Report(shell.GoToAsync(rest));
@@ -281,8 +292,9 @@ public sealed partial class AppHost : IDisposable
                     Print($"  {r.Schedule?.NotifyTime:ddd dd MMM HH:mm}  #{r.NotificationId}  {r.Title} — {r.Description}  ({r.Android.ChannelId})");
                 break;
             case "help":
-                Print("show | tap TEXT-or-NAME (ROW > TEXT within a list row) | type NAME TEXT | enter NAME | pick NAME ITEM | check NAME on|off | go ROUTE | menu [TITLE] | back | wait SECONDS | gps LAT LON [SOG COG] | file PATH | scan TEXT | alerts | "
-                    + string.Join(" | ", Commands.Keys) + (Commands.Count > 0 ? " | " : "") + "quit");
+                Print("show | tap TEXT-or-NAME (ROW > TEXT within a list row) | type NAME TEXT | enter NAME | pick NAME ITEM | check NAME on|off | drag NAME DX DY | go ROUTE | menu [TITLE] | back | wait SECONDS | gps LAT LON [SOG COG] | file PATH | scan TEXT | alerts | "
+                    + string.Join(" | ", Commands.Keys) + (Commands.Count > 0 ? " | " : "") + "quit\n"
+                    + "  a NAME may be @N, the page's Nth line: a control its name or text does not reach shows its @N");
                 break;
             default:
                 if (Commands.TryGetValue(verb, out var extra)) { if (extra(this, rest) is { } said) Print(said); break; }

@@ -70,7 +70,15 @@ sealed class Device(string dataDir, string packageDir, bool phone, Action<string
         {
             lock (all) return all.TryGetValue(name ?? "", out var d) ? d : all[name ?? ""] = new();
         }
-        void Save() { lock (all) File.WriteAllText(file, JsonSerializer.Serialize(all, new JsonSerializerOptions { WriteIndented = true })); }
+        // Written aside, then moved into place: a write cut off never leaves the file empty or half-written.
+        void Save()
+        {
+            lock (all)
+            {
+                File.WriteAllText(file + ".new", JsonSerializer.Serialize(all, new JsonSerializerOptions { WriteIndented = true }));
+                File.Move(file + ".new", file, overwrite: true);
+            }
+        }
 
         public bool ContainsKey(string key, string? sharedName = null) { lock (all) return Shared(sharedName).ContainsKey(key); }
         public void Remove(string key, string? sharedName = null) { lock (all) if (Shared(sharedName).Remove(key)) Save(); }

@@ -1,7 +1,8 @@
 // Part of stubs/Host, which stands in for the platform (device + screen) that runs SyneVan.
-// The screen: the minimal handlers a platform gives the window and each page that shows (MAUI
-// delivers alerts and Appearing only to pages with a handler), the page that is showing, and what
-// a person sees on it: the visible elements in order, with their names, texts and states.
+// The screen: the minimal handlers a platform gives the window, each page that shows and every view
+// on it (MAUI delivers alerts and Appearing only to pages with a handler; views wait for theirs), the
+// page that is showing, and what a person sees on it: the visible elements in order, with their
+// names, texts and states.
 using System.Collections;
 using System.Reflection;
 using System.Runtime.CompilerServices;
@@ -15,9 +16,28 @@ sealed class WindowHandler() : ElementHandler<IWindow, object>(new PropertyMappe
     protected override object CreatePlatformElement() => new();
 }
 
-sealed class PageHandler() : ViewHandler<IView, object>(new PropertyMapper<IView, PageHandler>())
+sealed class PlainViewHandler() : ViewHandler<IView, object>(new PropertyMapper<IView, PlainViewHandler>(), new CommandMapper<IView, PlainViewHandler>
+{
+    // The platform view takes focus and gives it up when asked; a scroll view scrolls at once.
+    ["Focus"] = (_, v, a) => { v.IsFocused = true; ((FocusRequest)a!).TrySetResult(true); },
+    ["Unfocus"] = (_, v, _) => v.IsFocused = false,
+    [nameof(IScrollView.RequestScrollTo)] = (_, v, a) =>
+    {
+        if (v is not IScrollView s || a is not ScrollToRequest r) return;
+        (s.HorizontalOffset, s.VerticalOffset) = (r.HorizontalOffset, r.VerticalOffset);
+        s.ScrollFinished();
+    },
+})
 {
     protected override object CreatePlatformView() => new();
+
+    // Measured as a platform's view is: its requested size, else what it holds (a layout's
+    // children); a text or picture has no size of its own here.
+    public override Size GetDesiredSize(double width, double height)
+    {
+        var inside = VirtualView is ICrossPlatformLayout l ? l.CrossPlatformMeasure(width, height) : Size.Zero;
+        return new(VirtualView.Width >= 0 ? VirtualView.Width : inside.Width, VirtualView.Height >= 0 ? VirtualView.Height : inside.Height);
+    }
 }
 
 /// <summary>One thing seen on the page: what it is, its x:Name (or field name), and its line.</summary>
@@ -48,17 +68,20 @@ static class Screen
         return shell.CurrentPage;
     }
 
-    /// <summary>Gives a handler to the window's page and every page on the way to the one showing.</summary>
-    public static void Realise(Window window)
+    /// <summary>Gives a handler to the window's page, every page on the way to the one showing and
+    /// every view on that one, its list rows made, and measures it; true if any had none.</summary>
+    public static bool Realise(Window window)
     {
         var context = window.Handler?.MauiContext;
-        if (context is null) return;
-        void Give(Page? p)
+        if (context is null) return false;
+        var gave = false;
+        void Give(VisualElement? p)
         {
             if (p is null || p.Handler is not null) return;
-            var h = new PageHandler();
+            var h = new PlainViewHandler();
             h.SetMauiContext(context);
             p.Handler = h;
+            gave = true;
         }
         foreach (var m in window.Navigation.ModalStack) Give(m);
         for (Page? p = window.Page; p is not null;)
@@ -73,8 +96,25 @@ static class Screen
                 _ => null,
             };
         }
-        Give(Current(window));
+        if (Current(window) is not { } page) return gave;
+        Give(page);
+        var title = Shell.GetTitleView(page) ?? NavigationPage.GetTitleView(page);
+        foreach (var v in Views(page).Concat(title is null ? [] : Views(title)).ToList()) Give(v);
+        // Measured on the screen, as a platform does before laying out: a view with a handler is
+        // laid out from its measure.
+        var screen = DeviceDisplay.MainDisplayInfo;
+        ((IView)page).Measure(screen.Width / screen.Density, screen.Height / screen.Density);
+        return gave;
     }
+
+    /// <summary>A view and every view inside it, hidden ones too, list rows made as a platform makes them.</summary>
+    static IEnumerable<View> Views(Element e) => (e is View v ? [v] : Enumerable.Empty<View>()).Concat((e switch
+    {
+        ItemsView items => Rows(items).Select(r => r.Item1).Append(items.EmptyView as Element)
+            .Concat(items is StructuredItemsView s ? [s.Header as Element, s.Footer as Element] : []),
+        ListView list => Rows(list).Select(r => r.Item1),
+        _ => ((IVisualTreeElement)e).GetVisualChildren().OfType<Element>(),
+    }).OfType<Element>().ToList().SelectMany(Views));
 
     // ---- what is on the page -------------------------------------------------------------------
 
@@ -106,13 +146,11 @@ static class Screen
         if (e is VisualElement { IsVisible: false } || seen.Any(s => s.Element == e)) return;
         Name(e, names);
         names.TryGetValue(e, out var name);
-        // Named views show even with no text of their own (icons), and named layouts that take taps.
+        // Named views show even with no text of their own (icons), and named layouts that take taps or drags.
         var line = Describe(e) ?? (name is not null && !name.StartsWith('_') && e is View v && (v is not (Layout or IContentView) || Taps(v)) ? "" : null);
-        if (line is not null)
-        {
-            seen.Add(new(e, name, Type(e) + (name is null || name.StartsWith('_') ? "" : " #" + name) + line
-                + (e is VisualElement { IsEnabled: false } && e is not Label ? " (disabled)" : ""), item, owner));
-        }
+        void Add(string text) => seen.Add(new(e, name, Type(e) + (name is null || name.StartsWith('_') ? "" : " #" + name) + text
+            + (e is VisualElement { IsEnabled: false } && e is not Label ? " (disabled)" : ""), item, owner));
+        if (line is not null) Add(line);
         switch (e)
         {
             case ItemsView items:
@@ -136,11 +174,15 @@ static class Screen
                 if (vc.View is not null) Walk(vc.View, names, seen, item, owner);
                 return;
         }
+        var before = seen.Count;
         foreach (var child in ((IVisualTreeElement)e).GetVisualChildren().OfType<Element>())
             Walk(child, names, seen, item, owner);
+        // A view that takes a touch and shows nothing, nor anything inside it, still has its line
+        // (not an empty layout laid over others to take their touches).
+        if (line is null && seen.Count == before && e is View { GestureRecognizers.Count: > 0 } and not Layout { Count: 0 }) Add("");
     }
 
-    static bool Taps(View v) => v.GestureRecognizers.OfType<TapGestureRecognizer>().Any();
+    static bool Taps(View v) => v.GestureRecognizers.Any(g => g is TapGestureRecognizer or PanGestureRecognizer);
 
     static string Type(Element e) => e.GetType().Name.Split('`')[0];
 
@@ -281,8 +323,11 @@ static class Screen
         var where = window.Page is Shell shell ? "  " + shell.CurrentState?.Location : "";
         sb.Append("== ").Append(string.IsNullOrEmpty(page.Title) ? page.GetType().Name : page.Title)
           .Append(" (").Append(page.GetType().Name).Append(')').Append(where).Append(" ==\n");
-        foreach (var s in Read(window, page))
-            sb.Append(s.Item is null ? "" : "  ").Append(s.Line).Append('\n');
+        // A control its name or text does not reach shows its number on the page (@N reaches it).
+        var all = Read(window, page);
+        for (var i = 0; i < all.Count; i++)
+            sb.Append(all[i].Item is null ? "" : "  ").Append(all[i].Line)
+              .Append(all[i].Element is Label { GestureRecognizers.Count: 0 } || AppHost.Reached(all, all[i]) ? "" : $" @{i + 1}").Append('\n');
         return sb.ToString();
     }
 }

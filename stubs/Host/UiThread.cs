@@ -60,9 +60,12 @@ sealed class UiThread : SynchronizationContext, IDispatcher
         while (Environment.TickCount64 < end)
         {
             Thread.Sleep(10);
-            if (queue.Count == 0 && Environment.TickCount64 - Interlocked.Read(ref lastWork) >= quietMs) return;
+            if (Quiet(quietMs)) return;
         }
     }
+
+    /// <summary>True when the UI thread has run nothing for <paramref name="quietMs"/>.</summary>
+    public bool Quiet(int quietMs) => queue.Count == 0 && Environment.TickCount64 - Interlocked.Read(ref lastWork) >= quietMs;
 
     // SynchronizationContext
     public override void Post(SendOrPostCallback d, object? state) => Post(() => d(state));

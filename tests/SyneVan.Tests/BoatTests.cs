@@ -32,6 +32,9 @@ public class BoatTests
     static void Set(object row, string property, object value) => row.GetType().GetProperty(property)!.SetValue(row, value);
     static object? Get(object row, string property) => row.GetType().GetProperty(property)!.GetValue(row);
     static string? Snag(object row) => row.GetType().Name == "SnagRow" ? (string?)Get(row, "Description") : null;
+    /// <summary>The "@N" the page prints for the first line starting with <paramref name="line"/> (a control neither name nor text reaches).</summary>
+    static string At(Device phone, string line) =>
+        System.Text.RegularExpressions.Regex.Match(phone.Screen, "^ *" + System.Text.RegularExpressions.Regex.Escape(line) + ".* (@\\d+)$", System.Text.RegularExpressions.RegexOptions.Multiline).Groups[1].Value;
 
     [Fact]
     public void BoatHubShowsTheBoatAndOpensItsPages()
@@ -135,21 +138,18 @@ public class BoatTests
         Assert.True(phone.Screen.Contains("ITEMS · 18"), phone.Screen);
 
         phone.Send("tap Cooker > Edit");
-        var cooker = Row<object>(phone, "ItemsList", r => (string?)Get(r, "Name") == "Cooker");
-        phone.Host.Run(() =>
-        {
-            Set(cooker, "EditName", "Gas cooker");
-            Set(cooker, "EditNotes", "New regulator");
-            Set(cooker, "EditLastServiced", new DateTime(2024, 5, 1));
-        });
+        phone.Send($"type {At(phone, "Entry \"Cooker\"")} gas cooker");
+        phone.Send("type Notes New regulator");
+        phone.Send($"pick {At(phone, "DatePicker")} 2024-05-01");
         phone.Send("tap Last serviced > Save");
-        Assert.True(phone.Screen.Contains("Gas cooker"), phone.Screen);
+        Assert.True(phone.Screen.Contains("Gas Cooker"), phone.Screen);
         Assert.True(phone.Screen.Contains("Last serviced 1 May 2024"), phone.Screen);
-        var item = FileManager.LoadMaintenance().Single(m => m.Name == "Gas cooker");
+        var item = FileManager.LoadMaintenance().Single(m => m.Name == "Gas Cooker");
         Assert.Equal(new DateTime(2024, 5, 1), item.LastServiced);
+        Assert.Equal("New regulator", item.Notes);
         // More than a year ago: the date shows amber.
-        var row = Row<object>(phone, "ItemsList", r => (string?)Get(r, "Name") == "Gas cooker");
-        Assert.Equal(Application.Current!.Resources["BrandAmber"], Get(row, "LastServicedColor"));
+        var date = phone.Host.Run(() => Tree(Shell.Current.CurrentPage).OfType<Label>().Single(l => l.Text == "Last serviced 1 May 2024").TextColor);
+        Assert.Equal(Application.Current!.Resources["BrandAmber"], date);
 
         phone.Send("tap Loo > Delete");
         phone.WaitFor("Delete item?");
@@ -201,8 +201,8 @@ public class BoatTests
         phone.Send("pick PriorityFilterPicker All");
 
         TapIn<object>(phone, r => Snag(r) == "Replace jib sheets", "Edit");
-        var row = Row<object>(phone, "SnagsList", r => Snag(r) == "Replace jib sheets");
-        phone.Host.Run(() => { Set(row, "EditDescription", "replace both jib sheets"); Set(row, "EditPriorityIndex", 1); });
+        phone.Send($"type {At(phone, "Entry \"Replace jib sheets\"")} replace both jib sheets");
+        phone.Send($"pick {At(phone, "Picker: Low")} Medium");
         TapIn<object>(phone, r => Snag(r) == "Replace jib sheets", "Save");
         var edited = FileManager.LoadSnags().Single(s => s.Description == "Replace both jib sheets");
         Assert.Equal(SnagPriority.Medium, edited.Priority);

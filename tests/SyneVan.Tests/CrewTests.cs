@@ -187,6 +187,12 @@ public class CrewTests
         phone.Send("tap OK");
         phone.Send("tap AddQualificationButton");
         Assert.Contains("Label \"RYA Yachtmaster Offshore\"", phone.Send("tap RYA Yachtmaster Offshore"));
+        phone.Send("tap AddQualificationButton");
+        phone.Send("tap Other…");
+        var field = System.Text.RegularExpressions.Regex.Match(phone.Screen, "Entry \"\" (@\\d+)").Groups[1].Value;   // the prompt's own field
+        phone.Send($"type {field} Tall Ships Watch Leader");
+        Assert.Contains("Label \"Tall Ships Watch Leader\"", phone.Send("tap Add"));
+        Assert.Equal(["RYA Yachtmaster Offshore", "Tall Ships Watch Leader"], Me().Qualifications);
         phone.Send("tap ShowRaceFormButton");
         phone.Send("pick RaceNamePicker Fastnet");
         phone.Send("type RaceYearEntry 2023");

@@ -9,15 +9,10 @@ public sealed class Device : IDisposable
     public readonly string DataDir = Path.Combine(Path.GetTempPath(), "synevan-test-" + Guid.NewGuid().ToString("N"));
     public readonly AppHost Host;
     public string Screen { get; private set; }
-    static bool anyBefore;
 
     public Device(string? dataDir = null, string? services = null)
     {
         if (dataDir != null) DataDir = dataDir;
-        // The last device's stopping starts a background save (PersonalBackupService.FlushPending),
-        // which ends with its process on a phone: it is let finish before this device opens a store.
-        if (anyBefore) Thread.Sleep(2000);
-        anyBefore = true;
         ForgetLastDevicesStore();
         // No web service answers unless a test starts stubs/Services: nothing leaves this machine.
         Host = new AppHost(new HostOptions { DataDir = DataDir, ServicesUrl = services ?? "http://127.0.0.1:9" });

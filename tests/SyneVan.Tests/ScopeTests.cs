@@ -23,15 +23,12 @@ public class ScopeTests
         return phone;
     }
 
-    // The "−"/"+" button of the stepper row that holds the label named <paramref name="row"/>.
-    static string Step(Device phone, string row, string button)
+    // Taps the "+" printed next after the label named <paramref name="row"/>, by its @N (the page's
+    // "+" buttons have no name of their own).
+    static string Plus(Device phone, string row)
     {
-        phone.Host.Run(() =>
-        {
-            var label = (Label)Shell.Current.CurrentPage.FindByName(row);
-            ((Grid)label.Parent).Children.OfType<Button>().Single(b => b.Text == button).SendClicked();
-        });
-        return phone.Send("show");
+        var after = phone.Screen[phone.Screen.IndexOf("#" + row + " ")..];
+        return phone.Send("tap " + System.Text.RegularExpressions.Regex.Match(after, "Button \"\\+\" (@\\d+)").Groups[1].Value);
     }
 
     // The phone lays the page out: the sight gets its size on screen.
@@ -65,16 +62,19 @@ public class ScopeTests
         Sees("Button #ModeButton \"Drawn horizon\"", scope);   // the camera is on
         Sees("Label #ZoomLabel \"Zoom (6× digital)\"", phone.Send("tap ZoomPlusButton"));
 
-        Sees("Label #HeelLabel \"5° starboard — looks shorter\"", Step(phone, "HeelLabel", "+"));
+        Sees("Label #HeelLabel \"5° starboard — looks shorter\"", Plus(phone, "HeelLabel"));
         Assert.Equal(5, AppSettings.SightHeelDegrees);
         Sees("Label #ReadoutLabel \"18 m rig, 17.9 m at 5° heel\"", phone.Screen);
-        scope = Step(phone, "OffsetLabel", "+");
+        scope = Plus(phone, "OffsetLabel");
         Sees("Label #OffsetLabel \"190 m to the side\"", scope);
-        SeesMatch("should be about 5[89]0 m away — 5[5-7]0 m ahead of us along the course", scope);
-        scope = Step(phone, "FinishSpeedRowLabel", "+");
+        SeesMatch("should be about 5[89]0 m away — 5[5-7]0 m ahead of us along the course \\(03:0\\d of corrected time at 6.0 kt to the finish\\) and 190 m off track", scope);
+        scope = Plus(phone, "OffsetLabel");   // the next step out: a quarter mile
+        SeesMatch("should be about 7[2-4]0 m away — 5[5-7]0 m ahead of us along the course .* and 460 m off track", scope);
+        scope = Plus(phone, "FinishSpeedRowLabel");
         Sees("Label #FinishSpeedRowLabel \"6.5 kt\"", scope);
-        SeesMatch("6[01]0 m ahead of us along the course", scope);
+        SeesMatch("6[01]0 m ahead of us along the course \\(03:0\\d of corrected time at 6.5 kt to the finish\\)", scope);
         Sees("[watch] received", phone.WaitFor("[watch] received"));   // the finish speed goes to the watch
+        Sees("\"finishKt\":6.5,\"useFinish\":true", phone.Send("watch json"));
 
         scope = phone.Send("tap ModeButton");   // camera off: the drawn horizon, no zoom
         Sees("Button #ModeButton \"Camera\"", scope);
@@ -87,7 +87,7 @@ public class ScopeTests
         Sees("Label #OffsetLabel \"none\"", scope);
         scope = phone.Send("tap PrevBoatButton");
         Sees("Label #BoatNameHeading \"Jolie Brise\"", scope);
-        Sees("Label #OffsetLabel \"190 m to the side\"", scope);   // her offset is kept for the race
+        Sees("Label #OffsetLabel \"460 m to the side\"", scope);   // her offset is kept for the race
     }
 
     [Fact]

@@ -64,17 +64,15 @@ public class ShellTests
             phone.Welcome("Anna");
             token = Microsoft.Maui.Storage.Preferences.Default.Get("AccountToken", "");
             Assert.NotEmpty(token);
-            // A change to her own data waits 20 s before it goes to her account; quitting sends it now.
+            // A change to her own data waits 20 s before it goes to her account; quitting sends it now,
+            // and the app's process lives on until it is sent.
             phone.Send("menu Getting started");
             phone.Send("tap Hide the Getting started button");
             phone.Send("quit");
         }
         using var http = new HttpClient();
         http.DefaultRequestHeaders.Authorization = new("Bearer", token);
-        var backup = "";
-        for (var i = 0; i < 50 && !backup.Contains("\"GettingStartedHidden\":true"); i++, Thread.Sleep(200))
-            backup = http.GetStringAsync(server.Url + "/v1/account/backup").Result;
-        Assert.Contains("\"GettingStartedHidden\":true", backup);
+        Assert.Contains("\"GettingStartedHidden\":true", http.GetStringAsync(server.Url + "/v1/account/backup").Result);
 
         // Work the app set going and never looked at again fails: CrashLog keeps what it was.
         using var again = new Device(dataDir, services: server.Url);
@@ -89,6 +87,46 @@ public class ShellTests
         Assert.Contains("Last error:", mail);
         Assert.Contains("Unobserved task", mail);
         Assert.Contains("The tide table went missing", mail);
+    }
+
+    [Fact]
+    public void APageLeftForAnotherAreaSavesWhatItKeepsOnLeaving()
+    {
+        string dataDir;
+        using (var phone = new Device().Welcome("Anna"))
+        {
+            dataDir = phone.DataDir;
+            // Data sources keeps a typed key when it is left, here for Home by its route.
+            phone.Send("menu Data sources");
+            phone.Send("pick TideRegionPicker Rest of world");
+            phone.Send("type WorldTidesKeyEntry wt-key-42");
+            Assert.Contains("(MainPage)  //home", phone.Send("go //home"));
+            // Crew > Settings keeps the watch choice when it is left, here by the title bar's Race tab.
+            phone.Send("tap CrewIconBox");
+            phone.Send("tap Your data, and this device's watch pairing");
+            phone.Send("pick WatchTypePicker No watch");
+            Assert.Contains("(RacePage)  //race", phone.Send("tap RaceIconBox"));
+            phone.Send("quit");
+        }
+        using var again = new Device(dataDir);
+        again.WaitFor("(MainPage)  //home");
+        Assert.Contains("Entry #WorldTidesKeyEntry \"wt-key-42\"", again.Send("menu Data sources"));
+        again.Send("tap CrewIconBox");
+        Assert.Contains("Picker #WatchTypePicker: No watch", again.Send("tap Your data, and this device's watch pairing"));
+    }
+
+    [Fact]
+    public void TheHubsShowTheGettingStartedPillWithTheStepsDoneAndItOpensGettingStarted()
+    {
+        using var phone = new Device().Welcome("Anna");
+        Assert.Contains("Label \"0 of 9 done\"", phone.Screen);
+        foreach (var hub in new[] { "RaceIconBox", "BoatIconBox", "CrewIconBox", "SettingsIconBox" })
+            Assert.Contains("Label \"0 of 9 done\"", phone.Send("tap " + hub));
+        Assert.Contains("(GettingStartedPage)", phone.Send("tap 0 of 9 done"));
+        // A step looked at counts when the hub shows again.
+        phone.Send("tap 9. Consider a smartwatch");
+        phone.Send("back");
+        Assert.Contains("Label \"1 of 9 done\"", phone.Send("back"));
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

@@ -144,6 +144,14 @@ public class TimingTests
         var stint = Assert.Single(FileManager.LoadHelmLog());
         Assert.Equal(ben.Id, stint.CrewId);
         Assert.NotNull(stint.EndedAt);
+        // Its times are put right in the row's editor: its two time pickers show their numbers.
+        var pickers = System.Text.RegularExpressions.Regex.Match(phone.Send("tap Edit"), "TimePicker [0-9:]+ (@\\d+)\nLabel \"To\"\nTimePicker [0-9:]+ (@\\d+)").Groups;
+        phone.Send($"pick {pickers[1].Value} 10:00");
+        phone.Send($"pick {pickers[2].Value} 10:45");
+        Assert.Contains("Label \"10:00 – 10:45\"", phone.Send("tap Save"));
+        Assert.Contains("Label \"45 min\"", phone.Screen);
+        stint = Assert.Single(FileManager.LoadHelmLog());
+        Assert.Equal((new TimeSpan(10, 0, 0), new TimeSpan(10, 45, 0)), (stint.StartedAt.TimeOfDay, stint.EndedAt!.Value.TimeOfDay));
         phone.Send("tap Delete");
         phone.Send("tap Remove");
         Assert.Empty(FileManager.LoadHelmLog());
