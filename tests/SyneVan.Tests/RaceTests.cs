@@ -1,3 +1,5 @@
+using System.Text.RegularExpressions;
+
 namespace SyneVan.Tests;
 
 public class RaceTests
@@ -24,6 +26,10 @@ public class RaceTests
             new WatchShift { StartTime = gun.AddHours(4), EndTime = gun.AddHours(8), AssignedCrew = { ben } },
         });
     }
+
+    // A job row's tick: the "@N" printed on the line above its text.
+    static string Tick(Device phone, string job) =>
+        Regex.Match(phone.Screen, $"CheckBox \\w+ (@\\d+)\nLabel \"{job}\"").Groups[1].Value;
 
     // Job 1: the race hub ends a running race (with the finish timing offered) and closes it:
     // archived to the calendar's past (where it can be deleted), schedule and race crew cleared.
@@ -180,7 +186,7 @@ public class RaceTests
     }
 
     // Job 5: an organiser's CSV through the file picker fills the entry list, classed and ticked in;
-    // search and the entered-only switch narrow it.
+    // a boat's "In race" tick comes off; search and the entered-only switch narrow it.
     [Fact]
     public void Entry_ImportsACsvAndSearches()
     {
@@ -197,10 +203,38 @@ public class RaceTests
         var fleet = FileManager.LoadCompetitors();
         Assert.Equal(3, fleet.Count(c => c.InThisRace));
         Assert.Equal(1.05, fleet.Single(c => c.Name == "Jolie Brise").Rating);
+        // Arrow's "In race" tick (the first under its sail number and class) taken off.
+        phone.Send("check " + Regex.Match(phone.Screen, "Label \"GBR 3 · IRC 1\"\nCheckBox on (@\\d+)").Groups[1].Value + " off");
+        Assert.False(FileManager.LoadCompetitors().Single(c => c.Name == "Arrow").InThisRace);
         phone.Send("tap FIND A BOAT");
         phone.Send("type BoatSearchEntry slow");
         Assert.Contains("Slowcoach", phone.Screen);
         Assert.DoesNotContain("Jolie Brise", phone.Screen);
+    }
+
+    // A list whose headers name no field: each column's picker is set by hand, and the import
+    // takes the boats from them.
+    [Fact]
+    public void Entry_MappedImportTakesTheColumnsPickedByHand()
+    {
+        using var phone = new Device().Welcome("Anna");
+        var csv = Path.Combine(phone.DataDir, "entry.csv");
+        File.WriteAllText(csv, "Entrant,Nr,Grp,Sys,Hcp\nMoonshine,GBR 11,Red,IRC,1.020\nKestrel,GBR 12,Blue,PHRF,90\n");
+        phone.Send("go //raceentry");
+        phone.Send("tap IMPORT RACE ENTRY");
+        phone.Send("tap Import with column mapping…");
+        phone.Send("file " + csv);
+        phone.Send("tap Pick CSV or Excel…");
+        Assert.Contains("0 added · 0 updated · 2 skipped", phone.Screen);
+        var pickers = Regex.Matches(phone.Screen, "Picker: .* (@\\d+)").Select(m => m.Groups[1].Value).ToList();
+        foreach (var (picker, field) in pickers.Zip(new[] { "Boat name", "Sail number", "Class", "Handicap type (IRC/PHRF)", "Rating" }))
+            phone.Send($"pick {picker} {field}");
+        Assert.Contains("2 added · 0 updated · 0 skipped", phone.Screen);
+        phone.Send("tap Apply import");
+        phone.Send("tap Import");
+        Assert.Contains("Entry list replaced — 2 boats now in this race.", phone.WaitFor("Import complete"));
+        var kestrel = FileManager.LoadCompetitors().Single(c => c.Name == "Kestrel");
+        Assert.Equal(("GBR 12", "Blue", HandicapType.PHRF, 90.0, true), (kestrel.SailNumber, kestrel.Class, kestrel.Type, kestrel.Rating, kestrel.InThisRace));
     }
 
     // A list with ratings and no classes: the imported boats are classed by rating, and their rows say so.
@@ -238,7 +272,7 @@ public class RaceTests
     }
 
     // Job 6: the shared pre-race jobs: add a job, load a template (it then offers Unload), share as
-    // text, edit a job, and clear all (the boat's admin).
+    // text, edit a job, tick it done, and clear all (the boat's admin).
     [Fact]
     public void Jobs_AddLoadTemplateAndShare()
     {
@@ -262,24 +296,56 @@ public class RaceTests
         phone.Send("type EditJobEntry Check the reef lines and jackstays");
         phone.Send("tap Save");
         Assert.Contains(FileManager.LoadRaceJobs(), j => j.Text == "Check the reef lines and jackstays");
+        phone.Send($"check {Tick(phone, "Check the reef lines and jackstays")} on");
+        Assert.Contains("12 to do · 1 done", phone.Screen);
+        Assert.Equal("Anna", FileManager.LoadRaceJobs().Single(j => j.IsDone).DoneByName);
         phone.Send("tap Clear all");
         Assert.Contains("Remove all 13 jobs from this checklist?", phone.Screen);
         phone.Send("tap Clear all");
         Assert.Empty(FileManager.LoadRaceJobs());
     }
 
-    // The personal Preparation list starts from the bundled PreparationTemplates.json.
+    // A template is renamed in its prompt's field.
+    [Fact]
+    public void Jobs_ATemplateIsRenamedInItsPrompt()
+    {
+        using var phone = new Device().Welcome("Anna");
+        phone.Send("go //race");
+        phone.Send("tap Pre-race jobs");
+        phone.Send("tap Show templates");
+        phone.Send("tap " + Regex.Match(phone.Screen, "Label \"Galley · 15 jobs\"\nButton \"Load\" @\\d+\nButton \"Edit\" (@\\d+)").Groups[1].Value);
+        phone.Send("tap Rename");
+        phone.Send("type " + Regex.Match(phone.Screen, "Entry \"Galley\" (@\\d+)").Groups[1].Value + " food and drink");
+        phone.Send("tap OK");
+        Assert.Contains("Food and drink · 15 jobs", phone.Screen);
+        Assert.Contains(FileManager.LoadJobTemplates(), t => t.Name == "Food and drink");
+    }
+
+    // The personal Preparation list starts from the bundled PreparationTemplates.json (its Packing
+    // list, as the empty list's hint says); Start again unticks what is kept and drops a one-off.
     [Fact]
     public void Jobs_PreparationListOffersTheBundledTemplates()
     {
         using var phone = new Device().Welcome("Anna");
         phone.Send("menu Preparation");
+        Assert.Contains("load the Packing list", phone.Screen);
         phone.Send("tap Show templates");
-        Assert.Contains("Kit bag · 9", phone.Screen);
+        Assert.Contains("Packing list · 9", phone.Screen);
         phone.Send("tap Load");
         phone.Send("tap Hide templates");
         Assert.Contains("Foul-weather jacket and trousers", phone.Screen);
         Assert.Equal(9, FileManager.LoadPreparation().Count);
+        phone.Send("tap + Add an item");
+        phone.Send("type NewJobEntry spare batteries");
+        phone.Send("check NewRecurringCheck off");
+        phone.Send("tap Add item");
+        phone.Send($"check {Tick(phone, "Spare batteries")} on");
+        phone.Send($"check {Tick(phone, "Boots")} on");
+        phone.Send("tap Start again");
+        Assert.Contains("untick the 1 item you keep for every race, and drop the 1 item you only needed once", phone.Screen);
+        phone.Send("tap Start again");
+        Assert.Contains("9 to do · 0 done", phone.Screen);
+        Assert.DoesNotContain(FileManager.LoadPreparation(), j => j.IsDone || j.Text == "Spare batteries");
     }
 
     // Job 7: the race result is saved, and the shared text carries the corrected time from the
