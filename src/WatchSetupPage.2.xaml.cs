@@ -219,6 +219,16 @@ public partial class WatchSetupPage : ContentPage
         // Drop selections for anyone no longer in the watch.
         foreach (var role in selectedSpecialists.Keys.ToList())
             selectedSpecialists[role].RemoveAll(id => candidates.All(c => c.Id != id));
+        // Crew back from sick get the roles they lost ticked again, and leave the memory.
+        foreach (var well in candidates.Where(c => c.IsAvailable && sickMemory.ContainsKey(c.Id)))
+        {
+            foreach (var r in sickMemory[well.Id])
+            {
+                var ids = selectedSpecialists.TryGetValue(r, out var l) ? l : selectedSpecialists[r] = new();
+                if (!ids.Contains(well.Id)) ids.Add(well.Id);
+            }
+            sickMemory.Remove(well.Id);
+        }
         // Sick crew lose their ticks here, and the roles they lose are kept in sickMemory.
         foreach (var sick in candidates.Where(c => !c.IsAvailable))
         {

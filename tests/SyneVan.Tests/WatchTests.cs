@@ -79,6 +79,63 @@ public class WatchTests
         Assert.Equal("Ben", FileManager.LoadRaceCrew().Single(c => c.Id == config.SkipperId).Name);
     }
 
+    /// <summary>The @N of <paramref name="name"/>'s tick in the specialists' role column <paramref name="role"/> (1 Watch Leader, 2 Bow).</summary>
+    static string Tick(string page, string name, int role) =>
+        Regex.Match(page, $"Label \"{name}\"\nCheckBox [^\n]*(@\\d+)\nCheckBox [^\n]*(@\\d+)").Groups[role].Value;
+
+    /// <summary>Marks <paramref name="name"/> away or back with the app's FileManager (availability is the crew area's page).</summary>
+    static void SetAvailable(string name, bool available)
+    {
+        var crew = FileManager.LoadRaceCrew();
+        crew.Single(c => c.Name == name).IsAvailable = available;
+        FileManager.SaveRaceCrew(crew);
+    }
+
+    [Fact]
+    public void SpecialistTicksAreSavedAndComeBackAfterSickness()
+    {
+        using var phone = Race();
+        var page = phone.Send("menu Watch Setup");
+        phone.Send($"check {Tick(page, "Ben", 1)} on");
+        Assert.Contains("Label \"LEAD\n1\"", phone.Send($"check {Tick(page, "Cara", 2)} on"));
+        phone.Send("go //home");   // leaving the page saves the ticks
+        var crew = FileManager.LoadRaceCrew();
+        Guid ben = crew.Single(c => c.Name == "Ben").Id, cara = crew.Single(c => c.Name == "Cara").Id;
+        Assert.Equal([ben], WatchSystemConfig.LoadFromPreferences().RaceSpecialistIds["Watch Leader"]);
+        Assert.Equal([cara], WatchSystemConfig.LoadFromPreferences().RaceSpecialistIds["Bow"]);
+        SetAvailable("Ben", false);
+        Assert.Contains("Label \"Ben\"\nCheckBox off (disabled)", phone.Send("menu Watch Setup"));
+        phone.Send("go //home");
+        Assert.False(WatchSystemConfig.LoadFromPreferences().RaceSpecialistIds.ContainsKey("Watch Leader"));
+        SetAvailable("Ben", true);
+        Assert.Contains("Label \"Ben\"\nCheckBox on @", phone.Send("menu Watch Setup"));   // his lead tick again
+        phone.Send("go //home");
+        var config = WatchSystemConfig.LoadFromPreferences();
+        Assert.Equal([ben], config.RaceSpecialistIds["Watch Leader"]);
+        Assert.Empty(config.SickCrewRoleMemory);
+    }
+
+    [Fact]
+    public void BoatWideRemindersSwitchedOnAreArmedAndSwitchedOffAreNot()
+    {
+        using var phone = Race();
+        Generate(phone);
+        phone.Send("tap OK");
+        var row = Regex.Match(phone.Send("menu Watch Setup"), "Label \"Hydration\"\nSwitch off (@\\d+)\nEntry \"2\" (@\\d+)");
+        phone.Send($"check {row.Groups[1].Value} on");
+        phone.Send($"type {row.Groups[2].Value} 3");
+        phone.Send("go //schedule");   // leaving the page saves and re-arms
+        var alerts = phone.Send("tap ScheduledAlertsButton");
+        Assert.Matches(@"handovers, [1-9]\d* reminders", alerts);
+        Assert.Contains("Label \"Water reminder\"\nLabel \"Boat-wide — set on Watch Setup\"", alerts);
+        var hydration = WatchSystemConfig.LoadFromPreferences().Reminders.Single(r => r.Kind == WatchEventKind.Hydration);
+        Assert.Equal((true, 3), (hydration.Enabled, hydration.IntervalHours));
+        phone.Send("menu Watch Setup");
+        phone.Send($"check {row.Groups[1].Value} off");
+        phone.Send("go //schedule");
+        Assert.Contains("handovers, 0 reminders", phone.Send("tap ScheduledAlertsButton"));
+    }
+
     [Fact]
     public void ScheduleListsShiftsByDaySwapsOneShiftAndExtendsTheRace()
     {
@@ -220,15 +277,19 @@ public class WatchTests
     {
         using var phone = Race();
         phone.Send("go //schedule");
-        phone.Send("tap GenerateDeliveryButton");
+        var page = phone.Send("tap GenerateDeliveryButton");
+        foreach (var name in new[] { "Ben", "Cara" })   // they sail home another way
+            phone.Send($"check {Regex.Match(page, $"CheckBox on (@\\d+)\nLabel \"{name}\"").Groups[1].Value} off");
         phone.Send("type HoursEntry 12");
         phone.Send("pick StintPicker 3 hours");
-        Assert.Contains("12h of rolling 2-up, 3h watches for 6 crew", phone.Send("tap Generate delivery schedule"));
+        Assert.Contains("12h of rolling 2-up, 3h watches for 4 crew", phone.Send("tap Generate delivery schedule"));
         Assert.Contains("(WatchChartPage)", phone.Send("tap OK"));
         var schedule = FileManager.LoadSchedule();
         Assert.True(WatchSystemConfig.LoadFromPreferences().IsDeliverySchedule);
         Assert.Equal(12, (schedule.Max(s => s.EndTime) - schedule.Min(s => s.StartTime)).TotalHours);
         Assert.All(schedule, s => Assert.Equal(2, s.AssignedCrewIds.Count));
+        var away = FileManager.LoadRaceCrew().Where(c => c.Name is "Ben" or "Cara").Select(c => c.Id).ToList();
+        Assert.DoesNotContain(schedule, s => s.AssignedCrewIds.Intersect(away).Any());
     }
 
     [Fact]
@@ -308,13 +369,22 @@ public class WatchTests
     [Fact]
     public void AChangeoverRunsTheSecondSystemFromItsHour()
     {
-        var crew = Names.Take(6).Select(n => new CrewMember { Name = n }).ToList();
-        var config = new WatchSystemConfig { DurationHours = 24, RaceDate = new DateTime(2026, 6, 1), WatchStartTime = TimeSpan.FromHours(12) };
-        var first = new WatchSystemDefinition { Code = "4x4", OnHours = 4, OffHours = 4 };
-        var second = new WatchSystemDefinition { Code = "3x6", OnHours = 3, OffHours = 6 };
-        var at = config.EffectiveWatchStart.AddHours(12);
-        var schedule = WatchScheduler.BuildForRace(crew, config, first, [new ResolvedChangeover(second, at)]);
-        Assert.All(schedule.Where(s => s.EndTime <= at.AddHours(-4)), s => Assert.Equal(3, s.AssignedCrew.Count));
-        Assert.All(schedule.Where(s => s.StartTime >= at.AddHours(4)), s => Assert.Equal(2, s.AssignedCrew.Count));
+        using var phone = Race();
+        phone.Send("menu Watch Setup");
+        var page = phone.Send("check SecondSystemSwitch on");
+        // The switch-over's own Change comes after the system's Change: reached by its @N.
+        phone.Send("tap " + Regex.Match(page, "Button \"Change\" (@\\d+)").Groups[1].Value);
+        phone.Send("tap 3x6");
+        page = phone.Send("tap Choose this system");
+        Assert.Contains("Label \"3X6 · 3h on / 6h off\"", page);
+        var at = Gun.AddHours(10);   // not the row's mid-race default
+        phone.Send($"pick {Regex.Match(page, @"DatePicker \S+ (@\d+)").Groups[1].Value} {at:yyyy-MM-dd}");
+        phone.Send($"pick {Regex.Match(page, @"TimePicker [\d:]+ (@\d+)").Groups[1].Value} {at:HH:mm}");
+        Generate(phone, "4x4");
+        var changeover = Assert.Single(WatchSystemConfig.LoadFromPreferences().SystemChangeovers);
+        Assert.Equal(("3x6", (DateTime?)at), (changeover.SystemCode, changeover.StartsAt));
+        var schedule = FileManager.LoadSchedule();
+        Assert.All(schedule.Where(s => s.EndTime <= at.AddHours(-4)), s => Assert.Equal(3, s.AssignedCrewIds.Count));
+        Assert.All(schedule.Where(s => s.StartTime >= at.AddHours(4)), s => Assert.Equal(2, s.AssignedCrewIds.Count));
     }
 }
