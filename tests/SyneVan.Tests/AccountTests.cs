@@ -92,12 +92,12 @@ public class AccountTests
         Assert.Contains("#EmailLabel \"anna.c@example.org\"", phone.WaitFor("#EmailLabel", 20));
     }
 
-    [Fact]
-    public void SaveNowPutsMyDetailsInTheAccountASecondDeviceGetsThemBackAndTheFirstChoosesOnAConflict()
+    // NAME saves her details on one device, then on a second signed in to the same account: the first,
+    // opened again, is asked on its next save which details win. Returns it, and the second's data folder.
+    static (Device First, string Second) SavedOnTwoDevices(Services server, string name, string email)
     {
-        using var server = new Services();
-        string first;
-        using (var phone = WelcomeWithAccount(new Device(services: server.Url), "Bea", "bea@example.org"))
+        string first, second;
+        using (var phone = WelcomeWithAccount(new Device(services: server.Url), name, email))
         {
             first = phone.DataDir;
             Account(phone);
@@ -105,19 +105,26 @@ public class AccountTests
             Assert.Contains("Everything is saved to your account.", phone.WaitFor("Everything is saved"));
             Assert.Contains("#SavedStatusLabel \"Your own details were last saved just now.\"", phone.Screen);
         }
-        using (var second = WelcomeSigningIn(new Device(services: server.Url), "bea@example.org"))
+        using (var other = WelcomeSigningIn(new Device(services: server.Url), email))
         {
-            Assert.Contains("#DeviceStatusLabel \"You: Bea\"", second.Screen);
-            Account(second);
-            second.Send("tap SaveNowButton");
-            Assert.Contains("Everything is saved to your account.", second.WaitFor("Everything is saved"));
+            second = other.DataDir;
+            Assert.Contains($"#DeviceStatusLabel \"You: {name}\"", other.Screen);
+            Account(other);
+            other.Send("tap SaveNowButton");
+            Assert.Contains("Everything is saved to your account.", other.WaitFor("Everything is saved"));
         }
-
-        // The second device saved after the first: the first is asked which details win.
-        using var again = new Device(first, services: server.Url);
+        var again = new Device(first, services: server.Url);
         Account(again);
         again.Send("tap SaveNowButton");
         Assert.Contains("Your account already holds a newer backup", again.WaitFor("newer backup"));
+        return (again, second);
+    }
+
+    [Fact]
+    public void SaveNowPutsMyDetailsInTheAccountASecondDeviceGetsThemBackAndTheFirstChoosesOnAConflict()
+    {
+        using var server = new Services();
+        using var again = SavedOnTwoDevices(server, "Bea", "bea@example.org").First;
         again.Send("tap Keep this computer's details instead");
         again.Send("tap Keep this computer's");
         Assert.Contains("This computer's details are now saved in your account.", again.WaitFor("are now saved"));
@@ -127,27 +134,10 @@ public class AccountTests
     public void DetailsGotBackAreNotSentBackAsNewSoTheOtherDeviceMeetsNoConflict()
     {
         using var server = new Services();
-        string first, second;
-        using (var phone = WelcomeWithAccount(new Device(services: server.Url), "Dee", "dee@example.org"))
+        var (again, second) = SavedOnTwoDevices(server, "Dee", "dee@example.org");
+        // The first device gets the account's details back.
+        using (again)
         {
-            first = phone.DataDir;
-            Account(phone);
-            phone.Send("tap SaveNowButton");
-            phone.WaitFor("Everything is saved");
-        }
-        using (var other = WelcomeSigningIn(new Device(services: server.Url), "dee@example.org"))
-        {
-            second = other.DataDir;
-            Account(other);
-            other.Send("tap SaveNowButton");
-            other.WaitFor("Everything is saved");
-        }
-        // The first device is asked which details win, and gets the account's back.
-        using (var again = new Device(first, services: server.Url))
-        {
-            Account(again);
-            again.Send("tap SaveNowButton");
-            again.WaitFor("newer backup");
             again.Send("tap Get the saved details back");
             again.Send("tap Get them back");
             Assert.Contains("#ResultLabel \"Your saved details are back on this", again.WaitFor("are back"));

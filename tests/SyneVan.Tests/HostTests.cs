@@ -10,12 +10,7 @@ public class HostTests
     public void ATickWithNoNameIsReachedByItsNumber()
     {
         using var phone = new Device().Welcome("Anna");
-        var csv = Path.Combine(phone.DataDir, "entry.csv");
-        File.WriteAllText(csv, "Boat,Sail No,Class,TCC\nJolie Brise,GBR 1,IRC 1,1.050\nSlowcoach,GBR 2,IRC 2,0.950\n");
-        phone.Send("go //raceentry");
-        phone.Send("tap IMPORT RACE ENTRY");
-        phone.Send("file " + csv);
-        phone.Send("tap Quick import");
+        RaceTests.QuickImport(phone, "Boat,Sail No,Class,TCC\nJolie Brise,GBR 1,IRC 1,1.050\nSlowcoach,GBR 2,IRC 2,0.950\n");
         phone.WaitFor("Imported");
         phone.Send("tap OK");
         // Slowcoach's row: its name, sail number and class, then "In race" and "Home page rival".

@@ -185,18 +185,24 @@ public class RaceTests
         Assert.Empty(FileManager.LoadUpcomingRaces());
     }
 
+    // An organiser's CSV, picked for Race entry's quick import.
+    internal static void QuickImport(Device phone, string csv)
+    {
+        var file = Path.Combine(phone.DataDir, "entry.csv");
+        File.WriteAllText(file, csv);
+        phone.Send("go //raceentry");
+        phone.Send("tap IMPORT RACE ENTRY");
+        phone.Send("file " + file);
+        phone.Send("tap Quick import");
+    }
+
     // Job 5: an organiser's CSV through the file picker fills the entry list, classed and ticked in;
     // a boat's "In race" tick comes off; search and the entered-only switch narrow it.
     [Fact]
     public void Entry_ImportsACsvAndSearches()
     {
         using var phone = new Device().Welcome("Anna");
-        var csv = Path.Combine(phone.DataDir, "entry.csv");
-        File.WriteAllText(csv, "Boat,Sail No,Class,TCC\nJolie Brise,GBR 1,IRC 1,1.050\nSlowcoach,GBR 2,IRC 2,0.950\nArrow,GBR 3,IRC 1,1.010\n");
-        phone.Send("go //raceentry");
-        phone.Send("tap IMPORT RACE ENTRY");
-        phone.Send("file " + csv);
-        phone.Send("tap Quick import");
+        QuickImport(phone, "Boat,Sail No,Class,TCC\nJolie Brise,GBR 1,IRC 1,1.050\nSlowcoach,GBR 2,IRC 2,0.950\nArrow,GBR 3,IRC 1,1.010\n");
         Assert.Contains("3 added. Entry list replaced — 3 boats now in this race.", phone.WaitFor("Imported"));
         phone.Send("tap OK");
         Assert.Contains("GBR 2 · IRC 2", phone.Screen);
@@ -242,12 +248,7 @@ public class RaceTests
     public void Entry_ImportWithRatingsShowsTheClassesAtOnce()
     {
         using var phone = new Device().Welcome("Anna");
-        var csv = Path.Combine(phone.DataDir, "entry.csv");
-        File.WriteAllText(csv, "Boat,Sail No,TCC\nJolie Brise,GBR 1,1.050\n");
-        phone.Send("go //raceentry");
-        phone.Send("tap IMPORT RACE ENTRY");
-        phone.Send("file " + csv);
-        phone.Send("tap Quick import");
+        QuickImport(phone, "Boat,Sail No,TCC\nJolie Brise,GBR 1,1.050\n");
         Assert.Contains("1 auto-classed.", phone.WaitFor("Imported"));
         Assert.Contains("GBR 1 · IRC Two", phone.Send("tap OK"));
     }
@@ -257,12 +258,7 @@ public class RaceTests
     public void Entry_AsksForTheNameColumnWhenNoneIsFound()
     {
         using var phone = new Device().Welcome("Anna");
-        var csv = Path.Combine(phone.DataDir, "entry.csv");
-        File.WriteAllText(csv, "101,Moonshine\n202,Kestrel\n");
-        phone.Send("go //raceentry");
-        phone.Send("tap IMPORT RACE ENTRY");
-        phone.Send("file " + csv);
-        phone.Send("tap Quick import");
+        QuickImport(phone, "101,Moonshine\n202,Kestrel\n");
         Assert.Contains("Col 2: Moonshine / Kestrel", phone.WaitFor("Which column has the boat names?"));
         phone.Send("tap Col 2: Moonshine / Kestrel");
         phone.WaitFor("Imported");

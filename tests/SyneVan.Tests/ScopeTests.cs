@@ -36,19 +36,7 @@ public class ScopeTests
         ((Grid)Shell.Current.CurrentPage.FindByName("SightHost")).Layout(new Rect(0, 0, 360, 380)));
 
     // A finger drags the band named <paramref name="band"/> by <paramref name="dy"/> points.
-    static void Drag(Device phone, string band, double dy)
-    {
-        phone.Host.Run(() =>
-        {
-            var view = (View)Shell.Current.CurrentPage.FindByName(band);
-            var pan = (IPanGestureController)view.GestureRecognizers.OfType<PanGestureRecognizer>().Single();
-            pan.SendPanStarted(view, 1);
-            pan.SendPan(view, 0, dy / 2, 1);
-            pan.SendPan(view, 0, dy, 1);
-            pan.SendPanCompleted(view, 1);
-        });
-        phone.Send("show");
-    }
+    static void Drag(Device phone, string band, double dy) => phone.Send(FormattableString.Invariant($"drag {band} 0 {dy}"));
 
     [Fact]
     public void ScopeGivesTheExpectedDistanceAndItsSteppersZoomCameraAndFleetWork()
