@@ -106,6 +106,7 @@ public partial class BoatSightPage : ContentPage
             && Rangefinder.DistanceMetres(boatMast, delta) is double d)
         {
             _pingRangeNm = Rangefinder.MetresToNm(d);
+            _pingFailNote = null;   // a good reading clears an earlier refusal
             // The error is the spread in range when either line could be off by the
             // finger-placement angle.
             _pingErrorNm = Rangefinder.MetresToNm(Rangefinder.ErrorMetres(boatMast, delta, LinePlacementErrorRad()));

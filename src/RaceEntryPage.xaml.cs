@@ -382,10 +382,12 @@ public partial class RaceEntryPage : ContentPage
             if (committed == null || committed.InThisRace == e.Value)
                 return;
             committed.InThisRace = e.Value;
+            // A rival who isn't sailing is no rival at all: the rival tick goes with the boat.
+            if (!e.Value) { committed.IsMain = false; row.IsMain = false; }
             FileManager.SaveCompetitors(competitors);
             return;
         }
-        if (e.Value) fleetIds.Add(row.Id); else fleetIds.Remove(row.Id);
+        if (e.Value) fleetIds.Add(row.Id); else { fleetIds.Remove(row.Id); rivalIds.Remove(row.Id); row.IsMain = false; }
         SaveForRace();
     }
 

@@ -253,6 +253,23 @@ public class RaceTests
         Assert.Contains("GBR 1 · IRC Two", phone.Send("tap OK"));
     }
 
+    // A boat taken out of the race takes its rival tick with it: the cap of three then counts only
+    // the rivals left, and another entered boat can be ticked.
+    [Fact]
+    public void Entry_ABoatTakenOutOfTheRaceIsNoLongerARival()
+    {
+        using var phone = new Device().Welcome("Anna");
+        QuickImport(phone, "Boat,Sail No,Class,TCC\nJolie Brise,GBR 1,IRC 1,1.050\nSlowcoach,GBR 2,IRC 2,0.950\nArrow,GBR 3,IRC 1,1.010\nPuffin,GBR 4,IRC 2,0.990\n");
+        phone.WaitFor("Imported");
+        phone.Send("tap OK");
+        // A row's ticks under its sail number and class: 1 is "In race", 2 "Home page rival".
+        string Tick(string sail, int which) => Regex.Match(phone.Screen, sail + " · IRC \\d\"\nCheckBox \\w+ (@\\d+)\nCheckBox \\w+ (@\\d+)").Groups[which].Value;
+        foreach (var sail in new[] { "GBR 1", "GBR 2", "GBR 3" }) phone.Send($"check {Tick(sail, 2)} on");
+        Assert.Matches("GBR 3 · IRC 1\"\nCheckBox off @\\d+\nCheckBox off @", phone.Send($"check {Tick("GBR 3", 1)} off"));   // Arrow leaves
+        phone.Send($"check {Tick("GBR 4", 2)} on");
+        Assert.Equal(new[] { "Jolie Brise", "Puffin", "Slowcoach" }, FileManager.LoadCompetitors().Where(c => c.IsMain).Select(c => c.Name).OrderBy(n => n));
+    }
+
     // A list with no header row asks which column holds the boat names.
     [Fact]
     public void Entry_AsksForTheNameColumnWhenNoneIsFound()

@@ -104,4 +104,19 @@ public class ScopeTests
         Sees("The two lines are almost on top of each other — drag them onto the masthead and the waterline.", result);
         Assert.DoesNotContain("PingResultDistanceLabel", result);
     }
+
+    // A refusal goes once the lines are dragged apart and give a range.
+    [Fact]
+    public void AGoodReadingClearsTheEarlierRefusal()
+    {
+        using var phone = OpenScope();
+        phone.Send("tap Measure");
+        Lay(phone);
+        Drag(phone, "WaterlineBand", -200);   // onto the masthead
+        Sees("The two lines are almost on top of each other", phone.Send("tap Use these lines"));
+        Drag(phone, "WaterlineBand", 65);
+        var result = phone.Send("tap Use these lines");
+        Sees("Label #PingResultDistanceLabel \"330 m  ±20 m\"", result);
+        Assert.DoesNotContain("The two lines are almost on top of each other", result);
+    }
 }
