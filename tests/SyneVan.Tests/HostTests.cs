@@ -24,13 +24,7 @@ public class HostTests
     [Fact]
     public void TheRangefindersLinesAreDraggedIntoARangeAndAVerdict()
     {
-        using var phone = Start();
-        SaveRace(Minute(DateTime.Now).AddHours(-1));
-        AppSettings.OurBoatRatingType = HandicapType.IRC;
-        AppSettings.OurBoatRating = 1.0;
-        FileManager.SaveCompetitors(new[] { new Competitor { Name = "Jolie Brise", Type = HandicapType.IRC, Rating = 1.05, IsMain = true, MastHeightM = 18 } });
-        ReopenHome(phone);
-        phone.Send("tap Jolie Brise");
+        using var phone = ScopeTests.OpenScope();
         phone.Send("tap Measure");
         phone.Send("drag MASTHEAD 0 -40");
         phone.Send("drag WATERLINE 0 70");

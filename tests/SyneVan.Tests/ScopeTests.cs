@@ -7,7 +7,7 @@ public class ScopeTests
 {
     // A race an hour old, our IRC rating and two chosen rivals (as Race details, Boat details and
     // the Handicap page store them), then Home's rivals card opens the Scope on Jolie Brise.
-    static Device OpenScope()
+    internal static Device OpenScope()
     {
         var phone = HomeTests.Start();
         HomeTests.SaveRace(HomeTests.Minute(DateTime.Now).AddHours(-1));
