@@ -77,7 +77,9 @@ public class HomeTests
     public void YouCardCountsDownMyWatchWithItsRing()
     {
         using var phone = Start();
-        SaveRace(Minute(DateTime.Now).AddHours(-1));
+        // Not rounded down to the minute: that would start the race up to 59 s earlier, and the
+        // countdown could read a minute less.
+        SaveRace(DateTime.Now.AddHours(-1));
         var home = ReopenHome(phone);
         Sees("Label #YouHeaderLabel \"YOU ARE ON WATCH\"", home);
         Sees("Label #YouSubInline \"until your handover\"", home);
