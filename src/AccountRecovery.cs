@@ -114,9 +114,10 @@ internal static class AccountRecovery
                     // restored counts only additions.
                     if (!WouldAdd(k)) continue;
                     progress?.Invoke("Bringing back " + name + "…");
-                    // A note means the boat rejoined only in part or not at all, yet it is still
-                    // counted below.
+                    // A note means the boat rejoined only in part or not at all; it is counted below
+                    // only when it is on this phone afterwards.
                     if (await RestoreBoatAsync(k, progress) is { } repair) notes.Add(repair);
+                    if (!BoatSwitcher.HoldsBoat(k.Boat)) continue;
                     restored++;
                 }
                 catch (Exception x)
