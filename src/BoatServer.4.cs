@@ -360,10 +360,10 @@ public static partial class BoatServer
         }
 
         bool weAreIn = standings.Any(s => s.IsSelf);
-        // Rows are ordered by rating, highest first, and ranks are renumbered from 1 after the
-        // sort. Any rank set by the calculator is overwritten.
-        standings = standings.OrderByDescending(s => s.Rating).ToList();
+        // Ranks are the corrected-time positions, numbered from 1 in the calculator's order (as
+        // the app's Handicap page does) before the rows are ordered by rating, highest first.
         for (int i = 0; i < standings.Count; i++) standings[i].Rank = i + 1;
+        standings = standings.OrderByDescending(s => s.Rating).ToList();
 
         double? speed = RaceSpeed.Knots;
         // Which rows are actually sightable, so a name is a link exactly when tapping
