@@ -373,7 +373,7 @@ public static class BoatStateExport
         // The incoming crew are merged into the local directory.
         ApplyCrewDirectory(dto);
 
-        FileManager.SaveRaceCrew(dto.RaceCrew);
+        FileManager.SaveRaceCrew(WithThisPhonesOwnFields(dto.RaceCrew, FileManager.LoadRaceCrew()));
         FileManager.SaveSchedule(dto.Schedule);
         FileManager.StoreHelmLogAll(
             keptRace ? ChecklistMerge.Newest(dto.HelmLog, FileManager.LoadHelmLogAll()) : dto.HelmLog);
