@@ -191,7 +191,7 @@ internal static class BoatStore
         get
         {
             // No lock on this path. Two threads that find the cache empty at once may both load,
-            // and the last one written wins.
+            // and only a load that finds the cache still empty is stored.
             var s = Volatile.Read(ref _cache);
             if (s is not null) return s;
             // Guards against Load calling back into Current, for example through LocalStore, and
@@ -202,8 +202,7 @@ internal static class BoatStore
             try
             {
                 var loaded = Load();
-                Volatile.Write(ref _cache, loaded);
-                return loaded;
+                return Interlocked.CompareExchange(ref _cache, loaded, null) ?? loaded;
             }
             finally { _loading = false; }
         }
