@@ -867,8 +867,11 @@ internal static class ClubRaces
         else
         {
             // The race's own start was not carried, so our start may be a class gun instead. The
-            // first gun that changed from exactly our current start moves it.
-            foreach (var key in now.Keys.Where(k => k.StartsWith("gun:", StringComparison.Ordinal)))
+            // first gun not kept as another class's that changed from exactly our current start
+            // moves it.
+            foreach (var key in now.Keys.Where(k => k.StartsWith("gun:", StringComparison.Ordinal)
+                && !race.ClassStarts.Any(g => string.Equals(
+                    "gun:" + (g.Class ?? "").Trim().ToLowerInvariant(), k, StringComparison.Ordinal))))
             {
                 // The comparison uses our start as the phone value, so only a gun that printed the
                 // time we hold now can move it.
