@@ -69,6 +69,8 @@ public partial class ContactsPage : ContentPage
     // Refresh() knows to keep them in edit mode.
     private readonly System.Collections.Generic.HashSet<Guid> editingIds = new();
     private readonly ProgressiveList<ContactRow> contactList;
+    // The rows last handed to contactList, so typed text in open forms survives a Refresh.
+    private System.Collections.Generic.List<ContactRow> shownRows = new();
 
     public ContactsPage() : this(null) { }
 
@@ -133,8 +135,20 @@ public partial class ContactsPage : ContentPage
                 canSuggest: canSuggestAnyone && !alreadyKnown,
                 renamesCrew: canInviteAnyone && alreadyKnown);
         }).ToList();
-        // Rows are rebuilt from storage on every refresh, so edit-form text comes from the saved
-        // contact, not from anything typed before. The second argument is true once the page has
+        foreach (var r in rows.Where(r => r.IsEditing))
+        {
+            var prev = shownRows.FirstOrDefault(p => p.Id == r.Id && p.IsEditing);
+            if (prev is null)
+                continue;
+            r.EditName = prev.EditName;
+            r.EditSurname = prev.EditSurname;
+            r.EditPhone = prev.EditPhone;
+            r.EditEmail = prev.EditEmail;
+            r.EditNotes = prev.EditNotes;
+        }
+        shownRows = rows;
+        // Rows are rebuilt from storage on every refresh; edit-form text comes from the saved
+        // contact, except in forms that stay open, which keep what was typed. The second argument is true once the page has
         // scrolled past half a unit, so the list can keep its place instead of jumping back to the
         // top.
         contactList.Show(rows, ContactsScroll.ScrollY > 0.5);
