@@ -87,9 +87,23 @@ internal static class CrewCvs
     {
         lock (Gate)
         {
-            // The lock is re-entrant, so Held can take it again here; holding it across read,
-            // merge and save keeps two merges from overwriting each other.
-            List<CloudCopy.CvItem> merged = CrewCvRules.Merge(Held(), incoming, _ => true, AppSettings.MyCrewId, out bool changed);
+            // Holding the lock across read, merge and save keeps two merges from overwriting each
+            // other. A failed read stops the merge, so stored CVs are never replaced by incoming
+            // items alone.
+            List<CloudCopy.CvItem> current;
+            try
+            {
+                current = FileManager.LoadCrewCvs()
+                    .Where(c => c.Id != Guid.Empty)
+                    .Select(c => new CloudCopy.CvItem(c.Id, c.At, c.Json))
+                    .ToList();
+            }
+            catch (Exception ex)
+            {
+                CrashLog.Record("Crew CVs (reading)", ex);
+                return false;
+            }
+            List<CloudCopy.CvItem> merged = CrewCvRules.Merge(current, incoming, _ => true, AppSettings.MyCrewId, out bool changed);
             // Nothing is written when the merge reports no change, so the return value tells
             // callers whether stored CVs actually moved.
             if (!changed)
