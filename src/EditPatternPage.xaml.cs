@@ -275,7 +275,7 @@ public partial class EditPatternPage : ContentPage
         // The "before" hours are clamped to the standby total so the label never shows a negative.
         // For example, a total of 6 with 9 typed reads "6h before, 0h after". An empty or
         // non-numeric total counts as 0.
-        int beforeH = Math.Clamp(ParseInt(StandbySplitBeforeEntry.Text, 0), 0, standbyH);
+        int beforeH = Math.Clamp(ParseInt(StandbySplitBeforeEntry.Text, 0), 0, Math.Max(0, standbyH));
         StandbySplitAfterLabel.Text = $"{beforeH}h before, {Math.Max(0, standbyH - beforeH)}h after";
     }
 
@@ -352,7 +352,7 @@ public partial class EditPatternPage : ContentPage
         // unless standby is on and Split (index 2) is chosen.
         def.StandbySplitBeforeHours = (StandbyCheck.IsChecked && StandbyPositionPicker.SelectedIndex == 2
             && int.TryParse(StandbySplitBeforeEntry.Text, out int splitOnBuild))
-            ? Math.Clamp(splitOnBuild, 0, ParseInt(StandbyEntry.Text, 0)) : null;
+            ? Math.Clamp(splitOnBuild, 0, Math.Max(0, ParseInt(StandbyEntry.Text, 0))) : null;
         def.StandbyDayOnNightOff = StandbyCheck.IsChecked && StandbyDayNightCheck.IsChecked;
         return def;
     }
