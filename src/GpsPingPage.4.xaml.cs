@@ -109,7 +109,7 @@ public partial class GpsPingPage : ContentPage
             // Raw mode binds the shared history collection itself, while filtered mode binds a new
             // list. Removing rows from Rounds therefore only reaches the shared history in raw
             // mode.
-            Rounds = field ? SeasickLogUiState.GpsHistory : FilteredGpsHistory();
+            Rounds = field ? SeasickLogUiState.GpsHistory : new ObservableCollection<GPS_History>(FilteredGpsHistory());
         }
     } = true;
 
@@ -173,7 +173,7 @@ public partial class GpsPingPage : ContentPage
     private List<GPS_History> FilteredGpsHistory()
     {
         // DateTime.Parse throws when backDateHour or backDateDay is null or cannot be parsed.
-        bool backdated = DateTime.Parse(backDateHour) != DateTime.Now
+        bool backdated = DateTime.Parse(backDateHour).ToString("HH:mm") != DateTime.Now.ToString("HH:mm")
             || DateTime.Parse(backDateDay).Date != DateTime.Now.Date;
         bool manual = SeasickLogUiState.Mode == EventType.Manual;
         bool gpsHist = _cueType == "still-race";
@@ -199,7 +199,7 @@ public partial class GpsPingPage : ContentPage
 
         await Device.InvokeOnMainThreadAsync(() =>
         {
-            Rounds = RawTime ? SeasickLogUiState.GpsHistory : FilteredGpsHistory();
+            Rounds = RawTime ? SeasickLogUiState.GpsHistory : new ObservableCollection<GPS_History>(FilteredGpsHistory());
             listviewControl.ItemsSource = Rounds;
         });
     }
@@ -257,7 +257,7 @@ public partial class GpsPingPage : ContentPage
         if (times)
         {
             var removing = taggedIdx.Count > 0
-                ? taggedIdx.Select(ti => Rounds[ti]).ToList()
+                ? taggedIdx.Select(ti => SeasickLogUiState.GpsHistory[ti]).ToList()
                 : Rounds.ToList();
 
             foreach (var h in removing)
@@ -272,7 +272,7 @@ public partial class GpsPingPage : ContentPage
             var rows = listviewControl?.ItemsSource as List<BoatSelectionItem>;
             if (rows is not null)
             {
-                var doomed = boats
+                var doomed = rows.Any(it => it.Selected)
                     ? rows.Where(it => it.Selected).ToList()
                     : rows.ToList();
 
@@ -316,7 +316,7 @@ public partial class GpsPingPage : ContentPage
         timeSelectControl.ItemsSource = SeasickLogUiState.GpsHistory;
         // This rebinds in the current raw or filtered mode, because the history may have changed
         // while the page was hidden.
-        Rounds = RawTime ? SeasickLogUiState.GpsHistory : FilteredGpsHistory();
+        Rounds = RawTime ? SeasickLogUiState.GpsHistory : new ObservableCollection<GPS_History>(FilteredGpsHistory());
         SeasickLogUiState.HasNewData = false;
         RaceEntry.ApplyAllCompetitors();
         BoatSelectionItem.ApplyItems(RaceEntry.RaceCompetitors, listviewControl);
