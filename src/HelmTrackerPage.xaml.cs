@@ -41,6 +41,7 @@ public partial class HelmTrackerPage : ContentPage
         // The names are resolved in raceCrew order, so an edit row's crew index lines up with
         // raceCrew.
         crewOptionNames = raceCrew.Select(c => displayNames.TryGetValue(c.Id, out var n) ? n : c.DisplayName).ToList();
+        editingStints.Clear();
         log = FileManager.LoadHelmLog();
         actor = FileManager.CurrentChecklistActor();
         // The warning threshold is editable only where the capabilities allow it;
