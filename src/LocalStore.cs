@@ -506,8 +506,10 @@ INSERT INTO meta(key, value) VALUES('schema_version', '3')
             while (r.Read()) saved.Add((r.GetString(0), (int)r.GetInt64(1), (int)r.GetInt64(2), (int)r.GetInt64(3), (int)r.GetInt64(4)));
         }
 
+        using var tx = conn.BeginTransaction();
         using (var cmd = conn.CreateCommand())
         {
+            cmd.Transaction = tx;
             cmd.CommandText = @"
 DROP TABLE race_reminder;
 CREATE TABLE race_reminder(
@@ -527,6 +529,7 @@ CREATE TABLE race_reminder(
         foreach (var s in saved)
             using (var ins = conn.CreateCommand())
             {
+                ins.Transaction = tx;
                 ins.CommandText =
                     @"INSERT INTO race_reminder(race_id, seq, kind, enabled, interval_hours, custom_label)
 VALUES(@id, @seq, @kind, @on, @hours, '')";
@@ -537,6 +540,7 @@ VALUES(@id, @seq, @kind, @on, @hours, '')";
                 ins.Parameters.AddWithValue("@hours", s.Hours);
                 ins.ExecuteNonQuery();
             }
+        tx.Commit();
     }
 
     private static void MarkFailedLocked()
