@@ -121,7 +121,7 @@ public static class LocationService
                 _wired = true;
             }
             await Geolocation.StartListeningForegroundAsync(
-                new GeolocationListeningRequest(GeolocationAccuracy.Low, MinFixInterval));
+                new GeolocationListeningRequest(GeolocationAccuracy.Best, MinFixInterval));
             _listening = true;
             LastError = null;
             return true;
