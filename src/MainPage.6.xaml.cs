@@ -259,7 +259,7 @@ public partial class MainPage : ContentPage
 
 		try
 		{
-			await Navigation.PushAsync(new BoatSightPage(row.Standing, row.DeltaSpan, row.SogKnots,
+			await Navigation.PushAsync(new BoatSightPage(row.Standing, row.DeltaSpan, RaceSpeed.Knots,
 				versusUs: true, fleetOrder: chosenRivalFleet, fleetIndex: chosenIndex));
 		}
 		catch (Exception ex)
