@@ -105,15 +105,15 @@ public static class PlanetCalc
         // about 1 ms.
         for (int k = 0; k < 18; k++)
         {
-            // The midpoint is marked Local because Altitude converts with ToUniversalTime; a Utc
-            // or Unspecified kind would shift the instant by the zone offset.
-            var mid = new DateTime((t0.Ticks + t1.Ticks) / 2, DateTimeKind.Local);
+            // The midpoint keeps the kind of the bracket ends because Altitude converts with
+            // ToUniversalTime; a different kind would shift the instant by the zone offset.
+            var mid = new DateTime((t0.Ticks + t1.Ticks) / 2, t0.Kind);
             double alt = Altitude(planet, mid, lat, lon);
             // The half still holding the sign change is kept: for a rise, a mid at or above zero
             // moves the upper end, and for a set, a mid below zero does.
             if (rising ? alt >= 0 : alt < 0) t1 = mid; else t0 = mid;
         }
-        return new DateTime((t0.Ticks + t1.Ticks) / 2, DateTimeKind.Local);
+        return new DateTime((t0.Ticks + t1.Ticks) / 2, t0.Kind);
     }
 
     private static double Altitude(Planet planet, DateTime localTime, double latDeg, double lonDeg)
