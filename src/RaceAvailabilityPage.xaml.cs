@@ -43,9 +43,9 @@ public partial class RaceAvailabilityPage : ContentPage
         base.OnAppearing();
         // Read-only crew skip the admin gate. If the gate refuses, the page stays empty.
         if (!CrewReadOnly.IsReadOnly && !await AdminGate.GuardAsync(this)) return;
-        // Load runs on every appearance and clears the dirty flag, so it rebuilds the rows from
-        // stored data each time.
-        Load();
+        // Load runs on appearance unless there are unsaved edits, and rebuilds the rows from
+        // stored data.
+        if (!dirty.IsDirty) Load();
         ReadOnlyLock.Apply(this);   // grid read-only for crew
     }
 
