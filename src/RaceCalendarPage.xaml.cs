@@ -545,11 +545,11 @@ public partial class RaceCalendarPage : ContentPage
         archive.RemoveAll(r => r.Id == entry.Id);
         FileManager.SaveRaceArchive(archive);
 
-        // This builds a fresh UpcomingRace, so the Id is not carried over from the archive entry.
-        // Availability replies keyed to the archived Id no longer match the promoted race, and its
-        // crew selection starts empty.
+        // This builds a fresh UpcomingRace that keeps the archive entry's Id, so availability
+        // replies keyed to it still match the promoted race. Its crew selection starts empty.
         var race = new UpcomingRace
         {
+            Id = entry.Id,
             Name = entry.Name,
             Date = entry.StartedAt.Date,
             StartTime = entry.StartedAt.TimeOfDay,
