@@ -171,7 +171,7 @@ public partial class RaceEntryPage : ContentPage
 
     void OnInThisRaceChanged(object sender, CheckedChangedEventArgs e)
     {
-        if (sender is CheckBox { BindingContext: RaceRow row } && !(row.Entry.IsMine && !row.InThisRace))
+        if (sender is CheckBox { BindingContext: RaceRow row } && row.Entry.IsMine && !row.InThisRace)
             row.IsMain = false;
     }
 
