@@ -82,6 +82,7 @@ public partial class RaceJobsPage : ContentPage
                 csvContent = await reader.ReadToEndAsync();
             }
 
+            RaceJobImport.SelectedColumns = null;
             List<ColumnMapping> userMappings = null;
 
             if (isIOS)
@@ -94,8 +95,8 @@ public partial class RaceJobsPage : ContentPage
                 if (userMappings.Any(x => x.IsSelected))
                 {
                     var selectedColumns = userMappings.Where(x => x.IsSelected).Select(x => x.Name).ToList();
-                    // SelectedColumns is static and shared between imports. It is cleared only
-                    // after an import completes.
+                    // SelectedColumns is static and shared between imports. It is cleared at the
+                    // start of each import and after an import completes.
                     RaceJobImport.SelectedColumns = selectedColumns;
                 }
             }
@@ -134,7 +135,15 @@ public partial class RaceJobsPage : ContentPage
                 _dbContext.RaceJobs.Add(job);
             }
             // A single SaveChangesAsync call commits all the added jobs together.
-            await _dbContext.SaveChangesAsync();
+            try
+            {
+                await _dbContext.SaveChangesAsync();
+            }
+            catch (Exception ex)
+            {
+                await DisplayAlert("Local Storage Error", $"Could not save the jobs: {ex.Message}", "OK");
+                return;
+            }
         }
         else
         {
@@ -154,10 +163,17 @@ public partial class RaceJobsPage : ContentPage
                 job.CompanyId = user.CompanyId;
                 job.User = null;
                 job.Vendor = null;
-                // The returned task is discarded, so this loop neither waits for nor sees each
-                // save's outcome. The 50 ms delay spaces the requests: 200 jobs take at least 10
-                // seconds to dispatch.
-                _ = _supabaseService.SaveRaceJobAsync(job);
+                // Each save is awaited and a failure stops the import. The 50 ms delay spaces the
+                // requests: 200 jobs take at least 10 seconds to dispatch.
+                try
+                {
+                    await _supabaseService.SaveRaceJobAsync(job);
+                }
+                catch (Exception ex)
+                {
+                    await DisplayAlert("Cloud Storage Error", $"Could not save a job to the Cloud: {ex.Message}", "OK");
+                    return;
+                }
                 await Task.Delay(50);
             }
         }
@@ -251,16 +267,24 @@ public partial class RaceJobsPage : ContentPage
                 modal.On<Microsoft.Maui.Controls.PlatformConfiguration.iOS>(),
                 Microsoft.Maui.Controls.PlatformConfiguration.iOSSpecific.UIModalPresentationStyle.PageSheet);
 
+            var closedByButton = false;
+            modal.Disappearing += (s, e) =>
+            {
+                if (!closedByButton) tcs.TrySetResult(null);
+            };
+
             btnSave.Clicked += async (s, e) =>
             {
                 // Pops the modal before completing, so the caller resumes only after the sheet has
                 // closed.
+                closedByButton = true;
                 await Navigation.PopModalAsync();
                 tcs.TrySetResult(mappings);
             };
 
             btnCancel.Clicked += async (s, e) =>
             {
+                closedByButton = true;
                 await Navigation.PopModalAsync();
                 tcs.TrySetResult(null);
             };
