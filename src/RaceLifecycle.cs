@@ -49,11 +49,11 @@ public static class RaceLifecycle
         // Recurring almanac entries are kept and re-dated; one-off entries are dropped.
         var shelf = FileManager.LoadAlmanac();
         var rolled = shelf.Where(a => a.Recurring).ToList();
+        bool dated = rolled.Any(a => a.When is not null);
         foreach (var a in rolled) a.When = null;   // re-date → the date is derived again
         // Save only when a one-off entry was dropped or some recurring entry still carried a date.
-        // Since the loop cleared the dates in place, this second test reads the cleared values for
-        // recurring entries, so it only catches dates left on dropped entries.
-        if (rolled.Count != shelf.Count || shelf.Any(a => a.When is not null))
+        // The second test uses the dates as they were read, before the loop cleared them.
+        if (rolled.Count != shelf.Count || dated)
             FileManager.SaveAlmanac(rolled);
 
         // The crew in the book are the boat's, not the race's — but attendance named
