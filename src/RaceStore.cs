@@ -538,7 +538,8 @@ ON CONFLICT(race_id) DO UPDATE SET
   -- and the race would drop off the calendar's PAST section. Same for editing
   -- a result after ending the race. Every other transition is allowed through,
   -- archiving included: only current-over-finished is refused, so the column
-  -- edits in that save still land on the finished row, which is what makes
+  -- edits in that save still land on the finished row (the archive-only
+  -- columns keep their finished values), which is what makes
   -- ""end the race, then fix the result"" work.
   status=CASE WHEN race_detail.status='finished' AND excluded.status='current'
               THEN 'finished' ELSE excluded.status END,
@@ -549,7 +550,9 @@ ON CONFLICT(race_id) DO UPDATE SET
   watch_start_min=excluded.watch_start_min, from_port=excluded.from_port,
   to_port=excluded.to_port, distance_nm=excluded.distance_nm,
   race_end_date=excluded.race_end_date, races_per_day=excluded.races_per_day,
-  started_at=excluded.started_at, ended_at=excluded.ended_at,
+  started_at=excluded.started_at,
+  ended_at=CASE WHEN race_detail.status='finished' AND excluded.status='current'
+              THEN race_detail.ended_at ELSE excluded.ended_at END,
   race_ended_at=excluded.race_ended_at, elapsed_minutes=excluded.elapsed_minutes,
   result_status=excluded.result_status, result_overall_pos=excluded.result_overall_pos,
   result_overall_fleet=excluded.result_overall_fleet,
@@ -559,8 +562,16 @@ ON CONFLICT(race_id) DO UPDATE SET
   entry_url=excluded.entry_url, whatsapp_link=excluded.whatsapp_link,
   skipper_crew_id=excluded.skipper_crew_id, crew_boss_crew_id=excluded.crew_boss_crew_id,
   is_delivery=excluded.is_delivery, system_code=excluded.system_code,
-  rating_list_id=excluded.rating_list_id, shift_count=excluded.shift_count,
-  archive_row_id=excluded.archive_row_id, remainder_json=excluded.remainder_json,
+  rating_list_id=excluded.rating_list_id,
+  shift_count=CASE WHEN race_detail.status='finished' AND excluded.status='current'
+              THEN race_detail.shift_count ELSE excluded.shift_count END,
+  archive_row_id=CASE WHEN race_detail.status='finished' AND excluded.status='current'
+              THEN race_detail.archive_row_id ELSE excluded.archive_row_id END,
+  -- the remainder keeps the archive's helm log and pings; only the result's race count lands
+  remainder_json=CASE WHEN race_detail.status='finished' AND excluded.status='current'
+              THEN json_set(race_detail.remainder_json, '$.ResultRaceCount',
+                json_extract(excluded.remainder_json, '$.ResultRaceCount'))
+              ELSE excluded.remainder_json END,
   updated_at=excluded.updated_at, source='me', deleted=0",
 			("@id", r.Id), ("@st", scopeType), ("@si", scopeId), ("@status", r.Status),
 			("@seq", r.Seq), ("@name", r.Name), ("@course", r.CourseType),
@@ -582,6 +593,9 @@ ON CONFLICT(race_id) DO UPDATE SET
 			("@sysCode", r.SystemCode), ("@ratingList", Box(r.RatingListId?.ToString())),
 			("@shifts", r.ShiftCount), ("@archiveRow", Box(r.ArchiveRowId?.ToString())),
 			("@rest", System.Text.Json.JsonSerializer.Serialize(r.Rest)), ("@t", now));
+
+		// A current save that landed on a finished row keeps the archive's crew and class starts.
+		var keepArchive = r.Status == StatusCurrent && IsFinished(conn, tx, r.Id);
 
 		// Every row gets a config row, including planned and finished ones, which store WatchCfg's
 		// defaults.
@@ -612,14 +626,15 @@ ON CONFLICT(race_id) DO UPDATE SET
 		// the row is the unit that is written.
 		foreach (var table in new[] { "race_crew", "class_start", "system_changeover",
 			"race_specialist", "race_chart_column", "race_reminder" })
-			Exec(conn, tx, $"DELETE FROM {table} WHERE race_id=@id", ("@id", r.Id));
+			if (!keepArchive || (table != "race_crew" && table != "class_start"))
+				Exec(conn, tx, $"DELETE FROM {table} WHERE race_id=@id", ("@id", r.Id));
 
 		// Picked and sailed crew share race_crew and are told apart by kind; INSERT OR REPLACE
 		// lets a later entry overwrite one with the same key.
 		WriteCrew(conn, tx, r.Id, r.PickedCrew.Select(c => (c.CrewId, c.Name, KindPicked)).ToList());
 		WriteCrew(conn, tx, r.Id, r.SailedCrew.Select(c => (c.CrewId, c.Name, c.Sailed ? KindSailed : KindSailedName)).ToList());
 
-		for (var i = 0; i < r.ClassStarts.Count; i++)
+		for (var i = 0; !keepArchive && i < r.ClassStarts.Count; i++)
 		{
 			var c = r.ClassStarts[i];
 			Exec(conn, tx, @"INSERT INTO class_start(race_id, seq, class, start_min, ap_minutes, resolved_at)
@@ -662,6 +677,15 @@ VALUES(@id, @seq, @kind, @on, @hours, @label)",
 				("@id", r.Id), ("@seq", i), ("@kind", x.Kind), ("@on", x.Enabled ? 1 : 0),
 				("@hours", x.IntervalHours), ("@label", x.CustomLabel));
 		}
+	}
+
+	static bool IsFinished(SqliteConnection conn, SqliteTransaction tx, string raceId)
+	{
+		using var cmd = conn.CreateCommand();
+		cmd.Transaction = tx;
+		cmd.CommandText = "SELECT status FROM race_detail WHERE race_id=@id";
+		cmd.Parameters.AddWithValue("@id", raceId);
+		return cmd.ExecuteScalar() as string == StatusFinished;
 	}
 
 	static void WriteCrew(SqliteConnection conn, SqliteTransaction tx, string raceId,
