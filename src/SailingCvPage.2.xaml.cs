@@ -33,7 +33,7 @@ public partial class SailingCvPage : ContentPage
 
         var manual = (member.ManualRaces ?? new())
 			.Select(m => new CvRaceSortRow {
-				DateKey    = m.Year > 0 ? new DateTime(m.Year, 12, 31) : DateTime.MinValue,
+				DateKey    = m.Year > 0 && m.Year <= DateTime.MaxValue.Year ? new DateTime(m.Year, 12, 31) : DateTime.MinValue,
 				YearKey    = m.Year > 0 ? m.Year : int.MinValue,
 				DistanceNm = m.LengthNm,
 				AvgPercentile = AveragePercentile(m.ResultOverallPosition, m.ResultOverallFleet, m.ResultClassPosition, m.ResultClassFleet),
