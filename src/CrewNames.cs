@@ -136,4 +136,16 @@ public static class CrewNames
         if (surname.Length == 0) return first;
         return $"{first} {surname[..Math.Min(prefixLen, surname.Length)].ToUpperInvariant()}";
     }
+
+    /// <summary>Numbers repeated names so each sheet option is distinct and maps back to one person.</summary>
+    public static IEnumerable<string> UniqueLabels(IEnumerable<string> names)
+    {
+        var seen = new Dictionary<string, int>();
+        foreach (var n in names)
+        {
+            var key = n ?? "";
+            seen[key] = seen.TryGetValue(key, out var k) ? k + 1 : 1;
+            yield return seen[key] == 1 ? n : $"{n} ({seen[key]})";
+        }
+    }
 }

@@ -134,8 +134,10 @@ namespace SyneVan
 
             if (!addOnly)
             {
+                // Labelled as the schedule names them, so two crew sharing a first name read apart.
+                Dictionary<Guid, string> shown = CrewNames.ForSchedule(schedule);
                 string[] leavingOptions = new[] { "— No-one (just add) —" }
-                    .Concat(shift.AssignedCrew.Select(c => c.Name))
+                    .Concat(CrewNames.UniqueLabels(shift.AssignedCrew.Select(c => CrewNames.Display(c, shown))))
                     .ToArray();
                 string leavingPick = await Dialogs.ShowSheet(this, $"Swap out from {row.TimeRange}", "Cancel", null, leavingOptions);
                 if (string.IsNullOrEmpty(leavingPick) || leavingPick == "Cancel") return;
@@ -169,7 +171,8 @@ namespace SyneVan
             IEnumerable<string> removeOption = addOnly
                 ? Enumerable.Empty<string>()
                 : new[] { "— No-one (remove) —" };
-            string[] incomingOptions = removeOption.Concat(candidates.Select(c => c.Name)).ToArray();
+            Dictionary<Guid, string> candidateNames = CrewNames.Disambiguate(candidates);
+            string[] incomingOptions = removeOption.Concat(CrewNames.UniqueLabels(candidates.Select(c => CrewNames.Display(c, candidateNames)))).ToArray();
 
             string prompt = addOnly
                 ? $"Add who to {row.TimeRange}?"
