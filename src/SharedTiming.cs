@@ -42,13 +42,13 @@ internal static class SharedTiming
         [JsonPropertyName("at")] public string At { get; set; } = "";
     }
 
-    /// <summary>The rounds worth sending: the device's own rounds with at least one time, oldest first, up to the cap. Null when there are none.</summary>
+    /// <summary>The rounds worth sending: the device's own newest rounds with at least one time, up to the cap, oldest first. Null when there are none.</summary>
     internal static string Build(IEnumerable<MarkPingRound> rounds, long nowSeconds)
     {
         var snapshot = new Snapshot { At = nowSeconds };
         // Rounds received from another crew carry SharedByCrewId and are left out, so they are
         // never relayed. Rounds with no own time and no pings are not sent.
-        foreach (var round in rounds.Where(r => !r.SharedByCrewId.HasValue && (r.OurTime.HasValue || r.Entries.Count > 0)).OrderBy(r => r.CreatedAt).Take(MaxRounds))
+        foreach (var round in rounds.Where(r => !r.SharedByCrewId.HasValue && (r.OurTime.HasValue || r.Entries.Count > 0)).OrderByDescending(r => r.CreatedAt).Take(MaxRounds).OrderBy(r => r.CreatedAt))
             snapshot.Rounds.Add(new RoundDto
             {
                 Id = round.Id,
