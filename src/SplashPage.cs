@@ -17,6 +17,7 @@ public partial class SplashPage : ContentPage
     // Completed with the name to put on the first crew member, or with null when there is none to add.
     private TaskCompletionSource<string> _welcomeAnswer;
     private bool _signingIn;
+    private bool _carryOnUnsigned;
 
     public SplashPage()
     {
@@ -65,8 +66,9 @@ public partial class SplashPage : ContentPage
         FitWelcomeCard();
     }
 
+    // Once an account is made or signed in but undone for another account's boats, the name carries on unsigned.
     private void UpdateNameButton()
-        => WelcomeContinueButton.Text = AccountService.SignedIn ? "Continue" : "Open account";
+        => WelcomeContinueButton.Text = AccountService.SignedIn || _carryOnUnsigned ? "Continue" : "Open account";
 
     protected override async void OnAppearing()
     {
@@ -122,7 +124,7 @@ public partial class SplashPage : ContentPage
         string name = (WelcomeNameEntry.Text ?? "").Trim();
         if (name.Length == 0) return;
 
-        if (AccountService.SignedIn)
+        if (AccountService.SignedIn || _carryOnUnsigned)
         {
             _welcomeAnswer?.TrySetResult(name);
             return;
@@ -167,7 +169,10 @@ public partial class SplashPage : ContentPage
             if (result.OtherAccount != null
                 && !await SettleOtherAccountAsync(result.OtherAccount, words => MakeSays(words, ok: false),
                        "Your account is made, but you're not signed in to it, because this phone still holds boats that belong to "))
+            {
+                _carryOnUnsigned = true;
                 return;
+            }
 
             WelcomeMakePasswordEntry.Text = "";
             WelcomeMakeConfirmEntry.Text = "";
@@ -232,7 +237,10 @@ public partial class SplashPage : ContentPage
             if (result.OtherAccount != null
                 && !await SettleOtherAccountAsync(result.OtherAccount, words => SignInSays(words, ok: false),
                        "You're not signed in, because this phone still holds boats that belong to "))
+            {
+                _carryOnUnsigned = true;
                 return;
+            }
 
             SignInSays("Looking in your account…");
             AccountRecovery.Peek peek = await AccountRecovery.PeekAsync();
@@ -258,7 +266,9 @@ public partial class SplashPage : ContentPage
 
             if (ProfilePicker.NeedsFirstName())
             {
-                ShowNamePanel("You're signed in. Type your name to carry on.");
+                ShowNamePanel(peek.Ok
+                    ? "You're signed in. Type your name to carry on."
+                    : "You're signed in, but " + peek.Message + " Type your name to carry on.");
                 return;
             }
 
