@@ -70,8 +70,8 @@ public static class WatchNotifications
             // Handovers play as alarms only when Phone Alarms is on.
             bool asAlarm = a.IsHandover && AppSettings.PhoneAlarmsEnabled;
             // Reminders, and handovers when alarms are off, need Notifications on. With only Phone
-            // Alarms on, handovers alone are armed.
-            if (!asAlarm && !AppSettings.NotificationsEnabled) continue;
+            // Alarms on, handovers and re-arm nudges alone are armed.
+            if (!asAlarm && !(a.IsRearm && AppSettings.PhoneAlarmsEnabled) && !AppSettings.NotificationsEnabled) continue;
             // On the first failed Show, the rest of the plan is abandoned. Alerts already shown
             // stay armed.
             if (!await TryShow(BuildRequest(id++, a, asAlarm, config))) return;
