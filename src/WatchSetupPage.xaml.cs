@@ -15,6 +15,7 @@ public partial class WatchSetupPage : ContentPage
     private Guid? selectedCrewBossId;
     private bool buildingRolePickers;
     private readonly List<ReminderRow> reminderRows = new();
+    private bool reminderRowsBuilt;
     private readonly List<ChangeoverRowControls> changeoverRows = new();
     private readonly Dictionary<string, Label> specialistColumnHeaders = new();
     private readonly Dictionary<string, RotatedHeaderDrawable> rotatedHeaderDrawables = new();
@@ -95,6 +96,7 @@ public partial class WatchSetupPage : ContentPage
             await RebuildChangeoverList();
             BuildRolePickers();
             BuildReminderRows(WatchSystemConfig.LoadFromPreferences().Reminders);
+            reminderRowsBuilt = true;
             if (_openAt is { } card)
             {
                 // Cleared before scrolling so that later appearances, such as returning from the
@@ -219,6 +221,8 @@ public partial class WatchSetupPage : ContentPage
     {
         base.OnDisappearing();
         ThemeService.PaletteChanged -= OnPaletteChanged;
+        // The form is only written once appearing work has filled it.
+        if (!reminderRowsBuilt) return;
         // Saving happens before re-arming, because RearmNow reads the reminders and watch from
         // disk.
         SaveForm();
