@@ -51,6 +51,25 @@ public class CloudTests
     }
 
     [Fact]
+    public void RestoringThisBoatsOwnFileKeepsTheRaceCrewsDetailsHeldOnThisPhone()
+    {
+        using var phone = new Device().Welcome("Dan");
+        // Bio and qualifications are this phone's own and never ride in a boat file.
+        var bob = new CrewMember { Name = "Bob", Bio = "Ten Fastnets", Qualifications = { "RYA Yachtmaster Offshore" } };
+        FileManager.SaveAllKnownCrew(FileManager.LoadAllKnownCrew().Append(bob));
+        FileManager.SaveRaceCrew(new[] { bob });
+        phone.Send("menu Backup and restore");
+        phone.Send("tap ShareStateButton");
+        phone.Send("file " + SharedFile(phone.Screen));
+        phone.Send("tap ImportStateButton");
+        Assert.Contains("everything is restored", phone.WaitFor("everything is restored"));
+        phone.Send("tap OK");
+        var raceBob = FileManager.LoadRaceCrew().Single(c => c.Id == bob.Id);
+        Assert.Equal("Ten Fastnets", raceBob.Bio);
+        Assert.Equal(new[] { "RYA Yachtmaster Offshore" }, raceBob.Qualifications);
+    }
+
+    [Fact]
     public void DataSourcesRefreshTidesAndWeatherFromTheServicesAndOpenTheirLinks()
     {
         using var server = new Services();

@@ -87,6 +87,32 @@ public class ClubTests
     }
 
     [Fact]
+    public void ClubRefreshMovesAnotherClassGunAtOurTimeButNotOurStart()
+    {
+        using var server = new Services(ownClubs: true);
+        // IRC 3 starts with IRC 2, our class.
+        const string irc3 = "{ \"class\": \"IRC 3\", \"startTime\": \"10:50\" }";
+        File.WriteAllText(server.ClubsFile!, File.ReadAllText(server.ClubsFile!).Replace(irc3, irc3.Replace("10:50", "10:40")));
+        using var phone = Start(server.Url);
+        AppSettings.BoatName = "Morwenna";   // on the club's entry list, in IRC 2
+        phone.Send("menu Crew Directory");
+        phone.Send("tap Edit");
+        phone.Send("tap Invite to this boat");
+        JoinFoweyRace(phone);
+        phone.Send("tap JoinButton");
+        phone.WaitFor("Race added");
+        phone.Send("tap OK");
+        // The club moves only IRC 3's gun.
+        File.WriteAllText(server.ClubsFile!, File.ReadAllText(server.ClubsFile!).Replace(irc3.Replace("10:50", "10:40"), irc3.Replace("10:50", "11:00")));
+        phone.Send("go //home");
+        UpcomingRace Race() => Assert.Single(FileManager.LoadUpcomingRaces());
+        TimeSpan? Irc3() => Race().ClassStarts.Single(c => c.Class == "IRC 3").StartTime;
+        for (var i = 0; i < 80 && Irc3() != new TimeSpan(11, 0, 0); i++) phone.Send("wait 0.5");
+        Assert.Equal(new TimeSpan(11, 0, 0), Irc3());
+        Assert.Equal(new TimeSpan(10, 40, 0), Race().StartTime);
+    }
+
+    [Fact]
     public void BoatDirectoryAddsEditsDeletesFiltersAndTakesThePracticeFleet()
     {
         using var phone = TimingTests.Fresh();

@@ -207,6 +207,19 @@ public class CrewTests
     }
 
     [Fact]
+    public void SailingCvListsARaceWhoseYearWasMistypedWithAnExtraDigit()
+    {
+        using var phone = new Device().Welcome("Anna");
+        phone.Send("menu Crew");
+        phone.Send("tap Sailing CV");
+        phone.Send("tap ShowRaceFormButton");
+        phone.Send("pick RaceNamePicker Fastnet");
+        phone.Send("type RaceYearEntry 20233");
+        Assert.Contains("Label \"Fastnet\"", phone.Send("tap AddRaceButton"));
+        Assert.Equal(20233, Assert.Single(Me().ManualRaces).Year);
+    }
+
+    [Fact]
     public void AvailabilityForAnUpcomingRaceIsSavedOnTheTap()
     {
         using var phone = new Device().Welcome("Anna");
@@ -281,6 +294,25 @@ public class CrewTests
         phone.Send("tap Invite to this boat");
         Assert.Contains("(BoatInvitePage)", phone.Send("tap Add and invite"));
         Assert.Contains(FileManager.LoadAllKnownCrew(), c => c.DisplayName == "Bob Smith");
+    }
+
+    [Fact]
+    public void TextTypedInOneContactsFormIsKeptWhenAnotherIsOpenedAndSaved()
+    {
+        using var phone = new Device().Welcome("Anna");
+        phone.Send("menu Crew");
+        phone.Send("tap Contacts");
+        foreach (var name in new[] { "Bob", "Cat" })
+        {
+            phone.Send("tap AddContactButton");
+            phone.Send("type NewNameEntry " + name);
+            phone.Send("tap Add");
+        }
+        phone.Send("tap Edit");                 // Bob's form
+        phone.Send("type Surname Smith");
+        Assert.Contains("Entry \"Smith\" placeholder \"Surname\"", phone.Send("tap Edit"));   // Cat's form opens too
+        phone.Send("tap Save");                 // Bob's
+        Assert.Equal("Smith", FileManager.LoadContacts().Single(c => c.Name == "Bob").Surname);
     }
 
     [Fact]

@@ -195,6 +195,22 @@ public class HomeTests
     }
 
     [Fact]
+    public void AChosenRivalBehindUsOpensTheScopeAtTheDistanceTheCardGives()
+    {
+        using var phone = Start();
+        SaveRace(Minute(DateTime.Now).AddHours(-1));
+        AppSettings.OurBoatRatingType = HandicapType.IRC;
+        AppSettings.OurBoatRating = 1.0;
+        FileManager.SaveCompetitors(new[] { new Competitor { Name = "Slowcoach", Type = HandicapType.IRC, Rating = 0.95, IsMain = true } });
+        var home = ReopenHome(phone);
+        var card = System.Text.RegularExpressions.Regex.Match(home, "Should be 3 mins [0-9]+s behind us, ([0-9]+ m) at [0-9.]+ kts");
+        Assert.True(card.Success, home);
+        // The Scope turns the same gap into the same distance at the same speed as the card.
+        var scope = phone.Send("tap Slowcoach");
+        Sees($"Label #HeadlineLabel \"Slowcoach is approx. {card.Groups[1].Value} behind us", scope);
+    }
+
+    [Fact]
     public void WithoutChosenRivalsTheCardOffersTheNearestOnTheBoardAndHidesOnceTheRaceEnds()
     {
         using var phone = Start();

@@ -62,6 +62,48 @@ public class RaceTests
         Assert.Empty(FileManager.LoadRaceArchive());
     }
 
+    // Ending a race saves its config onto the just-archived row (same race id): the archive keeps
+    // its sailed crew, watch count and end time, so the calendar's PAST shows the crew.
+    [Fact]
+    public void Hub_EndedRaceKeepsItsArchivedCrewAndWatches()
+    {
+        using var phone = new Device().Welcome("Anna");
+        SaveRace(HomeTests.Minute(DateTime.Now).AddMinutes(-30));
+        // A race started from the calendar carries an id (ClearCurrentRace issues one).
+        var config = WatchSystemConfig.LoadFromPreferences();
+        config.RaceId = Guid.NewGuid();
+        WatchSystemConfig.SaveToPreferences(config);
+        phone.Send("go //race");
+        phone.Send("tap End race");
+        phone.Send("tap End race");
+        phone.WaitFor("Race ended");
+        phone.Send("tap OK");
+        phone.Send("go //racecalendar");
+        Assert.Contains("2 crew", phone.Screen[phone.Screen.IndexOf("PAST")..]);
+        var race = Assert.Single(FileManager.LoadRaceArchive());
+        Assert.Equal((2, 2), (race.CrewIds.Count, race.ShiftCount));
+        Assert.NotEqual(default, race.EndedAt);
+    }
+
+    // Closing the race re-dates a recurring almanac entry (its date is cleared on disk) even when
+    // every entry is recurring.
+    [Fact]
+    public void Hub_CloseReDatesTheRecurringAlmanac()
+    {
+        using var phone = new Device().Welcome("Anna");
+        SaveRace(HomeTests.Minute(DateTime.Now).AddMinutes(-30));
+        FileManager.SaveAlmanac(new List<AlmanacEntry> { new() { Name = "Sill gate", Recurring = true, When = DateTime.Today.AddHours(15) } });
+        phone.Send("go //race");
+        phone.Send("tap End race");
+        phone.Send("tap End race");
+        phone.WaitFor("Race ended");
+        phone.Send("tap OK");
+        phone.Send("tap Close race");
+        phone.Send("tap Close race");
+        phone.WaitFor("Race closed");
+        Assert.Null(Assert.Single(FileManager.LoadAlmanac()).When);
+    }
+
     // A regatta: the next race starts from the sheet's "In 5 minutes", the Results chip lists the
     // sailed race, and "No more races" closes the day.
     [Fact]
@@ -183,6 +225,50 @@ public class RaceTests
         Assert.Contains("Autumn Series", phone.Screen);
         Assert.Equal(2, FileManager.LoadRaceCrew().Count);
         Assert.Empty(FileManager.LoadUpcomingRaces());
+    }
+
+    // An archived race still to come keeps its crew's availability replies (given on My
+    // availability, under the archive entry's id) when its Availability button brings it back.
+    [Fact]
+    public void Calendar_AnArchivedRaceKeepsItsRepliesWhenBroughtBack()
+    {
+        using var phone = new Device().Welcome("Anna");
+        var ben = new CrewMember { Name = "Ben" };
+        FileManager.SaveAllKnownCrew(FileManager.LoadAllKnownCrew().Append(ben));
+        var entry = new RaceArchiveEntry { Name = "Spring Series", StartedAt = DateTime.Today.AddDays(3).AddHours(10), DurationHours = 4 };
+        FileManager.SaveRaceArchive(new List<RaceArchiveEntry> { entry });
+        FileManager.SaveAvailability(new List<CrewAvailability> { new() { RaceId = entry.Id, CrewId = ben.Id, Status = AvailabilityStatus.Available } });
+        phone.Send("go //racecalendar");
+        Assert.Contains("1 available · 0 maybe · 0 picked", phone.Screen);
+        phone.Send("tap Availability");
+        Assert.Contains("1 available · 0 maybe · 0 out · 1 no reply", phone.Screen);
+        Assert.Empty(FileManager.LoadRaceArchive());
+        Assert.Equal(entry.Id, Assert.Single(FileManager.LoadUpcomingRaces()).Id);
+    }
+
+    // Replies set on a race's Availability page and not yet saved survive the page appearing again.
+    [Fact]
+    public void Availability_UnsavedRepliesSurviveThePageAppearingAgain()
+    {
+        using var phone = new Device().Welcome("Anna");
+        FileManager.SaveAllKnownCrew(FileManager.LoadAllKnownCrew().Append(new CrewMember { Name = "Ben" }));
+        phone.Send("go //racecalendar");
+        phone.Send("tap + Add a race");
+        phone.Send("type RaceNameEntry Autumn Series");
+        phone.Send("tap Save");
+        phone.Send("tap Availability");
+        phone.Send("tap —");
+        Assert.Contains("1 available · 0 maybe · 0 out · 1 no reply", phone.Screen);
+        // The window loses focus (Invite crew's share sheet) and gets it back: on Windows the page
+        // appears again, as MAUI's WinUI window sends it.
+        phone.Host.Run(() =>
+        {
+            var page = Shell.Current.CurrentPage;
+            foreach (var send in new[] { "SendDisappearing", "SendAppearing" })
+                typeof(Page).GetMethod(send, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public)!.Invoke(page, null);
+        });
+        phone.Send("show");
+        Assert.Contains("1 available · 0 maybe · 0 out · 1 no reply", phone.Screen);
     }
 
     // An organiser's CSV, picked for Race entry's quick import.

@@ -158,6 +158,32 @@ public class TimingTests
     }
 
     [Fact]
+    public void AHelmRowLeftInEditWhenThePageWasLeftStillLetsASyncedChangeShow()
+    {
+        using var phone = Fresh();
+        SaveRace();
+        var me = FileManager.LoadAllKnownCrew().Single(c => c.Id == AppSettings.MyCrewId);
+        var ben = new CrewMember { Name = "Ben" };
+        FileManager.SaveAllKnownCrew(new[] { me, ben });
+        FileManager.SaveRaceCrew(new[] { me, ben });
+        phone.Send("menu Race");
+        phone.Send("tap Helm");
+        phone.Send("tap ChangeHelmButton");
+        phone.Send("tap Ben");
+        phone.Send("tap TakeOffButton");
+        phone.Send("tap Edit");
+        // Away to Home mid-edit and back to the helm log, which reloads.
+        phone.Send("go //home");
+        Assert.Contains("(HelmTrackerPage)", phone.Send("menu Race"));
+        // Another phone's sync puts Anna on the helm, as a checklist sync stores it and tells the pages.
+        var log = FileManager.LoadHelmLog();
+        log.Add(new HelmStint { CrewId = me.Id, CrewName = "Anna", StartedAt = DateTime.Now });
+        FileManager.SaveHelmLog(log);
+        phone.Host.Run(() => ((Action)typeof(FileManager).Assembly.GetType("SyneVan.ChecklistSync")!.GetField("Changed", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!.GetValue(null)!)());
+        Assert.Contains("Label #CurrentHelmLabel \"Anna\"", phone.Send("wait 0.5"));
+    }
+
+    [Fact]
     public void GpsPingTimesAPassFromOurTrackAwayReturningArrived()
     {
         using var phone = Fresh();
@@ -249,6 +275,18 @@ public class TimingTests
         // Rounding 4 minutes ahead of us on the same rating puts them 4 minutes ahead (−).
         Assert.Equal(TimeSpan.FromMinutes(-4), MarkPingCalc.DeltaVsUs(HandicapType.IRC, 1.0, gun, mark, HandicapType.IRC, 1.0, gun, mark.AddMinutes(-4)));
         Assert.Null(MarkPingCalc.DeltaVsUs(HandicapType.IRC, 1.0, gun, mark, HandicapType.IRC, 1.0, mark.AddMinutes(1), mark));
+    }
+
+    [Fact]
+    public void SharedTimingSendsTheNewestRoundsOnceThereAreMoreThanItCarries()
+    {
+        var gun = new DateTime(2026, 6, 1, 10, 0, 0);
+        var rounds = Enumerable.Range(1, 21).Select(i => new MarkPingRound { Name = "Mark " + i, CreatedAt = gun.AddMinutes(i), OurTime = gun.AddMinutes(i) }).ToList();
+        var build = typeof(FileManager).Assembly.GetType("SyneVan.SharedTiming")!.GetMethod("Build", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!;
+        var sent = System.Text.Json.JsonDocument.Parse((string)build.Invoke(null, new object[] { rounds, 1L })!)
+            .RootElement.GetProperty("rounds").EnumerateArray().Select(r => r.GetProperty("name").GetString()).ToList();
+        // Twenty go, oldest first: the round just timed is among them, the oldest is left behind.
+        Assert.Equal(Enumerable.Range(2, 20).Select(i => "Mark " + i), sent);
     }
 
     [Fact]

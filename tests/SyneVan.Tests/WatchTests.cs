@@ -387,4 +387,76 @@ public class WatchTests
         Assert.All(schedule.Where(s => s.EndTime <= at.AddHours(-4)), s => Assert.Equal(3, s.AssignedCrewIds.Count));
         Assert.All(schedule.Where(s => s.StartTime >= at.AddHours(4)), s => Assert.Equal(2, s.AssignedCrewIds.Count));
     }
+
+    [Fact]
+    public void WatchSetupTurnedAwayForWantOfARaceKeepsTheReminders()
+    {
+        using var phone = new Device().Welcome("Anna");
+        Assert.Contains("No race yet", phone.Send("menu Watch Setup"));
+        phone.Send("tap OK");
+        // the page never filled its reminder rows, so leaving it must not save them as none
+        Assert.Equal(ReminderRule.Defaults().Count, WatchSystemConfig.LoadFromPreferences().Reminders.Count);
+    }
+
+    [Fact]
+    public void AlarmsOnlyALongDeliveryArmsTheReArmNudges()
+    {
+        using var phone = Race();
+        phone.Send("menu Crew");
+        phone.Send("tap Your data, and this device's watch pairing");
+        phone.Send("check NotificationsSwitch off");
+        phone.Send("check PhoneAlarmsSwitch on");
+        phone.Send("go //schedule");
+        phone.Send("tap GenerateDeliveryButton");
+        phone.Send("type HoursEntry 400");
+        phone.Send("pick OnDeckPicker 1 up");
+        phone.Send("pick StintPicker 1 hour");
+        phone.Send("tap Generate delivery schedule");
+        phone.Send("tap OK");
+        var alerts = phone.Send("alerts");   // more handovers than the phone holds: 48 of them and 2 nudges
+        Assert.Contains("[alerts] 50 scheduled:", alerts);
+        Assert.Contains("Open SyneVan to re-arm alerts", alerts);
+    }
+
+    [Fact]
+    public void ASwapPicksTheSecondOfTwoCrewSharingAFirstName()
+    {
+        using var phone = Race();
+        Generate(phone);
+        phone.Send("tap OK");
+        var crew = FileManager.LoadRaceCrew();
+        var cara2 = new CrewMember { Name = "Cara", Surname = "Smith" };   // joins after the schedule was made
+        crew.Add(cara2);
+        FileManager.SaveRaceCrew(crew);
+        phone.Send("go //schedule");
+        phone.Send("tap " + Hours(12, 15));
+        var sheet = phone.Send("tap Ben");
+        // the second Cara offered is the one who just joined (two buttons of one text show their @N)
+        var second = Regex.Matches(sheet, "Button \"(Cara[^\"]*)\"( (@\\d+))?").Last().Groups;
+        phone.Send("tap " + (second[3].Success ? second[3].Value : second[1].Value));
+        phone.Send("tap This shift only");
+        var shift = FileManager.LoadSchedule().Single(s => s.StartTime == Gun.AddHours(12));
+        Assert.Contains(cara2.Id, shift.AssignedCrewIds);
+        Assert.DoesNotContain(crew.First(c => c.Name == "Cara").Id, shift.AssignedCrewIds);
+    }
+
+    [Fact]
+    public void ANegativeStandbyTotalOnASplitPatternDoesNotCrashTheEditor()
+    {
+        using var phone = new Device().Welcome("Anna");
+        phone.Send("go //settings/settingswatch");
+        phone.Send("tap Manage my patterns");
+        phone.Send("tap AddPatternButton");
+        phone.Send("type NewCodeEntry Kestrel 3-9");
+        phone.Send("type NewOnHoursEntry 3");
+        phone.Send("type NewOffHoursEntry 9");
+        phone.Send("tap Save");
+        phone.Send("tap Edit");
+        phone.Send("check StandbyCheck on");
+        phone.Send("pick StandbyPositionPicker Split — some before, some after");
+        Assert.Contains("\"0h before, 0h after\"", phone.Send("type StandbyEntry -2"));
+        phone.Send("tap Save");
+        Assert.Null(phone.Host.LastUnhandled);
+        Assert.Equal(0, FileManager.LoadCustomSystems().Single().StandbySplitBeforeHours);
+    }
 }
