@@ -150,7 +150,7 @@ public partial class CustomPatternsPage : ContentPage
         int standbyHours = ParseInt(NewStandbyEntry.Text, 0);
         // The before value is clamped so the label never shows more hours before than the total,
         // and the hours after never drop below zero.
-        int before = Math.Clamp(ParseInt(NewStandbySplitBeforeEntry.Text, 0), 0, standbyHours);
+        int before = Math.Clamp(ParseInt(NewStandbySplitBeforeEntry.Text, 0), 0, Math.Max(0, standbyHours));
         NewStandbySplitAfterLabel.Text = $"{before}h before, {Math.Max(0, standbyHours - before)}h after";
     }
 
@@ -278,7 +278,7 @@ public partial class CustomPatternsPage : ContentPage
             StandbyHours = NewStandbyCheck.IsChecked && int.TryParse(NewStandbyEntry.Text, out int sbh) && sbh > 0 ? sbh : null,
             StandbyPosition = (StandbyPosition)Math.Max(0, NewStandbyPositionPicker.SelectedIndex),
             StandbySplitBeforeHours = NewStandbyCheck.IsChecked && NewStandbyPositionPicker.SelectedIndex == 2 && int.TryParse(NewStandbySplitBeforeEntry.Text, out int sbb)
-                ? Math.Clamp(sbb, 0, ParseInt(NewStandbyEntry.Text, 0))
+                ? Math.Clamp(sbb, 0, Math.Max(0, ParseInt(NewStandbyEntry.Text, 0)))
                 : null,
             StandbyDayOnNightOff = NewStandbyCheck.IsChecked && NewStandbyDayNightCheck.IsChecked
         };
