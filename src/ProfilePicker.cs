@@ -45,7 +45,7 @@ public static class ProfilePicker
         if (allCrew.Count == 0)
             return await CreateFirstCrewMemberAsync(host);
 
-        var options = allCrew.Select(c => c.DisplayName).ToArray();
+        var options = CrewNames.UniqueLabels(allCrew.Select(c => c.DisplayName)).ToArray();
         // "Clear profile" is only worth showing when there's a profile to clear.
         string? clearText = AppSettings.MyCrewId.HasValue ? "Clear profile" : null;
         var choice = await Dialogs.ShowSheet(host, "I am…", "Cancel", clearText, options);
@@ -60,8 +60,8 @@ public static class ProfilePicker
         }
         else
         {
-            // Names are shown in the same order as allCrew, so the index maps back; duplicate
-            // display names resolve to the first.
+            // Names are shown in the same order as allCrew, so the index maps back; a repeated
+            // display name is numbered, so it maps back to the person picked.
             int index = Array.IndexOf(options, choice);
             if (index >= 0)
             {
