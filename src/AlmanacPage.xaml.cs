@@ -11,6 +11,8 @@ public partial class AlmanacPage : ContentPage
     const string AllTypesOption = "All types";
 
     readonly HashSet<Guid> editingIds = new();
+    // The rows last shown, so typed text in forms still open survives a Refresh.
+    List<AlmanacRow> shownRows = new();
     List<string> types = new();
 
     // What the almanac list is searched and filtered by; both lost when the page goes away.
@@ -245,6 +247,16 @@ public partial class AlmanacPage : ContentPage
             .ThenBy(a => a.Created)
             .Select(a => new AlmanacRow(a, editingIds.Contains(a.Id), types, config))
             .ToList();
+        // Rows are rebuilt from storage; a form that stays open keeps what was typed in it.
+        foreach (var r in rows.Where(r => r.IsEditing))
+        {
+            var prev = shownRows.FirstOrDefault(p => p.Id == r.Id && p.IsEditing);
+            if (prev is null)
+                continue;
+            (r.EditDetail, r.EditDisplay, r.EditSubject, r.EditRecurring) = (prev.EditDetail, prev.EditDisplay, prev.EditSubject, prev.EditRecurring);
+            (r.EditShowOnChart, r.EditDate, r.EditTime) = (prev.EditShowOnChart, prev.EditDate, prev.EditTime);
+        }
+        shownRows = rows;
         AlmanacList.ItemsSource = rows;
 
         // Note rows read as commentary, so only the gates/locks count.
