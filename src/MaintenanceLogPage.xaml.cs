@@ -6,6 +6,8 @@ public partial class MaintenanceLogPage : ContentPage
     // Editing is local to this page: hold the Ids currently being edited in a
     // HashSet rather than stuffing per-row state (IsEditing etc.) onto Models.
     private readonly HashSet<Guid> editingIds = new();
+    // The rows last shown, so typed text in forms still open survives a Refresh.
+    private List<ItemRow> shownRows = new();
 
     public MaintenanceLogPage()
     {
@@ -29,12 +31,16 @@ public partial class MaintenanceLogPage : ContentPage
 
     private void Refresh()
     {
-        // Rows are rebuilt from storage on every refresh, so any typed edits not yet saved are
-        // discarded whenever another row is edited, saved, cancelled or deleted.
+        // Rows are rebuilt from storage on every refresh; a form that stays open keeps what was
+        // typed in it, so another row's edit, save, cancel or delete doesn't discard it.
         var rows = FileManager.LoadMaintenance()
             .OrderBy(i => i.Name, StringComparer.OrdinalIgnoreCase)
             .Select(i => new ItemRow(i, editingIds.Contains(i.Id)))
             .ToList();
+        foreach (var r in rows.Where(r => r.IsEditing))
+            if (shownRows.FirstOrDefault(p => p.Id == r.Id && p.IsEditing) is { } prev)
+                (r.EditName, r.EditNotes, r.EditLastServiced) = (prev.EditName, prev.EditNotes, prev.EditLastServiced);
+        shownRows = rows;
         ItemsList.ItemsSource = rows;
         // The count is shown only when there are rows, so an empty list keeps the bare header.
         ListHeader.Text = rows.Count == 0 ? "ITEMS" : $"ITEMS · {rows.Count}";
