@@ -89,6 +89,11 @@ public partial class SnagListPage : ContentPage
                      || s.Description.Contains(searchText, StringComparison.OrdinalIgnoreCase))
             .Select(s => new SnagRow(s, editingIds.Contains(s.Id), actor))
             .ToList();
+        // Rows are rebuilt from storage, so a card still open for editing takes what was typed in
+        // it from the rows last shown; another row's Edit, a filter or a toggle no longer discards it.
+        foreach (var r in rows.Where(r => r.IsEditing))
+            if (currentRows.FirstOrDefault(p => p.Id == r.Id && p.IsEditing) is { } prev)
+                (r.EditDescription, r.EditPriorityIndex) = (prev.EditDescription, prev.EditPriorityIndex);
 
         currentRows = rows;
 
