@@ -159,6 +159,36 @@ public class BoatTests
     }
 
     [Fact]
+    public void NotesTypedInOneMaintenanceFormAreKeptWhenAnotherIsOpenedAndSaved()
+    {
+        using var phone = new Device().Welcome("Anna");
+        phone.Send("go //maintenancelog");
+        phone.Send("tap Cooker > Edit");
+        phone.Send("type Notes New regulator");
+        Assert.True(phone.Send("tap Loo > Edit").Contains("Editor \"New regulator\""), phone.Screen);   // Loo's form opens too
+        phone.Send("tap Save");                 // the Cooker's
+        Assert.Equal("New regulator", FileManager.LoadMaintenance().Single(m => m.Name == "Cooker").Notes);
+    }
+
+    [Fact]
+    public void TextTypedInOneSnagsFormIsKeptWhenAnotherIsOpenedAndSaved()
+    {
+        using var phone = new Device().Welcome("Anna");
+        phone.Send("go //snaglist");
+        foreach (var job in new[] { "bilge pump sticks", "replace jib sheets" })
+        {
+            phone.Send("tap AddSnagButton");
+            phone.Send("type NewDescriptionEntry " + job);
+            phone.Send("tap Add");
+        }
+        TapIn<object>(phone, r => Snag(r) == "Bilge pump sticks", "Edit");
+        phone.Send($"type {At(phone, "Entry \"Bilge pump sticks\"")} bilge pump jams");
+        Assert.True(TapIn<object>(phone, r => Snag(r) == "Replace jib sheets", "Edit").Contains("Entry \"Bilge pump jams\""), phone.Screen);
+        TapIn<object>(phone, r => Snag(r) == "Bilge pump sticks", "Save");
+        Assert.Contains(FileManager.LoadSnags(), s => s.Description == "Bilge pump jams");
+    }
+
+    [Fact]
     public void SnaggingListRecordsWhoAddedAndFinishedEachJob()
     {
         using var phone = new Device().Welcome("Anna");

@@ -272,4 +272,27 @@ public class TidesTests
         phone.Send("tap Remove");
         Assert.DoesNotContain("VHF Channel", FileManager.LoadAlmanacTypes());
     }
+
+    [Fact]
+    public void TextTypedInOneAlmanacFormIsKeptWhenAnotherIsOpenedAndSaved()
+    {
+        using var phone = new Device().Welcome("Anna");
+        var config = WatchSystemConfig.LoadFromPreferences();
+        config.RaceName = "Round the Island";
+        config.RaceDate = DateTime.Today;
+        WatchSystemConfig.SaveToPreferences(config);
+        phone.Send("go //almanac");
+        foreach (var label in new[] { "Sill shuts", "Lock opens" })
+        {
+            phone.Send("tap AddNoteButton");
+            phone.Send("pick NewTypePicker Lock");
+            phone.Send("type NewDisplayEntry " + label);
+            phone.Send("tap Add");
+        }
+        phone.Send("tap Sill shuts > Edit");
+        phone.Send("type \"Chart label (optional)\" Sill closes");
+        Assert.True(phone.Send("tap Lock opens > Edit").Contains("Entry \"Sill closes\""), phone.Screen);   // the second form opens too
+        phone.Send("tap Save");                 // the first note's
+        Assert.Contains(FileManager.LoadAlmanac(), a => a.Display == "Sill closes");
+    }
 }
