@@ -29,7 +29,7 @@ public partial class EditCrewPage : ContentPage
         };
     }
 
-    /// <summary>One crew card, from the card template in .6.</summary>
+    /// <summary>One crew card, from the card template in EditCrewPage.CrewCardTemplate.cs.</summary>
     private object CreateCrewItemView() => new xc.xd { root = this }.LoadDataTemplate();
 
 }

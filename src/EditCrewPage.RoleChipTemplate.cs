@@ -2,7 +2,7 @@ namespace SyneVan;
 
 public partial class EditCrewPage : ContentPage
 {
-	/// <summary>The role-chip template of a crew card's edit panel (EditCrewPage.6), built by CreateRoleItemTemplate.</summary>
+	/// <summary>The role-chip template of a crew card's edit panel (EditCrewPage.CrewCardTemplate.cs), built by CreateRoleItemTemplate.</summary>
 	private sealed class xe
 	{
 		internal EditCrewPage root = null!;
