@@ -57,7 +57,8 @@ public partial class CrewPickerPage : ContentPage
             });
         
         selectedViewModels = new ObservableCollection<RaceCrewViewModel>(OrderByComeOn(seeded));
-        // The row template is built in code (CrewPickerPage.CrewRowTemplate.cs) and reaches this page's handlers.
+        // The row template is built in code (CrewPickerPage.CrewRowTemplate.cs) and reaches this
+        // page's handlers.
         SelectedListView.ItemTemplate = new DataTemplate(new um { root = this }.LoadDataTemplate);
         SelectedListView.ItemsSource = selectedViewModels;
         
