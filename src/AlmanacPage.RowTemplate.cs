@@ -6,7 +6,7 @@ namespace SyneVan;
 
 public partial class AlmanacPage : ContentPage
 {
-    private sealed partial class dd
+    private sealed partial class AlmanacRowTemplate
     {
         // The page whose handlers and resources the row uses; set when the template is made.
         internal AlmanacPage root;

@@ -32,7 +32,7 @@ public partial class AlmanacPage : ContentPage
     public AlmanacPage()
     {
         InitializeComponent();
-        AlmanacList.ItemTemplate = new DataTemplate(new dd { root = this }.LoadDataTemplate);
+        AlmanacList.ItemTemplate = new DataTemplate(new AlmanacRowTemplate { root = this }.LoadDataTemplate);
         FloatingAdd.Attach(this, AddNoteButton, AddNoteCard);
         IconDecor.Decorate(ManageTypesButton, MenuIcon.Cog, "BrandOffWhite", iconSize: 14);
         IconDecor.Decorate(SearchToggleButton, MenuIcon.Search, "BrandOffWhite", iconSize: 18);
