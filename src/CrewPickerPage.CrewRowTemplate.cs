@@ -6,7 +6,7 @@ namespace SyneVan;
 
 public partial class CrewPickerPage : ContentPage
 {
-    private sealed partial class um
+    private sealed partial class SelectedCrewRowTemplate
     {
         internal CrewPickerPage root = null!;
 

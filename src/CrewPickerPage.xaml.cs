@@ -59,7 +59,7 @@ public partial class CrewPickerPage : ContentPage
         selectedViewModels = new ObservableCollection<RaceCrewViewModel>(OrderByComeOn(seeded));
         // The row template is built in code (CrewPickerPage.CrewRowTemplate.cs) and reaches this
         // page's handlers.
-        SelectedListView.ItemTemplate = new DataTemplate(new um { root = this }.LoadDataTemplate);
+        SelectedListView.ItemTemplate = new DataTemplate(new SelectedCrewRowTemplate { root = this }.LoadDataTemplate);
         SelectedListView.ItemsSource = selectedViewModels;
         
         // A blank or whitespace race name falls back to a generic title.
