@@ -7,9 +7,9 @@ namespace SyneVan;
 
 public partial class EditCrewPage : ContentPage
 {
-    private sealed partial class xc
+    private sealed partial class CrewTemplates
     {
-        internal sealed partial class xd
+        internal sealed partial class CrewCardTemplate
         {
             internal EditCrewPage root = null!;
 

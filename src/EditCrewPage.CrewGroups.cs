@@ -30,6 +30,6 @@ public partial class EditCrewPage : ContentPage
     }
 
     /// <summary>One crew card, from the card template in EditCrewPage.CrewCardTemplate.cs.</summary>
-    private object CreateCrewItemView() => new xc.xd { root = this }.LoadDataTemplate();
+    private object CreateCrewItemView() => new CrewTemplates.CrewCardTemplate { root = this }.LoadDataTemplate();
 
 }
