@@ -216,7 +216,7 @@ public partial class EditCrewPage : ContentPage
                 RolePickers.SetValue(FlexLayout.JustifyContentProperty, FlexJustify.Start);
                 // The template gets root before it is wrapped, so each chip built from it can
                 // reach the page's handlers. The delegate runs once per item in RoleOptions.
-                var RoleChip = new xe();
+                var RoleChip = new RoleChipTemplate();
                 RoleChip.root = root;
                 var Chip = new DataTemplate(RoleChip.LoadDataTemplate);
                 RolePickers.SetValue(BindableLayout.ItemTemplateProperty, Chip);

@@ -3,7 +3,7 @@ namespace SyneVan;
 public partial class EditCrewPage : ContentPage
 {
 	/// <summary>The role-chip template of a crew card's edit panel (EditCrewPage.CrewCardTemplate.cs), built by CreateRoleItemTemplate.</summary>
-	private sealed class xe
+	private sealed class RoleChipTemplate
 	{
 		internal EditCrewPage root = null!;
 		internal object LoadDataTemplate() => root.CreateRoleItemTemplate().CreateContent();
