@@ -189,23 +189,23 @@ public partial class EditCrewPage : ContentPage
                 // edit reaches contacts as well.
                 NameSyncHint.SetBinding(VisualElement.IsVisibleProperty, new Binding("NameAlsoInContacts"));
                 EditPanel.Children.Add(NameSyncHint);
-                var JWRow = new HorizontalStackLayout();
-                JWRow.SetValue(StackBase.SpacingProperty, 6.0);
-                var InJWCheck = new CheckBox();
+                var ExcludeFromWatchRow = new HorizontalStackLayout();
+                ExcludeFromWatchRow.SetValue(StackBase.SpacingProperty, 6.0);
+                var ExcludeFromWatchCheck = new CheckBox();
                 // The checkbox shows the inverse of Member.InWatch through InvertBool, so checked
                 // means excluded from watch systems, as the label says. Drop the converter and the
                 // box reads the opposite way to its label.
-                InJWCheck.SetBinding(CheckBox.IsCheckedProperty, new Binding("Member.InWatch", converter: (IValueConverter)FindResource("InvertBool")));
-                InJWCheck.CheckedChanged += root.OnInWatchChanged;
-                SemanticProperties.SetDescription(InJWCheck, "Exclude from watch systems");
-                InJWCheck.SetValue(View.VerticalOptionsProperty, LayoutOptions.Center);
-                JWRow.Children.Add(InJWCheck);
-                var JWLabel = new Label();
-                JWLabel.SetValue(Label.TextProperty, "Exclude from watch systems");
-                JWLabel.SetValue(VisualElement.StyleProperty, FindResource("Caption"));
-                JWLabel.SetValue(View.VerticalOptionsProperty, LayoutOptions.Center);
-                JWRow.Children.Add(JWLabel);
-                EditPanel.Children.Add(JWRow);
+                ExcludeFromWatchCheck.SetBinding(CheckBox.IsCheckedProperty, new Binding("Member.InWatch", converter: (IValueConverter)FindResource("InvertBool")));
+                ExcludeFromWatchCheck.CheckedChanged += root.OnInWatchChanged;
+                SemanticProperties.SetDescription(ExcludeFromWatchCheck, "Exclude from watch systems");
+                ExcludeFromWatchCheck.SetValue(View.VerticalOptionsProperty, LayoutOptions.Center);
+                ExcludeFromWatchRow.Children.Add(ExcludeFromWatchCheck);
+                var ExcludeFromWatchLabel = new Label();
+                ExcludeFromWatchLabel.SetValue(Label.TextProperty, "Exclude from watch systems");
+                ExcludeFromWatchLabel.SetValue(VisualElement.StyleProperty, FindResource("Caption"));
+                ExcludeFromWatchLabel.SetValue(View.VerticalOptionsProperty, LayoutOptions.Center);
+                ExcludeFromWatchRow.Children.Add(ExcludeFromWatchLabel);
+                EditPanel.Children.Add(ExcludeFromWatchRow);
                 var RolePickers = new FlexLayout();
                 RolePickers.SetBinding(BindableLayout.ItemsSourceProperty, new Binding("RoleOptions"));
                 RolePickers.SetValue(FlexLayout.DirectionProperty, FlexDirection.Row);
