@@ -4,7 +4,7 @@ using Microsoft.Maui.Controls;
 namespace SyneVan;
 public partial class RaceJobsPage
 {
-    private sealed partial class apw
+    private sealed partial class JobRowTemplate
     {
         /// <summary>
         /// Builds the view for one list item; each call makes a fresh tree whose bindings read from

@@ -6,9 +6,9 @@ namespace SyneVan;
 // The two item views the code-built page asks for: a job row and a crew chip in the assign card.
 public partial class RaceJobsPage
 {
-    // One job row: the row view built in apw (RaceJobsPage.JobRowTemplate.cs), whose handlers
+    // One job row: the row view built in JobRowTemplate (RaceJobsPage.JobRowTemplate.cs), whose handlers
     // are this page's.
-    private object CreateJobView() => new apw { root = this }.LoadDataTemplate();
+    private object CreateJobView() => new JobRowTemplate { root = this }.LoadDataTemplate();
 
     // One race-crew member in the assign card: a tick box and the name, two-way on IsSelected,
     // so the save reads the ticks straight off editCrewOptions.
@@ -26,7 +26,7 @@ public partial class RaceJobsPage
         };
     }
 
-    private sealed partial class apw
+    private sealed partial class JobRowTemplate
     {
         // The page whose handlers and resources the row uses.
         internal RaceJobsPage root;
