@@ -4,12 +4,12 @@ namespace SyneVan;
 
 public partial class MainPage : ContentPage
 {
-    private sealed partial class afd
+    private sealed partial class EmptyNested
     {
         /// <summary>
         /// Explicit, so a public parameterless constructor remains even if other constructors are
         /// added.
         /// </summary>
-        public afd() { }
+        public EmptyNested() { }
     }
 }
