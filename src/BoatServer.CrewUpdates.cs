@@ -412,26 +412,26 @@ public static partial class BoatServer
             if (root.TryGetProperty("endRace", out _)) return "end race";
             if (root.TryGetProperty("nextRace", out _)) return "next race";
             if (root.TryGetProperty("closeRace", out _)) return "no more races";
-            if (root.TryGetProperty("gpsBoat", out var gb))
+            if (root.TryGetProperty("gpsBoat", out var gpsBoatEl))
             {
-                string gane = gb.ValueKind == JsonValueKind.String ? gb.GetString()! : "?";
+                string boatName = gpsBoatEl.ValueKind == JsonValueKind.String ? gpsBoatEl.GetString()! : "?";
                 // A clear is named before the back-at check, so the all-clear never reads
                 // as a new back-at.
-                if (root.TryGetProperty("gpsClear", out var gc) && gc.ValueKind == JsonValueKind.True)
-                    return "GPS ping clear " + gane;
-                if (root.TryGetProperty("gpsBackAt", out _)) return "GPS ping " + gane;
-                return "GPS ping tap " + gane;
+                if (root.TryGetProperty("gpsClear", out var gpsClearEl) && gpsClearEl.ValueKind == JsonValueKind.True)
+                    return "GPS ping clear " + boatName;
+                if (root.TryGetProperty("gpsBackAt", out _)) return "GPS ping " + boatName;
+                return "GPS ping tap " + boatName;
             }
             if (root.TryGetProperty("markSession", out _))
             {
-                bool us = root.TryGetProperty("markIsUs", out var iu)
-                          && iu.ValueKind == JsonValueKind.True;
-                bool cleared = root.TryGetProperty("markClear", out var mc)
-                               && mc.ValueKind == JsonValueKind.True;
-                string gane = us ? "(us)"
-                    : root.TryGetProperty("markBoat", out var mb) && mb.ValueKind == JsonValueKind.String
-                        ? mb.GetString()! : "?";
-                return (cleared ? "mark ping clear " : "mark ping ") + gane;
+                bool us = root.TryGetProperty("markIsUs", out var markIsUsEl)
+                          && markIsUsEl.ValueKind == JsonValueKind.True;
+                bool cleared = root.TryGetProperty("markClear", out var markClearEl)
+                               && markClearEl.ValueKind == JsonValueKind.True;
+                string boatName = us ? "(us)"
+                    : root.TryGetProperty("markBoat", out var markBoatEl) && markBoatEl.ValueKind == JsonValueKind.String
+                        ? markBoatEl.GetString()! : "?";
+                return (cleared ? "mark ping clear " : "mark ping ") + boatName;
             }
             // The acknowledgement is named as one, so a log that holds it reads as
             // clutter rather than as a missing fact.
@@ -546,7 +546,7 @@ public static partial class BoatServer
                 // A clear is tested before a back-at, so a body carrying both is applied as the
                 // clear.
                 string gpsBoat = gpsBoatEl.GetString() ?? "";
-                if (root.TryGetProperty("gpsClear", out var gpsCl) && gpsCl.ValueKind == JsonValueKind.True)
+                if (root.TryGetProperty("gpsClear", out var gpsClearEl) && gpsClearEl.ValueKind == JsonValueKind.True)
                     return ApplyGpsPingClear(gpsBoat, gpsPingAt);
                 if (root.TryGetProperty("gpsBackAt", out var gpsBack) && gpsBack.ValueKind == JsonValueKind.Number
                     && gpsBack.TryGetInt64(out long gpsBackAt))
@@ -573,14 +573,14 @@ public static partial class BoatServer
             if (root.TryGetProperty("markSession", out var msEl) && msEl.ValueKind == JsonValueKind.Number
                 && msEl.TryGetInt64(out long markSession))
             {
-                bool isUs = root.TryGetProperty("markIsUs", out var iu) && iu.ValueKind == JsonValueKind.True;
-                string markBoat = root.TryGetProperty("markBoat", out var mb) && mb.ValueKind == JsonValueKind.String
-                    ? mb.GetString() ?? "" : "";
-                if (root.TryGetProperty("markClear", out var mc) && mc.ValueKind == JsonValueKind.True)
+                bool isUs = root.TryGetProperty("markIsUs", out var markIsUsEl) && markIsUsEl.ValueKind == JsonValueKind.True;
+                string markBoat = root.TryGetProperty("markBoat", out var markBoatEl) && markBoatEl.ValueKind == JsonValueKind.String
+                    ? markBoatEl.GetString() ?? "" : "";
+                if (root.TryGetProperty("markClear", out var markClearEl) && markClearEl.ValueKind == JsonValueKind.True)
                     return ApplyMarkPingClear(markSession, isUs, markBoat);
                 // A mark ping with neither a clear nor markAt falls through and is unrecognised.
-                if (root.TryGetProperty("markAt", out var ma) && ma.ValueKind == JsonValueKind.Number
-                    && ma.TryGetInt64(out long markAt))
+                if (root.TryGetProperty("markAt", out var markAtEl) && markAtEl.ValueKind == JsonValueKind.Number
+                    && markAtEl.TryGetInt64(out long markAt))
                     return ApplyMarkPingReport(markSession, isUs, markBoat, markAt);
             }
 
