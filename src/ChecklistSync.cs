@@ -191,7 +191,7 @@ internal static class ChecklistSync
         if (jobsNow.Taken > 0) FileManager.StoreRaceJobsAll(jobsNow.List);
         var race = WatchSystemConfig.LoadFromPreferences().RaceId;
         var helms = FileManager.LoadHelmLogAll();
-        var helmyTaken = 0;
+        var helmTaken = 0;
         // A helm log for another race is ignored entirely, neither taken nor refused.
         if (incoming.Race == race)
         {
@@ -199,9 +199,9 @@ internal static class ChecklistSync
             var helmNow = ChecklistMerge.AcceptFrom(helms, helm, actor, now);
             // helms is updated so the reply carries what was just stored without reading it back.
             if (helmNow.Taken > 0) { FileManager.StoreHelmLogAll(helmNow.List); helms = helmNow.List; }
-            helmyTaken = helmNow.Taken;
+            helmTaken = helmNow.Taken;
         }
-        if (snagsNow.Taken + jobsNow.Taken + helmyTaken > 0) RaiseChanged();
+        if (snagsNow.Taken + jobsNow.Taken + helmTaken > 0) RaiseChanged();
 
         // The boat's current copies go back with the answer.
         return LanSealServer.Reply.Ok(JsonSerializer.SerializeToUtf8Bytes(new Wire
