@@ -165,7 +165,7 @@ public static class GpsPingCalc
 
             // A reading counts toward going back out only when it is at least turnMargin past the
             // closest approach. Small wobble near the closest point resets the streak instead.
-            if (pass.ClosestDistanceM is { } closestOnRea && dist >= closestOnRea + turnMargin)
+            if (pass.ClosestDistanceM is { } closestM && dist >= closestM + turnMargin)
             {
                 pass.TrendStreak++;
                 if (pass.TrendStreak >= ConfirmStreak)
