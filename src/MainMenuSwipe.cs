@@ -42,11 +42,11 @@ public static class MainMenuSwipe
         if (i < 0) return;
         string? forward = Next(i, 1);  // next menu to the right
         // Null at either end; there is no wrap-around from settings to home.
-        string? backw = Next(i, -1);   // previous menu to the left
+        string? backward = Next(i, -1);   // previous menu to the left
         // The gesture lives on the ScrollView's content, not the
         // ScrollView itself, so the scroller does not swallow the pan.
         foreach (var target in Targets(content))
-            AddSwipe(target, forward, backw);
+            AddSwipe(target, forward, backward);
     }
 
     // Main menus are a ScrollView; add the menu gesture to its content
