@@ -87,8 +87,8 @@ internal static class CrewCvRules
 
     internal static List<CvItem> ReadItems(JsonElement list)
     {
-        var outl = new List<CvItem>();
-        if (list.ValueKind != JsonValueKind.Array) return outl;
+        var items = new List<CvItem>();
+        if (list.ValueKind != JsonValueKind.Array) return items;
         foreach (var e in list.EnumerateArray())
         {
             // A malformed entry is skipped alone rather than failing the whole list.
@@ -97,9 +97,9 @@ internal static class CrewCvRules
                 || !e.TryGetProperty("at", out var atE) || !atE.TryGetInt64(out var at)
                 || !e.TryGetProperty("cv", out var cvE) || cvE.ValueKind != JsonValueKind.Object) continue;
             // GetRawText copies the text, so the card outlives the disposed document.
-            outl.Add(new CvItem(id, at, cvE.GetRawText()));
+            items.Add(new CvItem(id, at, cvE.GetRawText()));
         }
-        return outl;
+        return items;
     }
 
     /// <summary>A holder's half of a boat-Wi-Fi exchange: its own card when it has one, and the
