@@ -93,7 +93,7 @@ public partial class EditCrewPage : ContentPage
             JustifyContent = FlexJustify.Start
         };
         NewRoleCheckboxes.SetBinding(BindableLayout.ItemsSourceProperty, new Binding("newRoleOptions", source: EditCrewPageRoot));
-        BindableLayout.SetItemTemplate(NewRoleCheckboxes, new DataTemplate(new CrewItemTemplate().LoadDataTemplate));
+        BindableLayout.SetItemTemplate(NewRoleCheckboxes, new DataTemplate(new NewRoleTemplate().LoadDataTemplate));
 
         NewExcludeCheck = new CheckBox { IsChecked = false, VerticalOptions = LayoutOptions.Center };
 

@@ -11,13 +11,13 @@ namespace SyneVan;
 /// <summary>Edit crew.</summary>
 public partial class EditCrewPage : ContentPage
 {
-    private sealed class CrewItemTemplate
+    private sealed class NewRoleTemplate
     {
         /// <summary>Loads Data Template.</summary>
         internal object LoadDataTemplate() {
-            // Each call creates a new checkbox and label, so every crew row gets its own controls.
+            // Each call creates a new checkbox and label, so every role option gets its own controls.
             var isSelectedCB = new CheckBox { VerticalOptions = LayoutOptions.Center };
-            // These string paths resolve against each row's binding context, so crew items need
+            // These string paths resolve against each row's binding context, so role options need
             // IsSelected and Name properties.
             isSelectedCB.SetBinding(CheckBox.IsCheckedProperty, "IsSelected");
             isSelectedCB.SetBinding(SemanticProperties.DescriptionProperty, "Name");
