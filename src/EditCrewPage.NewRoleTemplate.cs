@@ -16,18 +16,18 @@ public partial class EditCrewPage : ContentPage
         /// <summary>Loads Data Template.</summary>
         internal object LoadDataTemplate() {
             // Each call creates a new checkbox and label, so every role option gets its own controls.
-            var isSelectedCB = new CheckBox { VerticalOptions = LayoutOptions.Center };
+            var roleCheck = new CheckBox { VerticalOptions = LayoutOptions.Center };
             // These string paths resolve against each row's binding context, so role options need
             // IsSelected and Name properties.
-            isSelectedCB.SetBinding(CheckBox.IsCheckedProperty, "IsSelected");
-            isSelectedCB.SetBinding(SemanticProperties.DescriptionProperty, "Name");
+            roleCheck.SetBinding(CheckBox.IsCheckedProperty, "IsSelected");
+            roleCheck.SetBinding(SemanticProperties.DescriptionProperty, "Name");
             var nameLabel = new Label { VerticalOptions = LayoutOptions.Center };
             nameLabel.SetBinding(Label.TextProperty, "Name");
             return new HorizontalStackLayout {
                 WidthRequest = 150,
                 Spacing = 6,
                 Children = {
-                    isSelectedCB,
+                    roleCheck,
                     nameLabel
                 }
             };
