@@ -2,7 +2,7 @@ namespace SyneVan;
 
 public partial class MainPage : ContentPage
 {
-    private DataTemplate CreateHistoryItemTemplate()
+    private DataTemplate CreatePlanetRowTemplate()
     {
         // The factory runs once per realized row, so each row gets its own labels and bindings.
         return new DataTemplate(() =>

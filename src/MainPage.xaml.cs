@@ -39,7 +39,7 @@ public partial class MainPage : ContentPage
         TideColumnView.Drawable = tideColumn;
         LaterList.ItemTemplate = CreateWatchScheduleItemTemplate();
         WeatherHourlyList.ItemTemplate = CreateTimelineRowTemplate();
-        BindableLayout.SetItemTemplate(EyePlanetsList, CreateHistoryItemTemplate());
+        BindableLayout.SetItemTemplate(EyePlanetsList, CreatePlanetRowTemplate());
         BindableLayout.SetItemTemplate(EyeLightsList, CreateLightRowTemplate());
         BindableLayout.SetItemTemplate(RivalRowsHost, new DataTemplate(LoadRivalRowTemplate));
     }
