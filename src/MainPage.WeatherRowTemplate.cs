@@ -11,7 +11,7 @@ public partial class MainPage : ContentPage
     /// <summary>
     /// Row template: time on the left, description in the middle, wind on the right.
     /// </summary>
-    private DataTemplate CreateTimelineRowTemplate()
+    private DataTemplate CreateWeatherRowTemplate()
     {
         // The factory runs once per row, so each row gets its own controls.
         return new DataTemplate(() =>

@@ -38,7 +38,7 @@ public partial class MainPage : ContentPage
         TidalRangeView.Drawable = tidalRange;
         TideColumnView.Drawable = tideColumn;
         LaterList.ItemTemplate = CreateWatchScheduleItemTemplate();
-        WeatherHourlyList.ItemTemplate = CreateTimelineRowTemplate();
+        WeatherHourlyList.ItemTemplate = CreateWeatherRowTemplate();
         BindableLayout.SetItemTemplate(EyePlanetsList, CreatePlanetRowTemplate());
         BindableLayout.SetItemTemplate(EyeLightsList, CreateLightRowTemplate());
         BindableLayout.SetItemTemplate(RivalRowsHost, new DataTemplate(LoadRivalRowTemplate));
