@@ -5,7 +5,7 @@ namespace SyneVan
 {
     public partial class MainPage : ContentPage
     {
-        private DataTemplate CreateWatchScheduleItemTemplate()
+        private DataTemplate CreateLaterRowTemplate()
         {
             // Runs once per row, so each row gets its own labels and style lookups.
             return new DataTemplate(() =>

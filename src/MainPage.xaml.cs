@@ -37,7 +37,7 @@ public partial class MainPage : ContentPage
         MoonPhaseView.Drawable = moonPhase;
         TidalRangeView.Drawable = tidalRange;
         TideColumnView.Drawable = tideColumn;
-        LaterList.ItemTemplate = CreateWatchScheduleItemTemplate();
+        LaterList.ItemTemplate = CreateLaterRowTemplate();
         WeatherHourlyList.ItemTemplate = CreateWeatherRowTemplate();
         BindableLayout.SetItemTemplate(EyePlanetsList, CreatePlanetRowTemplate());
         BindableLayout.SetItemTemplate(EyeLightsList, CreateLightRowTemplate());
