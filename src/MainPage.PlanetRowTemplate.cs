@@ -18,25 +18,25 @@ public partial class MainPage : ContentPage
                 ColumnSpacing = 8
             };
 
-            var timeLabel = new Label
+            var nameLabel = new Label
             {
                 FontFamily = "OpenSansSemibold",
                 VerticalOptions = LayoutOptions.Center
             };
-            Grid.SetColumn(timeLabel, 0);
-            timeLabel.SetBinding(Label.TextProperty, new Binding("Name"));
+            Grid.SetColumn(nameLabel, 0);
+            nameLabel.SetBinding(Label.TextProperty, new Binding("Name"));
             // A dynamic resource follows later changes to BrandAmber, such as a theme switch,
             // while FindResource values are fixed when the row is built.
-            timeLabel.SetDynamicResource(Label.TextColorProperty, "BrandAmber");
-            row.Children.Add(timeLabel);
+            nameLabel.SetDynamicResource(Label.TextColorProperty, "BrandAmber");
+            row.Children.Add(nameLabel);
 
-            var dataLabel = new Label
+            var whenLabel = new Label
             {
                 VerticalOptions = LayoutOptions.Center
             };
-            Grid.SetColumn(dataLabel, 1);
-            dataLabel.SetBinding(Label.TextProperty, new Binding("When"));
-            row.Children.Add(dataLabel);
+            Grid.SetColumn(whenLabel, 1);
+            whenLabel.SetBinding(Label.TextProperty, new Binding("When"));
+            row.Children.Add(whenLabel);
 
             var hintLabel = new Label
             {
