@@ -6,7 +6,7 @@ public partial class GpsPingPage : ContentPage
     /// One leg's card, bound to a LegRow: name, started line and rounding note, with collapse and
     /// delete; then (unless collapsed) the boats, shown or hidden, the force-end button while a
     /// pass is unresolved, and the standings against us. Boat rows are BuildRow, standings rows
-    /// CreateLogItemTemplate.
+    /// CreateStandingRowTemplate.
     /// </summary>
     object CreateLegCard()
     {
@@ -123,7 +123,7 @@ public partial class GpsPingPage : ContentPage
         var standings = new VerticalStackLayout { Spacing = 4 };
         standings.SetBinding(BindableLayout.ItemsSourceProperty, "Standings");
         standings.SetBinding(VisualElement.IsVisibleProperty, "ShowStandings");
-        BindableLayout.SetItemTemplate(standings, CreateLogItemTemplate());
+        BindableLayout.SetItemTemplate(standings, CreateStandingRowTemplate());
 
         var content = new VerticalStackLayout
         {

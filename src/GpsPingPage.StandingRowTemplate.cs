@@ -5,10 +5,10 @@ namespace SyneVan;
 public partial class GpsPingPage : ContentPage
 {
     /// <summary>
-    /// Each log row is a two-column grid: the row text takes the remaining width and the gap text
+    /// Each standing row is a two-column grid: the row text takes the remaining width and the gap text
     /// sizes to its content, so long text never pushes the gap off screen.
     /// </summary>
-    static DataTemplate CreateLogItemTemplate() => new(() =>
+    static DataTemplate CreateStandingRowTemplate() => new(() =>
     {
         var textLabel = new Label
         {
@@ -23,7 +23,7 @@ public partial class GpsPingPage : ContentPage
             VerticalOptions = LayoutOptions.Center,
         };
         Grid.SetColumn(gapLabel, 1);
-        // Binds to GapText on the item, so every log item must expose both Text and GapText.
+        // Binds to GapText on the item, so every standing row must expose both Text and GapText.
         gapLabel.SetBinding(Label.TextProperty, new Binding("GapText"));
 
         return new Grid
