@@ -5,7 +5,7 @@ namespace SyneVan;
 public partial class GpsPingPage : ContentPage
 {
     /// <summary>Build a 2-column grid: name + status (left) and gap (right), colored by ink.</summary>
-    private View BuildRow()
+    private View BuildBoatRowView()
     {
         // Auto fits the gap column to its text and the star column takes the rest, so long
         // statuses wrap.

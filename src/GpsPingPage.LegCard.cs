@@ -5,7 +5,7 @@ public partial class GpsPingPage : ContentPage
     /// <summary>
     /// One leg's card, bound to a LegRow: name, started line and rounding note, with collapse and
     /// delete; then (unless collapsed) the boats, shown or hidden, the force-end button while a
-    /// pass is unresolved, and the standings against us. Boat rows are BuildRow, standings rows
+    /// pass is unresolved, and the standings against us. Boat rows are BuildBoatRowView, standings rows
     /// CreateStandingRowTemplate.
     /// </summary>
     object CreateLegCard()
@@ -94,7 +94,7 @@ public partial class GpsPingPage : ContentPage
         var boats = new VerticalStackLayout { Spacing = 6 };
         boats.SetBinding(BindableLayout.ItemsSourceProperty, "Boats");
         boats.SetBinding(VisualElement.IsVisibleProperty, "ShowBoatsList");
-        BindableLayout.SetItemTemplate(boats, new DataTemplate(BuildRow));
+        BindableLayout.SetItemTemplate(boats, new DataTemplate(BuildBoatRowView));
 
         var forceEnd = new Button
         {
