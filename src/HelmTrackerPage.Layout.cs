@@ -223,7 +223,7 @@ public partial class HelmTrackerPage : ContentPage
             IsVisible = false,
         };
         TotalsList = new VerticalStackLayout { Spacing = 6 };
-        BindableLayout.SetItemTemplate(TotalsList, new DataTemplate(CreateUserRow));
+        BindableLayout.SetItemTemplate(TotalsList, new DataTemplate(CreateTotalRow));
 
         var totalsCard = new Frame
         {

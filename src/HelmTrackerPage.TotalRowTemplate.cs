@@ -5,7 +5,7 @@ namespace SyneVan;
 
 public partial class HelmTrackerPage : ContentPage
 {
-    private View CreateUserRow()
+    private View CreateTotalRow()
     {
         var grid = new Grid
         {
