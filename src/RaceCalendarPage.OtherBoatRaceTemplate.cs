@@ -6,7 +6,7 @@ namespace SyneVan;
 
 public partial class RaceCalendarPage : ContentPage
 {
-    object LoadDataTemplate()
+    object LoadOtherBoatRaceTemplate()
     {
         var titleLabel = new Label
         {

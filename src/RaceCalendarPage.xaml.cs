@@ -12,7 +12,7 @@ public partial class RaceCalendarPage : ContentPage
         InitializeComponent();
         // The three lists' item views are built in code.
         BindableLayout.SetItemTemplate(UpcomingList, CreateUpcomingRaceTemplate());
-        BindableLayout.SetItemTemplate(OtherBoatsList, new DataTemplate(LoadDataTemplate));
+        BindableLayout.SetItemTemplate(OtherBoatsList, new DataTemplate(LoadOtherBoatRaceTemplate));
         PastList.ItemTemplate = CreatePastRaceTemplate();
 
         FloatingAdd.Attach(this, AddUpcomingButton, null);
