@@ -168,8 +168,8 @@ public partial class MarkPingPage : ContentPage
         var standingsList = new VerticalStackLayout { Spacing = 4 };
         standingsList.SetBinding(BindableLayout.ItemsSourceProperty, "Standings");
         standingsList.SetBinding(VisualElement.IsVisibleProperty, "ShowStandings");
-        // Each standing row is a DeltaRowTemplate row.
-        BindableLayout.SetItemTemplate(standingsList, DeltaRowTemplate());
+        // Each standing row is built by StandingRowTemplate: its text, then its delta.
+        BindableLayout.SetItemTemplate(standingsList, StandingRowTemplate());
         content.Children.Add(standingsList);
 
         cardStack.Children.Add(content);

@@ -3,7 +3,7 @@ namespace SyneVan;
 public partial class MarkPingPage : ContentPage
 {
     /// <summary>A list row: the item's text on the left, its delta on the right in the semibold face.</summary>
-    static DataTemplate DeltaRowTemplate() => new(() =>
+    static DataTemplate StandingRowTemplate() => new(() =>
     {
         var text = new Label { VerticalOptions = LayoutOptions.Center };
         Grid.SetColumn(text, 0);
