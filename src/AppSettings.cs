@@ -477,7 +477,7 @@ public static class AppSettings
         get =>
             Preferences.ContainsKey(TidesLatKey)
                 ? Preferences.Get(TidesLatKey, 0.0)
-                : (double?)null;
+                : null;
         set
         {
             // Any write, null included, marks the place as this device's own, so legacy adoption
@@ -492,7 +492,7 @@ public static class AppSettings
         get =>
             Preferences.ContainsKey(TidesLonKey)
                 ? Preferences.Get(TidesLonKey, 0.0)
-                : (double?)null;
+                : null;
         set
         {
             Preferences.Set(TidesPlaceOwnKey, true);

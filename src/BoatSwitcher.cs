@@ -331,7 +331,7 @@ internal static class BoatSwitcher
 
     /// <summary>The crew id stashed for a boat, or null when none is.</summary>
     internal static Guid? CrewIdFor(Guid boatId)
-        => Guid.TryParse(Preferences.Get(Key(boatId, "MyCrewId"), ""), out var id) ? id : (Guid?)null;
+        => Guid.TryParse(Preferences.Get(Key(boatId, "MyCrewId"), ""), out var id) ? id : null;
 
     /// <summary>
     /// Returns "" when nothing is stashed for that boat and name.
@@ -382,7 +382,7 @@ internal static class BoatSwitcher
             : Preferences.Get(Key(invite.BoatId, "BoatServerUrl"), "");
         // …and its sync MARK: a boat new to this phone starts from scratch.
         AppSettings.LastSyncedAt = DateTime.TryParse(freshBoat ? "" : Preferences.Get(Key(invite.BoatId, "LastSyncedAt"), ""),
-                                                     out var whenSynced) ? whenSynced : (DateTime?)null;
+                                                     out var whenSynced) ? whenSynced : null;
         AppSettings.MyInviteToken = (invite.Token ?? "").Trim();
 
         // The invite's key wins. Otherwise a key is carried only where it is this boat's own

@@ -61,7 +61,7 @@ static class DeviceWords
             if (root is null || Noun == "phone")
                 return;                               // phone — every string already reads true
 
-            var pageContext = (root as Element)?.BindingContext;
+            var pageContext = root.BindingContext;
             Walk(root, pageContext);
         }
         catch (Exception ex)

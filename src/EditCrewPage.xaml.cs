@@ -388,7 +388,7 @@ public partial class EditCrewPage : ContentPage
         var e = child as Element;
         while (e != null)
         {
-            if (((BindableObject)e).BindingContext is CrewViewModel vm) return vm;
+            if (e.BindingContext is CrewViewModel vm) return vm;
             e = e.Parent;
         }
         return null;

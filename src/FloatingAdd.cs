@@ -106,7 +106,7 @@ namespace SyneVan
                 throw;
             }
 
-            ((StyleableElement)addButton).Style = fabStyle;
+            addButton.Style = fabStyle;
             addButton.TextColor = Colors.Transparent;
             addButton.Margin = new Thickness(0);
             addButton.HorizontalOptions = LayoutOptions.Fill;

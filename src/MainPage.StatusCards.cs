@@ -93,7 +93,7 @@ public partial class MainPage : ContentPage
             // avoids dividing by zero.
             ringFraction = until > since
                 ? Math.Clamp((now - since).TotalSeconds / (until - since).TotalSeconds, 0, 1)
-                : (double?)null;
+                : null;
         }
         // Between watches but on call — counts down to the watch they're
         // called to, or otherwise to the end of their standby.
@@ -122,7 +122,7 @@ public partial class MainPage : ContentPage
             // otherwise the ring is hidden.
             ringFraction = since.HasValue && resumes.HasValue && resumes.Value > since.Value
                 ? Math.Clamp((now - since.Value).TotalSeconds / (resumes.Value - since.Value).TotalSeconds, 0, 1)
-                : (double?)null;
+                : null;
         }
         else if (snap.Current == null && snap.Next != null && now < start)
         {
@@ -157,7 +157,7 @@ public partial class MainPage : ContentPage
                 // is drawn.
                 ringFraction = offSince.HasValue && upcomingStandby.StartTime > offSince.Value
                     ? Math.Clamp((now - offSince.Value).TotalSeconds / (upcomingStandby.StartTime - offSince.Value).TotalSeconds, 0, 1)
-                    : (double?)null;
+                    : null;
             }
             else if (upcomingWatch is not null)
             {
@@ -168,7 +168,7 @@ public partial class MainPage : ContentPage
                 var offSince = WatchQueue.LastOffWatchAt(schedule, myId.Value, now);
                 ringFraction = offSince.HasValue && upcomingWatch.StartTime > offSince.Value
                     ? Math.Clamp((now - offSince.Value).TotalSeconds / (upcomingWatch.StartTime - offSince.Value).TotalSeconds, 0, 1)
-                    : (double?)null;
+                    : null;
             }
             else
             {

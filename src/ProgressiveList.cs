@@ -61,7 +61,7 @@ public sealed class ProgressiveList<T>
 
     void ScheduleNext(int generation)
     {
-        var loop = ((BindableObject)_host).Dispatcher;
+        var loop = _host.Dispatcher;
         bool posted = false;
         try { posted = loop?.DispatchDelayed(PassGap, () => NextPass(generation)) ?? false; }
         catch { posted = false; }

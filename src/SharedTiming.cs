@@ -106,7 +106,7 @@ internal static class SharedTiming
     /// time.
     /// </summary>
     private static DateTime? ReadTime(string s) =>
-        DateTime.TryParseExact(s, TimeFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out var t) ? t : (DateTime?)null;
+        DateTime.TryParseExact(s, TimeFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out var t) ? t : null;
 
     private static string Clip(string s)
     {

@@ -314,7 +314,7 @@ namespace SyneVan
         /// <summary>
         /// Null until a race date is set. CurrentLocationTier treats that case as before the gun.
         /// </summary>
-        public DateTime? GunAt => HasRaceStart ? EffectiveRaceStart : (DateTime?)null;
+        public DateTime? GunAt => HasRaceStart ? EffectiveRaceStart : null;
 
         public bool HasCurrentRace(int raceCrewCount, bool hasSchedule) =>
             !string.IsNullOrWhiteSpace(RaceName) || raceCrewCount != 0 || hasSchedule;

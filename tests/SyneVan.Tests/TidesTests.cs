@@ -230,7 +230,7 @@ public class TidesTests
 
         // Edited in place: the chart label.
         phone.Send("tap Sill closes no > Edit");
-        var row = phone.Host.Run(() => ((System.Collections.IEnumerable)((CollectionView)Shell.Current.CurrentPage.FindByName("AlmanacList")).ItemsSource).Cast<object>().Single());
+        var row = phone.Host.Run(() => ((CollectionView)Shell.Current.CurrentPage.FindByName("AlmanacList")).ItemsSource.Cast<object>().Single());
         phone.Host.Run(() => row.GetType().GetProperty("EditDisplay")!.SetValue(row, "Sill shuts"));
         phone.Send("tap Save");
         Assert.Equal("Sill shuts", Assert.Single(FileManager.LoadAlmanac()).Display);

@@ -164,8 +164,8 @@ public class WatchTests
         Assert.Contains("(WatchChartPage)", phone.Send("tap OK"));
         var (names, rows) = phone.Host.Run(() =>
         {
-            var page = (Page)phone.Host.Window.Page!.Navigation.NavigationStack.Last()!;
-            var view = ((IVisualTreeElement)page).GetVisualTreeDescendants().OfType<GraphicsView>().Single();
+            var page = phone.Host.Window.Page!.Navigation.NavigationStack.Last()!;
+            var view = page.GetVisualTreeDescendants().OfType<GraphicsView>().Single();
             T Field<T>(string name) => (T)typeof(WatchChartDrawable).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(view.Drawable)!;
             return (Field<List<string>>("names"), Field<List<WatchChart.ChartRow>>("rows"));
         });
