@@ -110,7 +110,7 @@ public partial class BoatSightPage : ContentPage
         int next = _fleetIndex + direction;
         if (next < 0 || next >= _fleetOrder.Count) return;
 
-        var (standing, delta, deltaSeconds) = _fleetOrder[next];
+        var (standing, delta, _) = _fleetOrder[next];
         // Navigation is read before the push so RemovePage acts on the same stack. Pushing first,
         // then removing this page, leaves the back button one step from the new page rather than
         // stacking boats.

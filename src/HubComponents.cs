@@ -389,7 +389,7 @@ internal static class IconDecor
         stack.Children.Add(monthBand);
         stack.Children.Add(body);
 
-        var badge = new Border
+        return new Border
         {
             StrokeShape = new RoundRectangle { CornerRadius = 12 },
             Stroke = (Color)Application.Current!.Resources["BrandStroke"],
@@ -399,7 +399,6 @@ internal static class IconDecor
             VerticalOptions = LayoutOptions.Center,
             Content = stack
         };
-        return badge;
     }
 
     /// <summary>

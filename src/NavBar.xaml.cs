@@ -140,8 +140,7 @@ public partial class NavBar : ContentView
         {
             // The phone gap is the only output used here. The short side and title room are
             // discarded.
-            double spacing = MeasurePhone(out _, out double gap, out _) ? gap : ColumnSpacingFloor;
-            return spacing;
+            return MeasurePhone(out _, out double gap, out _) ? gap : ColumnSpacingFloor;
         }
         catch (Exception ex)
         {

@@ -202,7 +202,7 @@ public partial class RaceCalendarPage : ContentPage
         var upcomingAll = FileManager.LoadUpcomingRaces()
             .Select(r =>
             {
-                var row = new UpcomingRow
+                return new UpcomingRow
                 {
                     Id = r.Id,
                     Name = string.IsNullOrWhiteSpace(r.Name) ? "(unnamed race)" : r.Name,
@@ -216,7 +216,6 @@ public partial class RaceCalendarPage : ContentPage
                     ClubSummary = r.IsFromClub ? "From " + r.ClubName : "",
                     StartsSummary = BuildStartsSummary(r),
                 };
-                return row;
             });
 
         // Only archived entries whose start is still in the future are
