@@ -74,7 +74,7 @@ public static partial class BoatServer
                 System.Globalization.CultureInfo.InvariantCulture, out var kts) && kts > 0)
         {
             overridden = true;
-            return Math.Clamp(kts, 0.5, MaxViewSpeedKnots);
+            return Math.Clamp(kts, MinViewSpeedKnots, MaxViewSpeedKnots);
         }
         return RaceSpeed.Knots;
     }
@@ -114,8 +114,8 @@ public static partial class BoatServer
         bool overridden, string? spd, string? off, bool sternOn)
     {
         // Steps are clamped, so at a heel limit one button links to the same heel again.
-        double minus = HorizonSight.ClampHeelDegrees(heel - 5);
-        double plus = HorizonSight.ClampHeelDegrees(heel + 5);
+        double minus = HorizonSight.ClampHeelDegrees(heel - HeelStepDegrees);
+        double plus = HorizonSight.ClampHeelDegrees(heel + HeelStepDegrees);
         body.Append("<div class=\"heelrow\">")
             .Append("<span class=\"muted\">Heel</span>")
             .Append($"<a class=\"stepbtn\" href=\"{HorizonHref(slug, minus, spd, off)}\">−</a>")
@@ -149,8 +149,8 @@ public static partial class BoatServer
 
         // With no speed available the steps start from 6 kt, giving 5.5 and 6.5.
         double now = knots ?? 6;
-        double minus = Math.Clamp(now - 0.5, 0.5, MaxViewSpeedKnots);
-        double plus = Math.Clamp(now + 0.5, 0.5, MaxViewSpeedKnots);
+        double minus = Math.Clamp(now - SpeedStepKnots, MinViewSpeedKnots, MaxViewSpeedKnots);
+        double plus = Math.Clamp(now + SpeedStepKnots, MinViewSpeedKnots, MaxViewSpeedKnots);
         body.Append("<div class=\"heelrow\">")
             .Append("<span class=\"muted\">Speed</span>")
             .Append($"<a class=\"stepbtn\" href=\"{Step(minus)}\">−</a>")
@@ -249,7 +249,7 @@ public static partial class BoatServer
         double full = cosH > 0.05 ? h / cosH : h;
         // Width is 42% of the mast length, but never less than 4 px, so a tiny distant boat still
         // shows.
-        double w = Math.Max(full * 0.42, 4);
+        double w = Math.Max(full * 0.42, MinBeamPx);
         // Negative heel mirrors the frame. FrameX multiplies by dir, so every shape flips to the
         // other side.
         double dir = clampedHeel < 0 ? -1 : 1;

@@ -253,7 +253,7 @@ public static partial class BoatServer
         {
             // WaitAsync stops the wait, not the build. After 25 seconds the caller moves on, but
             // the build task keeps running on the pool until it finishes by itself.
-            return await building.WaitAsync(TimeSpan.FromSeconds(25));
+            return await building.WaitAsync(TimeSpan.FromSeconds(PageBuildSeconds));
         }
         catch (TimeoutException)
         {

@@ -135,7 +135,7 @@ public partial class BoatSightPage : ContentPage
         if (h <= 0) return 0.002617993877991494;   // 0.15°
         // The error is 4 points measured at the centre of the view, converted with the field of
         // view shown at this zoom.
-        return HorizonSight.AngleBetweenRowsRad(h / 2, h / 2 + 4, h,
+        return HorizonSight.AngleBetweenRowsRad(h / 2, h / 2 + LinePlacementErrorDips, h,
             HorizonSight.VisibleVerticalFovDegrees(SightFovDegrees(), wd, h));
     }
 
@@ -289,7 +289,7 @@ public partial class BoatSightPage : ContentPage
     double SightFovDegrees() => HorizonSight.ZoomedFovDegrees(CameraOptics.EffectiveSensorFovDegrees, _zoom);
 
     /// Remembers the magnification for the next measurement, never less than 4×.
-    internal void CarryZoomFrom(double zoom) => _preferredZoom = Math.Max(4, zoom);
+    internal void CarryZoomFrom(double zoom) => _preferredZoom = Math.Max(DefaultOpenZoom, zoom);
 
     static bool CameraSupported => true;
 

@@ -41,5 +41,5 @@ public sealed class GarminWatch
     /// Proportional bar bounds: a total of 72 gives width 0.72 at full height.
     /// </summary>
     public Microsoft.Maui.Graphics.Rect BarBounds =>
-        new(0, 0, Total / 100d, 1);
+        new(0, 0, (double)Total / TotalMax, 1);
 }

@@ -60,7 +60,7 @@ public sealed class HubHeader : ContentView
     private readonly Border _setup;
     private readonly Label _setupProgress;
     private double _textRoomRight = 20;
-    private double _setupWidth = 160;
+    private double _setupWidth = SetupButtonEstimate;
     private double _bandHeight = PhotoHeight;
     /// <summary>First-layout guess of the button's width, before it is measured.</summary>
     private const double SetupButtonEstimate = 160;
@@ -120,7 +120,7 @@ public sealed class HubHeader : ContentView
             StrokeThickness = 0,
             HorizontalOptions = LayoutOptions.End,
             VerticalOptions = LayoutOptions.Start,
-            Margin = new Thickness(0, 40, SetupButtonRight, 0),
+            Margin = new Thickness(0, SetupButtonTop, SetupButtonRight, 0),
             IsVisible = false,
             Content = setupGrid,
         };

@@ -17,7 +17,7 @@ public partial class MainPage : ContentPage
         {
             // This tap didn't start anything. Say so, rather than nothing at all.
             WatchSyncNowStatusLabel.IsVisible = true;
-            WatchSyncNowStatusLabel.Text = "A sync is already in progress…";
+            WatchSyncNowStatusLabel.Text = SyncInProgressNote;
             return;
         }
 

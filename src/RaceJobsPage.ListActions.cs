@@ -138,7 +138,7 @@ public partial class RaceJobsPage
             {
                 rows[i].GroupTitle = title;
                 // The first header gets no top gap; later ones get 4 above to separate groups.
-                rows[i].GroupGap = i == 0 ? new Microsoft.Maui.Thickness(0) : new Microsoft.Maui.Thickness(0, 4, 0, 0);
+                rows[i].GroupGap = i == 0 ? new Microsoft.Maui.Thickness(0) : new Microsoft.Maui.Thickness(0, GroupGapTop, 0, 0);
                 shownDone = j.IsDone;
                 shownTitle = title;
             }

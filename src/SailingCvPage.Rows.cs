@@ -2,7 +2,7 @@ namespace SyneVan;
 
 public partial class SailingCvPage : ContentPage
 {
-    private static readonly string[] SeedRaceNames = { "Fastnet", "Various" };
+    private static readonly string[] SeedRaceNames = { "Fastnet", VariousRaceName };
 
     /// <summary>
     /// Sort keys are held beside the row so ordering by date, year, distance or percentile needs no
