@@ -5,17 +5,17 @@ public static class AppSettings
     private const string CrewSortBySurnameKey = "CrewSortBySurname";
     private const string SightCameraFovKey = "SightCameraFovDegrees";
     private const string SightUseCameraKey = "SightUseCamera";
-    // § 24: the camera needs permission, which Android only asks for
+    // The camera needs permission, which Android only asks for
     // from a visible screen. Set on the first tap of Sight; the page
     // that sees it start the camera once it is up, and clear it.
     private const string SightCameraStartPendingKey = "SightCameraStartPending";
-    // § 24: the first time the Sight camera is explained (camera path).
+    // The first time the Sight camera is explained (camera path).
     private const string SightPermissionNoteKey = "SightPermissionNoteShown";
     private const string MyCrewIdKey = "MyCrewId";
     private const string BoatIdKey = "BoatId";
     private const string PersonIdKey = "PersonId";
     private const string PersonNameKey = "PersonName";
-    // § 24: when this device first ran, written once
+    // When this device first ran, written once
     private const string FirstUsedAtKey = "FirstUsedAt";
     // The version we were running at the time
     private const string FirstUsedVersionKey = "FirstUsedVersion";
@@ -60,15 +60,15 @@ public static class AppSettings
     private const string LastWatchReportAtKey = "LastWatchReportAt";
     private const string LastWatchChannelEventKey = "LastWatchChannelEvent";
     private const string LastWatchChannelEventAtKey = "LastWatchChannelEventAt";
-    // Per device, reset at session start (AtomicFiles § 26 register):
+    // Per device, reset at session start:
     // a failed upload of an entry leaves it pending, and the next
     // successful one re-sends everything this device holds.
     private const string WatchSyncOutstandingKey = "WatchSyncOutstanding";
     private const string WatchSyncOutstandingReasonKey = "WatchSyncOutstandingReason";
-    // The last remote change this device pulled (§ 26 register): an
+    // The last remote change this device pulled: an
     // advisory to raise for the next foreground poll, never a signed
     // confirmation — the computed hash is still compared on arrival.
-    // Per device, semi-advisory by nature (AtomicFiles § 26 register).
+    // Per device, semi-advisory by nature.
     private const string LastCrewProfileUpdateKey = "LastCrewProfileUpdate";
     private const string LastCrewProfileUpdateAtKey = "LastCrewProfileUpdateAt";
     private const string LastCrewSyncKey = "LastCrewSync";
@@ -83,43 +83,43 @@ public static class AppSettings
     // to post at all.
     private const string PhoneAlarmsEnabledKey = "PhoneAlarmsEnabled";
     // Whether the swim page's first-time "Getting started" guide has
-    // been permanently dismissed (§ 22).
+    // been permanently dismissed.
     private const string GettingStartedHiddenKey = "GettingStartedHidden";
-    // The Windows firewall two-step (§ 26.5) must be *explained* before
+    // The Windows firewall two-step must be *explained* before
     // it asks the administrator their password — the old code went
     // straight to the UAC prompt, which is the move we have been
     // deliberately not making and which a prompt-spotter rightly
     // refuses. Device-local, one-time.
     private const string WindowsFirewallAskExplainedKey = "WindowsFirewallAskExplained";
-    // Whether the admin has finished the Getting started guide (§ 22) —
+    // Whether the admin has finished the Getting started guide —
     // set by ticking "Finished" at its end, or by any tick-off at the
     // final intro. Completion is what removes the card; merely
     // registering won't.
     private const string GettingStartedFinishedKey = "GettingStartedFinished";
-    // Whether the once-only ladder suggestion has been shown (§ 22) —
+    // Whether the once-only ladder suggestion has been shown —
     // it appears at most once, the first time the guide is open and
     // nothing has been ticked.
     private const string GettingStartedLadderSeenKey = "GettingStartedLadderSeen";
-    // Whether the device-specific Watch button guide has been shown
-    // (§ 22). Shown when the user first asks; Skip still records it as seen.
+    // Whether the device-specific Watch button guide has been shown.
+    // Shown when the user first asks; Skip still records it as seen.
     private const string GettingStartedWatchGuideSeenKey = "GettingStartedWatchGuideSeen";
     // Which Getting started boxes this device has opened — intro cards
-    // by section name, checklist entries by a stable key (§ 22).
+    // by section name, checklist entries by a stable key.
     // Device-local ("Next" looks informed now; a boat sharing one tablet
     // is the documented limit, the same as with the ticks).
     private const string GettingStartedVisitedKey = "GettingStartedVisited";
     // The settable ticks — what "all done" means now that the opening
-    // boxes are read, not ticked. CSV of keys (§ 22).
+    // boxes are read, not ticked. CSV of keys.
     private const string GettingStartedDoneKey = "GettingStartedDone";
     // Set by placing a backup export into a mapped folder — the find
     // that import searches for instead of making the admin browse for
     // the file. Empty until an export has been placed down by this
-    // device (§ 26.5.1).
+    // device.
     private const string BackupFolderNameKey = "BackupFolderName";
     // The winter preference bank: club favourites for projected
     // events, JSON, nothing else ever written (Contract 9 section 26.10).
     private const string FavouriteClubsKey = "FavouriteClubs";
-    // My tide region (§ 21): this device, the whole picture explicit.
+    // My tide region: this device, the whole picture explicit.
     // TidesStationId and the place are empty until they are chosen —
     // a tide never silently starts somewhere.
     private const string TideRegionKey = "MyTideRegion";
@@ -201,7 +201,7 @@ public static class AppSettings
     }
 
     // Masthead height above the chart datum, metres. Default 0 = none
-    // entered; read by the sight board's eye scaling (§ 10.1.4).
+    // entered; read by the sight board's eye scaling.
     public static double MastHeightMeters
     {
         get => BoatStore.Current.MastHeightMetres;
@@ -228,8 +228,7 @@ public static class AppSettings
     // The Sight page's camera/chart switch. On by default: if the
     // camera can't start, the switch resets itself for this session
     // so the user sees the chart rather than a black box. Persisted —
-    // the admin's choice sticks across a full exit and restart
-    // (SyneVan § 10.1.4).
+    // the admin's choice sticks across a full exit and restart.
     public static bool SightUseCamera
     {
         get => Preferences.Get(SightUseCameraKey, true);
@@ -269,7 +268,7 @@ public static class AppSettings
     // The weather-forecast model this boat uses ("best_match" by
     // default, or NOAA's HRRR / GFS so the display agrees with
     // wind apps reading those). Boat-wide now — the forecast engine
-    // runs on the race desk alone (§ 26.7): the page's edit modifies
+    // runs on the race desk alone: the page's edit modifies
     // the Boats file.
     public static string WeatherModel
     {
@@ -295,7 +294,7 @@ public static class AppSettings
 
     // Our boat's home port — entered once in Settings, rendered as a
     // clickable pill in the swim page's board header that opens the
-    // chart dialled to it. Empty until set there (§ cruising register).
+    // chart dialled to it. Empty until set there.
     public static string HomePort
     {
         get => BoatStore.Current.HomePort;
@@ -318,8 +317,8 @@ public static class AppSettings
         }
     }
 
-    // The watch-awareness gate's question ("my watch is None",
-    // CrewRules § 26.5.3's rule), asked once here — the gate, the Sail
+    // The watch-awareness gate's question ("my watch is None"),
+    // asked once here — the gate, the Sail
     // wording's awareness-reading and the STOP's pilling path all read
     // exactly this, the same rule the crew register validated. False
     // with no claim made (nothing to assert) — the chooser's first
@@ -344,8 +343,8 @@ public static class AppSettings
                 ? id : null;
         set
         {
-            // This device's identity changed (§ 26.7's ownership
-            // transfer; § 26.8's receive/exchange/transfer
+            // This device's identity changed (ownership
+            // transfer; the receive/exchange/transfer
             // persist path): carry the held data to the new
             // identity — the key is written, then the store is told
             // of the move from the old boat to the new one.
@@ -420,7 +419,7 @@ public static class AppSettings
         set => Preferences.Set(PersonNameKey, value?.Trim() ?? "");
     }
 
-    // § 24: surfaced read-only on the Admin page's System information
+    // Surfaced read-only on the Admin page's System information
     // chunk. Absent until the first launch after this field was added.
     public static DateTime? FirstUsedAt => FirstOpened.Parse(
         Preferences.Get(FirstUsedAtKey, ""));
@@ -431,7 +430,7 @@ public static class AppSettings
     // Our own WorldTides API key, if we hold one — text this device
     // supplies directly: Settings' text fields run local render off
     // this device's own prefs and never read the boat's synced settings
-    // (Boats § 26.7's settled carve-out).
+    // (a deliberate carve-out).
     public static string WorldTidesApiKey
     {
         // This key has no constant of its own, so a rename must change both the getter and the
@@ -441,7 +440,7 @@ public static class AppSettings
         set => Preferences.Set("WorldTidesApiKey", value?.Trim() ?? "");
     }
 
-    // The tide region in force here (§ 21). The whole picture,
+    // The tide region in force here. The whole picture,
     // explicit — Off and NotSet are both "nothing fetched, nothing
     // drawn, no chasing"; the difference is only what the picker
     // shows. An unknown stored value reads as NotSet, never as a
@@ -501,7 +500,7 @@ public static class AppSettings
     }
 
     // The nearby town, when known — inbound geocode, gracefully
-    // degradable (§ 21). Empty until a place is entered; the place
+    // degradable. Empty until a place is entered; the place
     // never blocks on a name.
     public static string TidesLocationName
     {
@@ -511,7 +510,7 @@ public static class AppSettings
     }
 
     // The per-user chart preference: predicted tide sine on the chart,
-    // or keep clean. Default on (§ 21.5). Independent of the region —
+    // or keep clean. Default on. Independent of the region —
     // flipping it off keeps the fetched curve here, so flipping it back
     // on draws with no network.
     public static bool ShowTidesOnChart
@@ -528,7 +527,7 @@ public static class AppSettings
         }
     }
 
-    // Setters for the tide keys go through these (§ 21); a real
+    // Setters for the tide keys go through these; a real
     // change is reported to the personal backup.
     private static void SetTideInt(string key, int value)
     {
@@ -558,7 +557,7 @@ public static class AppSettings
         if (was != value) PersonalBackupService.NoteChanged();
     }
 
-    // The settings portal's one-time upgrade (§ 12.2): an OLD
+    // The settings portal's one-time upgrade: an OLD
     // install's per-user toggles survive — provided the user had
     // already chosen, else the defaults are theirs. Adopt the
     // window's legacy memory only where this device has no record;
@@ -672,7 +671,7 @@ public static class AppSettings
     }
 
     // Adopt the old window memory key once — only where no key is
-    // held yet, per the upgrade pattern (§ 12.2).
+    // held yet, per the upgrade pattern.
     public static void AdoptLegacyWorldTidesKey(string key)
     {
         // A key already held here wins. A blank legacy key never replaces anything.
@@ -682,7 +681,7 @@ public static class AppSettings
         WorldTidesApiKey = key;
     }
 
-    // Record when this device first ran (§ 24 section 15) — called
+    // Record when this device first ran — called
     // every launch; records only the very first. Preferences persist
     // through installs, so an update keeps the first-use date.
     public static void NoteFirstUse()
@@ -694,7 +693,7 @@ public static class AppSettings
             if (FirstUsedAt != null) return;
             Preferences.Set(FirstUsedVersionKey, CurrentVersionText());
             // Shared format — round-trip-exact across device setting
-            // changes (Watch § 25.1): adopting an earlier value from a
+            // changes: adopting an earlier value from a
             // synced IsAdmin entry must read back equal next launch.
             Preferences.Set(FirstUsedAtKey,
                 FirstOpened.Format(DateTime.UtcNow));
@@ -705,8 +704,8 @@ public static class AppSettings
         }
     }
 
-    // Adopt the admin's earlier first-use time once a sync delivers it
-    // (Watch § 25.1). Earlier-wins, time and version together — a
+    // Adopt the admin's earlier first-use time once a sync delivers it.
+    // Earlier-wins, time and version together — a
     // genuinely later first use can never displace the earliest.
     public static void AdoptEarlierFirstUse(DateTime? at, string version)
     {
@@ -732,7 +731,7 @@ public static class AppSettings
         catch (Exception) { return ""; }
     }
 
-    // § 10.1.3 — true on the member whose crew row is the boat's
+    // True on the member whose crew row is the boat's
     // owner (an authority grant, set by the facility during setup).
     // Defaults false so a fresh install shows only the chart until
     // setup grants it. This flag gates BOTH the Settings and the
@@ -767,7 +766,7 @@ public static class AppSettings
     public static string BoatOwnerOnWire =>
         BoatStore.Current.OwnerCrewId ?? "";
 
-    // This device's chart editor on/off (§ 10.2.2) — a
+    // This device's chart editor on/off — a
     // device-LOCAL session flag, NOT a synced setting: anchoring a
     // line is live race-desk work, never shared data. On = the
     // chart's Laid/Adjust/Clear group is offered (Admin and desk
@@ -778,7 +777,7 @@ public static class AppSettings
         set => Preferences.Set(ChartEditorModeKey, value);
     }
 
-    // § 10 — the race desk's own laptop resource server. Empty = no
+    // The race desk's own laptop resource server. Empty = no
     // server claimed — "setup hasn't happened", a first-class state,
     // not an error. Host name or bare IP; stored normalised by
     // NormaliseServerUrl.
@@ -847,8 +846,8 @@ public static class AppSettings
     }
 
     // Our own invite token + key, as last handed back by Join — this
-    // device's union identity for § 26.7, device-local, never a synced
-    // roster field (the issue's settled boundary: re-pairing refreshes
+    // device's union identity, device-local, never a synced
+    // roster field (re-pairing refreshes
     // them, and the old pair ceases resolving at the server immediately).
     public static string MyInviteToken
     {
@@ -865,8 +864,8 @@ public static class AppSettings
 
     // What the server last concluded about this device's held union —
     // THE one authority for who the device is now: a verified identity
-    // lets this device into the boat when its crew row is gone (§ 26.7
-    // identity problem). Stamped by Claim ack, by any GET that carried
+    // lets this device into the boat when its crew row is gone.
+    // Stamped by Claim ack, by any GET that carried
     // the held pair (the in-roster case is verification too), and by
     // the request for one that starts from a matched row's official
     // invite (the ordinary instance — those pages don't send the
@@ -998,7 +997,7 @@ public static class AppSettings
         }
     }
 
-    // § 24.1 — the most recent 'watch stopped talking' among the
+    // The most recent 'watch stopped talking' among the
     // RECEIVED channel events; empty until one arrives.
     public static string LastWatchChannelEvent
     {
@@ -1017,8 +1016,8 @@ public static class AppSettings
         }
     }
 
-    // § 24 ("not currently receiving. For how long?") —
-    // per device, reset at session start (the register's own row):
+    // ("not currently receiving. For how long?") —
+    // per device, reset at session start:
     // the honest absence of file proof that THIS device's entry
     // reached the boat — a failed upload, a local hold, nothing
     // arriving since a swap or brief discontinuity. The "when"
@@ -1054,7 +1053,7 @@ public static class AppSettings
     }
 
     // The boat's Members directory social fields — profile URLs or
-    // handles, any subset filled (§ 26).
+    // handles, any subset filled.
     public static string BoatInstagram
     {
         get => BoatStore.Current.Instagram;
@@ -1083,7 +1082,7 @@ public static class AppSettings
     }
 
     // WhatsApp's public group invite link (chat.whatsapp.com/ …) — the
-    // boat's own community channel, opened in the WhatsApp app (§ 26).
+    // boat's own community channel, opened in the WhatsApp app.
     public static string BoatWhatsAppGroupLink
     {
         get => BoatStore.Current.WhatsAppGroupLink;
@@ -1132,7 +1131,7 @@ public static class AppSettings
     }
 
     // Once tapped, the "Getting started" tile stops appearing on
-    // this device — a settable tick like the checklist boxes (§ 22).
+    // this device — a settable tick like the checklist boxes.
     public static bool GettingStartedFinished
     {
         get => Preferences.Get(GettingStartedFinishedKey, false);
@@ -1184,7 +1183,7 @@ public static class AppSettings
         }
     }
 
-    // The open-this-box records (§ 22) — GettingStartedBox.VisitedSegment,
+    // The open-this-box records — GettingStartedBox.VisitedSegment,
     // the field's own CSV discipline.
     public static string GettingStartedVisited
     {

@@ -10,7 +10,7 @@ using QRCoder;
 namespace SyneVan;
 
 /// <summary>
-/// Bring a member of the roster onto the app (issue #375).
+/// Bring a member of the roster onto the app.
 ///
 /// This page does not add anybody new to the roster - it makes an invite for somebody already
 /// there, as a share link and a QR code. An admin invite also offers the boat's key online for

@@ -2,7 +2,7 @@ namespace SyneVan;
 
 /// <summary>
 /// What this device is allowed to do in the crew's shared system, worked out in one place rather than
-/// at each gate (§6.3 "Capability model", issue #266).
+/// at each gate.
 ///
 /// Every gate used to be the same answer asked four slightly different ways: <c>IsBoatOwner</c> or
 /// <c>IsAdminDevice</c>. The duties below are not the same as each other, which is the whole reason a
@@ -91,19 +91,19 @@ public static class Capabilities
     }
 
     /// <summary>
-    /// True on every device that received a setup bundle rather than hosting (§6.4). Such a device is
+    /// True on every device that received a setup bundle rather than hosting. Such a device is
     /// a mirror: it trusts the server's picture and must never push a change the host did not see.
     /// </summary>
     public static bool MirrorsAnotherDevicesBoat => AppSettings.IsCrewClientDevice;
 
     /// <summary>
-    /// Originating a boat-state write from this device (§6.4). Distinct from
-    /// <see cref="CanEditRaceSetup"/>, which means "may this device *author* the boat's settings" (§6.3).
+    /// Originating a boat-state write from this device. Distinct from
+    /// <see cref="CanEditRaceSetup"/>, which means "may this device *author* the boat's settings".
     /// </summary>
     public static bool CanShareBoatState => HasBoatAuthority;
 
     /// <summary>
-    /// Can author the boat's setup (§6.3). With the boat roster known, this is only the device whose
+    /// Can author the boat's setup. With the boat roster known, this is only the device whose
     /// identity is on the list as an admin (or who is classed as the owner). Before a roster exists,
     /// legacy behaviour still lets any non-mirror device through so nothing un-syncs.
     /// Everyone else still sees the same pages with controls locked, so they can learn the system.
@@ -125,7 +125,7 @@ public static class Capabilities
     /// </summary>
     public static bool CanUseChartEditorMode => HasBoatAuthority;
 
-    /// <summary>The helm distance warning lives with the start line (§6.3); a non-admin device's value is overwritten on the next sync.</summary>
+    /// <summary>The helm distance warning lives with the start line; a non-admin device's value is overwritten on the next sync.</summary>
     public static bool CanEditHelmWarningThreshold => CanEditRaceSetup;
 
     /// <summary>Which groups each crew chat tile opens is the crew system's own setup now, not one device's.</summary>
@@ -150,7 +150,7 @@ public static class Capabilities
     /// </summary>
     public static bool CanActAsBoatAdminOnWatch => HasBoatAuthority;
 
-    /// <summary>Personal pre-race jobs: GPS, weather and helm thresholds. Not gated sharing (issue #266).</summary>
+    /// <summary>Personal pre-race jobs: GPS, weather and helm thresholds. Not gated sharing.</summary>
     public static bool CanRunPreRaceJobs => true;
 
     /// <summary>Changing the device's own profile. Sharing it goes through <see cref="CanShareBoatState"/>.</summary>

@@ -1,7 +1,7 @@
 namespace SyneVan;
 
 /// <summary>
-/// The hub's "Our Socials" grid (Scope.md § "Hub functionality" hub board): an uppercase teal header over
+/// The hub's "Our Socials" grid: an uppercase teal header over
 /// <see cref="Columns"/> equal-width, square buttons (<see cref="HubSocialTile"/>) per row,
 /// packed left-to-right in the order given and extending with as many rows as needed
 /// (<see cref="HubSocialTile"/>'s SizeChanged clamp keeps each square at up to 132

@@ -6,7 +6,7 @@ namespace SyneVan;
 /// A full-width "where am I" card: circular feature icon + eyebrow/title + detail,
 /// with a primary action and an optional secondary link. One consistent rounded-rect
 /// look for every HubPage status panel (relay, join session, confirm) — all wired up
-/// in code, no XAML (see Scope.md § Architecture).
+/// in code, no XAML.
 /// </summary>
 public sealed class HubStatusCard : ContentView
 {

@@ -4,7 +4,7 @@ namespace SyneVan;
 
 /// <summary>
 /// One dashboard channel as a square brand-teal tile: a branded symbol over its word,
-/// outlined until it's set up (Scope.md § "Hub functionality") — square, not word-wide, so the hub packs
+/// outlined until it's set up — square, not word-wide, so the hub packs
 /// up to <see cref="HubTileSection.Columns"/> columns of them without overflowing the panel. Wired up in
 /// code like HubStatusCard — no XAML.
 /// </summary>
@@ -76,7 +76,7 @@ public sealed class HubTile : ContentView
         // Fill the row height and stretch the card across it (VerticalOptions on
         // _card) — so every tile in a row matches the tallest one's label wrap,
         // instead of content's natural height leaving short/tall mismatches like a
-        // 2-line entitlement name next to a 1-line one (Scope.md § "Hub: full-height tiles").
+        // 2-line entitlement name next to a 1-line one.
         VerticalOptions = LayoutOptions.Fill;
         Content = _card;
     }

@@ -2,7 +2,7 @@ namespace SyneVan;
 
 /// <summary>
 /// The hub's grouped tile grid: an optional uppercase teal header over tiles in
-/// <see cref="Columns"/> columns (Scope.md § "Hub functionality"). Page-owned — tiles are added by the
+/// <see cref="Columns"/> columns. Page-owned — tiles are added by the
 /// page via <see cref="Add"/>; <see cref="Relayout"/> lays the visible ones out again in
 /// that order, so it can be run right after a tile's visibility changes.
 /// </summary>

@@ -187,7 +187,7 @@ public partial class SailingCvPage : ContentPage
 		return string.Join(" · ", parts);
 	}
 
-	// The spec's breakdown — "2nd overall of 14 · 1st in class of 5". The
+	// The breakdown — "2nd overall of 14 · 1st in class of 5". The
 	// numeric fields take precedence, and free-text results are the fallback.
 	private static string BuildManualResult(ManualRace m)
 	{
