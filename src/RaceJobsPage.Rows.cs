@@ -6,8 +6,8 @@ namespace SyneVan;
 // The two item views the code-built page asks for: a job row and a crew chip in the assign card.
 public partial class RaceJobsPage
 {
-    // One job row: the row view built in JobRowTemplate (RaceJobsPage.JobRowTemplate.cs), whose handlers
-    // are this page's.
+    // One job row: the row view built in JobRowTemplate (RaceJobsPage.JobRowTemplate.cs), whose
+    // handlers are this page's.
     private object CreateJobView() => new JobRowTemplate { root = this }.LoadDataTemplate();
 
     // One race-crew member in the assign card: a tick box and the name, two-way on IsSelected,
