@@ -68,12 +68,7 @@ internal static class CrewCvs
         {
             try
             {
-                // Entries with an empty id are dropped because they cannot be matched to a crew
-                // member.
-                return FileManager.LoadCrewCvs()
-                    .Where(c => c.Id != Guid.Empty)
-                    .Select(c => new CloudCopy.CvItem(c.Id, c.At, c.Json))
-                    .ToList();
+                return Read();
             }
             catch (Exception ex)
             {
@@ -82,6 +77,12 @@ internal static class CrewCvs
             }
         }
     }
+
+    // Entries with an empty id are dropped because they cannot be matched to a crew member.
+    private static List<CloudCopy.CvItem> Read() => FileManager.LoadCrewCvs()
+        .Where(c => c.Id != Guid.Empty)
+        .Select(c => new CloudCopy.CvItem(c.Id, c.At, c.Json))
+        .ToList();
 
     internal static bool MergeIn(IEnumerable<CloudCopy.CvItem> incoming)
     {
@@ -93,10 +94,7 @@ internal static class CrewCvs
             List<CloudCopy.CvItem> current;
             try
             {
-                current = FileManager.LoadCrewCvs()
-                    .Where(c => c.Id != Guid.Empty)
-                    .Select(c => new CloudCopy.CvItem(c.Id, c.At, c.Json))
-                    .ToList();
+                current = Read();
             }
             catch (Exception ex)
             {
