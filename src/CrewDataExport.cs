@@ -362,9 +362,6 @@ public static class CrewDataExport
                 any = true;
             }
 
-            // A changed switch changes what's scheduled.
-            if (any) _ = WatchNotifications.RearmFromDiskAsync();
-
             // Crew rows are saved before availability so the target row exists when its answers
             // are attached.
             FileManager.SaveAllKnownCrew(all);
@@ -406,6 +403,9 @@ public static class CrewDataExport
             }
 
             FileManager.MergeIntoMyCustomSystems(dto.MySystems);
+
+            // A changed switch changes what's scheduled, re-armed once the crew rows are saved.
+            if (any) _ = WatchNotifications.RearmFromDiskAsync();
 
             return null;
         }

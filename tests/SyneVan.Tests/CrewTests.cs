@@ -448,4 +448,29 @@ public class CrewTests
         phone.Send("back");
         Assert.Contains("Label \"Bob\"", phone.Send("tap Contacts"));
     }
+
+    [Fact]
+    public void AnImportThatTurnsPhoneAlarmsOnArmsTheHandoversWithTheImportedWakeUpLead()
+    {
+        string file;
+        using (var old = new Device().Welcome("Anna"))
+        {
+            old.Send("menu Crew");
+            old.Send("tap Reminders");
+            old.Send("type LeadMinutesEntry 30");
+            old.Send("tap Save");
+            old.Send("tap Your data, and this device's watch pairing");
+            old.Send("check PhoneAlarmsSwitch on");
+            old.Send("menu Backup and restore");
+            file = System.Text.RegularExpressions.Regex.Match(old.Send("tap ExportMyDataButton"), @"\[share file\] SyneVan crew backup (\S+)").Groups[1].Value;
+        }
+        using var phone = new Device().Welcome("Anna");
+        RaceCrew(phone);
+        GenerateSchedule(phone);
+        Assert.Contains("You're on watch in 12 min", phone.Send("alerts"));
+        phone.Send("menu Backup and restore");
+        phone.Send("file " + file);
+        Assert.Contains("Label \"Imported\"", phone.Send("tap ImportMyDataButton"));
+        Assert.Contains("You're on watch in 30 min", phone.Send("alerts"));
+    }
 }
