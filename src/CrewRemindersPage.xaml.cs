@@ -18,7 +18,6 @@ namespace SyneVan
             currentRules = MergeWithDefaults(member.Reminders);
             BuildReminderRows(currentRules);
 
-            // The entry is labelled in hours but holds a minute count.
             LeadMinutesEntry.Text = member.WakeUpLeadMinutes.ToString();
         }
 
