@@ -415,6 +415,13 @@ public class CrewTests
         Assert.DoesNotContain("#ReadOnlyBanner", phone.Send("go //racedetails"));
     }
 
+    /// <summary>Backup and restore ▸ Export my data; the shared file's path.</summary>
+    static string ExportMyData(Device phone)
+    {
+        phone.Send("menu Backup and restore");
+        return System.Text.RegularExpressions.Regex.Match(phone.Send("tap ExportMyDataButton"), @"\[share file\] SyneVan crew backup (\S+)").Groups[1].Value;
+    }
+
     [Fact]
     public void PersonalDataIsExportedAndImportedOnANewPhoneAsTheSamePerson()
     {
@@ -426,8 +433,7 @@ public class CrewTests
             old.Send("type PhoneEntry +44 7700 900001");
             old.Send("type PassportEntry 123456789");
             old.Send("tap Save");
-            old.Send("menu Backup and restore");
-            file = System.Text.RegularExpressions.Regex.Match(old.Send("tap ExportMyDataButton"), @"\[share file\] SyneVan crew backup (\S+)").Groups[1].Value;
+            file = ExportMyData(old);
             person = AppSettings.PersonId;
         }
         using var phone = new Device().Welcome("Anna");
@@ -461,8 +467,7 @@ public class CrewTests
             old.Send("tap Save");
             old.Send("tap Your data, and this device's watch pairing");
             old.Send("check PhoneAlarmsSwitch on");
-            old.Send("menu Backup and restore");
-            file = System.Text.RegularExpressions.Regex.Match(old.Send("tap ExportMyDataButton"), @"\[share file\] SyneVan crew backup (\S+)").Groups[1].Value;
+            file = ExportMyData(old);
         }
         using var phone = new Device().Welcome("Anna");
         RaceCrew(phone);
